@@ -1,0 +1,12 @@
+namespace SeldaLix.CCP
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class CcpPacketProcedures
+    {
+        public CcpPacketProcedures()
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace SeldaLix.SUBT
+{
+	internal class SysAdminFeedbackChannel
+	{
+		public void OnReachedMaxConnectedPeersAtThisCoordinatorServer()
+		{
+		}
+
+		public void OnReachedMaxConnectedPeersAtThisSharedPeer()
+		{
+		}
+
+	}
+}

@@ -1,0 +1,27 @@
+using Solsanex.SMPP.Common;
+
+namespace Solsanex.SMPP.PDU
+{
+	/// <summary>
+	/// Response for the <see cref="EnquireLink"/> PDU received from SMSC server
+	/// </summary>
+	public class EnquireLinkResp : SmppResponse<EnquireLink>
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EnquireLinkResp"/> class.
+		/// </summary>
+		public EnquireLinkResp()
+			: this(new SmppHeader(CommandSet.EnquireLinkResp))
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="EnquireLinkResp"/> class with the specified PDU Header
+		/// </summary>
+		/// <param name="header"></param>
+		public EnquireLinkResp(SmppHeader header)
+			: base(header)
+		{
+		}
+	}
+}

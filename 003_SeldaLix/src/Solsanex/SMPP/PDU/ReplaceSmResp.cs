@@ -1,0 +1,27 @@
+using Solsanex.SMPP.Common;
+
+namespace Solsanex.SMPP.PDU
+{
+	/// <summary>
+	/// Response for the <see cref="ReplaceSm"/> PDU received from SMSC server
+	/// </summary>
+	public class ReplaceSmResp : SmppResponse<ReplaceSm>
+	{
+		/// <summary>
+		/// Initializes a new instance of the <see cref="ReplaceSmResp"/> class.
+		/// </summary>
+		public ReplaceSmResp()
+			: this(new SmppHeader(CommandSet.ReplaceSmResp))
+		{
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="ReplaceSmResp"/> class with the specified PDU Header
+		/// </summary>
+		/// <param name="header"></param>
+		public ReplaceSmResp(SmppHeader header)
+			: base(header)
+		{
+		}
+	}
+}

@@ -1,0 +1,25 @@
+using Solsanex.SMPP.Common;
+
+namespace Solsanex.SMPP.Parameters
+{
+    /// <summary>
+    /// set_dpf parameter holding a single boolean.
+    /// </summary>
+    public class DPFParameter : TLV
+    {
+        public bool Requested { get; }
+
+        public DPFParameter(bool requested) : base(OptionalTags.SetDpf, BufferWriter.WriteBool(requested))
+        {
+            Requested = requested;
+        }
+
+        /// <summary>
+        /// Requested is read back from the received value bytes.
+        /// </summary>
+        internal DPFParameter(byte[] value) : base(OptionalTags.SetDpf, value)
+        {
+            Requested = BufferReader.ReadBool(value);
+        }
+    }
+}
