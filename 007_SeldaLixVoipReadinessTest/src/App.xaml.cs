@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SeldaLix.VoipReadinessTest
+{
+    public partial class App : Application
+    {
+    }
+}
