@@ -12,7 +12,7 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(productApiKey)) return ApiResult.Error("Software product ApiKey is required");
       if (string.IsNullOrEmpty(userEmail)) return ApiResult.Error("userEmail is required");
 
-      var url = "https://crm.seldalix.com/API/SoftwareProductInstances/Register?productApiKey=";
+      var url = CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/Register?productApiKey=");
       url += productApiKey + "&softwareProductUserEmail=" + Uri.EscapeDataString(userEmail);
       if (!string.IsNullOrEmpty(userFirstName)) url += "&softwareProductUserFirstName=" + Uri.EscapeDataString(userFirstName);
       if (!string.IsNullOrEmpty(userLastName)) url += "&softwareProductUserLastName=" + Uri.EscapeDataString(userLastName);
@@ -28,7 +28,7 @@ namespace SeldaLix.CRM.Client {
     public static ApiResult RegisterInTrialMode(string productApiKey, string hardwareId, string environmentData, string instanceIdPrefix, string baseUrl = null) {
       if (string.IsNullOrEmpty(productApiKey)) return ApiResult.Error("Software product ApiKey is required");
 
-      var url = (baseUrl ?? "https://crm.seldalix.com/") + "API/SoftwareProductInstances/RegisterInTrialMode?productApiKey=";
+      var url = (baseUrl ?? CrmSettings.Url("https://crm.seldalix.com/")) + "API/SoftwareProductInstances/RegisterInTrialMode?productApiKey=";
       url += productApiKey;
 
       if (!string.IsNullOrEmpty(hardwareId)) url += "&hardwareId=" + Uri.EscapeDataString(hardwareId);
@@ -44,7 +44,7 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(softwareInstanceId)) return ApiResult.Error("softwareInstanceId is required");
       if (string.IsNullOrEmpty(userCompanyKey) && string.IsNullOrEmpty(paymentTransactionId)) return ApiResult.Error("One of the two parameters, either user company key or payment TransactionId, must be present");
 
-      var url = "https://crm.seldalix.com/API/SoftwareProductInstances/RegisterPurchasedFreeTrial?productApiKey=";
+      var url = CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/RegisterPurchasedFreeTrial?productApiKey=");
       url += productApiKey + "&softwareProductUserEmail=" + Uri.EscapeDataString(userEmail) + "&softwareInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
       if (!string.IsNullOrEmpty(userFirstName)) url += "&softwareProductUserFirstName=" + Uri.EscapeDataString(userFirstName);
       if (!string.IsNullOrEmpty(userLastName)) url += "&softwareProductUserLastName=" + Uri.EscapeDataString(userLastName);
@@ -64,7 +64,7 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(productApiKey)) return ApiResult.Error("Software product ApiKey is required");
       if (string.IsNullOrEmpty(softwareInstanceId)) return ApiResult.Error("softwareInstanceId is required");
 
-      var url = "https://crm.seldalix.com/API/SoftwareProductInstances/Modify?productApiKey=";
+      var url = CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/Modify?productApiKey=");
       url += Uri.EscapeDataString(productApiKey) + "&softwareProductInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
       if (!string.IsNullOrEmpty(modifiedParameter)) url += "&modifiedParameter=" + Uri.EscapeDataString(modifiedParameter);
       if (!string.IsNullOrEmpty(value)) url += "&value=" + Uri.EscapeDataString(value);
@@ -95,7 +95,7 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(productApiKey)) return ApiResult.Error("Software product ApiKey is required");
       if (string.IsNullOrEmpty(softwareInstanceId)) return ApiResult.Error("softwareInstanceId is required");
 
-      var fullUrl = "https://crm.seldalix.com/API/SoftwareProductInstances/GetEmail?productApiKey=" + Uri.EscapeDataString(productApiKey) + "&softwareInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
+      var fullUrl = CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/GetEmail?productApiKey=") + Uri.EscapeDataString(productApiKey) + "&softwareInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
 
       return CommonProcedures.GetRequest(fullUrl);
     }
@@ -103,7 +103,7 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(productApiKey)) return ApiResult.Error("Software product ApiKey is required");
       if (string.IsNullOrEmpty(softwareInstanceId)) return ApiResult.Error("softwareInstanceId is required");
 
-      var fullUrl = "https://crm.seldalix.com/API/SoftwareProductInstances/GetUserData?productApiKey=" + Uri.EscapeDataString(productApiKey) + "&softwareInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
+      var fullUrl = CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/GetUserData?productApiKey=") + Uri.EscapeDataString(productApiKey) + "&softwareInstanceId=" + Uri.EscapeDataString(softwareInstanceId);
 
       return CommonProcedures.GetRequest(fullUrl);
     }
@@ -127,7 +127,7 @@ namespace SeldaLix.CRM.Client {
       }
       var queryString = "?productApiKey=" + Uri.EscapeDataString(productApiKey) + "&instanceId=" + Uri.EscapeDataString(instanceId) +
       "&adminInstanceId=" + Uri.EscapeDataString(adminInstanceId);
-      CommonProcedures.GetRequestAsync<GetLicenseRightsApiResult>("https://crm.seldalix.com/ProductLicenses/InstanceRightsAdminRequest" + queryString, apiResult => {
+      CommonProcedures.GetRequestAsync<GetLicenseRightsApiResult>(CrmSettings.Url("https://crm.seldalix.com/ProductLicenses/InstanceRightsAdminRequest") + queryString, apiResult => {
         cb(apiResult);
       });
 
@@ -139,10 +139,10 @@ namespace SeldaLix.CRM.Client {
       if (string.IsNullOrEmpty(instanceId)) throw new ArgumentNullException("instanceId is required");
 
       var queryParameters = "?productApiKey=" + Uri.EscapeDataString(productApiKey) + "&hardwareId=" + Uri.EscapeDataString(hardwareId) + "&instanceId=" + Uri.EscapeDataString(instanceId);
-      CommonProcedures.GetRequestAsync<GetLicenseRightsApiResult>((baseUrl ?? "https://crm.seldalix.com/") + "ProductLicenses/RequestLicenseRights" + queryParameters, apiResult => {
+      CommonProcedures.GetRequestAsync<GetLicenseRightsApiResult>((baseUrl ?? CrmSettings.Url("https://crm.seldalix.com/")) + "ProductLicenses/RequestLicenseRights" + queryParameters, apiResult => {
         if (apiResult.HttpTransportError) {
           // Try using some backup server via HTTP
-          GetLicenseRightsAsync_RequestBackupServer(new[] { "https://seldalix.com/SeldaLixCrmGetLicenseRights.ashx" + queryParameters, "https://home.seldalix.com/SeldaLixCrmGetLicenseRights.ashx" + queryParameters }, 0, cb, apiResult);
+          GetLicenseRightsAsync_RequestBackupServer(new[] { CrmSettings.Url("https://seldalix.com/SeldaLixCrmGetLicenseRights.ashx") + queryParameters, CrmSettings.Url("https://home.seldalix.com/SeldaLixCrmGetLicenseRights.ashx") + queryParameters }, 0, cb, apiResult);
         } else {
           // Got response from main server
           cb(apiResult);
@@ -177,7 +177,7 @@ namespace SeldaLix.CRM.Client {
 
     public static void BackupFileAsync(string softwareInstanceId, string fileName, byte[] fileData, Action<ApiResult> cb) {
       var queryString = "?softwareProductInstanceId=" + Uri.EscapeDataString(softwareInstanceId) + "&fileName=" + Uri.EscapeDataString(fileName);
-      CommonProcedures.PostRequestAsync("https://crm.seldalix.com/API/SoftwareProductInstances/BackupFile" + queryString, fileData, cb);
+      CommonProcedures.PostRequestAsync(CrmSettings.Url("https://crm.seldalix.com/API/SoftwareProductInstances/BackupFile") + queryString, fileData, cb);
     }
   }
 }

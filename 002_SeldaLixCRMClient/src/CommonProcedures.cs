@@ -136,7 +136,6 @@ namespace SeldaLix.CRM.Client
 				using (var client = CreateWebClient ()) {
 
 					client.Headers.Add ("Content-Type", "application/json");
-					client.UploadStringAsync (new Uri (url), postData);
 
 					client.UploadStringCompleted += (object sender, UploadStringCompletedEventArgs args) => {
 						try {
@@ -178,6 +177,7 @@ namespace SeldaLix.CRM.Client
 						} catch {
 						}
 					};
+					client.UploadStringAsync (new Uri (url), postData);
 				}
 			} catch (Exception ex) {
 
@@ -201,7 +201,6 @@ namespace SeldaLix.CRM.Client
 				using (var client = CreateWebClient ()) {
 
 					client.Headers.Add ("Content-Type", "application/octet-stream");
-					client.UploadDataAsync (new Uri (url), postData);
 
 					client.UploadDataCompleted += (object sender, UploadDataCompletedEventArgs args) => {
 						try {
@@ -242,6 +241,7 @@ namespace SeldaLix.CRM.Client
 						} catch {
 						}
 					};
+					client.UploadDataAsync (new Uri (url), postData);
 				}
 			} catch (Exception ex) {
 
@@ -341,7 +341,6 @@ namespace SeldaLix.CRM.Client
 				ConfigureServicePointManager ();
 
 				using (var client = CreateWebClient ()) {
-					client.DownloadStringAsync (new Uri (url));
 					client.DownloadStringCompleted += (object sender, DownloadStringCompletedEventArgs args) => {
 						try {
 
@@ -380,6 +379,7 @@ namespace SeldaLix.CRM.Client
 						} catch {
 						}
 					};
+					client.DownloadStringAsync (new Uri (url));
 				}
 			} catch (Exception ex) {
 

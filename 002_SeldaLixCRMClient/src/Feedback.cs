@@ -8,8 +8,8 @@ namespace SeldaLix.CRM.Client
 {
 	public class Feedback
 	{
-		public static readonly string GiveUrl =
-			"https://crm.vendor.example/API/Opinions/Give";
+		public static string GiveUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/Opinions/Give");
 
 		/// <summary>
 		/// Any failure, including network errors, returns "Invalid response format" with

@@ -5,11 +5,11 @@ namespace SeldaLix.CRM.Client
 {
 	public class GenericHtmlStatus
 	{
-		public static readonly string ReportUrl =
-			"https://crm.vendor.example/API/SoftwareProductInstances/ReportGenericHtmlStatus";
+		public static string ReportUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/SoftwareProductInstances/ReportGenericHtmlStatus");
 
-		public static readonly string ClearUrl =
-			"https://crm.vendor.example/API/SoftwareProductInstances/ClearGenericHtmlStatus";
+		public static string ClearUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/SoftwareProductInstances/ClearGenericHtmlStatus");
 
 		/// <summary>
 		/// Returns only Succeeded. Use ReportAsync to get the error text.

@@ -8,12 +8,12 @@ namespace SeldaLix.CRM.Client
 {
 	public class Logger
 	{
-		public static readonly string GetUrl =
-			"https://crm.vendor.example/API/SoftwareProductInstances/WriteLogMessage";
-		public static readonly string PostUrl =
-			"https://crm.vendor.example/API/SoftwareProductInstances/SaveLogMessage";
-		public static readonly string ListUrl =
-			"https://crm.vendor.example/API/SoftwareProductInstances/SaveLogList";
+		public static string GetUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/SoftwareProductInstances/WriteLogMessage");
+		public static string PostUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/SoftwareProductInstances/SaveLogMessage");
+		public static string ListUrl =>
+			CrmSettings.Url ("https://crm.vendor.example/API/SoftwareProductInstances/SaveLogList");
 
 		/// <summary>
 		/// Sends the message as a GET query parameter, escaped. This method has no try block, so
