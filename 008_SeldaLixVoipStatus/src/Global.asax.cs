@@ -121,7 +121,7 @@ namespace SeldaLix.VoipStatus
                         _lastTimeUtcSentErrorEmail = nowUtc;
                         string subject = "SeldaLix VoipStatus error in ASP.NET";
                         string message = string.Format("IP: {0}\r\nError: {1}\r\nURL: {2}", Misc.IpLocationsString, s, Misc.RequestUrl);
-                        EmailSender.OptionallySendEmailToDeveloper(error: true, systemTenant: null, subject: subject, message: message);
+                        System.Threading.Tasks.Task.Run(() => EmailSender.OptionallySendEmailToDeveloper(error: true, systemTenant: null, subject: subject, message: message)).Wait();
                     }
                 }
 

@@ -23,6 +23,12 @@ namespace SeldaLix.VoipStatus.Models
         public DbSet<TestResultGenericField> TestResultGenericFields { get; set; }
 
         public DbSet<SystemSetting> SystemSettings { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Configurations.Add(new TestNodeConfiguration());
+        }
+
         public SystemSetting GetSystemSetting(string name)
         {
             return SystemSettings.FirstOrDefault(x => x.Name == name);
