@@ -9,7 +9,7 @@ dlls=$(ls tests/*/bin/Debug/net48/*.Tests.dll)
 out=$(mktemp)
 mono "$runner" $dlls -noshadow -parallel none 2>&1 | tee "$out"
 rc=${PIPESTATUS[0]}
-read -r total failed errors skipped < <(grep -oE "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" "$out" |
+read -r total failed errors skipped < <(grep -oE "Total: +[0-9]+, Errors: +[0-9]+, Failed: +[0-9]+, Skipped: +[0-9]+" "$out" |
 	awk -F'[:,] *' '{t+=$2; e+=$4; f+=$6; s+=$8} END {print t+0, f+0, e+0, s+0}')
 rm -f "$out"
 echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
