@@ -360,7 +360,7 @@ namespace Solsanex.SMPP
                             {
                                 // Done on the thread pool so the accept loop does not wait for the
                                 // disconnect.
-                                Task.Run(() => { socket.Disconnect(false); });
+                                Task.Run(() => { try { socket.Disconnect(false); } finally { socket.Close(); } });
                                 continue;
                             }
                             

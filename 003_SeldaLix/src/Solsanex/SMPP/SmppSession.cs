@@ -411,7 +411,7 @@ namespace Solsanex.SMPP
             }
             catch (Exception ex)
             {
-                _ = Log.Error(this, ex, "Failed to send SMPP Request.");
+                Log.Error(this, ex, "Failed to send SMPP Request.");
                 throw;
             }
             finally
@@ -584,7 +584,7 @@ namespace Solsanex.SMPP
                     }
                     catch (Exception ex)
                     {
-                        _ = Log.Error(this, ex, "Unable to handle PDU.");
+                        Log.Error(this, ex, "Unable to handle PDU.");
                     }
                     finally
                     {
@@ -603,7 +603,7 @@ namespace Solsanex.SMPP
             }
             catch (Exception ex)
             {
-                _ = Log.Error(this, ex, $"Unable to handle PDU. {request}");
+                Log.Error(this, ex, $"Unable to handle PDU. {request}");
             }
         }
 
@@ -659,7 +659,7 @@ namespace Solsanex.SMPP
             }
             catch (Exception ex)
             {
-                _ = Log.Error(this, ex, $"Unexpected exception in sending response.");
+                Log.Error(this, ex, $"Unexpected exception in sending response.");
             }
         }
 

@@ -91,6 +91,9 @@ namespace Solsanex.SMPP.Common
         internal static async Task ConnectAsync(this Socket socket, EndPoint endPoint,
           TimeSpan connectionTimeout)
         {
+            // Mono's Socket.BeginConnect cannot take a DnsEndPoint, so the host name is resolved here.
+            if (endPoint is DnsEndPoint dns)
+                endPoint = new IPEndPoint(System.Array.Find(await Dns.GetHostAddressesAsync(dns.Host).ConfigureAwait(false), a => a.AddressFamily == dns.AddressFamily || dns.AddressFamily == AddressFamily.Unspecified), dns.Port);
             using (var timeoutCancellationTokenSource = new CancellationTokenSource())
             {
                 var connectTask = Task.Factory.FromAsync(

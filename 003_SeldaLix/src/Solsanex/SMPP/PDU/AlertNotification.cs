@@ -26,7 +26,7 @@ namespace Solsanex.SMPP.PDU
 		{
 			// Built in the constructor and exposed getter-only, so Optional is never null and
 			// cannot be swapped for another collection.
-			Optional = new TLVCollection(Client.EncodingMapper);
+			Optional = new TLVCollection(Client?.EncodingMapper);
 		}
 
 		/// <summary>

@@ -42,6 +42,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public BindResp(Bind request)
+			: this(new SmppHeader(SmppRequest.GetResponseCommand(request.Header.Command), CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="BindResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

@@ -16,6 +16,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public CancelSmResp(CancelSm request)
+			: this(new SmppHeader(CommandSet.CancelSmResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="CancelSmResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

@@ -35,6 +35,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public DataSmResp(DataSm request)
+			: this(new SmppHeader(CommandSet.DataSmResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="DataSmResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

@@ -26,6 +26,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public DeliverSmResp(DeliverSm request)
+			: this(new SmppHeader(CommandSet.DeliverSmResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="DeliverSmResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

@@ -16,6 +16,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public EnquireLinkResp(EnquireLink request)
+			: this(new SmppHeader(CommandSet.EnquireLinkResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="EnquireLinkResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

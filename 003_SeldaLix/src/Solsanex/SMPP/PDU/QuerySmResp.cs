@@ -85,6 +85,15 @@ namespace Solsanex.SMPP.PDU
 		}
 
 		/// <summary>
+		/// Creates the response to the request: same sequence number, status ESME_ROK.
+		/// </summary>
+		public QuerySmResp(QuerySm request)
+			: this(new SmppHeader(CommandSet.QuerySmResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+		{
+			Request = request;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="QuerySmResp"/> class with the specified PDU Header
 		/// </summary>
 		/// <param name="header"></param>

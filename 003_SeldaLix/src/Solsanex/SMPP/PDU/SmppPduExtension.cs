@@ -61,6 +61,9 @@ namespace Solsanex.SMPP.PDU
                 case CancelSm cancelSm:
                     response = new CancelSmResp(cancelSm);
                     break;
+                case ReplaceSm replaceSm:
+                    response = new ReplaceSmResp(replaceSm);
+                    break;
                 case DeliverSm deliverSm:
                     response = new DeliverSmResp(deliverSm);
                     break;
@@ -106,6 +109,9 @@ namespace Solsanex.SMPP.PDU
                 case CancelSm cancelSm when response is CancelSmResp cancelSmResp:
                     cancelSmResp.Request = cancelSm;
                     break;
+                case ReplaceSm replaceSm when response is ReplaceSmResp replaceSmResp:
+                    replaceSmResp.Request = replaceSm;
+                    break;
                 case DeliverSm deliverSm when response is DeliverSmResp deliverSmResp:
                     deliverSmResp.Request = deliverSm;
                     break;
@@ -136,6 +142,8 @@ namespace Solsanex.SMPP.PDU
                     return querySmResp.Request;
                 case CancelSmResp cancelSmResp:
                     return cancelSmResp.Request;
+                case ReplaceSmResp replaceSmResp:
+                    return replaceSmResp.Request;
                 case DeliverSmResp deliverSmResp:
                     return deliverSmResp.Request;
                 case DataSmResp dataSmResp:

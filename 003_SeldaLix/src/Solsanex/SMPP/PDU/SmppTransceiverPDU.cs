@@ -37,7 +37,7 @@ namespace Solsanex.SMPP.PDU
         /// <summary>
         /// Builds the PDU class for the header's command, replies included. All three bind commands
         /// share Bind or BindResp, so the exact command lives only in the header. A command with no
-        /// case, ReplaceSm among them, throws.
+        /// case throws.
         /// </summary>
         internal static SmppPDU CreatePDU(SmppHeader header)
         {
@@ -57,6 +57,8 @@ namespace Solsanex.SMPP.PDU
                     return new UnBind(header);
                 case CommandSet.CancelSm:
                     return new CancelSm(header);
+                case CommandSet.ReplaceSm:
+                    return new ReplaceSm(header);
                 case CommandSet.Outbind:
                     return new OutBind(header);
                 case CommandSet.EnquireLink:
@@ -83,6 +85,8 @@ namespace Solsanex.SMPP.PDU
                     return new UnBindResp(header);
                 case CommandSet.CancelSmResp:
                     return new CancelSmResp(header);
+                case CommandSet.ReplaceSmResp:
+                    return new ReplaceSmResp(header);
                 case CommandSet.EnquireLinkResp:
                     return new EnquireLinkResp(header);
                 case CommandSet.SubmitMultiResp:

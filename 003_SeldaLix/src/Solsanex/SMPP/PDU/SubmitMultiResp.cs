@@ -18,6 +18,15 @@ namespace Solsanex.SMPP.PDU
         }
 
         /// <summary>
+        /// Creates the response to the request: same sequence number, status ESME_ROK.
+        /// </summary>
+        public SubmitMultiResp(SubmitMulti request)
+            : this(new SmppHeader(CommandSet.SubmitMultiResp, CommandStatus.ESME_ROK, request.Header.Sequence))
+        {
+            Request = request;
+        }
+
+        /// <summary>
         /// Lists start empty rather than null, so callers can enumerate them without a null check.
         /// MessageId stays null until set.
         /// </summary>

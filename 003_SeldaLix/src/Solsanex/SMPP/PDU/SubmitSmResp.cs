@@ -21,6 +21,15 @@ namespace Solsanex.SMPP.PDU
             MessageId = MessageIdGenerator.Generate(16);
         }
 
+        /// <summary>
+        /// Creates the response to the request: same sequence number, status ESME_ROK.
+        /// </summary>
+        public SubmitSmResp(SubmitSm request)
+            : this(request.Header.Sequence)
+        {
+            Request = request;
+        }
+
         public SubmitSmResp(SmppHeader header) : base(header)
         {
             Parameters = new TLVCollection();

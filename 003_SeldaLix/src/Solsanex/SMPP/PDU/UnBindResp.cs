@@ -9,6 +9,15 @@ namespace Solsanex.SMPP.PDU
         {
         }
 
+        /// <summary>
+        /// Creates the response to the request: same sequence number, status ESME_ROK.
+        /// </summary>
+        public UnBindResp(UnBind request)
+            : this(new Common.SmppHeader(Common.CommandSet.UnbindResp, Common.CommandStatus.ESME_ROK, request.Header.Sequence))
+        {
+            Request = request;
+        }
+
         public UnBindResp(Common.SmppHeader header) : base(header)
         {
         }

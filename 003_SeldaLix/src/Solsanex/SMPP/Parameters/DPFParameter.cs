@@ -9,7 +9,7 @@ namespace Solsanex.SMPP.Parameters
     {
         public bool Requested { get; }
 
-        public DPFParameter(bool requested) : base(OptionalTags.SetDpf, BufferWriter.WriteBool(requested))
+        public DPFParameter(bool requested) : base(OptionalTags.SetDPF, BufferWriter.WriteBool(requested))
         {
             Requested = requested;
         }
@@ -17,7 +17,7 @@ namespace Solsanex.SMPP.Parameters
         /// <summary>
         /// Requested is read back from the received value bytes.
         /// </summary>
-        internal DPFParameter(byte[] value) : base(OptionalTags.SetDpf, value)
+        internal DPFParameter(byte[] value) : base(OptionalTags.SetDPF, value)
         {
             Requested = BufferReader.ReadBool(value);
         }
