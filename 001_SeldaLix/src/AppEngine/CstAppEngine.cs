@@ -233,7 +233,7 @@ namespace SeldaLix.AppEngine
 			{
 				if (_mainServerAddress == null)
 				{
-					var ipHostEntry = Dns.GetHostEntry("coordinator1.example");
+					var ipHostEntry = Dns.GetHostEntry(Settings.GetValue(SettingsNames.SubtCoordinatorsHost) ?? "coordinator1.example");
 					_mainServerAddress = ipHostEntry.AddressList[0];
 				}
 				return _mainServerAddress;
@@ -247,7 +247,7 @@ namespace SeldaLix.AppEngine
 			{
 				if (_server2Address == null)
 				{
-					var ipHostEntry = Dns.GetHostEntry("coordinator2.example");
+					var ipHostEntry = Dns.GetHostEntry(Settings.GetValue(SettingsNames.SubtCoordinatorsHost) ?? "coordinator2.example");
 					_server2Address = ipHostEntry.AddressList[0];
 				}
 				return _server2Address;
@@ -261,7 +261,7 @@ namespace SeldaLix.AppEngine
 			{
 				if (_server3Address == null)
 				{
-					var ipHostEntry = Dns.GetHostEntry("coordinator3.example");
+					var ipHostEntry = Dns.GetHostEntry(Settings.GetValue(SettingsNames.SubtCoordinatorsHost) ?? "coordinator3.example");
 					_server3Address = ipHostEntry.AddressList[0];
 				}
 				return _server3Address;
@@ -275,12 +275,14 @@ namespace SeldaLix.AppEngine
 			{
 				if (_server4Address == null)
 				{
-					var ipHostEntry = Dns.GetHostEntry("coordinator4.example");
+					var ipHostEntry = Dns.GetHostEntry(Settings.GetValue(SettingsNames.SubtCoordinatorsHost) ?? "coordinator4.example");
 					_server4Address = ipHostEntry.AddressList[0];
 				}
 				return _server4Address;
 			}
 		}
+
+		private ushort CoordinatorsPort => Settings.GetUInt16Value(SettingsNames.SubtCoordinatorsPort) ?? 10000;
 
 		private void InitializeDefaultSubtSettings()
 		{
@@ -290,12 +292,13 @@ namespace SeldaLix.AppEngine
 			IPAddress address4 = Server4Address;
 
 			// Each coordinator gets a random port from 10000 to 10007 (Random.Next(8) yields
-			// 0..7), which spreads clients across eight ports per server.
+			// 0..7; the base is the SubtCoordinatorsPort setting when given), which spreads
+			// clients across eight ports per server.
 			SubtEngineConfiguration.Coordinators = new IPEndPoint[] {
-				new IPEndPoint(address, 10000 + Random.Next(8)),
-				new IPEndPoint(address2, 10000 + Random.Next(8)),
-				new IPEndPoint(address3, 10000 + Random.Next(8)),
-				new IPEndPoint(address4, 10000 + Random.Next(8))
+				new IPEndPoint(address, CoordinatorsPort + Random.Next(8)),
+				new IPEndPoint(address2, CoordinatorsPort + Random.Next(8)),
+				new IPEndPoint(address3, CoordinatorsPort + Random.Next(8)),
+				new IPEndPoint(address4, CoordinatorsPort + Random.Next(8))
 			};
 			// Null lets the engine pick a free local UDP port.
 			SubtEngineConfiguration.LocalUdpPortRangeStart = null;
@@ -401,7 +404,7 @@ namespace SeldaLix.AppEngine
 								MiscProcedures.MinPeerCompilationDateTimeUtcExclusive = new DateTime(2020, 09, 05);
 
 							//start!
-							var se = new SubtEngine();
+							SubtEngine = new SubtEngine();
 
 						RaisePropertyChanged(() => StartedSubtTest);
 					}
@@ -699,6 +702,7 @@ namespace SeldaLix.AppEngine
 								// measurement directly on this thread.
 								SubtEngine?.IsHealthyForU2uSymbiosis_Update(measurement);
 								DowntimesTracker.OnMeasured(measurement);
+								if (_ccpClient.ServerRequestsRawMeasurements == true) _ccpClient.SendRawMeasurementAsync(measurement);
 
 								BeginInvokeInGuiThread(() =>
 								{
@@ -763,7 +767,7 @@ namespace SeldaLix.AppEngine
 
 		public string Recent1sInstantRxJitterString
 		{
-			get { return _latestMeasurement?.Recent1sRfc3550RxJitterString; }
+			get { return _latestMeasurement?.Recent1sInstantRxJitterString; }
 		}
 
 		public string Recent1sRfc3550RxJitterString
@@ -1141,9 +1145,10 @@ namespace SeldaLix.AppEngine
 			{
 				if (value)
 				{
-					// The ping tester always starts with the verified server list, replacing any
-					// custom list.
-					PingTesterConfiguration.Servers = PingTesterConfiguration.VerifiedServers;
+					// The ping tester always starts with the verified server list (or the PingServers
+					// setting's addresses, separated by ';'), replacing any custom list.
+					var pingServers = Settings.GetValue(SettingsNames.PingServers);
+					PingTesterConfiguration.Servers = pingServers == null ? PingTesterConfiguration.VerifiedServers : pingServers.Split(';').Select(x => new PingableServer { IPAddress = IPAddress.Parse(x) }).ToArray();
 					_pingTester = new PingTester(PingTesterConfiguration);
 				}
 				else
@@ -1741,7 +1746,7 @@ namespace SeldaLix.AppEngine
 				var coordinators = new List<IPEndPoint>();
 				if (SubtEngineConfiguration.Coordinators != null) coordinators.AddRange(SubtEngineConfiguration.Coordinators);
 				// With no configured coordinators the public servers are used, on a random port
-				// from 10000 to 10007 each.
+				// from 10000 to 10007 each (the base is the SubtCoordinatorsPort setting when given).
 				if (coordinators.Count == 0)
 				{
 					IPAddress address = MainServerAddress;
@@ -1750,10 +1755,10 @@ namespace SeldaLix.AppEngine
 					IPAddress address4 = Server4Address;
 
 					coordinators.AddRange(new[] {
-						new IPEndPoint(address, 10000 + Random.Next(8)),
-						new IPEndPoint(address2, 10000 + Random.Next(8)),
-						new IPEndPoint(address3, 10000 + Random.Next(8)),
-						new IPEndPoint(address4, 10000 + Random.Next(8))
+						new IPEndPoint(address, CoordinatorsPort + Random.Next(8)),
+						new IPEndPoint(address2, CoordinatorsPort + Random.Next(8)),
+						new IPEndPoint(address3, CoordinatorsPort + Random.Next(8)),
+						new IPEndPoint(address4, CoordinatorsPort + Random.Next(8))
 					});
 				}
 

@@ -43,8 +43,7 @@ namespace SeldaLix.CCP
             writer.Write(Timestamp64);
             if (LicenseKeySha256 != null)
             {
-                // Encode writes the arrays as they are, but Decode reads 16 bytes for each, so
-                // both arrays must be 16 bytes long for the two sides to agree.
+                // Both arrays are SHA-256 hashes (32 bytes each), as Decode reads them.
                 writer.Write(LicenseKeySha256);
                 writer.Write(LicenseKeyWithSaltSha256);
             }
@@ -70,8 +69,8 @@ namespace SeldaLix.CCP
             // together.
             if ((flags & Flags_LicenseKeyExists) != 0)
             {
-                result.LicenseKeySha256 = reader.ReadBytes(16);
-                result.LicenseKeyWithSaltSha256 = reader.ReadBytes(16);
+                result.LicenseKeySha256 = reader.ReadBytes(32);
+                result.LicenseKeyWithSaltSha256 = reader.ReadBytes(32);
             }
             result.InstanceId = new Guid(reader.ReadBytes(16));
             result.ProductType = (CcpProductType)reader.ReadByte();

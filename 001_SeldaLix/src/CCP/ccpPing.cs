@@ -47,14 +47,11 @@ namespace SeldaLix.CCP
             return ms.ToArray();
         }
 
-        /// <summary>
-        /// Returns a CcpPingPacket, not a CcpPongPacket; it only consumes the flags byte.
-        /// </summary>
-        public static CcpPingPacket Decode(byte[] udpData)
+        public static CcpPongPacket Decode(byte[] udpData)
         {
             BinaryReader reader = BinaryProcedures.CreateBinaryReader(udpData, 3); // because 3 first bytes were already consumed
 
-            CcpPingPacket packet = new CcpPingPacket();
+            CcpPongPacket packet = new CcpPongPacket();
 
             reader.ReadByte();
 

@@ -51,12 +51,11 @@ namespace SeldaLix.SUBT
 
         internal static readonly long MeasurementInitializationTimeTicks = TimeSpan.TicksPerSecond * 5;
 
+        public static readonly TimeSpan SendHelloRequestPeriod = TimeSpan.FromSeconds(2);
         internal static readonly TimeSpan MaxPeerIdleTime_TxPayload = SendHelloRequestPeriod + TimeSpan.FromSeconds(3);
 
         internal const uint SharePeerConnectionsCount = 10;
         internal static readonly TimeSpan SharePeerConnectionsPeriod = TimeSpan.FromSeconds(10);
-
-        public static readonly TimeSpan SendHelloRequestPeriod = TimeSpan.FromSeconds(2);
 
         /// <summary>
         /// 2 s + 3 s = 5 s without traffic before a peer is removed.
@@ -107,7 +106,7 @@ namespace SeldaLix.SUBT
 
                 // Entries without ':' are skipped. The split is at the first ':', and a bad
                 // address or port throws from Parse, so no array is assigned.
-                Coordinators = value.Split(";")
+                Coordinators = value.Split(';')
                     .Select(valueStr =>
                     {
                         return new
