@@ -29,6 +29,25 @@ namespace SeldaLix.CRM.Client
 
 			TrackedDelays.OnTrackedDelay (_delayId, ms);
 		}
+
+		/// <summary>
+		/// As Stop, and a delay of at least warnMs (errMs) is also reported as a trace warning
+		/// (error) naming the delay id. Returns the measured milliseconds.
+		/// </summary>
+		public double End (int warnMs, int errMs)
+		{
+			Stop ();
+
+			double ms = _stopwatch.Elapsed.TotalMilliseconds;
+
+			if (ms >= errMs) {
+				Trace.TraceError ("delay '{0}': {1:0} ms", _delayId, ms);
+			} else if (ms >= warnMs) {
+				Trace.TraceWarning ("delay '{0}': {1:0} ms", _delayId, ms);
+			}
+
+			return ms;
+		}
 	}
 
 	/// <summary>

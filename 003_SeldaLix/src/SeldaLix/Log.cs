@@ -96,7 +96,7 @@ namespace SeldaLix {
 				this.objectName= objectName;
 				this.text= text;
 				this.level= level;
-                threadId = GetCurrentThreadId();
+                threadId = Thread.CurrentThread.ManagedThreadId;
                 time = Log.DateTimeNowNonInterrupted;
             }
 		}
@@ -298,7 +298,7 @@ namespace SeldaLix {
 			int startIndex= 0;
 			for(; ; ) {
 				int slashIndex;
-				slashIndex= directoryPath.IndexOf('\\', startIndex);
+				slashIndex= directoryPath.IndexOf(Path.DirectorySeparatorChar, startIndex);
 				if(slashIndex==-1)
 					break;
 				string dirName= directoryPath.Substring(0, slashIndex);

@@ -229,7 +229,7 @@ namespace SeldaLix
             get
             {
                 // All three must hold: the product check, an admin user, and multitenancy enabled.
-                return ProductInfo.ProductIsXxxSoftswitch && CurrentUserIsAdmin && EnableMultitenancy;
+                return ProductInfo.ProductIsSeldalixSoftswitch && CurrentUserIsAdmin && EnableMultitenancy;
             }
         }
 

@@ -445,7 +445,7 @@ namespace SeldaLix.CallXml
                 _skipHeaders = skipHeaders;
                 // Only the first character of the setting is used. ";;" acts as ";".
                 _csvDelimiter = StaticObjects.GetSettingsStringValue_NonEmpty(
-                    SeldaLix.Common.Constants.SettingsNames.CsvDelimiter, DefaultCsvDelimiter).FirstOrDefault();
+                    SettingsNames.CsvDelimiter, DefaultCsvDelimiter).FirstOrDefault();
                 
                 FileNameOrUrl = fileNameOrUrl;
                 RepeatStr = repeatStr;

@@ -12,6 +12,8 @@ using System.Xml.Linq;
 using SeldaLix.SipMalforming;
 using SeldaLix.Softswitch;
 using SeldaLix.Utils;
+using SeldaLix.VoipStatus;
+using SeldaLix.CRM.Client;
 
 namespace SeldaLix.CallXml
 {

@@ -24,7 +24,7 @@ namespace SeldaLix.CallXml
 
         public override IAsyncResult BeginExecute(CallXmlSession session, XElement e, AsyncCallback userCallback)
         {
-            if(!ProductInfo.ProductIsXxxSoftswitch)
+            if(!ProductInfo.ProductIsSeldalixSoftswitch)
             {
                 throw new NotSupportedException();
             }

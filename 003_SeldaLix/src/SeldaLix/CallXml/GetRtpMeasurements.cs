@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
+using SeldaLix.VoipStatus;
 
 namespace SeldaLix.CallXml
 {

@@ -19,7 +19,7 @@ namespace SeldaLix.CallXml
 
         public override unsafe IAsyncResult BeginExecute(CallXmlSession session, XElement e, AsyncCallback userCallback)
         {
-            if (ProductInfo.ProductIsXxxSoftswitch)
+            if (ProductInfo.ProductIsSeldalixSoftswitch)
                 throw new InvalidOperationException("runProcess is not allowed in softswitch mode");
 
             var op = new Operation(userCallback);

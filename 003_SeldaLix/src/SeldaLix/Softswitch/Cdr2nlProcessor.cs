@@ -5,7 +5,7 @@ using System.Text;
 using System.Windows.Input;
 using System.Runtime.InteropServices;
 using SeldaLix.SIP.MvvmLevel;
-using SeldaLix.CallXml.CallXmlEngine;
+using static SeldaLix.CallXml.CallXmlEngine;
 using System.Diagnostics;
 using SeldaLix.WebServer;
 using System.IO;

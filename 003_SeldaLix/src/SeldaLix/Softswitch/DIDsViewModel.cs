@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.WebServer;
 using SeldaLix.SIP;
+using SeldaLix.VoipStatus;
 
 namespace SeldaLix.Softswitch
 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Input;
 using System.Xml.Linq;
+using SeldaLix.VoipStatus;
 namespace SeldaLix.Softswitch
 {
     /// <summary>

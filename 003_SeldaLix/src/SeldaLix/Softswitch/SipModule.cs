@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.SIP.SoftswitchHighLevel;
+using SeldaLix.CRM.Client;
 
 namespace SeldaLix.Softswitch
 {

@@ -24,7 +24,7 @@ namespace SeldaLix.Softswitch
         {
             // Only this product starts with a load prompt. Otherwise the status stays null until a
             // filter changes or a load runs.
-            if (ProductInfo.ProductIsXxxSoftswitch)
+            if (ProductInfo.ProductIsSeldalixSoftswitch)
                 AsyncCdrDisplay_StatusS3ml = AsyncCdrDisplay_StatusS3ml_NotLoadedYet;
         }
 
@@ -182,7 +182,7 @@ namespace SeldaLix.Softswitch
                 // While no date was ever given and the user never cleared it, the lower bound
                 // floats at local midnight three days back. If today is the 10th, calls from the
                 // 7th 00:00 on are shown.
-                if (ProductInfo.ProductIsXxxSoftswitch && !_minDisplayedDestroyedDateTimeSetToNullByUser_SomeTimeBefore && !_minDisplayedDestroyedDateTime.HasValue)
+                if (ProductInfo.ProductIsSeldalixSoftswitch && !_minDisplayedDestroyedDateTimeSetToNullByUser_SomeTimeBefore && !_minDisplayedDestroyedDateTime.HasValue)
                 {
                     //for XXX Softswitch we display calls since 3 days preceding current date
 

@@ -163,7 +163,7 @@ function initializeCollapsibleDiv(divElementId) {
                 // audio recordings
                 sb.Append("<h3>Audio recordings</h3>");
                 var postfixIfDebugMediaNotEnabled = @"file is not found";
-                if (ProductInfo.ProductIsXxxSoftswitch)
+                if (ProductInfo.ProductIsSeldalixSoftswitch)
                 {
                     if (WebThreadContext.CurrentOriginator == null && WebThreadContext.CurrentSupplier == null)
                     {

@@ -80,7 +80,7 @@ namespace SeldaLix.WebServer
                 }
 
 
-                string linkToSignup = ProductInfo.ProductIsXxxSoftswitch && ProductInfo.EnableVoipMarketplaceFeatures ? "<a href='/Signup.html'>sign up</a><br/>" : "";
+                string linkToSignup = ProductInfo.ProductIsSeldalixSoftswitch && ProductInfo.EnableVoipMarketplaceFeatures ? "<a href='/Signup.html'>sign up</a><br/>" : "";
 
                 content.AppendFormat("<p style='text-align:center'><img src='logo' style='max-height: 100px' /></p><div style='margin: auto; margin-top: 20px; width: 200px; padding: 10px; background-color: #BCD'><b style='margin-left: 50px'>Login</b><form method='post'><input style='margin: 10px' type='text' placeholder='enter user name' id='user' name='user' required /><br/><input style='margin: 10px' type='password' placeholder='enter password' id='password' name='password' required /><br/><button style='margin: 10px' type='submit' >Login</button>{0}</form>{1}<div style='color: #666; margin-top: 20px'><a href='http://www.softswitch-vendor.example/VoIP/SoftswitchPBX/SipVoipPbxSoftswitch.aspx' style='color: #666; margin-left: 50px'>SeldaLix Softswitch</a></div></div>{2}", errorMsg, linkToSignup, WebServer.CustomHtmlToInsertIntoWebUI);
                 webServerCore.WriteContentPageFrameless(writer, content.ToString(), titleText);

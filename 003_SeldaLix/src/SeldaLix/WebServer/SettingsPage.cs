@@ -17,7 +17,7 @@ namespace SeldaLix.WebServer
 
             // Every tenant block sits inside this check. For other products the page is just the
             // heading, plus the settings table for admins. A non-admin then gets only the heading.
-            if (ProductInfo.ProductIsXxxSoftswitch)
+            if (ProductInfo.ProductIsSeldalixSoftswitch)
             {
                 sb.Append("<div style='background-color: #EEE'>");
                 sb.Append("<b>Web UI customization</b>");

@@ -8,7 +8,7 @@ using System.Web;
 using System.Windows.Input;
 using SeldaLix.WebServer;
 using SeldaLix.Softswitch;
-using SeldaLix.CallXml.CallXmlEngine;
+using static SeldaLix.CallXml.CallXmlEngine;
 
 namespace SeldaLix.SIP.Filtering
 {

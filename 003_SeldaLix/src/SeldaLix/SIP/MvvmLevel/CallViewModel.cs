@@ -11,6 +11,7 @@ using System.Xml.Serialization;
 using SeldaLix;
 using SeldaLix.Softswitch;
 using SeldaLix.WebServer;
+using SeldaLix.VoipStatus;
 
 namespace SeldaLix.SIP.MvvmLevel
 {

@@ -260,7 +260,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 // is NULL.
                 addNewParameterCb(new OdbcParameter("", localRxRtpInfo.HasValue ? ( object ) 8000                                               : DBNull.Value ) { IsNullable = true });
             }
-            else if (ProductInfo.ProductIsXxxSoftswitch)
+            else if (ProductInfo.ProductIsSeldalixSoftswitch)
             {
                 // In this edition the tenant column is always present, whatever the multitenancy
                 // setting.

@@ -126,7 +126,7 @@ namespace SeldaLix.SIP.MvvmLevel {
 				list.Add(new Column() { DataType = ColumnDataType.Int32Null, Name = ColumnName_RTP_RX_PacketsDiscarded_Error });
 				list.Add(new Column() { DataType = ColumnDataType.Int32Null, Name = ColumnName_RTP_CodecSampleRate });
 			}
-			else if (ProductInfo.ProductIsXxxSoftswitch) {
+			else if (ProductInfo.ProductIsSeldalixSoftswitch) {
 				// The softswitch edition always has a tenant column, whatever the multitenancy
 				// setting.
 				list.Add(new Column() { DataType = ColumnDataType.Varchar255Null, Name = ColumnName_TenantId });

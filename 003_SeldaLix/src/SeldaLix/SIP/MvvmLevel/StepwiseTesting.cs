@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using SeldaLix.VoipStatus;
 
 namespace SeldaLix.SIP.MvvmLevel
 {

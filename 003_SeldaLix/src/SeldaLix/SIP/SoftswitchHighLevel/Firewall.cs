@@ -7,8 +7,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading;
-using SeldaLix.Softswitch.SipModule;
+using static SeldaLix.Softswitch.SipModule;
 using WebServerLib;
+using SeldaLix.VoipStatus;
 
 namespace SeldaLix.SIP.SoftswitchHighLevel
 {

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace SeldaLix
+{
+    /// <summary>
+    /// Audio that a realtime audio verifier recorded, passed with its verification result. Declared with the members that the built files call (the engine and its
+    /// stand-in implement it).
+    /// </summary>
+    [ComVisible(true), Guid("EA66D42D-FCF9-4CD8-8CD4-27DA677187FD")]
+    public interface IRecordedAudioInMemory
+    {
+    }
+}

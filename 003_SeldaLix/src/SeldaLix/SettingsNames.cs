@@ -1,0 +1,57 @@
+using System.Runtime.InteropServices;
+
+namespace SeldaLix
+{
+    /// <summary>
+    /// Names of the settings: each is a child element of the settings file's root, holding the
+    /// value as its text (UasCredentials holds credential elements).
+    /// </summary>
+    [ComVisible(true), Guid("3B9D4C1E-6A2F-4E57-8C1D-9F0B7A6E2D43")]
+    public enum SettingsNames
+    {
+        CdrOdbcConnectionString,
+        CdrStatisticsReadTimeoutS,
+        CsvDelimiter,
+        DefaultSignalDetectorThresholdDb,
+        EnableLightweightMediaProcessing,
+        EnableMultiTenancy,
+        EnableSoundCardModule,
+        EnableWinpcapRtpSender,
+        FirewallSipAllowedIps,
+        FirewallSipIsEnabled,
+        FirewallSipMaxNumberOf401ResponsesToBlockAttack,
+        FirewallSipMaxNumberOf403ResponsesToBlockAttack,
+        FirewallSipPotentialAttackInactivityTimeoutH,
+        FirewallWebAllowedIps,
+        FirewallWebBadPasswordRequestsCountResetTimeoutH,
+        FirewallWebIsEnabled,
+        FirewallWebMaxNumberOfBadPasswordRequestsToBlockAttack,
+        GoipRcsAddress,
+        GoipRcsPort,
+        LicenseKey,
+        LicenseProgram0,
+        LocalSIPPort,
+        LocalSmppAddress,
+        LocalSmppPorts,
+        MailSenderFrom,
+        MailSenderPassword,
+        MailSenderServer,
+        MailSenderServerPort,
+        MailSenderUseSsl,
+        MailSenderUserName,
+        MaxCdrReaderThreadsCount,
+        MaxDisplayedCdrCallsCount,
+        MaxRegistrationsPerSecond,
+        OssBssWebServerUrl,
+        SaveReportToFileDirectory_EnableYN,
+        ShowSMD,
+        SipThreadMaxQueueCountToRejectNewCall,
+        SipThreadMaxQueueDelayMsToBlockNewDialerCampaignCall,
+        SipThreadMaxQueueDelayMsToRejectNewCall,
+        UasCredentials,
+        /// <summary>
+        /// URL that SendDemoEvent posts events to; empty (the default) sends nothing.
+        /// </summary>
+        DemoEventsCollectorUrl,
+    }
+}
