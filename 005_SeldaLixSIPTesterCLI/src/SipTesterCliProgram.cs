@@ -758,7 +758,7 @@ namespace SeldaLix.SIPTester.CLI
                     System.Console.WriteLine(str);
             }
 
-            void IMainViewModelLauncher.OnWinpcapInitializationFailed(string messageToUserYN, out bool tryDownloadAndInstallAutomaticallyYN)
+            public void OnWinpcapInitializationFailed(string messageToUserYN, out bool tryDownloadAndInstallAutomaticallyYN)
             {
                 // Automatic installation is never offered in the console tool.
                 tryDownloadAndInstallAutomaticallyYN = false;

@@ -52,7 +52,7 @@ namespace SeldaLix
             public Launcher()
             {
                 // A single thread means queued actions run one at a time, as on a GUI thread.
-                this.Processor = new Processor("SoftSwitch service GUI thread", threadCount: 1);
+                this.Processor = new Processor("SoftSwitch service GUI thread", numberOfThreads: 1);
             }
             public bool GuiIsEnabled { get { return false; } }
             public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }

@@ -11,6 +11,7 @@ namespace SeldaLix.Tests.Sip
 	/// <summary>
 	/// StaticObjects is program-wide state: its tests share one class so they run one at a time.
 	/// </summary>
+	[Collection ("StaticObjects")]
 	public class SettingsTests : IDisposable
 	{
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-settings-" + Guid.NewGuid ().ToString ("N"));

@@ -11,5 +11,13 @@ namespace SeldaLix
         {
             return float.Parse(str.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture);
         }
+
+        /// <summary>
+        /// As DoubleEx.ToStringEx: empty for null, else the en-US text.
+        /// </summary>
+        public static string ToStringEx(this float? f)
+        {
+            return f.HasValue ? f.Value.ToString(StaticObjects.CultureInfoEnUs) : "";
+        }
     }
 }

@@ -49,6 +49,14 @@ namespace SeldaLix
         SipThreadMaxQueueDelayMsToBlockNewDialerCampaignCall,
         SipThreadMaxQueueDelayMsToRejectNewCall,
         UasCredentials,
+        /// <summary>Base URL of the call-centre (VCC) JSON API that vccconnecttoagent calls; empty: VCC off.</summary>
+        VccApiUrl,
+        /// <summary>Web UI password of the user "admin"; empty: anonymous users are admin.</summary>
+        WebAdminPassword,
+        /// <summary>Address the web UI listens on (default 127.0.0.1).</summary>
+        WebServerAddress,
+        /// <summary>Port the web UI listens on (default 8080; 0: web UI off).</summary>
+        WebServerPort,
         /// <summary>
         /// URL that SendDemoEvent posts events to; empty (the default) sends nothing.
         /// </summary>

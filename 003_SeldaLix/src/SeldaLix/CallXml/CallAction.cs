@@ -4,18 +4,13 @@ using System.Linq;
 using SeldaLix.Softswitch;
 using System.Xml.Linq;
 using System.Diagnostics;
-using SeldaLix.DataAccess;
 using System.Windows;
 using System.ServiceModel;
-using SeldaLix.AudioCodecs;
 using System.Xml.Serialization;
 using System.ServiceModel.Configuration;
 using System.Data.Common;
 using System.Data;
-using SeldaLix.Admin.BLL;
-using SeldaLix.CallXml.JT;
 
-using SeldaLix.Softswitch.DataModels;
 
 namespace SeldaLix.CallXml
 {
@@ -294,11 +289,6 @@ namespace SeldaLix.CallXml
           }
         },
         partyIds,
-        isOrganic: false,
-        sendTelephoneEvents: null,
-        telephoneEvents: null,
-        contactBaseUri: null,
-        remoteTargetBaseUri: null,
         localSipAddress: terminator?.LocalSipAddress,
         localSipPort: default(int?)
         );

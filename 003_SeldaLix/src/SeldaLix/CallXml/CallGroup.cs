@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using System.IO;
 using SeldaLix.Softswitch;
-using SeldaLix.Sockets;
 
 namespace SeldaLix.CallXml {
 	[CallXmlAction("callgroup")]

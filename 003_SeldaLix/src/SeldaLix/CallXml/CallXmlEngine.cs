@@ -930,7 +930,7 @@ namespace SeldaLix.CallXml
 
         public void RaiseCsvEof()
         {
-            CsvEof();
+            CsvEof?.Invoke();
         }
 
         public void GetCsvCounts(string fileName, out int? csvLinesReadCount, out int? csvLinesTotalCount)

@@ -630,7 +630,7 @@ namespace SeldaLix.CallXml
         {
             if (_currentReferee != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(_currentReferee);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(_currentReferee)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_currentReferee);
                 _currentReferee = null;
             }
         }

@@ -1,5 +1,4 @@
 using SeldaLix.Softswitch;
-using SeldaLix.Softswitch.___ClientHelper;
 using System;
 using System.Diagnostics;
 using System.Linq;

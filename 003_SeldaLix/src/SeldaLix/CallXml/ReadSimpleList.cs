@@ -8,7 +8,6 @@ namespace SeldaLix.CallXml
 
     using SeldaLix;
     using SeldaLix.Softswitch;
-    using SeldaLix.Softswitch.Utils;
 
     /// <summary>
     /// Action readsimplelist

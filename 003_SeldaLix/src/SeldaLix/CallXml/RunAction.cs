@@ -12,7 +12,7 @@ namespace SeldaLix.CallXml
         {
             var op = new Operation(userCallback);
 
-            var newSession = session.CallXmlEngine.CreateSession(session, e, session.CurrentRootNodeCallXmlLocationLocalPath);
+            var newSession = session.CallXmlEngine.CreateSession(session, e, session.CurrentRootNodeCallXmlLocationLocalPath, true, null);
 
             var varName = session.GetOptionalAttribute(e, attr_var);
             if (varName != null)

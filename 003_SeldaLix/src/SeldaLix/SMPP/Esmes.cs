@@ -7,11 +7,8 @@ using System.Web.Configuration;
 using System.Windows.Input;
 using System.Xml.Linq;
 using Solsanex.SMPP.Common;
-using SeldaLix.SIP.Generated;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.WebServer;
-using static SeldaLix.SIP.Log;
-using static SeldaLix.SIP.Utils.Utils;
 
 
 namespace SeldaLix.SMPP
@@ -517,7 +514,7 @@ namespace SeldaLix.SMPP
 				r._comments = (string) e.Attribute("comments");
 
 				r._password = StaticObjects.DecryptDemoEventMessage((string) e.Attribute("password"));
-				r._maxConnections = e.Attribute("maxConnections").ToInt32Nullable() ?? 1;
+				r._maxConnections = XmlHelper.ToInt32Nullable(e.Attribute("maxConnections")) ?? 1;
 
 				// Re-parsing gives a separate copy of the script that is not tied to the settings
 				// document.

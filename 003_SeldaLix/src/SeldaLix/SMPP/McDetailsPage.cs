@@ -5,11 +5,8 @@ using System.Security;
 using System.Text;
 using System.Web;
 using Solsanex.SMPP.Common;
-using SeldaLix.SIP.Generated;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.WebServer;
-using static SeldaLix.SIP.Log;
-using static SeldaLix.SIP.Utils.Utils;
 
 
 namespace SeldaLix.SMPP

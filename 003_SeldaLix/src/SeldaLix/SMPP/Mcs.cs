@@ -363,8 +363,8 @@ namespace SeldaLix.SMPP
 					try
 					{
 						// The pool is swapped under the writer lock and disposed outside it.
-						// Readers are not blocked during teardown. One connection is opened at
-						// once, and the 1s timer adds the rest up to MaxConnections.
+						// Readers are not blocked during teardown. An enabled MC opens one
+						// connection at once, and the 1s timer adds the rest up to MaxConnections.
 						list = Connections.ToList();
 						Connections.Clear();
 					}
@@ -375,7 +375,7 @@ namespace SeldaLix.SMPP
 
 					foreach(var x in list) x.Dispose();
 
-					MakeNewConnectionAsync();
+					if(_enabled) MakeNewConnectionAsync();
 				});
 			}
 		}

@@ -7,8 +7,6 @@ using System.Xml.Linq;
 using System.Windows.Input;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.WebServer;
-using SeldaLix.SIP.Callxml;
-using SeldaLix.Extras;
 using SeldaLix.SIP;
 
 namespace SeldaLix.SMPP
@@ -131,7 +129,7 @@ namespace SeldaLix.SMPP
             // The old section is replaced, so repeated saves never duplicate it.
             XElement old = settings.Root.Element("smsCampaigns");
             if (old != null)
-                Extras.XmlHelper.RemoveWithNextWhitespace(old);
+                XmlHelper.RemoveWithNextWhitespace(old);
             settings.Root.Add(smsCampaignsXml);
         }
 

@@ -18,6 +18,14 @@ namespace SeldaLix.Softswitch
             BeginExecute(ssk, action, test, op, DateTime.UtcNow + maxWaitTime);
         }
 
+        /// <summary>
+        /// Without a maximum wait time the test is retried until it allows the action.
+        /// </summary>
+        public static void BeginExecute(SoftswitchKernel ssk, Action action, Test test, Operation op)
+        {
+            BeginExecute(ssk, action, test, op, DateTime.MaxValue);
+        }
+
         static void BeginExecute(SoftswitchKernel ssk, Action action, Test test, Operation op, DateTime deadlineUtc)
         {
             string reason = null;

@@ -133,7 +133,7 @@ namespace SeldaLix.Softswitch
 						importedCdrSet = MainViewModel.Instance.ImportedCdrSets.ImportedCdrSets.First(x => x.ImportedCdrSetId == _importedCdrSetId);
 
 					if (importedCdrSet == null)
-						files = CdrViewModel.EnumerateCsvCdrFiles(_filterMinDestroyedDateTime, _filterMaxDestroyedDateTime, false).ToArray();
+						files = CdrViewModel.EnumerateCsvCdrFiles(_filterMinDestroyedDateTime ?? DateTime.MinValue, _filterMaxDestroyedDateTime ?? DateTime.MaxValue, false).ToArray();
 					else
 						files = importedCdrSet.Files.Select(x => x.FullFileName).ToArray();
 
@@ -174,8 +174,8 @@ namespace SeldaLix.Softswitch
 										new CdrReaderParameters
 										{
 											CsvFileName = f,
-											MinCreatedTime = CdrViewModel.CdrFieldToCsvString(_filterMinDestroyedDateTime),
-											MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(_filterMaxDestroyedDateTime),
+											MinCreatedTime = CdrViewModel.CdrFieldToCsvString(_filterMinDestroyedDateTime ?? DateTime.MinValue),
+											MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(_filterMaxDestroyedDateTime ?? DateTime.MaxValue),
 											SelectedColumnNames = null,
 											CalculateStatistics = false,
 											ReadTimeoutMs = (int)msToRead,
@@ -304,7 +304,7 @@ namespace SeldaLix.Softswitch
 					// ACD is total answered seconds over connected calls, e.g. 300 s over 4 calls
 					// gives 75 s. It is left empty when no call connected.
 					if (cdra2Result.NumberOfConnectedCalls != 0)
-						acd = TimeSpanConvertor.StrFromTimeSpan(TimeSpan.FromSeconds(cdra2Result.TotalAnsweredDurationS / cdra2Result.NumberOfConnectedCalls));
+						acd = TimeSpanConvertor.StrFromTimeSpan(TimeSpan.FromSeconds(cdra2Result.TotalAnsweredDurationS / cdra2Result.NumberOfConnectedCalls), true, true);
 					return string.Format("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td>{4}</td></tr>", WebUtility.HtmlEncode(Convert.ToString(cdr2nlResult.CliXfix)), WebUtility.HtmlEncode(Convert.ToString(cdr2nlResult.CldXfix)), cdra2Result.NumberOfCalls, asr, acd);
 				}
 			}

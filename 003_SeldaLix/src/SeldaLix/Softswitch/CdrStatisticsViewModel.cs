@@ -123,8 +123,8 @@ namespace SeldaLix.Softswitch {
             {
                 return new DelegateCommand(() =>
                 {
-                    MinCreatedDateTime = MinCreatedDateTime.AddDays(-1);
-                    MaxCreatedDateTime = MaxCreatedDateTime.AddDays(-1);
+                    MinCreatedDateTime = MinCreatedDateTime.Value.AddDays(-1);
+                    MaxCreatedDateTime = MaxCreatedDateTime.Value.AddDays(-1);
                 });
             }
         }
@@ -135,8 +135,8 @@ namespace SeldaLix.Softswitch {
             {
                 return new DelegateCommand(() =>
                 {
-                    MinCreatedDateTime = MinCreatedDateTime.AddDays(1);
-                    MaxCreatedDateTime = MaxCreatedDateTime.AddDays(1);
+                    MinCreatedDateTime = MinCreatedDateTime.Value.AddDays(1);
+                    MaxCreatedDateTime = MaxCreatedDateTime.Value.AddDays(1);
                 });
             }
         }
@@ -150,7 +150,7 @@ namespace SeldaLix.Softswitch {
                     MinCreatedDateTime = DateTime.Now.Date.AddDays(-(int)DateTime.Now.DayOfWeek);
                     // Min must be set first because Max is derived from it. Weeks start on Sunday
                     // (DayOfWeek 0): on a Wednesday, 3 days are subtracted.
-                    MaxCreatedDateTime = MinCreatedDateTime.AddDays(7);
+                    MaxCreatedDateTime = MinCreatedDateTime.Value.AddDays(7);
                 });
             }
         }
@@ -161,8 +161,8 @@ namespace SeldaLix.Softswitch {
             {
                 return new DelegateCommand(() =>
                 {
-                    MinCreatedDateTime = MinCreatedDateTime.AddDays(-7);
-                    MaxCreatedDateTime = MaxCreatedDateTime.AddDays(-7);
+                    MinCreatedDateTime = MinCreatedDateTime.Value.AddDays(-7);
+                    MaxCreatedDateTime = MaxCreatedDateTime.Value.AddDays(-7);
                 });
             }
         }
@@ -173,8 +173,8 @@ namespace SeldaLix.Softswitch {
             {
                 return new DelegateCommand(() =>
                 {
-                    MinCreatedDateTime = MinCreatedDateTime.AddDays(7);
-                    MaxCreatedDateTime = MaxCreatedDateTime.AddDays(7);
+                    MinCreatedDateTime = MinCreatedDateTime.Value.AddDays(7);
+                    MaxCreatedDateTime = MaxCreatedDateTime.Value.AddDays(7);
                 });
             }
         }
@@ -342,7 +342,7 @@ namespace SeldaLix.Softswitch {
                         }
                     }
                     catch(Exception ex) {
-                        Logs.OnException(ex, true, string.Format("loading call from CSV: names={0}, values={1}", string.Join(";", columnNames), string.Join(";", columnValues)));
+                        Logs.OnException(ex, stackTrace: true, context: string.Format("loading call from CSV: names={0}, values={1}", string.Join(";", columnNames), string.Join(";", columnValues)));
                     }
                     return true;
                 });
@@ -354,7 +354,7 @@ namespace SeldaLix.Softswitch {
                     double readTimeoutMs = StaticObjects.GetSettingsIntValue(SettingsNames.CdrStatisticsReadTimeoutS, 2 * 60 * 60) * 1000.0;
                     // Files are enumerated one day wider on each side than the period. The exact
                     // bounds are applied by the reader through MinCreatedTime and MaxCreatedTime.
-                    foreach(string cdrFileName in CdrViewModel.EnumerateCsvCdrFiles(this.MinCreatedDateTime.AddDays(-1), this.MaxCreatedDateTime.AddDays(1), false)) {
+                    foreach(string cdrFileName in CdrViewModel.EnumerateCsvCdrFiles(this.MinCreatedDateTime.Value.AddDays(-1), this.MaxCreatedDateTime.Value.AddDays(1), false)) {
                         Logs.WriteToLog(LogModule.web, null, LogLevel.Debug, ">> cdrReader.Read() cdrFileName = '{0}'", cdrFileName);
                         System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
@@ -367,7 +367,7 @@ namespace SeldaLix.Softswitch {
 
                         cdrReader.Read(StaticObjects.DefaultSettings, caller, new CdrReaderParameters
                         { CsvFileName = cdrFileName,
-                            MinCreatedTime = CdrViewModel.CdrFieldToCsvString(this.MinCreatedDateTime), MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(this.MaxCreatedDateTime),
+                            MinCreatedTime = CdrViewModel.CdrFieldToCsvString(this.MinCreatedDateTime.Value), MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(this.MaxCreatedDateTime.Value),
                             SelectedColumnNames = columnNames, CalculateStatistics = mode == CdrReadMode.Statistics, ReadCalls = mode == CdrReadMode.CdrForSupplier || mode == CdrReadMode.CdrForOriginator || mode == CdrReadMode.CdrRegularExport,
                             ReadTimeoutMs = (int)readTimeoutMs });
 

@@ -136,7 +136,7 @@ namespace SeldaLix.Softswitch
                 {
                     FileNamesOrTtsText = descriptor,
                     RepeatCount = repeatCount
-                }, OnAnnouncementStopped), automaticReenqueue: false);
+                }, OnAnnouncementStopped));
             }
             catch (Exception exc)
             {
@@ -222,7 +222,7 @@ namespace SeldaLix.Softswitch
                     {
                         Logs.OnException(exc, this, "stopping announcement", stackTrace: true);
                     }
-                }, automaticReenqueue: false);
+                });
             }
             catch (Exception exc)
             {
@@ -349,7 +349,7 @@ namespace SeldaLix.Softswitch
                             }
                         }
                     });
-                }, automaticReenqueue: false);
+                });
             }
             catch (Exception exc)
             {
@@ -372,7 +372,7 @@ namespace SeldaLix.Softswitch
                 {
                     if (!_isDisposed)
                         Dispose();
-                }, automaticReenqueue: false);
+                });
             }
             catch (Exception exc)
             {
@@ -586,6 +586,8 @@ namespace SeldaLix.Softswitch
                                             op.DoCallback();
                                         });
                                     }
+                                    else
+                                        op.DoCallback();
                                 }
                                 catch (Exception exc)
                                 {
@@ -679,7 +681,7 @@ namespace SeldaLix.Softswitch
                 var count = _members.Count;
                 if (Logs.LogLevel_flag_trace)
                     Logs.WriteToLog(LogModule.ssk, this, LogLevel.Trace,
-                        ">> Context.MemberRemoved({0})", count);
+                        ">> Context.MemberAdded({0})", count);
 
                 if (MemberAdded != null)
                 {
@@ -942,7 +944,7 @@ namespace SeldaLix.Softswitch
                                     // and the central point.
                                     Algorithms.BeginExecuteConnectionTask(new Algorithms.ConnectionTask(memberPoint, this._centralPoint, MediaDirection.None), ar =>
                                     {
-                                        Algorithms.EndCreateOrModifyConnection(ar);
+                                        Algorithms.EndExecuteConnectionTask(ar);
                                         op.WriteTraceMessageToLog("destroyed connection with member point {0}", memberPoint);
                                         // The count is read after the disconnect completes, so
                                         // members added meanwhile keep the context alive.
@@ -954,6 +956,8 @@ namespace SeldaLix.Softswitch
                                         op.DoCallback();
                                     });
                                 }
+                                else
+                                    op.DoCallback();
                             });
                         }
                     }

@@ -200,6 +200,7 @@ namespace SeldaLix.Softswitch
                             }
                         }
                     }
+                    ResetAuthenticationCache();
                     OnDidEdited();
                 });
             }

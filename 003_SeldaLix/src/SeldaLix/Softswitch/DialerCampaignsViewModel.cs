@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Input;
 using System.Xml.Linq;
-using SeldaLix.Configuration;
 using SeldaLix.SIP.MvvmLevel;
 
 namespace SeldaLix.Softswitch

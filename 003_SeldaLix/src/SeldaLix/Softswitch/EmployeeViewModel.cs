@@ -13,13 +13,11 @@ using System.Windows.Interop;
 using System.Collections;
 using System.Windows.Controls.Primitives;
 using SeldaLix;
-using SeldaLix.ExtensionMethods;
 using SeldaLix.SIP.MvvmLevel;
 using System.CodeDom.Compiler;
 using SeldaLix.WebServer;
 using System.Linq.Expressions;
 
-using SeldaLix.SIP.Model;
 using SeldaLix.SIP;
 
 namespace SeldaLix.Softswitch
@@ -44,7 +42,7 @@ namespace SeldaLix.Softswitch
 		/// </summary>
 		public TenantViewModel Tenant
 			{
-			get { return MainViewModel.Instance.Tenants.GetTenantById(TenantId, forWebServer: false); }
+			get { return MainViewModel.Instance.Tenants.GetTenantById(TenantId, returnNullIfNotFound: false); }
 			}
 		public string WebUserId { get; set; }
 		public const string AccessLevel_none = "none";

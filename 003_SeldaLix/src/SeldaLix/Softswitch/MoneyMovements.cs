@@ -5,7 +5,6 @@ using System.Xml.Linq;
 using System.Windows;
 using System.Windows.Input;
 using SeldaLix.WebServer;
-using SeldaLix.WebServer.Core;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.SIP.SoftswitchHighLevel;
 
@@ -133,7 +132,8 @@ namespace SeldaLix.Softswitch
             newItemToAdd.PaidTime=paid? (DateTime?)MainViewModel.Instance.DateTimeNowNonInterrupted : null;
             newItemToAdd.TenantId=WebThreadContext.CurrentTenantIdOrEmptyStringForAdmin;
             newItemToAdd.ObjectBalanceAfterIncrementing=company.AddBalance(newItemToAdd.Amount);
-            AddItem(newItemToAdd, true);
+            AddItem(newItemToAdd, false);
+            MainViewModel.Instance.Companies.OnCompanyEdited(company);
         }
         public void OnEdited(MoneyMovementViewModel[] items, bool saveOriginators)
         {            

@@ -108,7 +108,7 @@ namespace SeldaLix.Softswitch
           string ownerOriginatorId = parentOriginator.OriginatorId;
           enumByOwnerOriginatorId = enumByOwnerOriginatorId.Where(x => x.ParentOriginatorId == ownerOriginatorId);
         }
-        Employee emp = WebThreadContext.CurrentEmployee;
+        EmployeeViewModel emp = WebThreadContext.CurrentEmployee;
         if (emp != null)
         {
           // A null allowed set means the employee is not restricted. An empty set hides every
@@ -251,6 +251,16 @@ namespace SeldaLix.Softswitch
       }
     }
 
+    public bool UpdateFromOssBss(XElement root)
+    {
+      lock (_originatorsForAllTenants)
+      {
+        bool updated = OssBssUpdate.Apply(this, root, "originators", () => _originatorsForAllTenants.Clear());
+        if (updated) ResetCredentialsByUserNameCache();
+        return updated;
+      }
+    }
+
     /// <summary>
     /// The argument is not used. The whole module is saved, and write access is asserted first, so
     /// read-only web users get an exception and nothing is saved.
@@ -380,7 +390,7 @@ namespace SeldaLix.Softswitch
     {
       if (string.IsNullOrEmpty(callerId)) { return; }
 
-      if (OriginatorsForAllTenants.Any(x => x.AuthCallerIds.Contains(callerId) && x != thisOriginator))
+      if (OriginatorsForAllTenants.Any(x => x.AuthCallerIdsArr.Contains(callerId) && x != thisOriginator))
       {
         throw new Exception(string.Format("There is another with originator auth. caller ID '{0}'. Please use a different caller ID", callerId));
       }
@@ -552,7 +562,7 @@ namespace SeldaLix.Softswitch
               {
                 if (originator.DidForwardModeEntries.Any(x => x.AuthCalledId == toUser)) { return true; }
               }
-              if (originator.AuthCallerIds != null && originator.AuthCallerIds.Contains(fromUser)) { return true; }
+              if (originator.AuthCallerIds != null && originator.AuthCallerIdsArr.Contains(fromUser)) { return true; }
             }
           }
         }

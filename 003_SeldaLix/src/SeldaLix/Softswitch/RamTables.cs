@@ -169,7 +169,7 @@ namespace SeldaLix.Softswitch
         /// "+385958" becomes 385958. An empty value, bad digits or a number too large for ulong
         /// leaves the column 0 and logs a warning, so all such rows share key 0.
         /// </summary>
-        public RamTableRow1(string iccid, string calledId)
+        public RamTableRow1(string iccid, string calledId = null)
         {
             try
             {

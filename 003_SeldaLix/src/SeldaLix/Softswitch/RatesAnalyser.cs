@@ -1,5 +1,4 @@
 using SeldaLix.Softswitch;
-using SeldaLix.Softswitch.CDRViewer;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.WebServer;
 using System;
@@ -287,9 +286,8 @@ namespace SeldaLix.Softswitch
 
             public int GetPricelistRatesCount(int pricelistIndex)
             {
-                // The count comes from the live RatesByPrefix, not the RatesList snapshot, so the
-                // two can differ if the price list changes during a run.
-                return _pricelists[pricelistIndex].Pricelist.RatesByPrefix.Count;
+                // The count comes from the RatesList snapshot that GetPricelistRate indexes.
+                return _pricelists[pricelistIndex].RatesList.Count;
             }
 
             public int GetPricelistsCount()

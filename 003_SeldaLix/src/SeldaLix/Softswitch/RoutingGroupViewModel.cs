@@ -314,11 +314,11 @@ namespace SeldaLix.Softswitch
 			switch (RoutingPolicy)
 			{
 				case RoutingPolicy_LCR:
-					ret = list.OrderBy(x => x.Item2.RatePerMinuteNow).Select(x => x.Item1).ToList();
+					ret = list.OrderBy(x => x.Item2?.RatePerMinuteNow).Select(x => x.Item1).ToList();
 					break;
 
 				case RoutingPolicy_RatePriorityAndLCR:
-					ret = list.OrderByDescending(x => x.Item2.Priority).ThenBy(x=>x.Item2.RatePerMinuteNow).Select(x => x.Item1).ToList();
+					ret = list.OrderByDescending(x => x.Item2?.Priority).ThenBy(x=>x.Item2?.RatePerMinuteNow).Select(x => x.Item1).ToList();
 					break;
 
 				// Keeps the group's item order, minus carriers that have no route.
@@ -335,7 +335,7 @@ namespace SeldaLix.Softswitch
 					// Sorting before GroupBy keeps the groups cheapest first, since GroupBy keeps
 					// the order in which keys first appear. Carriers with the same rate are then
 					// spread by weight and load.
-					foreach(var g in list.OrderBy(x => x.Item2.RatePerMinuteNow).GroupBy(x => x.Item2.RatePerMinuteNow))
+					foreach(var g in list.OrderBy(x => x.Item2?.RatePerMinuteNow).GroupBy(x => x.Item2?.RatePerMinuteNow))
 						ret.AddRange(GetWeightedItemsForRouting(g.Select(x => x.Item1), sipCall));
 					break;
 

@@ -104,6 +104,11 @@ namespace SeldaLix.Softswitch
             settings.Root.Add(newServicePlans);
         }
 
+        public bool UpdateFromOssBss(XElement root)
+        {
+            return OssBssUpdate.Apply(this, root, "servicePlans", () => this.ServicePlansForAllTenants.Clear());
+        }
+
         public void OnServicePlanEdited(ServicePlanViewModel servicePlan)
         {
             WebThreadContext.AssertWriteAccessForWebAPI();

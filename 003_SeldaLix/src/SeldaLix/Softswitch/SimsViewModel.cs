@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using SeldaLix.SIP.MvvmLevel;
-using SeldaLix.SIP.MvvmLevel.Helpers;
 using SeldaLix.WebServer;
 using System.Xml.Linq;
 

@@ -337,7 +337,7 @@ namespace SeldaLix.Softswitch
                         _mg.Destroy();
 
                         // The COM reference is released only after Destroy returns.
-                        Marshal.ReleaseComObject(_mg);
+                        if (Marshal.IsComObject(_mg)) Marshal.ReleaseComObject(_mg);
                         _mg = null;
                     }
                     catch (COMException e)

@@ -117,7 +117,7 @@ namespace SeldaLix.Softswitch
             finally
             {
                 // Runs even when the query fails or a record fails to marshal.
-                DnsRecordListFree(recordPtr, 0);
+                DnsRecordListFree(recordPtr, 1); // DnsFreeRecordList
             }
 
             // The manager's first-group and next-group choice depends on this ascending priority

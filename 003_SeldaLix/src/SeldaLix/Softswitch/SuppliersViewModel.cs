@@ -95,6 +95,12 @@ namespace SeldaLix.Softswitch
 			}
 		}
 
+		public bool UpdateFromOssBss(XElement root)
+		{
+			lock (_suppliersForAllTenants)
+				return OssBssUpdate.Apply(this, root, "suppliers", () => _suppliersForAllTenants.Clear());
+		}
+
 		public void OnSupplierEdited(SupplierViewModel supplier)
 		{
 			WebThreadContext.AssertWriteAccessForWebAPI();

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Xml.Linq;
 using SeldaLix.SIP.MvvmLevel;
-using SeldaLix.Softswitch.DatabaseEntities;
 
 
 namespace SeldaLix.Softswitch
@@ -157,6 +156,12 @@ namespace SeldaLix.Softswitch
             settings.Root.Add(tenants);
         }
 
+        public bool UpdateFromOssBss(XElement root)
+        {
+            // The admin tenant "" is kept: Load ignores a saved "" tenant.
+            return OssBssUpdate.Apply(this, root, "tenants", () => { lock (_tenantsById) foreach (var id in _tenantsById.Keys.Where(x => x != "").ToList()) _tenantsById.Remove(id); });
+        }
+
         public void OnTenantEdited(TenantViewModel tenant, bool deleteAllOtherEntities = false)
         {
             WebThreadContext.AssertWriteAccessForWebAPI();
@@ -293,7 +298,7 @@ namespace SeldaLix.Softswitch
                         foreach (var val in MainViewModel.Instance.SimOperators.SimOperatorsForAllTenants.ToList()){ if (!_tenantsById.ContainsKey(val.TenantId)) val.Remove.Execute(null); }
 
                         foreach (var val in MainViewModel.Instance.DialerCampaigns.DialerCampaignsForAllTenants.ToList()){ if (!_tenantsById.ContainsKey(val.TenantId)) val.Remove.Execute(null); }
-                        foreach (var val in MainViewModel.Instance.NotificationSettings.NotificationSettings.ToList()){ if (!_tenantsById.ContainsKey(val.TenantId)) MainViewModel.Instance.NotificationSettings.RemoveNotifications(val.TenantId); }
+                        foreach (var val in MainViewModel.Instance.NotificationSettings.NotificationsSettingsForAllTenants.Values.SelectMany(x => x.Values).ToList()){ if (!_tenantsById.ContainsKey(val.TenantId)) MainViewModel.Instance.NotificationSettings.RemoveNotifications(val.TenantId); }
                     }
                 });
             }

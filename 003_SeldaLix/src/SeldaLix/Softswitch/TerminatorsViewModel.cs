@@ -197,6 +197,11 @@ namespace SeldaLix.Softswitch
             settings.Root.Add(x);
         }
 
+        public bool UpdateFromOssBss(XElement root)
+        {
+            return OssBssUpdate.Apply(this, root, "terminators", () => { lock (this.TerminatorsForAllTenants) this.TerminatorsForAllTenants.Clear(); });
+        }
+
         public void OnTerminatorEdited(TerminatorViewModel terminator = null)
         {
             // The argument is not used; the whole module is saved.

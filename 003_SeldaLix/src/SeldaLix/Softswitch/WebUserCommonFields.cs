@@ -494,6 +494,8 @@ namespace SeldaLix.Softswitch
         }
         readonly Cdr2nlProcessor _cdr2NlProcessor = new Cdr2nlProcessor();
 
+        public RatesAnalyser RatesAnalyser { get; } = new RatesAnalyser();
+
 
 
 

@@ -93,7 +93,7 @@ namespace SeldaLix.WebServer
             }
             finally
             {
-                Marshal.ReleaseComObject(cdrReader);
+                if (Marshal.IsComObject(cdrReader)) Marshal.ReleaseComObject(cdrReader);
             }
 
             if (queriedCalls.Count == 0)

@@ -1,6 +1,5 @@
 using SeldaLix.SIP.MvvmLevel;
-using SeldaLix.SIP.MvvmLevel.Lib.HtmlDocParser;
-using Logs;
+using static SeldaLix.SIP.MvvmLevel.Lib.HtmlDocParser;
 using System.IO;
 using System.Linq;
 using System.Text;

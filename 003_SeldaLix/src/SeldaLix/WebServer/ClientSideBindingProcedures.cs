@@ -227,7 +227,7 @@ namespace SeldaLix.WebServer
                         var short_textForHtmlRendering = GetTextValueForHtmlRendering(shortText);
                         var remaining_textForHtmlRendering = GetTextValueForHtmlRendering(remainingText)?.Replace("\n", "<br/>");
 
-                        return "<div style='word-wrap: break-word' >" + short_textForHtmlRendering + "<span title='click to expand or collapse' onclick='s3_ExpandCollapseInnerDiv(this.parentNode);' style='cursor: pointer'>...</span><div style='display: none'>" + remaining_textForHtmlRendering + "</<div></div>";
+                        return "<div style='word-wrap: break-word' >" + short_textForHtmlRendering + "<span title='click to expand or collapse' onclick='s3_ExpandCollapseInnerDiv(this.parentNode);' style='cursor: pointer'>...</span><div style='display: none'>" + remaining_textForHtmlRendering + "</div></div>";
                     }
                 }
 
@@ -744,7 +744,7 @@ tbody);
             }
         }
 
-        public static string RenderHtmlPlaceholders(string htmlWithPlaceholders, IDataElementForHtmlTable tableElement_IfInsideTable = null, bool withoutCommonJsCode = false)
+        public static string RenderHtmlPlaceholders(this string htmlWithPlaceholders, IDataElementForHtmlTable tableElement_IfInsideTable = null, bool withoutCommonJsCode = false)
         {
             var start = 0;
 

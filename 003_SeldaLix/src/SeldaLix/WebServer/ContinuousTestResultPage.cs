@@ -108,7 +108,7 @@ namespace SeldaLix.WebServer
                 }
                 catch (Exception ex)
                 {
-                    Logs.OnException(ex, debugPrint: true, context: $"loading call from CSV: names={string.Join(";", columnNames)}, values={string.Join(";", callValuesForCell)}");
+                    Logs.OnException(ex, stackTrace: true, context: $"loading call from CSV: names={string.Join(";", columnNames)}, values={string.Join(";", callValuesForCell)}");
                 }
                 return true; // return true to continue loading
             });
@@ -146,7 +146,7 @@ namespace SeldaLix.WebServer
             finally
             {
                 // Released in finally so the COM reader is freed even when a read throws.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(cdrReader);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(cdrReader)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cdrReader);
             }
 
 

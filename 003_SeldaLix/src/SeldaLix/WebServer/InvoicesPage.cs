@@ -3,13 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using SeldaLix.SIP;
-using SeldaLix.SIP.SipStack;
-using SeldaLix.SIP.SipStack.Transports;
-using SeldaLix.SIP.MediaStack;
-using SeldaLix.SIP.DebugMediaStack;
-using SeldaLix.SIP.DebugMediaStack.Files;
-using SeldaLix.SIP.RtcMediaStack;
-using LibReSample;
 
 namespace SeldaLix.WebServer
 {

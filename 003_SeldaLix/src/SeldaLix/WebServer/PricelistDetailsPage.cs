@@ -3,7 +3,6 @@ using System.Text;
 using System.Net;
 using System.Linq;
 using System.Security;
-using BasicFrameworkLib.WebUi;
 using WebServerLib;
 using SeldaLix.Softswitch;
 using SeldaLix.SIP.MvvmLevel;

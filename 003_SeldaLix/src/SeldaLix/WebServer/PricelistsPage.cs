@@ -1,5 +1,4 @@
 using System.Text;
-using BasicFrameworkLib.WebUi;
 using WebServerLib;
 using System.IO;
 

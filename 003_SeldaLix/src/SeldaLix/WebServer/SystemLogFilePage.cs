@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Web;
-using Logs;
 
 namespace SeldaLix.WebServer
 {
@@ -17,7 +16,7 @@ namespace SeldaLix.WebServer
 
             WebThreadContext.AssertReadAccessForWebAPI();
 
-            var log = File.Open(Path.Combine(Log.path, date, file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var log = File.Open(Path.Combine(Logs.Log.path, date, file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             try
             {
                 WebThreadContext.CurrentResponse.ContentType = "text/plain";

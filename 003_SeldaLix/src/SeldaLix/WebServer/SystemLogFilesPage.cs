@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using SeldaLix.SIP.MvvmLevel;
-using Logs;
 
 namespace SeldaLix.WebServer
 {

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using SeldaLix.SIP.MvvmLevel;
-using Logs;
 
 namespace SeldaLix.WebServer
 {

@@ -1,6 +1,5 @@
 using SeldaLix.SIP;
 using SeldaLix.SIP.MvvmLevel;
-using Logs;
 using System;
 using System.IO;
 using System.Linq;
@@ -65,7 +64,7 @@ function initializeCollapsibleDiv(divElementId) {
             }
             catch (Exception ex)
             {
-                Logs.Log.WriteToLog(LogModule.web, null, LogLevel.Warning, "can't get details for sip call {0} from memory 1: {1}", sipCallId, ex.Message);
+                Logs.WriteToLog(LogModule.web, null, LogLevel.Warning, "can't get details for sip call {0} from memory 1: {1}", sipCallId, ex.Message);
             }
 
             // if not found in memory, make a DB query   
@@ -83,7 +82,7 @@ function initializeCollapsibleDiv(divElementId) {
                 }
                 catch (Exception ex)
                 {
-                    Logs.Log.WriteToLog(LogModule.web, null, LogLevel.Warning, "can't get details for sip call {0} from memory 2: {1}", sipCallId, ex.Message);
+                    Logs.WriteToLog(LogModule.web, null, LogLevel.Warning, "can't get details for sip call {0} from memory 2: {1}", sipCallId, ex.Message);
                 }
             }
 

@@ -286,7 +286,7 @@ namespace SeldaLix.SIP.Filtering
                     // Clearing is queued on StaticObjects.Processor instead of running on the
                     // thread that invoked the command. Each get builds a new command object.
                     StaticObjects.Processor.Enqueue(() => { _cld_dbl1Records.Clear(); }, 
-                        immediateIfPossibleWithoutExecutingChildrenTasks: false);
+                        false);
                 });
             }
         }
@@ -336,7 +336,7 @@ namespace SeldaLix.SIP.Filtering
                 {
                     WebThreadContext.AssertWriteAccessForWebAPI();
                     StaticObjects.Processor.Enqueue(() => { _cld_dbl2Records.Clear(); }, 
-                        immediateIfPossibleWithoutExecutingChildrenTasks: false);
+                        false);
                 });
             }
         }
@@ -399,7 +399,7 @@ namespace SeldaLix.SIP.Filtering
                 {
                     WebThreadContext.AssertWriteAccessForWebAPI();
                     StaticObjects.Processor.Enqueue(() => { _cli_dbl1Records.Clear(); }, 
-                        immediateIfPossibleWithoutExecutingChildrenTasks: false);
+                        false);
                 });
             }
         }
@@ -450,7 +450,7 @@ namespace SeldaLix.SIP.Filtering
                 {
                     WebThreadContext.AssertWriteAccessForWebAPI();
                     StaticObjects.Processor.Enqueue(() => { _cli_dbl2Records.Clear(); }, 
-                        immediateIfPossibleWithoutExecutingChildrenTasks: false);
+                        false);
                 });
             }
         }

@@ -1,8 +1,4 @@
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 using Newtonsoft.Json;
-using SeldaLix.DatabaseLayer;
-using SeldaLix.NAudioOverride;
 using SeldaLix.Softswitch;
 using SeldaLix.WebServer;
 using System;
@@ -241,7 +237,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 // column list or the cells shift under the wrong headings.
                 foreach (var columnheader in columns ?? _mainViewModel.CdrDataGridColumnVisibilityManager.BooleanExpressionSymbolColumns)
                 {
-                    if (columnheader.Visibility == Visibility.Visible)
+                    if (columnheader.IsVisible)
                     {
                         if (csvDelimiter == null)
                         {
@@ -403,7 +399,7 @@ namespace SeldaLix.SIP.MvvmLevel
                                    _sipCall.DisposeOnInternalCause(SeldaLix.StatusCode.OK, null);
                                }
                            }
-                        , resetOverloadCounterInUI: false
+                        , false
                         );
                     }
                 );

@@ -482,7 +482,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 // used.
                 foreach (CdrDataGridColumnVisibilityManager.ColumnViewModel mvm in columns ?? MainViewModel.Instance.CdrDataGridColumnVisibilityManager.BooleanExpressionSymbolColumns)
                 {
-                    if (mvm.Visibility == Visibility.Visible)
+                    if (mvm.IsVisible)
                     {
                         if (csvDelimiter == null)
                             sb.AppendFormat("<th>{0}</th>", mvm.UserFriendlyName);

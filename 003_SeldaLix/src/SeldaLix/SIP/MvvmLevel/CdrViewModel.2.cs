@@ -1,4 +1,3 @@
-using SeldaLix.SIP.LowLevel;
 using System;
 using System.Data.Odbc;
 

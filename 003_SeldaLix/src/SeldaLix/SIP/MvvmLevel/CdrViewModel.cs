@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using SeldaLix.BackgroundWorkerLevel;
-using SeldaLix.DllImportLevel;
-using SeldaLix.Imdg.CachedWcfLevel;
-using SeldaLix.Imdg.DummyLevel;
-using SeldaLix.Imdg.MemCachedLevel;
-using SeldaLix.Imdg.RedisLevel;
-using SeldaLix.Sip.ControlLevel;
-using SeldaLix.Sip.ControlLevel.Sip;
-using SeldaLix.Sip.ControlLevel.Sipp;
-using SeldaLix.SqlDbLevel;
 
 namespace SeldaLix.SIP.MvvmLevel {
 	public partial class CdrViewModel : BaseNotify, System.IDisposable {

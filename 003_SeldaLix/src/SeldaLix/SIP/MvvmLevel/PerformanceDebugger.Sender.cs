@@ -102,11 +102,11 @@ namespace SeldaLix.SIP.MvvmLevel
             var mg = MainViewModel.Instance.CallxmlEngine.SSK.SipModule.MG;
             _rtpSenders.Add(
                 mg.CreateLocalRTPTermOnRemoteSDPOffer("testRtp" + remotePort, "test" + remotePort, this,
-                    new SeldaLix.RFC2327.SessionDescription((SendG729 ? PayloadType.G729 : PayloadType.PCMA), remoteAddress, remotePort, "test"),
+                    new SeldaLix.RFC2327.SessionDescription((SendG729 ? PayloadType.G729 : PayloadType.G711A), remoteAddress, remotePort, "test"),
                     new RtpTermCreationParameters
                     {
-                        DesiredCodec = (SendG729 ? PayloadType.G729 : PayloadType.PCMA),
-                        ForcedCodec = (SendG729 ? PayloadType.G729 : PayloadType.PCMA),
+                        DesiredCodec = (SendG729 ? PayloadType.G729 : PayloadType.G711A),
+                        ForcedCodec = (SendG729 ? PayloadType.G729 : PayloadType.G711A),
                         InitialSdpMediaDirection = MediaDirection.Both,
                         ForcedLocalRtpAddress = localAddress,
                         ForcedLocalRtpPort = localPort

@@ -46,7 +46,7 @@ namespace SeldaLix.SIP.MvvmLevel {
 
         public string Message {
             get {
-                // A non-null packet string marks the second constructor, where Model is null.
+                // A non-null packet string marks the second constructor, where Model is left empty (default).
                 // Every getter checks it before touching Model.
                 if (_packetDataString != null) {
                     return _packetDataString;
@@ -87,7 +87,7 @@ namespace SeldaLix.SIP.MvvmLevel {
 
         public string Header {
             get {
-                if (Model != null && Model.lineStr != null) {
+                if (Model.lineStr != null) {
                     return $"{Model.lineStr} {(Model.rxOrTx ? "from" : "to")} {Model.remoteHost}:{Model.remotePort}";
                 } else if (_packetDataString != null) {
 

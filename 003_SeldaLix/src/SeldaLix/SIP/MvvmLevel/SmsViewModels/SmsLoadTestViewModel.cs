@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Input;
-using SeldaLix.SIP.StaticLevel;
 
 namespace SeldaLix.SIP.MvvmLevel.SmsViewModels
 {

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using SeldaLix.SIP.Filtering;
+using SeldaLix.SIP.MvvmLevel;
+
+namespace SeldaLix.Softswitch
+{
+    /// <summary>
+    /// All dynamic blacklists of the current tenant: those of the originators' and terminators' filters and
+    /// those that CallXML scripts create by ID (kept per tenant).
+    /// </summary>
+    public class DynamicBlacklists
+    {
+        readonly Dictionary<string, Dictionary<string, DynamicBlacklist>> _callxmlRecordsByTenantId = new Dictionary<string, Dictionary<string, DynamicBlacklist>>();
+
+        /// <summary>
+        /// The CallXML blacklists of the tenant by ID; the caller adds new ones to the dictionary.
+        /// </summary>
+        public Dictionary<string, DynamicBlacklist> GetCallxmlRecords(string tenantId)
+        {
+            lock (_callxmlRecordsByTenantId)
+            {
+                if (!_callxmlRecordsByTenantId.TryGetValue(tenantId ?? "", out Dictionary<string, DynamicBlacklist> d))
+                {
+                    d = new Dictionary<string, DynamicBlacklist>();
+                    _callxmlRecordsByTenantId.Add(tenantId ?? "", d);
+                }
+                return d;
+            }
+        }
+
+        public List<DynamicBlacklist> Items
+        {
+            get
+            {
+                WebThreadContext.AssertReadAccessForWebAPI();
+                var tenantId = WebThreadContext.CurrentTenantIdOrEmptyStringForAdmin;
+                var items = new List<DynamicBlacklist>();
+                foreach (var o in MainViewModel.Instance.Originators.OriginatorsForAllTenants.Where(x => x.TenantId == tenantId).ToList())
+                    items.AddRange(o.Filters.DynamicBlacklistRecords.Where(x => x.Enabled));
+                foreach (var t in MainViewModel.Instance.Terminators.TerminatorsForAllTenants.Where(x => x.TenantId == tenantId).ToList())
+                    items.AddRange(t.Filters.DynamicBlacklistRecords.Where(x => x.Enabled));
+                var callxmlRecords = GetCallxmlRecords(tenantId);
+                lock (callxmlRecords)
+                    items.AddRange(callxmlRecords.Values);
+                return items;
+            }
+        }
+    }
+}

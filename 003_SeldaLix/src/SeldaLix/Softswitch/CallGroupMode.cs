@@ -1,0 +1,6 @@
+using System;
+
+namespace SeldaLix.Softswitch
+{
+    public enum CallGroupMode { serial, parallel, queue }
+}

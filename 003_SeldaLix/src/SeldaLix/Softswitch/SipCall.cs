@@ -1,0 +1,574 @@
+using System;
+using System.Collections.Generic;
+using SeldaLix.CallXml;
+using SeldaLix.SIP.MvvmLevel;
+
+namespace SeldaLix.Softswitch
+{
+    /// <summary>
+    /// A SIP call leg of the softswitch kernel (SSK): the engine's SIP session (ISIPUserAgent) and
+    /// the call's routing, billing and CallXML links. The kernel lists it in SSK.SipCalls from
+    /// creation until it is disposed; disposing raises Disposed once (and DisposedByRemoteSide
+    /// first when the remote side ended the call).
+    /// Signalling and media (answer, DTMF, announcements, TTS, fax, audio verification, signal
+    /// detection, RTP statistics) are done by the engine: they need the engine stand-in
+    /// (stubs/MediaGateway, a later issue) and throw NotImplementedException until it comes.
+    /// </summary>
+    public class SipCall
+    {
+        public class RoutingBillingLogMessage
+        {
+            public LogLevel Level;
+            public DateTime Time;
+            public string Message;
+        }
+
+        const string EngineStandIn = "needs the engine stand-in (stubs/MediaGateway, a later issue)";
+
+        public readonly SoftswitchKernel SSK;
+        public readonly string SipCallId;
+        /// <summary>
+        /// True for a call that this side created (UAC), false for a received one (UAS).
+        /// </summary>
+        public readonly bool OutgoingOrIncoming;
+        public readonly SipCallUri CallerId;
+        public readonly SipCallUri CalledId;
+        public readonly string CallerIpAddress;
+        public readonly MessageHeaders RemoteHeaders;
+        /// <summary>
+        /// The headers of the INVITE of an incoming call (empty for an outgoing one).
+        /// </summary>
+        public readonly MessageHeaders IncomingCallRequestHeaders;
+        /// <summary>
+        /// The digest user that authenticated the INVITE of an incoming call, if it was challenged.
+        /// </summary>
+        public string AuthorizedUserNameOfIncomingCall { get; protected set; }
+        /// <summary>
+        /// The caller ID is a user of the settings' UAS credentials (an extension of this switch).
+        /// </summary>
+        public bool CallerIdIsDefinedInUasCredentialsSettings { get; protected set; }
+        /// <summary>
+        /// The call's SIP transport is TLS or TCP (not UDP).
+        /// </summary>
+        public bool TransportIsTlsOrTcp { get; protected set; }
+        /// <summary>
+        /// A provisional response (1xx) was received for this outgoing call.
+        /// </summary>
+        public bool ReceivedProvisionalResponseP { get; private set; }
+        /// <summary>
+        /// The call's row in the calls list and CDR, set by the view model that shows it.
+        /// </summary>
+        public CallViewModel CallViewModel;
+        public string[] RemoteSdpAttributes { get; protected set; }
+        public string IncomingCallRedirectedNumber { get; protected set; }
+        public string LocalContactHeader { get; protected set; }
+        public bool RtpIsDisabled { get; protected set; }
+
+        protected ISIPUserAgent _sipUA;
+
+        // routing and billing
+        public OriginatorViewModel Originator;
+        public AuthUserCredential AuthorizedCredential;
+        public AuthUserCredential DestinationOriginatorAccountForVoipCall;
+        public bool DestinationOriginatorAccountForVoipCall_DontChangeCLD;
+        public PricelistRateViewModel OriginatorRate;
+        public PricelistRateViewModel TerminatorRate;
+        public RoutingGroupItemViewModel RoutingGroupItem;
+        public TerminatorViewModel Terminator;
+        public string CalledIdWithOriginatorTranslations;
+        public bool BlockedByFilter;
+        public string DestinationResourceId;
+        public DialerCampaignViewModel DialerCampaign;
+        public JobViewModel Job;
+        public CallXmlSession CallXmlSession;
+
+        public InprocessPoint _proxyInprocessPoint;
+
+        readonly List<RoutingBillingLogMessage> _routingBillingLog = new List<RoutingBillingLogMessage>();
+        readonly List<Context> _contexts = new List<Context>();
+
+        /// <summary>
+        /// Handlers of received DTMF digits, called in the order added.
+        /// </summary>
+        public readonly List<Action<string>> DtmfEventHandlers = new List<Action<string>>();
+
+        public event Action Disposed;
+        public event Action DisposedByRemoteSide;
+        public event Action<string> SipInfoReceived;
+        public event Action<string, string, IReferee> OnTransfer;
+        public event Action<IMessageHeaders> ReInviteReceived;
+        public event Action<StatusCode, IMessageHeaders> ReceivedProvisionalResponse;
+        public event Action<DateTime> InitialSignalDetected;
+        public event Action IdleMediaDetected;
+        public event LocalEventHandler OutgoingCallAnswered;
+
+        protected SipCall(SoftswitchKernel ssk, string sipCallId, bool outgoingOrIncoming, SipCallUri callerId, SipCallUri calledId, string callerIpAddress, MessageHeaders remoteHeaders)
+        {
+            SSK = ssk;
+            SipCallId = sipCallId;
+            OutgoingOrIncoming = outgoingOrIncoming;
+            CallerId = callerId;
+            CalledId = calledId;
+            CalledIdWithOriginatorTranslations = calledId.User;
+            CallerIpAddress = callerIpAddress;
+            RemoteHeaders = remoteHeaders;
+            IncomingCallRequestHeaders = outgoingOrIncoming || remoteHeaders == null ? new MessageHeaders() : remoteHeaders;
+            InviteSessionState = SessionState.Null;
+            ssk.OnCallCreated(this);
+        }
+
+        public override string ToString()
+        {
+            return string.Format("call {0}", SipCallId);
+        }
+
+        #region state
+
+        public SessionState InviteSessionState { get; protected set; }
+
+        public bool IsDisposed { get; private set; }
+
+        public bool IsDisposedByRemoteSide { get; private set; }
+
+        public DateTime? DateAnswered { get; protected set; }
+
+        /// <summary>
+        /// When the call was answered, in the kernel's time (DateTimeNow); null while unanswered.
+        /// </summary>
+        public DateTime? DateAnsweredSskCpuTime
+        {
+            get { return DateAnswered; }
+        }
+
+        public bool CallIsAnswered
+        {
+            get { return DateAnswered != null; }
+        }
+
+        public TimeSpan AnsweredDuration
+        {
+            get { return DateAnswered == null ? TimeSpan.Zero : SSK.DateTimeNow - DateAnswered.Value; }
+        }
+
+        public StatusCode SipReleaseCause { get; private set; }
+
+        public void AssertIsNotDisposed()
+        {
+            if (IsDisposed)
+                throw new ObjectDisposedException(ToString(), "call is disposed");
+        }
+
+        /// <summary>
+        /// Ends the SIP session with the status (a final response for an unanswered incoming call,
+        /// CANCEL or BYE otherwise) and disposes the call.
+        /// </summary>
+        public void TerminateSipSessionAndDispose(StatusCode status = StatusCode.OK)
+        {
+            DisposeOnInternalCause(status, null);
+        }
+
+        /// <summary>
+        /// Releases the call (status null: a normal release) and disposes it.
+        /// </summary>
+        public void ReleaseAndDispose(StatusCode? status = null)
+        {
+            DisposeOnInternalCause(status ?? StatusCode.OK, null);
+        }
+
+        public void Dispose()
+        {
+            ReleaseAndDispose();
+        }
+
+        public void DisposeOnInternalCause(StatusCode status, string causeText = null)
+        {
+            if (IsDisposed)
+                return;
+            if (_sipUA != null)
+            {
+                try
+                {
+                    _sipUA.EndSession(status, causeText, null);
+                }
+                catch (Exception exc)
+                {
+                    Logs.OnException(exc, this, "ending SIP session", false);
+                }
+            }
+            DisposeInternal(status, false);
+        }
+
+        /// <summary>
+        /// The engine reports that the remote side ended the session.
+        /// </summary>
+        protected void OnDisposedByRemoteSide(StatusCode status)
+        {
+            DisposeInternal(status, true);
+        }
+
+        void DisposeInternal(StatusCode status, bool byRemoteSide)
+        {
+            if (IsDisposed)
+                return;
+            IsDisposed = true;
+            IsDisposedByRemoteSide = byRemoteSide;
+            SipReleaseCause = status;
+            InviteSessionState = SessionState.Disposed;
+            Context.BeginRemoveTermFromContextsOnDispose(this, _contexts);
+            SSK.OnCallDisposed(this);
+            try
+            {
+                if (byRemoteSide && DisposedByRemoteSide != null)
+                    DisposedByRemoteSide();
+            }
+            catch (Exception exc)
+            {
+                Logs.OnException(exc, this, "DisposedByRemoteSide handler", true);
+            }
+            try
+            {
+                if (Disposed != null)
+                    Disposed();
+            }
+            catch (Exception exc)
+            {
+                Logs.OnException(exc, this, "Disposed handler", true);
+            }
+        }
+
+        #endregion
+
+        #region routing and billing log
+
+        /// <summary>
+        /// The routing and billing decisions taken for this call, shown on the call's web page
+        /// and written to the debug log.
+        /// </summary>
+        public List<RoutingBillingLogMessage> RoutingBillingLog
+        {
+            get
+            {
+                lock (_routingBillingLog)
+                    return new List<RoutingBillingLogMessage>(_routingBillingLog);
+            }
+        }
+
+        public void WriteToRoutingBillingLog(string format, params object[] args)
+        {
+            AddRoutingBillingLogMessage(LogLevel.Info, format, args);
+        }
+
+        public void WriteErrorToRoutingBillingLog(string format, params object[] args)
+        {
+            AddRoutingBillingLogMessage(LogLevel.Error, format, args);
+        }
+
+        void AddRoutingBillingLogMessage(LogLevel level, string format, object[] args)
+        {
+            var message = args == null || args.Length == 0 ? format : string.Format(format, args);
+            lock (_routingBillingLog)
+                _routingBillingLog.Add(new RoutingBillingLogMessage { Level = level, Time = SSK.DateTimeNow, Message = message });
+            if (level == LogLevel.Error || Logs.LogLevel_flag_debug)
+                Logs.WriteToLog(LogModule.ssk, this, level == LogLevel.Error ? LogLevel.Warning : LogLevel.Debug, "routing/billing: {0}", message);
+        }
+
+        #endregion
+
+        #region raised by the engine's session
+
+        protected void RaiseReceivedDtmf(string digit)
+        {
+            foreach (var h in DtmfEventHandlers.ToArray())
+                h(digit);
+        }
+
+        protected void RaiseSipInfoReceived(string info)
+        {
+            if (SipInfoReceived != null) SipInfoReceived(info);
+        }
+
+        protected void RaiseTransfer(string referTo, string referBy, IReferee referee)
+        {
+            if (OnTransfer != null) OnTransfer(referTo, referBy, referee);
+        }
+
+        protected void RaiseReInviteReceived(IMessageHeaders headers)
+        {
+            if (ReInviteReceived != null) ReInviteReceived(headers);
+        }
+
+        protected void RaiseReceivedProvisionalResponse(StatusCode status, IMessageHeaders headers)
+        {
+            ReceivedProvisionalResponseP = true;
+            if (ReceivedProvisionalResponse != null) ReceivedProvisionalResponse(status, headers);
+        }
+
+        /// <summary>
+        /// The engine reports that the remote side answered this outgoing call.
+        /// </summary>
+        protected void OnAnswered()
+        {
+            DateAnswered = SSK.DateTimeNow;
+            InviteSessionState = SessionState.INCALL;
+            if (OutgoingCallAnswered != null) OutgoingCallAnswered();
+        }
+
+        protected void RaiseInitialSignalDetected(DateTime dt)
+        {
+            if (InitialSignalDetected != null) InitialSignalDetected(dt);
+        }
+
+        protected void RaiseIdleMediaDetected()
+        {
+            if (IdleMediaDetected != null) IdleMediaDetected();
+        }
+
+        #endregion
+
+        #region contexts (conferences)
+
+        public void BeginAddToContext(Context context, MediaDirection direction)
+        {
+            Context.BeginAddTermToContext(SSK, this, context, direction, _contexts);
+        }
+
+        public void BeginMoveToContext(Context context, MediaDirection direction, bool disposeEmptyContext)
+        {
+            Context.BeginMoveTermToContext(SSK, this, context, direction, _contexts, disposeEmptyContext);
+        }
+
+        public void BeginRemoveFromContext(Context context, bool disposeEmptyContext, Action<Exception> callback)
+        {
+            Context.BeginRemoveTermFromContext(SSK, this, context, _contexts, disposeEmptyContext, callback);
+        }
+
+        #endregion
+
+        #region creation
+
+        /// <summary>
+        /// Creates the call for an INVITE that the engine received and answers the engine's out
+        /// parameters; raises SipModule.IncomingCallCreated.
+        /// </summary>
+        public static void CreateCallOnInviteUAS(SoftswitchKernel ssk, ISIPUserAgent sipUA, ISDPAgent remoteSDPAgent, string fromURI, string callerIpAddress, string calledIpAddress,
+            string toURI, string remoteContactURI, string callId, IMessageHeaders headers, string authUserName,
+            out ISIPUserAgentManager sipUAManager, out ISDPAgent localSDPAgent, out string name)
+        {
+            throw new NotImplementedException("incoming call session " + EngineStandIn);
+        }
+
+        /// <summary>
+        /// Starts an outgoing call (INVITE); the callback gets null when it is answered, else the
+        /// failure (SessionInitiationFailedException for a final error response). Returns null
+        /// when the call could not be created.
+        /// </summary>
+        public static SipCall TryBeginCreateOutgoingCall(SoftswitchKernel ssk, SipCallCreationParametersCs parameters, Action<Exception> callback)
+        {
+            throw new NotImplementedException("outgoing call " + EngineStandIn);
+        }
+
+        #endregion
+
+        #region engine operations
+
+        public IAsyncResult BeginAnswer(string sdpAttributes, string sdpAttributes2, IMessageHeaders headers, PayloadType forcedCodec, int forcedDynamicPayloadType,
+            string localRtpAddress, bool disableRtp, int localRtpPort, int dscp, string contactHeaderFormat, AsyncCallback callback)
+        {
+            throw new NotImplementedException("answering " + EngineStandIn);
+        }
+
+        public void EndAnswer(IAsyncResult ar)
+        {
+            Operation.End(ar);
+        }
+
+        public void AnswerToInitialOfferWithEarlyMedia(string sdpAttributes, string sdpAttributes2, IMessageHeaders headers, string localRtpAddress,
+            StatusCode status, string statusText, Action callback)
+        {
+            throw new NotImplementedException("early media " + EngineStandIn);
+        }
+
+        public void EnqueueSendDtmf(string digits)
+        {
+            throw new NotImplementedException("sending DTMF " + EngineStandIn);
+        }
+
+        public void SendSipInfo(string body)
+        {
+            AssertIsNotDisposed();
+            if (_sipUA == null)
+                throw new NotImplementedException("SIP INFO " + EngineStandIn);
+            _sipUA.SendInfo(body, "text/plain");
+        }
+
+        public void BeginPlayAnnouncement(PlayerDescription description, OperationCompletedEventHandler stoppedHandler)
+        {
+            throw new NotImplementedException("announcements " + EngineStandIn);
+        }
+
+        public void BeginStopAnnouncement()
+        {
+            throw new NotImplementedException("announcements " + EngineStandIn);
+        }
+
+        public IAsyncResult BeginTextToSpeech(string text, string voice, AsyncCallback callback)
+        {
+            throw new NotImplementedException("text to speech is not available");
+        }
+
+        /// <summary>
+        /// Stops the speech recognition / text to speech of the call.
+        /// </summary>
+        public void DestroySR()
+        {
+            throw new NotImplementedException("text to speech is not available");
+        }
+
+        public void EndTextToSpeech(IAsyncResult ar)
+        {
+            Operation.End(ar);
+        }
+
+        public IAsyncResult BeginFaxOperation(string fileName, bool sendOrReceive, AsyncCallback callback)
+        {
+            // the T.38 library is not rebuilt: FaxServer throws its initialization error
+            var fax = SSK.SipModule.FaxServer;
+            throw new NotImplementedException("fax " + EngineStandIn);
+        }
+
+        public void EndFaxOperation(IAsyncResult ar)
+        {
+            Operation.End(ar);
+        }
+
+        public void BeginGetProxyInprocessPoint(AsyncCallback callback, TimeSpan? maxWaitTime = null)
+        {
+            throw new NotImplementedException("media points " + EngineStandIn);
+        }
+
+        public InprocessPoint EndGetProxyInprocessPoint(IAsyncResult ar)
+        {
+            return (InprocessPoint)Operation.End(ar);
+        }
+
+        public RtpTermInfo? GetRtpTermInfo()
+        {
+            throw new NotImplementedException("RTP statistics " + EngineStandIn);
+        }
+
+        public bool TryGetRtcpInfo(out RtcpInfo? localRtcpInfo, out RtcpInfo? remoteRtcpInfo)
+        {
+            throw new NotImplementedException("RTCP statistics " + EngineStandIn);
+        }
+
+        public ISignalDetector CreateCallXmlLevelSignalDetector(SignalDetectorParameters parameters, Action<DateTime, TimeSpan> signalDetectedCallback)
+        {
+            throw new NotImplementedException("signal detection " + EngineStandIn);
+        }
+
+        public void CreateOfflineAudioVerifier(int maxTimeMs)
+        {
+            throw new NotImplementedException("audio verification is not available");
+        }
+
+        public void CreateRealtimeAudioVerifiers(string[] referenceFileNames, float confidenceThreshold, int maxTimeMs, bool forPopupMode, string ravParameters,
+            Action<float, float, IRecordedAudioInMemory, string> verificationEndCallback)
+        {
+            throw new NotImplementedException("audio verification is not available");
+        }
+
+        public void DestroyOfflineAudioVerifierAndBeginVerification(string[] referenceFileNames, string[] shortReferenceFileNames, bool measureMos,
+            string referencePercentages, double? debugRecordingThresholdMos, Action<AudioVerificationResult> callback)
+        {
+            throw new NotImplementedException("audio verification is not available");
+        }
+
+        #endregion
+    }
+
+    public delegate void LocalEventHandler();
+
+    /// <summary>
+    /// What the offline audio verifier found: the recognized reference, the confidence, the delay
+    /// and (when asked) the MOS.
+    /// </summary>
+    public class AudioVerificationResult
+    {
+        public float Confidence;
+        public string RecognizedReferenceShortFileName;
+        public float DelayMs;
+        public float? MOS;
+    }
+
+    /// <summary>
+    /// A call failed with a final SIP error response: its status, text and headers.
+    /// </summary>
+    public class SessionInitiationFailedException : ApplicationException
+    {
+        public readonly StatusCode statusCode;
+        public readonly string statusText;
+        public readonly MessageHeaders headers;
+
+        public SessionInitiationFailedException(StatusCode statusCode, string statusText, MessageHeaders headers)
+            : base(string.Format("call failed: {0} {1}", (int)statusCode, statusText))
+        {
+            this.statusCode = statusCode;
+            this.statusText = statusText;
+            this.headers = headers;
+        }
+    }
+
+    /// <summary>
+    /// The SIP part of an outgoing call's parameters, as the engine takes it.
+    /// </summary>
+    public class SipCallCreationParametersCpp
+    {
+        public IMessageHeaders Headers;
+        public string AuthUserName;
+        public string AuthPassword;
+        public string Transport;
+        public string ProxyAddress;
+        public int ProxyPort;
+        public int LocalSipPort;
+        public string LocalSipAddress;
+        public int CSeq;
+        public string Mode;
+        public string ContactHeaderFormat;
+        public string TargetHost;
+        public string TargetUri;
+        public byte[] AdditionalMultipartContent;
+        public string MultipartBoundary;
+        public string FromUser;
+        public string FromHeaderUri;
+        public string FromTag;
+        public string ToUser;
+        public string ToHeaderUri;
+        public string SipCallId;
+        public int ExtensionId;
+    }
+
+    /// <summary>
+    /// Everything a CallXML session gives to create an outgoing call.
+    /// </summary>
+    public class SipCallCreationParametersCs
+    {
+        public SipCallCreationParametersCpp SipCallCreationParametersCpp = new SipCallCreationParametersCpp();
+        public RtpTermCreationParameters RtpTermCreationParameters = new RtpTermCreationParameters();
+        public RtpTermCreationParameters RtpTermCreationParameters2;
+        public SipCallUri Caller;
+        public SipCallUri Called;
+        public bool DetectRBT_anyways;
+        public bool DontSendSdpInInitialInvite;
+        public string[] OptionalSdpAttributeLines;
+        public string[] OptionalSdpAttributeLines2;
+        public SipCall CallAfor3PCC;
+        public SipCall CallAforWRP;
+        public string TestId;
+        public string DestinationResourceId;
+        public string VideoPcapFileName;
+        public string VideoRtpmapEncodingName;
+        public string VideoSdpLines;
+        public bool FakeSdp;
+        public CallXmlSession CallXmlSession;
+    }
+}
