@@ -12,6 +12,7 @@ namespace SeldaLix
     {
         private MainViewModel _vm;
         private Launcher _launcher;
+        private WebServer.WebServer _webServer;
         static public readonly string[] settingsFileNames = new string[]
 			{
 				  "seldalix.softswitch.settings.xml"
@@ -110,6 +111,9 @@ namespace SeldaLix
                                     isFailOverInstance: false,
                                     developerDictionary: null);
                 _vm.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui();
+                // The web UI (WebServerAddress:WebServerPort of the settings).
+                this._webServer = new WebServer.WebServer(_vm.Firewall);
+                this._webServer.Start();
 
                 // About every 10 ms the Processor thread runs the queued actions. Any exception
                 // goes to OnException instead of escaping the timer callback.
@@ -140,8 +144,10 @@ namespace SeldaLix
 
 		public void OnStop2()
 		{
-			// The view model is disposed first, then the launcher whose Processor fires the timer.
+			// The web server and the view model are disposed first, then the launcher whose Processor fires the timer.
 			// Each step is skipped if startup never assigned it.
+			if (this._webServer != null)
+				this._webServer.Dispose();
 			if (this._vm != null)
 				this._vm.Dispose(disposeAsync: true);
 

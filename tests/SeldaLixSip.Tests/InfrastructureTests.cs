@@ -78,6 +78,16 @@ namespace SeldaLix.Tests.Sip
 			failed.DoCallbackWithException (new InvalidOperationException ("x"));
 			Assert.True (failed.IsCompleted);
 			Assert.Throws<InvalidOperationException> (() => Operation.End (failed));
+
+			// A recorded fault (OnException, then DoCallback) completes once and is rethrown by End.
+			int callbacks = 0;
+			var recorded = new Operation (ar => callbacks++);
+			recorded.OnException (new InvalidOperationException ("y"));
+			Assert.False (recorded.IsCompleted);
+			recorded.DoCallback ();
+			Assert.Equal (1, callbacks);
+			Assert.True (recorded.HasException);
+			Assert.Throws<InvalidOperationException> (() => Operation.End (recorded));
 		}
 
 		[Fact]

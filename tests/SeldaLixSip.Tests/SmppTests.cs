@@ -15,6 +15,7 @@ namespace SeldaLix.Tests.Sip
 	/// The SMPP module over the library, on 127.0.0.1: an MC pool of this module binds to this
 	/// module's own SMPP server as an ESME.
 	/// </summary>
+	[Collection ("StaticObjects")]
 	public class SmppTests : IDisposable
 	{
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-smpp-" + Guid.NewGuid ().ToString ("N"));

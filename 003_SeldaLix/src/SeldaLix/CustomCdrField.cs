@@ -7,5 +7,10 @@ namespace SeldaLix
     {
         public string FieldName { get; set; }
         public string FieldValue { get; set; }
+        public bool IsNumeric { get; set; }
+        /// <summary>
+        /// For a numeric field: a higher value means better quality.
+        /// </summary>
+        public bool QualityIsAscending { get; set; }
     }
 }

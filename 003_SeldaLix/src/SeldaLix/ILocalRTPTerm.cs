@@ -10,6 +10,33 @@ namespace SeldaLix
     public interface ILocalRTPTerm
     {
         void Destroy();
+        PayloadType Codec { get; }
+        /// <summary>
+        /// Connects with another termination: SendOnly carries this one's media to the peer,
+        /// ReceiveOnly the peer's to this one, None disconnects.
+        /// </summary>
+        void Connect(ILocalRTPTerm peer, MediaDirection direction);
+        /// <summary>
+        /// Sends the digits as RFC 2833 telephone events.
+        /// </summary>
+        void SendDigits(string digits);
+        /// <summary>
+        /// Plays WAV files (names separated by ';'), repeatCount times; the handler hears the end
+        /// or the failure.
+        /// </summary>
+        void StartPlayer(string fileNames, int repeatCount, IPlayerEventHandler handler);
+        void StopPlayer();
+        /// <summary>
+        /// The termination's player as IPlayer (for the media points).
+        /// </summary>
+        IPlayer CreatePlayer();
+        /// <summary>
+        /// Records what the termination hears to a WAV file until StopRecorder.
+        /// </summary>
+        void StartRecorder(string fileName);
+        void StopRecorder();
+        RtpTermInfo GetInfo();
+        bool TryGetRtcpInfo(out RtcpInfo localRtcpInfo, out RtcpInfo remoteRtcpInfo);
     }
 
     /// <summary>

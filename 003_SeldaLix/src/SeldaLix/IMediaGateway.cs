@@ -31,6 +31,25 @@ namespace SeldaLix
             float confidenceThreshold, int maxTimeBeforeMatchMs, IRealtimeAudioVerifierEventHandler eventHandler, bool forPopupMode,
             IAudioVerificationVisualizer visualizer, string parameters, IRealtimeAudioVerifierIndividual individual);
         IRealtimeAudioVerifierIndividual CreateRealtimeAudioVerifierIndividual(string serialized);
+        /// <summary>
+        /// A local SDP agent with its RTP termination (ISDPAgent.RtpTerm); with DisableRtp the
+        /// termination has no socket and serves as a mixing point (a context's central point).
+        /// </summary>
+        ISDPAgent CreateLocalSDPAgent(string name, RtpTermCreationParameters parameters, ILocalRTPTermEventHandler eventHandler);
+        /// <summary>
+        /// Starts an outgoing session: sends INVITE (with the local agent's offer) to
+        /// targetAddress:targetPort; the session's events go to sipUAManager. The headers are
+        /// added to the INVITE (From, To and Contact replace the built ones); the credentials answer
+        /// a digest challenge.
+        /// </summary>
+        ISIPUserAgent CreateSession_UAC(string name, string callId, string fromUri, string toUri, string requestUri, string targetAddress, int targetPort,
+            string authUserName, string authPassword, IMessageHeaders headers, string contactUser, ISDPAgent localSDPAgent, ISIPUserAgentManager sipUAManager);
+        /// <summary>
+        /// Registers the user at the registrar (REGISTER with digest, refreshed until
+        /// StopRegistration, which unregisters); the status goes to the handler.
+        /// </summary>
+        void StartRegistration(IRegisterClientEventHandler handler, string user, string authUser, string password, string registrarAddress, int registrarPort, int expiresS);
+        void StopRegistration(IRegisterClientEventHandler handler);
     }
 
     /// <summary>
@@ -39,19 +58,20 @@ namespace SeldaLix
     public static class MediaGatewayDLL
     {
         /// <summary>
-        /// Creates the engine with the host's callbacks and settings. Needs the engine stand-in.
+        /// Creates the engine with the host's callbacks and settings (the engine stand-in,
+        /// stubs/MediaGateway).
         /// </summary>
         public static IMediaGateway CreateMediaGateway(IMediaGatewayController controller, IRegisterAuthServer registerAuthServer, ISettings settings, bool dontRetryToOpenLocalSipPort)
         {
-            throw new NotImplementedException("the media gateway is created by the engine stand-in (stubs/MediaGateway, a later issue)");
+            return MediaGatewayStandIn.MediaGateway.Create(controller, registerAuthServer, settings, dontRetryToOpenLocalSipPort);
         }
 
         /// <summary>
-        /// The engine's capabilities string, read by CallXML sessions. Needs the engine stand-in.
+        /// The engine's capabilities string, read by CallXML sessions.
         /// </summary>
         public static string R
         {
-            get { throw new NotImplementedException("engine capabilities come from the engine stand-in (stubs/MediaGateway, a later issue)"); }
+            get { return MediaGatewayStandIn.MediaGateway.Capabilities; }
         }
 
         /// <summary>

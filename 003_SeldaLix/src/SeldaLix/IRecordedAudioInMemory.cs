@@ -9,5 +9,10 @@ namespace SeldaLix
     [ComVisible(true), Guid("EA66D42D-FCF9-4CD8-8CD4-27DA677187FD")]
     public interface IRecordedAudioInMemory
     {
+        /// <summary>
+        /// Names the recorded source (put into the debug wav file's name).
+        /// </summary>
+        string SourceId { get; }
+        void WriteToWavFile(string fileName);
     }
 }

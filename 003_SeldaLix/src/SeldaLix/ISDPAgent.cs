@@ -9,5 +9,17 @@ namespace SeldaLix
     [ComVisible(true), Guid("A125153A-8088-4B8A-A694-C9C887F2177A")]
     public interface ISDPAgent
     {
+        /// <summary>
+        /// The RTP termination of a local agent (null for a remote one).
+        /// </summary>
+        ILocalRTPTerm RtpTerm { get; }
+        /// <summary>
+        /// The SDP body: what the remote side sent, or the local side's last offer or answer.
+        /// </summary>
+        string Sdp { get; }
+        /// <summary>
+        /// The a= lines: received ones (remote agent), or lines added to the local offers and answers.
+        /// </summary>
+        string[] AttributeLines { get; set; }
     }
 }

@@ -27,5 +27,9 @@ namespace SeldaLix
         /// Credentials used when the remote party challenges requests from this session.
         /// </summary>
         void SetDigestAuthentication(string user, string password);
+        /// <summary>
+        /// The remote side's SDP agent (its offer or answer).
+        /// </summary>
+        ISDPAgent RemoteSDPAgent { get; }
     }
 }

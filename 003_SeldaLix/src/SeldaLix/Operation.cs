@@ -6,7 +6,7 @@ namespace SeldaLix
 {
     /// <summary>
     /// The IAsyncResult of the Begin/End pairs: the Begin side completes it once with DoCallback
-    /// (optionally with a result) or DoCallbackWithException, which calls the user callback; the
+    /// (optionally with a result, after OnException recorded a fault) or DoCallbackWithException, which calls the user callback; the
     /// End side calls Operation.End, which returns the result or throws the exception.
     /// </summary>
     public class Operation : IAsyncResult
@@ -51,17 +51,23 @@ namespace SeldaLix
             Complete(null, exc);
         }
 
+        /// <summary>
+        /// Records the exception only; the caller then completes the operation with DoCallback, and End rethrows it.
+        /// </summary>
         public void OnException(Exception exc)
         {
-            Complete(null, exc);
+            _exception = exc;
         }
+
+        public bool HasException { get { return _exception != null; } }
 
         private void Complete(object result, Exception exc)
         {
             lock (_lock)
             {
                 _result = result;
-                _exception = exc;
+                if (exc != null)
+                    _exception = exc;
                 _isCompleted = true;
                 if (_waitHandle != null)
                     _waitHandle.Set();

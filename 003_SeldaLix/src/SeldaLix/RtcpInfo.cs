@@ -29,6 +29,10 @@ namespace SeldaLix
         public int RemotePort;
         public uint TxSSRC;
         public long PacketsTotal;
+        /// <summary>
+        /// Packets that never came (expected by sequence numbers minus received).
+        /// </summary>
+        public long PacketsLost;
         public long PacketsDiscarded;
         public long PacketsDiscarded_Duplicated;
         public long PacketsDiscarded_Early;

@@ -268,6 +268,30 @@ namespace SeldaLix.Softswitch
             }
             return callsJson.ToString();
         }
+        /// <summary>
+        /// Reads the next item of the tenant's number list named referenceName (each job keeps its own reading
+        /// position, starting again after the last item; null for a missing or empty list). The read completes
+        /// within the call, so no other read is ever pending and it returns true.
+        /// </summary>
+        public bool BeginReadSimpleList(string referenceName, AsyncCallback callback)
+        {
+            var op = new Operation(callback) { completedSynchronously = true };
+            string value = null;
+            try
+            {
+                value = MainViewModel.Instance.NumberListsManager.ReadLine(TenantId, referenceName, "job " + ToString());
+            }
+            catch (Exception exc)
+            {
+                op.OnException(exc);
+            }
+            op.DoCallback(value);
+            return true;
+        }
+        public string EndReadSimpleList(IAsyncResult ar)
+        {
+            return (string)Operation.End(ar);
+        }
         public void ResetCacheAndState()
         {
             // Replaces the log and the averages. Limits, pause state and counters are kept.

@@ -90,7 +90,7 @@ namespace SeldaLix.Softswitch
         /// <summary>
         /// Handlers of received DTMF digits, called in the order added.
         /// </summary>
-        public readonly List<Action<string>> DtmfEventHandlers = new List<Action<string>>();
+        public readonly List<Func<string, bool>> DtmfEventHandlers = new List<Func<string, bool>>();
 
         public event Action Disposed;
         public event Action DisposedByRemoteSide;
@@ -145,9 +145,9 @@ namespace SeldaLix.Softswitch
             get { return DateAnswered != null; }
         }
 
-        public TimeSpan AnsweredDuration
+        public TimeSpan? AnsweredDuration
         {
-            get { return DateAnswered == null ? TimeSpan.Zero : SSK.DateTimeNow - DateAnswered.Value; }
+            get { return DateAnswered == null ? (TimeSpan?)null : SSK.DateTimeNow - DateAnswered.Value; }
         }
 
         public StatusCode SipReleaseCause { get; private set; }

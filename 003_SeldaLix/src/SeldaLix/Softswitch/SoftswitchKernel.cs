@@ -128,13 +128,25 @@ namespace SeldaLix.Softswitch
             return new Context(Interlocked.Increment(ref _contextsCounter), this);
         }
 
+        private int _lastSmppTimer1sSecond;
+
         /// <summary>
         /// Called by the SIP module's event loop about every 10 ms: runs the delayed events that
-        /// are due.
+        /// are due, and the SMPP module's 10 ms and (once a second) 1 s timers.
         /// </summary>
         public void OnTimer10ms()
         {
             DelayedEvents.Execute();
+            if (SmppModule != null)
+            {
+                SmppModule.OnTimer10ms_sskThread();
+                int second = Environment.TickCount / 1000;
+                if (second != _lastSmppTimer1sSecond)
+                {
+                    _lastSmppTimer1sSecond = second;
+                    SmppModule.OnTimer1s_sskThread();
+                }
+            }
         }
 
         /// <summary>

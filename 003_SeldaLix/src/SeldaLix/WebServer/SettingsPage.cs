@@ -69,7 +69,7 @@ namespace SeldaLix.WebServer
                     sb.Append("<div style='background-color: #EEE'>");
                     sb.Append("<b>VoIP marketplace company details</b>");
                     sb.Append("<table>");
-                    sb.Append("<tr><td>Email</td><td><s3EditText value='MainViewModel/CurrentTenant/Email' /></td></tr>");
+                    sb.Append("<tr><td>Email</td><td><s3EditText value='MainViewModel/CurrentTenant/EmailsCsv' /></td></tr>");
                     sb.Append("<tr><td>Customer name</td><td><s3EditText value='MainViewModel/CurrentTenant/CustomerName' /></td></tr>");
                     sb.Append("<tr><td>Address</td><td><s3EditText value='MainViewModel/CurrentTenant/Address' /></td></tr>");
                     sb.Append("<tr><td>Bank name</td><td><s3EditText value='MainViewModel/CurrentTenant/CompanyBankAccountDetails_Name' /></td></tr>");

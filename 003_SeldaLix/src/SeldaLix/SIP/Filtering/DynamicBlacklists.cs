@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Input;
 using SeldaLix.SIP.Filtering;
 using SeldaLix.SIP.MvvmLevel;
 
@@ -45,6 +46,24 @@ namespace SeldaLix.Softswitch
                     items.AddRange(callxmlRecords.Values);
                 return items;
             }
+        }
+
+        /// <summary>
+        /// The Blacklists page's "clear": clears every blacklist of the tenant.
+        /// </summary>
+        public ICommand BeginClear => new DelegateCommand(() =>
+        {
+            WebThreadContext.AssertWriteAccessForWebAPI();
+            foreach (var x in Items)
+                x.Clear();
+        });
+
+        /// <summary>
+        /// The Blacklists page's CSV download: each blacklist's CSV in turn.
+        /// </summary>
+        public string SaveAsCsv()
+        {
+            return string.Concat(Items.Select(x => x.AsCsv()));
         }
     }
 }

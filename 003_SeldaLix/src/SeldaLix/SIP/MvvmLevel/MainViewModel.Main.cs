@@ -111,10 +111,8 @@ namespace SeldaLix.SIP.MvvmLevel
             NotificationSettings = new NotificationSettingsViewModel();
             DynamicBlacklists = new DynamicBlacklists();
             IncomingCallScriptViewModel = new IncomingCallScriptViewModel();
-            Esmes = new Esmes();
-            Mcs = new Mcs();
-            SmppServers = new SmppServers();
-            SmsCampaigns = new SmsCampaigns();
+            GatewayLocations = new GatewayLocationsViewModel();
+            IvrAudioFilesManager = new IvrAudioFilesManager();
 
             _callxmlEngine = new CallXmlEngine(this, settingsFileNames, logFileNamePrefix, this, () =>
             {
@@ -627,10 +625,41 @@ namespace SeldaLix.SIP.MvvmLevel
         public Companies Companies { get; private set; }
         public DynamicBlacklists DynamicBlacklists { get; private set; }
         public IncomingCallScriptViewModel IncomingCallScriptViewModel { get; private set; }
-        public Esmes Esmes { get; private set; }
-        public Mcs Mcs { get; private set; }
-        public SmppServers SmppServers { get; private set; }
-        public SmsCampaigns SmsCampaigns { get; private set; }
+        // The kernel's SMPP module (null when the product runs none) holds the SMPP entities.
+        public Esmes Esmes { get { return SmppModule?.Esmes; } }
+        public Mcs Mcs { get { return SmppModule?.Mcs; } }
+        public SmppServers SmppServers { get { return SmppModule?.SmppServers; } }
+        public SmsCampaigns SmsCampaigns { get { return SmppModule?.SmsCampaigns; } }
+        SmppModule SmppModule { get { return _callxmlEngine?.SSK?.SmppModule; } }
+        public SmsCdr SmsCdr { get { return SmppModule?.Cdr; } }
+        public GatewayLocationsViewModel GatewayLocations { get; private set; }
+        public IvrAudioFilesManager IvrAudioFilesManager { get; private set; }
+        public CallCenterAgents CallcenterAgents { get { return _callxmlEngine.SSK.CallCenterAgents; } }
+        /// <summary>
+        /// The Blacklists page: the dynamic blacklists.
+        /// </summary>
+        public DynamicBlacklists Blacklists { get { return DynamicBlacklists; } }
+
+        /// <summary>
+        /// The admin's settings table: every setting of SettingsNames.
+        /// </summary>
+        public List<SettingsItemViewModel> SettingsItems
+        {
+            get
+            {
+                WebThreadContext.AssertReadAccessForWebAPI();
+                return Enum.GetValues(typeof(SettingsNames)).Cast<SettingsNames>().Select(x => new SettingsItemViewModel(x)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// The incoming calls' script as the web UI's CallXML editor reads and writes it.
+        /// </summary>
+        public string IncomingCallXmlForVisualWebUI
+        {
+            get { WebThreadContext.AssertReadAccessForWebAPI(); return IncomingCallXml; }
+            set { WebThreadContext.AssertWriteAccessForWebAPI(); IncomingCallXml = value; }
+        }
 
         /// <summary>
         /// The web user's originator (web pages of an originator).
@@ -670,6 +699,10 @@ namespace SeldaLix.SIP.MvvmLevel
         /// The web user's CDR filters and asynchronous CDR loading (see WebThreadContext).
         /// </summary>
         public WebUserCommonFields WebUserCommonFields { get { return WebThreadContext.WebUserCommonFields; } }
+        /// <summary>
+        /// The CDR2NL page: the web user's CDR analyser.
+        /// </summary>
+        public Cdr2nlProcessor CDR2NL { get { return WebUserCommonFields.Cdr2nlProcessor; } }
 
         readonly CdrStatisticsViewModel _adminCdrStatistics = new CdrStatisticsViewModel();
 
@@ -926,10 +959,7 @@ namespace SeldaLix.SIP.MvvmLevel
                     StaticObjects.Processor.TimerOn1s -= OnTimer1s;
                     if (_callxmlEngine != null)
                         _callxmlEngine.Dispose();
-                    if (SmppServers != null)
-                        SmppServers.Dispose();
-                    if (SmsCampaigns != null)
-                        SmsCampaigns.Dispose();
+                    DialerCampaigns.Dispose();
                     Cdr.Dispose();
                 }
                 catch (Exception exc)

@@ -14,6 +14,18 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
     /// </summary>
     public static class HtmlDocParser
     {
+        /// <summary>
+        /// A resource of this assembly's WPF resources as text. The WPF call stays in this method, so the class
+        /// loads without WPF (Mono) and the callers' try/catch gets the failure.
+        /// </summary>
+        private static string ReadWpfResourceText(string uri)
+        {
+            var resourceInfo = Application.GetResourceStream(new Uri(uri, UriKind.Relative));
+            var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
+            resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
+            return Encoding.ASCII.GetString(embeddedResourceBytes);
+        }
+
         private static string _sipTesterTutorialHtml;
 
         /// <summary>
@@ -28,10 +40,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
                 {
                     try
                     {
-                        var resourceInfo = Application.GetResourceStream(new Uri("SeldaLix.SIP;component/MvvmLevel/Resources/SipTesterTutorial.aspx", UriKind.Relative));
-                        var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
-                        resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
-                        _sipTesterTutorialHtml = Encoding.ASCII.GetString(embeddedResourceBytes);
+                        _sipTesterTutorialHtml = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SipTesterTutorial.aspx");
                     }
                     catch (Exception exc)
                     {
@@ -56,10 +65,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
                 {
                     try
                     {
-                        var resourceInfo = Application.GetResourceStream(new Uri("SeldaLix.SIP;component/MvvmLevel/Resources/SoftswitchTutorial.aspx", UriKind.Relative));
-                        var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
-                        resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
-                        _softswitchTutorialHtml = Encoding.ASCII.GetString(embeddedResourceBytes);
+                        _softswitchTutorialHtml = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SoftswitchTutorial.aspx");
                     }
                     catch (Exception exc)
                     {
@@ -212,10 +218,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
             {
                 if (_callXmlTutorialAspx == null)
                 {
-                    var resourceInfo = Application.GetResourceStream(new Uri("SeldaLix.SIP;component/MvvmLevel/Resources/CallXmlDocumentation.aspx", UriKind.Relative));
-                    var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
-                    resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
-                    _callXmlTutorialAspx = Encoding.ASCII.GetString(embeddedResourceBytes);
+                    _callXmlTutorialAspx = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/CallXmlDocumentation.aspx");
                 }
                 return _callXmlTutorialAspx;
             }
@@ -643,10 +646,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
             {
                 if (_setingsAspx == null)
                 {
-                    var resourceInfo = Application.GetResourceStream(new Uri("SeldaLix.SIP;component/MvvmLevel/Resources/Settings.aspx", UriKind.Relative));
-                    var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
-                    resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
-                    _setingsAspx = Encoding.ASCII.GetString(embeddedResourceBytes);
+                    _setingsAspx = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/Settings.aspx");
                 }
                 return _setingsAspx;
             }
