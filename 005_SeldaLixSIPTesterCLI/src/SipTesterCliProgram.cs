@@ -15,6 +15,7 @@ namespace SeldaLix.SIPTester.CLI
     internal class SipTesterCliProgram
     {
         private static int? _totalCallsToAttempt = null;
+        private static bool _infiniteTotalCalls = false;
         private static int? _totalCallsToReceive = null;
         private static int _maxCurrentCalls = 0;
         private static int _maxTestDurationSec = 0;
@@ -103,6 +104,7 @@ namespace SeldaLix.SIPTester.CLI
                     if (value.ToLower() == "infinite")
                     {
                         enableInfiniteCallsCounter = true;
+                        _infiniteTotalCalls = true;
                         _totalCallsToAttempt = null;
                     }
                     else
@@ -296,8 +298,12 @@ namespace SeldaLix.SIPTester.CLI
                     StaticObjects.Initialize(SeldaLix.SIP.MvvmLevel.MainViewModel.SettingsFileNamesForSipTester, "SipTesterL");
 
                     var machineId = MediaGatewayDLLEx.GetMachineId_DontCreateMG();
+                    // The server is the LicenseServerUrl setting (a Name Value argument), runs and tests point it at 127.0.0.1.
+                    string licenseServerUrl;
+                    if (!customSettingsBeforeLoadingFile.TryGetValue("licenseserverurl", out licenseServerUrl))
+                        licenseServerUrl = "https://license-server.example/";
                     var webClient = new WebClient();
-                    var licenseKey = webClient.DownloadString("https://license-server.example/FastSpringLicenseGenerator.ashx?orderId=" + Uri.EscapeDataString(_activateLicenseOrderId) + "&password=" + Uri.EscapeDataString(_activateLicensePassword) + "&machineId=" + Uri.EscapeDataString(machineId));
+                    var licenseKey = webClient.DownloadString(licenseServerUrl.TrimEnd('/') + "/FastSpringLicenseGenerator.ashx?orderId=" + Uri.EscapeDataString(_activateLicenseOrderId) + "&password=" + Uri.EscapeDataString(_activateLicensePassword) + "&machineId=" + Uri.EscapeDataString(machineId));
 
                     // An empty reply is treated as failure. A network error surfaces as a
                     // WebException in the outer catch, which exits with -1.
@@ -348,6 +354,8 @@ namespace SeldaLix.SIPTester.CLI
                     true,
                     "SipTesterCLI", settingsFileNames, uacRegistrationsCollection);
                 
+                // Without a GUI the CDR columns (CSV CDR files, reports) come from CdrViewModel.
+                _vm.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui();
                 _vm.EnableCallMeasurements = enableCallMeasurements;
                 _vm.DontUpdateVersionAutomatically = true;
 
@@ -571,10 +579,9 @@ namespace SeldaLix.SIPTester.CLI
                     if (measuredEffect == null)
                         return;
 
-                    // A null _totalCallsToAttempt compares false on "<", so an infinite run never
-                    // counts as generating here. Zero is also treated as not generating. The exit
-                    // check below therefore relies only on the other conditions in those cases.
-                    bool activeModeAndInOutgoingCallsGenerationState = _totalCallsToAttempt != 0 && measuredEffect.AttemptedCallsCount < _totalCallsToAttempt;
+                    // An infinite run keeps generating until MaxTestDurationSec or Ctrl+C. Zero is
+                    // treated as not generating.
+                    bool activeModeAndInOutgoingCallsGenerationState = _infiniteTotalCalls || _totalCallsToAttempt != 0 && measuredEffect.AttemptedCallsCount < _totalCallsToAttempt;
                     // Incoming generation counts as active only while a positive target is set and
                     // has not yet been reached. Null or zero means this side never holds the test
                     // open.
@@ -638,6 +645,7 @@ namespace SeldaLix.SIPTester.CLI
                                     {
                                         Logs.WriteToLog(LogModule.MW1, null, LogLevel.Info,
                                             "stopping test: max test duration");
+                                        SaveReportHtmFileBeforeDisposing();
                                         StopTest();
                                         Exit();
                                     }

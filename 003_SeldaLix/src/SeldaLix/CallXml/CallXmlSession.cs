@@ -2415,6 +2415,12 @@ namespace SeldaLix.CallXml
             }
 
             Logs.WriteToLog(LogModule.callxml, this, LogLevel.Debug, ">> Session.SetCustomCdrField() '{0}' = '{1}'", f.FieldName, f.FieldValue);
+
+            // The call's CDR row (CSV, reports) carries the session's custom fields.
+            if (SipCallNullable != null)
+            {
+                SipCallNullable.CallViewModel.CustomCdrFields = _customCdrFieldValues.Values.ToList();
+            }
         }
 
         public string GetCustomCdrField(string fieldName)

@@ -9,11 +9,26 @@ namespace SeldaLix.Softswitch
     /// A media point inside the engine's process: a call's proxy point (its RTP termination seen
     /// as a point) or the central (mixing) point of a context, that any number of points may
     /// connect to. Connections, players and recorders on it are made by the engine's media
-    /// processing: they need the engine stand-in (stubs/MediaGateway, a later issue).
+    /// processing on the point's RTP termination (a central point's one sends no RTP).
     /// </summary>
     public class InprocessPoint : Point
     {
-        const string EngineStandIn = "needs the engine stand-in (stubs/MediaGateway, a later issue)";
+        ILocalRTPTerm _rtpTerm;
+
+        /// <summary>
+        /// The engine's termination of the point: the call's one for a proxy point, created on
+        /// first use for a central point.
+        /// </summary>
+        public ILocalRTPTerm RtpTerm
+        {
+            get
+            {
+                if (_rtpTerm == null)
+                    _rtpTerm = SSK.SipModule.MG.CreateLocalSDPAgent(name, new RtpTermCreationParameters { DisableRtp = true }, null).RtpTerm;
+                return _rtpTerm;
+            }
+            set { _rtpTerm = value; }
+        }
 
         public readonly string SipCallId;
         public readonly SoftswitchKernel SSK;
@@ -55,7 +70,23 @@ namespace SeldaLix.Softswitch
 
         public override void BeginCreateOrModifyConnection(Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback)
         {
-            throw new NotImplementedException("media connections " + EngineStandIn);
+            var op = new Operation(userCallback, "connecting {0} with {1}", this, peerPoint);
+            try
+            {
+                RtpTerm.Connect(((InprocessPoint)peerPoint).RtpTerm, mediaDirection);
+                if (connectedPoints.ContainsKey(peerPoint))
+                {
+                    connectedPoints[peerPoint] = new PointConnectionInfo(peerPoint, mediaDirection);
+                    peerPoint.connectedPoints[this] = new PointConnectionInfo(this, MediaDirectionProcedures.GetOppositeDirection(mediaDirection));
+                }
+                else
+                    OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
+                op.DoCallback();
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
         }
 
         public override void EndCreateOrModifyConnection(IAsyncResult ar)
@@ -65,7 +96,76 @@ namespace SeldaLix.Softswitch
 
         public override IAsyncResult BeginDestroyConnection(Point peerPoint, AsyncCallback userCallback)
         {
-            throw new NotImplementedException("media connections " + EngineStandIn);
+            var op = new Operation(userCallback, "disconnecting {0} from {1}", this, peerPoint);
+            try
+            {
+                RtpTerm.Connect(((InprocessPoint)peerPoint).RtpTerm, MediaDirection.None);
+                OnDisconnectedPoint(peerPoint);
+                peerPoint.connectedPoints.Remove(this);
+                op.DoCallback();
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
+            return op;
+        }
+
+        public override IAsyncResult BeginCreatePlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
+        {
+            var op = new Operation(userCallback, "creating player on {0}", this);
+            try
+            {
+                var player = RtpTerm.CreatePlayer();
+                player.BeginStart(description, ar =>
+                {
+                    try
+                    {
+                        player.EndStart(ar);
+                        op.DoCallback(player);
+                    }
+                    catch (Exception exc)
+                    {
+                        op.DoCallbackWithException(exc);
+                    }
+                }, stoppedHandler);
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
+            return op;
+        }
+
+        public override IPlayer EndCreatePlayer(IAsyncResult ar)
+        {
+            return (IPlayer)Operation.End(ar);
+        }
+
+        class Recorder : IDisposable
+        {
+            public ILocalRTPTerm Term;
+            public void Dispose() { Term.StopRecorder(); }
+        }
+
+        public override IAsyncResult BeginCreateRecorder(RecorderDescription description, AsyncCallback userCallback)
+        {
+            var op = new Operation(userCallback, "creating recorder on {0}", this);
+            try
+            {
+                RtpTerm.StartRecorder(description.FileName);
+                op.DoCallback(new Recorder { Term = RtpTerm });
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
+            return op;
+        }
+
+        public override IDisposable EndCreateRecorder(IAsyncResult ar)
+        {
+            return (IDisposable)Operation.End(ar);
         }
 
         public override void EndDestroyConnection(IAsyncResult ar)

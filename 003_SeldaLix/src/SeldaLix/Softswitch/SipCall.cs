@@ -10,11 +10,12 @@ namespace SeldaLix.Softswitch
     /// the call's routing, billing and CallXML links. The kernel lists it in SSK.SipCalls from
     /// creation until it is disposed; disposing raises Disposed once (and DisposedByRemoteSide
     /// first when the remote side ended the call).
-    /// Signalling and media (answer, DTMF, announcements, TTS, fax, audio verification, signal
-    /// detection, RTP statistics) are done by the engine: they need the engine stand-in
-    /// (stubs/MediaGateway, a later issue) and throw NotImplementedException until it comes.
+    /// Signalling and media (answer, DTMF, announcements, RTP statistics) are done by the engine
+    /// (IMediaGateway): the call is the manager of its SIP session and the event handler of its
+    /// RTP termination. Text to speech, fax, audio verification and signal detection are not
+    /// available in the engine stand-in.
     /// </summary>
-    public class SipCall
+    public class SipCall : ISIPUserAgentManager, ILocalRTPTermEventHandler
     {
         public class RoutingBillingLogMessage
         {
@@ -22,8 +23,6 @@ namespace SeldaLix.Softswitch
             public DateTime Time;
             public string Message;
         }
-
-        const string EngineStandIn = "needs the engine stand-in (stubs/MediaGateway, a later issue)";
 
         public readonly SoftswitchKernel SSK;
         public readonly string SipCallId;
@@ -114,6 +113,8 @@ namespace SeldaLix.Softswitch
             RemoteHeaders = remoteHeaders;
             IncomingCallRequestHeaders = outgoingOrIncoming || remoteHeaders == null ? new MessageHeaders() : remoteHeaders;
             InviteSessionState = SessionState.Null;
+            CallViewModel = new CallViewModel(this, ssk.MainViewModel) { Direction = outgoingOrIncoming ? "out" : "in", CallId = sipCallId, CallerId = callerId.User,
+                CallerDisplayName = callerId.DisplayName, CalledId = calledId.User, CalledIdOrig = calledId.User, CallerIpAddress = callerIpAddress };
             ssk.OnCallCreated(this);
         }
 
@@ -216,6 +217,14 @@ namespace SeldaLix.Softswitch
             InviteSessionState = SessionState.Disposed;
             Context.BeginRemoveTermFromContextsOnDispose(this, _contexts);
             SSK.OnCallDisposed(this);
+            var cvm = CallViewModel;
+            cvm.DateAnswered = DateAnswered;
+            cvm.DateDestroyed = SSK.DateTimeNow;
+            cvm.AnsweredDuration = AnsweredDuration;
+            cvm.SipCallReleaseCause = status;
+            cvm.ReleasedBy = byRemoteSide ? "remote" : "local";
+            cvm.UpdateGui_OnTimer_OrWhenDestroyedAndMeasured_SskManagedCall(null, null, _localSdpAgent != null ? _localSdpAgent.RtpTerm.GetInfo() : (RtpTermInfo?)null, null, null, null, SSK.CallsCount, true);
+            SSK.MainViewModel.Cdr.AddDestroyedCall(cvm);
             try
             {
                 if (byRemoteSide && DisposedByRemoteSide != null)
@@ -354,8 +363,31 @@ namespace SeldaLix.Softswitch
             string toURI, string remoteContactURI, string callId, IMessageHeaders headers, string authUserName,
             out ISIPUserAgentManager sipUAManager, out ISDPAgent localSDPAgent, out string name)
         {
-            throw new NotImplementedException("incoming call session " + EngineStandIn);
+            var call = new SipCall(ssk, callId, false, SipCallUri.ParseUri(fromURI), SipCallUri.ParseUri(toURI), callerIpAddress, new MessageHeaders(headers));
+            call._sipUA = sipUA;
+            call.AuthorizedUserNameOfIncomingCall = authUserName;
+            call.CallerIdIsDefinedInUasCredentialsSettings = ssk.SipModule.RegisterServer.UasCredentialsFromSettings.ContainsKey(call.CallerId.User ?? "");
+            var diversion = call.IncomingCallRequestHeaders["Diversion"];
+            if (diversion != null)
+                call.IncomingCallRedirectedNumber = SipCallUri.ParseUri(diversion).User;
+            call.RemoteSdpAttributes = remoteSDPAgent != null ? remoteSDPAgent.AttributeLines : null;
+            call.InviteSessionState = SessionState.Incoming;
+            sipUAManager = call;
+            localSDPAgent = null;
+            name = call.ToString();
+            try
+            {
+                ssk.SipModule.RaiseIncomingCreated(call);
+            }
+            catch (Exception)
+            {
+                call.DisposeInternal(StatusCode.ServiceUnavailable, false);
+                throw;
+            }
         }
+
+        Action<Exception> _outgoingCallCallback;
+        ISDPAgent _localSdpAgent;
 
         /// <summary>
         /// Starts an outgoing call (INVITE); the callback gets null when it is answered, else the
@@ -364,17 +396,146 @@ namespace SeldaLix.Softswitch
         /// </summary>
         public static SipCall TryBeginCreateOutgoingCall(SoftswitchKernel ssk, SipCallCreationParametersCs parameters, Action<Exception> callback)
         {
-            throw new NotImplementedException("outgoing call " + EngineStandIn);
+            var p = parameters.SipCallCreationParametersCpp;
+            var mg = ssk.SipModule.MG;
+            var callId = string.IsNullOrEmpty(p.SipCallId) ? Guid.NewGuid().ToString("N") : p.SipCallId;
+            var call = new SipCall(ssk, callId, true, parameters.Caller, parameters.Called, null, null);
+            call.CallXmlSession = parameters.CallXmlSession;
+            call.DestinationResourceId = parameters.DestinationResourceId;
+            call.RtpIsDisabled = parameters.RtpTermCreationParameters.DisableRtp;
+            call.InviteSessionState = SessionState.Calling;
+            call._outgoingCallCallback = callback;
+            try
+            {
+                call._localSdpAgent = mg.CreateLocalSDPAgent(call.ToString(), parameters.RtpTermCreationParameters, call);
+                if (parameters.OptionalSdpAttributeLines != null)
+                    call._localSdpAgent.AttributeLines = parameters.OptionalSdpAttributeLines;
+                bool viaProxy = !string.IsNullOrEmpty(p.ProxyAddress);
+                call._sipUA = mg.CreateSession_UAC(call.ToString(), callId, p.FromHeaderUri, p.ToHeaderUri, p.TargetUri,
+                    viaProxy ? p.ProxyAddress : parameters.Called.Host, viaProxy ? p.ProxyPort : parameters.Called.Port ?? 5060,
+                    p.AuthUserName, p.AuthPassword, p.Headers, p.FromUser, call._localSdpAgent, call);
+            }
+            catch (Exception exc)
+            {
+                Logs.OnException(exc, call, "creating outgoing call", false);
+                if (call._localSdpAgent != null)
+                    call._localSdpAgent.RtpTerm.Destroy();
+                call._outgoingCallCallback = null;
+                call.DisposeInternal(StatusCode.ServiceUnavailable, false);
+                return null;
+            }
+            ssk.SipModule._outgoingCallsCounter.OnEventOccured();
+            return call;
+        }
+
+        #endregion
+
+        #region engine's session events (ISIPUserAgentManager, ILocalRTPTermEventHandler)
+
+        void ISIPUserAgentManager.OnProvisionalResponse(StatusCode status, string statusText, IMessageHeaders headers)
+        {
+            InviteSessionState = SessionState.Early;
+            RaiseReceivedProvisionalResponse(status, new MessageHeaders(headers));
+        }
+
+        void ISIPUserAgentManager.OnConnected(IMessageHeaders headers)
+        {
+            if (DateAnswered != null)
+                return;
+            OnAnswered();
+            var cb = _outgoingCallCallback;
+            _outgoingCallCallback = null;
+            if (cb != null) cb(null);
+        }
+
+        void ISIPUserAgentManager.OnTerminated(StatusCode status, string statusText, IMessageHeaders headers, bool byRemoteSide)
+        {
+            var cb = _outgoingCallCallback;
+            _outgoingCallCallback = null;
+            DisposeInternal(status, byRemoteSide);
+            if (cb != null) cb(new SessionInitiationFailedException(status, statusText, new MessageHeaders(headers)));
+        }
+
+        void ISIPUserAgentManager.OnReceivedInfo(string body, string contentType)
+        {
+            RaiseSipInfoReceived(body);
+        }
+
+        void ISIPUserAgentManager.OnReceivedRefer(string referTo, string referredBy, IReferee referee)
+        {
+            RaiseTransfer(referTo, referredBy, referee);
+        }
+
+        void ISIPUserAgentManager.OnReceivedReInvite(IMessageHeaders headers)
+        {
+            RaiseReInviteReceived(headers);
+        }
+
+        void ILocalRTPTermEventHandler.OnReceivedDigit(string digit)
+        {
+            RaiseReceivedDtmf(digit);
+        }
+
+        void ILocalRTPTermEventHandler.OnReceivedFirstRtpPacket(string remoteAddress, int remotePort)
+        {
         }
 
         #endregion
 
         #region engine operations
 
+        ILocalRTPTerm RtpTerm
+        {
+            get
+            {
+                AssertIsNotDisposed();
+                if (_localSdpAgent == null)
+                    throw new InvalidOperationException("the call has no media yet");
+                return _localSdpAgent.RtpTerm;
+            }
+        }
+
+        /// <summary>
+        /// The local SDP agent of an incoming call, created on its answer (or early media).
+        /// </summary>
+        void CreateLocalSdpAgentOnAnswer(string sdpAttributes, PayloadType forcedCodec, int forcedDynamicPayloadType, string localRtpAddress, bool disableRtp, int localRtpPort, int dscp)
+        {
+            if (_localSdpAgent != null)
+                return;
+            RtpIsDisabled = disableRtp;
+            _localSdpAgent = SSK.SipModule.MG.CreateLocalSDPAgent(ToString(), new RtpTermCreationParameters
+            {
+                ForcedCodec = forcedCodec,
+                ForcedDynamicPayloadType = forcedDynamicPayloadType,
+                ForcedLocalRtpAddress = localRtpAddress,
+                ForcedLocalRtpPort = localRtpPort,
+                DisableRtp = disableRtp,
+                Dscp = dscp
+            }, this);
+            var lines = SeldaLix.CallXml.CallXmlParameterConvertor.ToSdpAttributeLines(sdpAttributes);
+            if (lines != null)
+                _localSdpAgent.AttributeLines = lines;
+            _sipUA.Change(_localSdpAgent, this);
+        }
+
         public IAsyncResult BeginAnswer(string sdpAttributes, string sdpAttributes2, IMessageHeaders headers, PayloadType forcedCodec, int forcedDynamicPayloadType,
             string localRtpAddress, bool disableRtp, int localRtpPort, int dscp, string contactHeaderFormat, AsyncCallback callback)
         {
-            throw new NotImplementedException("answering " + EngineStandIn);
+            var op = new Operation(callback, "answering {0}", this);
+            try
+            {
+                AssertIsNotDisposed();
+                CreateLocalSdpAgentOnAnswer(sdpAttributes, forcedCodec, forcedDynamicPayloadType, localRtpAddress, disableRtp, localRtpPort, dscp);
+                _sipUA.ChangeEarlyStatusUAS(StatusCode.OK, "OK", headers);
+                DateAnswered = SSK.DateTimeNow;
+                InviteSessionState = SessionState.INCALL;
+                op.DoCallback();
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
+            return op;
         }
 
         public void EndAnswer(IAsyncResult ar)
@@ -385,30 +546,40 @@ namespace SeldaLix.Softswitch
         public void AnswerToInitialOfferWithEarlyMedia(string sdpAttributes, string sdpAttributes2, IMessageHeaders headers, string localRtpAddress,
             StatusCode status, string statusText, Action callback)
         {
-            throw new NotImplementedException("early media " + EngineStandIn);
+            AssertIsNotDisposed();
+            CreateLocalSdpAgentOnAnswer(sdpAttributes, PayloadType.Unknown, -1, localRtpAddress, false, 0, 0);
+            _sipUA.ChangeEarlyStatusUAS(status, statusText, headers);
+            InviteSessionState = SessionState.Early;
+            callback();
         }
 
         public void EnqueueSendDtmf(string digits)
         {
-            throw new NotImplementedException("sending DTMF " + EngineStandIn);
+            RtpTerm.SendDigits(digits);
         }
 
         public void SendSipInfo(string body)
         {
             AssertIsNotDisposed();
-            if (_sipUA == null)
-                throw new NotImplementedException("SIP INFO " + EngineStandIn);
             _sipUA.SendInfo(body, "text/plain");
+        }
+
+        class AnnouncementStoppedHandler : IPlayerEventHandler
+        {
+            public OperationCompletedEventHandler Stopped;
+            public void OnEndOfFile() { if (Stopped != null) Stopped(null); }
+            public void OnFailedToOpenFile(string errorMessage) { if (Stopped != null) Stopped(new System.IO.IOException(errorMessage)); }
+            public void OnTtsNotificationEvent(string ttsNotificationEventXml) { }
         }
 
         public void BeginPlayAnnouncement(PlayerDescription description, OperationCompletedEventHandler stoppedHandler)
         {
-            throw new NotImplementedException("announcements " + EngineStandIn);
+            RtpTerm.StartPlayer(description.FileNamesOrTtsText, description.RepeatCount, new AnnouncementStoppedHandler { Stopped = stoppedHandler });
         }
 
         public void BeginStopAnnouncement()
         {
-            throw new NotImplementedException("announcements " + EngineStandIn);
+            RtpTerm.StopPlayer();
         }
 
         public IAsyncResult BeginTextToSpeech(string text, string voice, AsyncCallback callback)
@@ -433,7 +604,7 @@ namespace SeldaLix.Softswitch
         {
             // the T.38 library is not rebuilt: FaxServer throws its initialization error
             var fax = SSK.SipModule.FaxServer;
-            throw new NotImplementedException("fax " + EngineStandIn);
+            throw new NotImplementedException("fax is not available");
         }
 
         public void EndFaxOperation(IAsyncResult ar)
@@ -441,9 +612,22 @@ namespace SeldaLix.Softswitch
             Operation.End(ar);
         }
 
+        /// <summary>
+        /// The call's RTP termination seen as a media point (created once, with the call's media).
+        /// </summary>
         public void BeginGetProxyInprocessPoint(AsyncCallback callback, TimeSpan? maxWaitTime = null)
         {
-            throw new NotImplementedException("media points " + EngineStandIn);
+            var op = new Operation(callback, "getting proxy point of {0}", this);
+            try
+            {
+                if (_proxyInprocessPoint == null)
+                    _proxyInprocessPoint = new InprocessPoint(ToString(), SipCallId, new Point.ReferenceHolder(ToString()), SSK, null, null, new List<Point>(), this, StaticObjects.Processor) { RtpTerm = RtpTerm };
+                op.DoCallback(_proxyInprocessPoint);
+            }
+            catch (Exception exc)
+            {
+                op.DoCallbackWithException(exc);
+            }
         }
 
         public InprocessPoint EndGetProxyInprocessPoint(IAsyncResult ar)
@@ -453,17 +637,26 @@ namespace SeldaLix.Softswitch
 
         public RtpTermInfo? GetRtpTermInfo()
         {
-            throw new NotImplementedException("RTP statistics " + EngineStandIn);
+            if (IsDisposed || _localSdpAgent == null)
+                return null;
+            return _localSdpAgent.RtpTerm.GetInfo();
         }
 
         public bool TryGetRtcpInfo(out RtcpInfo? localRtcpInfo, out RtcpInfo? remoteRtcpInfo)
         {
-            throw new NotImplementedException("RTCP statistics " + EngineStandIn);
+            localRtcpInfo = null;
+            remoteRtcpInfo = null;
+            RtcpInfo l, r;
+            if (IsDisposed || _localSdpAgent == null || !_localSdpAgent.RtpTerm.TryGetRtcpInfo(out l, out r))
+                return false;
+            localRtcpInfo = l;
+            remoteRtcpInfo = r;
+            return true;
         }
 
         public ISignalDetector CreateCallXmlLevelSignalDetector(SignalDetectorParameters parameters, Action<DateTime, TimeSpan> signalDetectedCallback)
         {
-            throw new NotImplementedException("signal detection " + EngineStandIn);
+            throw new NotImplementedException("signal detection is not available");
         }
 
         public void CreateOfflineAudioVerifier(int maxTimeMs)

@@ -384,6 +384,7 @@ namespace SeldaLix.Softswitch
         {
             MaxParallelCallsCount = _mg.GetMaxParallelCallsCount();
             MaxCreatedAndReceivedCallsCount = _mg.GetMaxReceivedAndCreatedCallsCount();
+            _gui.LicensedMaxNumberOfParallelCallsInt = MaxParallelCallsCount;
         }
 
         #region calls received from media gateway

@@ -13,7 +13,7 @@ namespace SeldaLix.SIP.MvvmLevel
 	/// <summary>
 	/// The CDR: calls that ended are kept in memory (MemoryCalls, the newest last), shown
 	/// (DisplayedCalls) and appended to daily CSV files in the CDR folder
-	/// (BaseDirectory/CDR/yyyy_MM_dd.csv, by the UTC day the call ended; the first line of a
+	/// (BaseDirectory/Logs/CDR/yyyy_MM_dd.csv, by the UTC day the call ended; the first line of a
 	/// file is its header).
 	/// </summary>
 	public partial class CdrViewModel
@@ -217,7 +217,7 @@ namespace SeldaLix.SIP.MvvmLevel
 
 		public static string CdrDirectory
 		{
-			get { return Path.Combine(StaticObjects.BaseDirectory, "CDR"); }
+			get { return Path.Combine(StaticObjects.BaseDirectory, "Logs", "CDR"); }
 		}
 
 		private void WriteCsvLine(CallViewModel call)

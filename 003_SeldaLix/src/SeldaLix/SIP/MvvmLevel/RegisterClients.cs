@@ -196,10 +196,29 @@ namespace SeldaLix
 			var vm = MainViewModel.Instance;
 			if (vm != null && vm.UacRegistrations != null)
 				infos.AddRange(vm.UacRegistrations.Select(x => x.RegistrationInfo));
+			StopRegistrations();
 			lock (_lock)
 				_clients = infos.Select(x => new RegisterClient(x)).ToList();
 			foreach (var c in Clients.Where(c => c.RegistrationInfo.Enable))
-				c.OnStatusChanged(StatusCode.ServiceUnavailable, "registering needs the engine stand-in (stubs/MediaGateway, a later issue)");
+			{
+				var r = c.RegistrationInfo;
+				try
+				{
+					_sipModule.MG.StartRegistration(c, r.User, r.AuthUser, r.Password, r.ServerUri.Host, r.ServerUri.Port, r.ExpiresS);
+				}
+				catch (Exception exc)
+				{
+					c.OnStatusChanged(StatusCode.ServiceUnavailable, exc.Message);
+				}
+			}
+		}
+
+		void StopRegistrations()
+		{
+			if (!_sipModule.MgIsCreated)
+				return;
+			foreach (var c in Clients)
+				_sipModule.MG.StopRegistration(c);
 		}
 
 		/// <summary>
@@ -240,6 +259,7 @@ namespace SeldaLix
 
 		public void Dispose()
 		{
+			StopRegistrations();
 			lock (_lock)
 				_clients.Clear();
 		}

@@ -1,0 +1,260 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
+using Xunit;
+
+namespace SeldaLix.Tests.Sip
+{
+	/// <summary>
+	/// Calls through the engine stand-in on 127.0.0.1: kernel A is the one the program's
+	/// MainViewModel creates (through its CallXML engine), kernel B a second one that
+	/// SoftswitchKernelCreator creates beside it on another SIP port; sipp plays the far end.
+	/// </summary>
+	[Collection ("StaticObjects")]
+	public class CallTests : IDisposable
+	{
+		class Launcher : IMainViewModelLauncher
+		{
+			public bool GuiIsEnabled { get { return false; } }
+			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
+			public void TryShowStringToUser (string str) { }
+			public void TrySetCliExitCode (int exitCode) { }
+			public void TryOutputCliString (string str, bool errorOrNormal) { }
+			public bool DontRetryToOpenLocalSipPort { get { return true; } }
+			public void ExitCli (int code) { }
+			public LauncherType LauncherType { get { return LauncherType.CLI; } }
+		}
+
+		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-calls-" + Guid.NewGuid ().ToString ("N"));
+		readonly MainViewModel _mvm;
+		readonly SoftswitchKernelCreator _creatorB = new SoftswitchKernelCreator ();
+		readonly SoftswitchKernel _a, _b;
+		readonly int _portA = FreeUdpPort (), _portB = FreeUdpPort ();
+
+		public CallTests ()
+		{
+			Directory.CreateDirectory (_dir);
+			var settings = Path.Combine (_dir, "s.xml");
+			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _portA + "</LocalSIPPort><UasCredentials>" +
+				RegisterAuthServer.ToSettingsElement ("300", "secret") + "</UasCredentials></settings>");
+			var initialized = new ManualResetEvent (false);
+			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
+			_mvm.InitializingCompleted += () => initialized.Set ();
+			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_a = _mvm.CallxmlEngine.SSK;
+			_b = OnSskThread (() => {
+				StaticObjects.SetSettingsValueAndSaveAndAply (SettingsNames.LocalSIPPort, _portB.ToString ());
+				return _creatorB.CreateSync (null, null, _mvm);
+			});
+		}
+
+		public void Dispose ()
+		{
+			OnSskThread (() => { _creatorB.Dispose (); return 0; });
+			_mvm.Dispose (false);
+			Directory.Delete (_dir, true);
+		}
+
+		static int FreeUdpPort ()
+		{
+			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		/// <summary>
+		/// Runs code on the kernels' thread (the processor that pumps the engine's events).
+		/// </summary>
+		static T OnSskThread<T> (Func<T> f)
+		{
+			T r = default (T);
+			Exception error = null;
+			var done = new ManualResetEvent (false);
+			StaticObjects.Processor.Enqueue (() => {
+				try {
+					r = f ();
+				} catch (Exception e) {
+					error = e;
+				}
+				done.Set ();
+			});
+			Assert.True (done.WaitOne (5000));
+			if (error != null)
+				throw error;
+			return r;
+		}
+
+		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
+		{
+			var sw = Stopwatch.StartNew ();
+			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
+				Thread.Sleep (20);
+			Assert.True (condition ());
+		}
+
+		/// <summary>
+		/// An outgoing call as CallXmlSession fills its parameters.
+		/// </summary>
+		static SipCall Call (SoftswitchKernel ssk, int port, Action<Exception> callback)
+		{
+			var p = new SipCallCreationParametersCs ();
+			p.Caller = new SipCallUri ("100", "127.0.0.1");
+			p.Called = new SipCallUri ("200", "127.0.0.1", port);
+			var cpp = p.SipCallCreationParametersCpp;
+			cpp.Headers = MessageHeaders.UserAgentHeader;
+			cpp.FromUser = "100";
+			cpp.FromHeaderUri = "sip:100@127.0.0.1";
+			cpp.ToUser = "200";
+			cpp.TargetHost = "127.0.0.1";
+			cpp.ToHeaderUri = cpp.TargetUri = p.Called.ToString ();
+			return OnSskThread (() => SipCall.TryBeginCreateOutgoingCall (ssk, p, callback));
+		}
+
+		void AnswerOnB (Action<SipCall> answered = null)
+		{
+			_b.SipModule.IncomingCallCreated += call => call.BeginAnswer (null, null, null, PayloadType.Unknown, -1, null, false, 0, 0, null, ar => {
+				call.EndAnswer (ar);
+				if (answered != null)
+					answered (call);
+			});
+		}
+
+		[Theory]
+		[InlineData (false)]
+		[InlineData (true)]
+		public void TwoKernels_CallWithDtmfBothWays_HangUpFromEitherSide (bool calleeHangsUp)
+		{
+			SipCall incoming = null;
+			string rxA = "", rxB = "";
+			AnswerOnB (call => {
+				incoming = call;
+				call.DtmfEventHandlers.Add (d => { rxB += d; return true; });
+			});
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_a, _portB, e => result = e);
+			outgoing.DtmfEventHandlers.Add (d => { rxA += d; return true; });
+			WaitUntil (() => result == null && incoming != null);
+			Assert.True (outgoing.CallIsAnswered && incoming.CallIsAnswered);
+			Assert.Equal (outgoing.SipCallId, incoming.SipCallId);
+			Assert.Equal ("100", incoming.CallerId.User);
+
+			OnSskThread (() => { outgoing.EnqueueSendDtmf ("12"); incoming.EnqueueSendDtmf ("#"); return 0; });
+			WaitUntil (() => rxB == "12" && rxA == "#");
+			Assert.True (outgoing.GetRtpTermInfo () != null);
+
+			var (hangingUp, other) = calleeHangsUp ? (incoming, outgoing) : (outgoing, incoming);
+			OnSskThread (() => { hangingUp.ReleaseAndDispose (); return 0; });
+			// both legs reach the CDR as answered calls
+			Func<System.Collections.Generic.List<CallViewModel>> legs = () => { lock (_mvm.Cdr.MemoryCalls) return _mvm.Cdr.MemoryCalls.Where (c => c.CallId == outgoing.SipCallId).ToList (); };
+			WaitUntil (() => legs ().Count == 2);
+			Assert.True (other.IsDisposedByRemoteSide);
+			Assert.False (hangingUp.IsDisposedByRemoteSide);
+			Assert.Equal (0, _a.CallsCount + _b.CallsCount);
+			var cdr = legs ();
+			Assert.Equal (new[] { "in", "out" }, cdr.Select (c => c.Direction).OrderBy (d => d));
+			Assert.All (cdr, c => Assert.NotNull (c.DateAnswered));
+		}
+
+		[Fact]
+		public void RejectedCall_FailsWithTheStatusOfTheFinalResponse ()
+		{
+			_b.SipModule.IncomingCallCreated += call => call.ReleaseAndDispose ((StatusCode)486);
+			Exception result = null;
+			var outgoing = Call (_a, _portB, e => result = e);
+			WaitUntil (() => result != null);
+			Assert.Equal ((StatusCode)486, Assert.IsType<SessionInitiationFailedException> (result).statusCode);
+			Assert.True (outgoing.IsDisposed);
+			Assert.False (outgoing.CallIsAnswered);
+		}
+
+		[Theory]
+		[InlineData ("secret", true)]
+		[InlineData ("wrong", false)]
+		public void UacRegistration_WithDigest_SucceedsOnlyWithTheRightPassword (string password, bool registered)
+		{
+			var info = new RegisterClients.RegistrationInfo {
+				User = "300", Password = password, ServerUri = RegisterClients.RegistrationUri.Parse ("127.0.0.1:" + _portA)
+			};
+			var clients = _b.SipModule.RegisterClients;
+			OnSskThread (() => { clients.ApplySettings (new XElement ("settings", new XElement ("UacRegistrations", info.ToXml ()))); return 0; });
+			var client = clients.Clients.Single ();
+			WaitUntil (() => client.Status != 0);
+			Assert.Equal (registered, client.IsRegistered);
+			Assert.Equal (registered ? StatusCode.OK : (StatusCode)403, client.Status);
+			Assert.Equal (registered, _a.SipModule.RegisterServer.RegisteredContacts.Count > 0);
+		}
+
+		[Fact]
+		public void Conference_CarriesTheAudioOfOneCallToTheOther ()
+		{
+			var legs = new System.Collections.Generic.List<SipCall> ();
+			AnswerOnB (legs.Add);
+			Exception r1 = new Exception (), r2 = new Exception ();
+			var a1 = Call (_a, _portB, e => r1 = e);
+			var a2 = Call (_a, _portB, e => r2 = e);
+			WaitUntil (() => r1 == null && r2 == null && legs.Count == 2);
+			string tone = Path.Combine (_dir, "tone.wav"), recorded = Path.Combine (_dir, "rec.wav");
+			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
+				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
+
+			IDisposable recorder = null;
+			OnSskThread (() => {
+				var context = _b.CreateContextInternal ();
+				legs[0].BeginAddToContext (context, MediaDirection.Both);
+				legs[1].BeginAddToContext (context, MediaDirection.Both);
+				a1.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null);
+				a2.BeginGetProxyInprocessPoint (ar => {
+					var point = a2.EndGetProxyInprocessPoint (ar);
+					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
+				});
+				return 0;
+			});
+			Thread.Sleep (1000);
+			OnSskThread (() => { recorder.Dispose (); return 0; });
+			Assert.True (MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000) > 1000);
+		}
+
+		static Process Sipp (string args)
+		{
+			var p = Process.Start (new ProcessStartInfo ("sipp", args + " -i 127.0.0.1 -m 1 -timeout 15s -nostdin -trace_err -error_file /dev/null") {
+				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+			});
+			p.OutputDataReceived += (s, e) => { };
+			p.BeginOutputReadLine ();
+			p.BeginErrorReadLine ();
+			return p;
+		}
+
+		[Fact]
+		public void SippUac_CallsTheProgram_WhoseIncomingCallXmlAnswers ()
+		{
+			_mvm.IncomingCallXml = "<callxml><accept/><wait value='10s'/></callxml>";
+			using (var sipp = Sipp ("-sn uac 127.0.0.1:" + _portA + " -p " + FreeUdpPort ())) {
+				Assert.True (sipp.WaitForExit (15000));
+				Assert.Equal (0, sipp.ExitCode);
+			}
+			WaitUntil (() => { lock (_mvm.Cdr.MemoryCalls) return _mvm.Cdr.MemoryCalls.Any (c => c.Direction == "in" && c.DateAnswered != null && c.ReleasedBy == "remote"); });
+		}
+
+		[Fact]
+		public void Kernel_CallsSippUas_AndHangsUp ()
+		{
+			int port = FreeUdpPort ();
+			using (var sipp = Sipp ("-sn uas -p " + port)) {
+				Thread.Sleep (300);
+				Exception result = new Exception ("no answer yet");
+				var call = Call (_a, port, e => result = e);
+				WaitUntil (() => result == null);
+				OnSskThread (() => { call.ReleaseAndDispose (); return 0; });
+				Assert.True (sipp.WaitForExit (10000));
+				Assert.Equal (0, sipp.ExitCode);
+			}
+		}
+	}
+}
