@@ -1,5 +1,5 @@
 // Stands in for the native media gateway DLL (the SIP/RTP engine behind MediaGatewayDLL): RTP
-// terminations with G.711 u-law/A-law, WAV players and recorders, RFC 2833 telephone events,
+// terminations with G.711 u-law/A-law, WAV players and recorders, level signal detectors on the received audio, RFC 2833 telephone events,
 // receive statistics (packets, loss, RFC 3550 jitter), media connections between terminations
 // (a termination without network is a mixing point), RTCP sender reports (round trip time and
 // the remote side's view of the stream) and the two-leg RTP relay (IRtpProxy).
@@ -232,6 +232,8 @@ namespace SeldaLix.MediaGatewayStandIn
         IPlayerEventHandler _playerHandler;
         // recorder
         Wav.Writer _recorder;
+        // signal detectors
+        readonly List<LevelDetector> _detectors = new List<LevelDetector>();
         // DTMF sending
         readonly Queue<char> _dtmfToSend = new Queue<char>();
         int _dtmfFrame = -1;
@@ -402,6 +404,17 @@ namespace SeldaLix.MediaGatewayStandIn
             }
         }
 
+        /// <summary>
+        /// A level detector on the received audio; it reports through the event pump.
+        /// </summary>
+        public ISignalDetector CreateSignalDetector(SignalDetectorParameters parameters, Action<TimeSpan> signalDetected)
+        {
+            var d = new LevelDetector(parameters, duration => _mg.Post(() => signalDetected(duration)));
+            lock (_lock)
+                _detectors.Add(d);
+            return d;
+        }
+
         public RtpTermInfo GetInfo()
         {
             lock (_lock)
@@ -548,6 +561,8 @@ namespace SeldaLix.MediaGatewayStandIn
                 _lastTransit = transit;
                 var samples = G711.Decode(p, headerLength, length - headerLength, pt == 8 ? PayloadType.G711A : PayloadType.G711U);
                 _received.Enqueue(samples);
+                foreach (var d in _detectors)
+                    d.OnFrame(samples);
                 while (_received.Count > 10)
                     _received.Dequeue();
             }
@@ -847,6 +862,49 @@ namespace SeldaLix.MediaGatewayStandIn
     /// The player of a termination as IPlayer: starting and stopping complete at once; the
     /// stopped handler hears the end of the files (null), the failure, or the stop (null).
     /// </summary>
+    /// <summary>
+    /// A signal detector on received audio: the level of each frame is the RMS in dB relative to
+    /// full scale (floor -100 dB); it fires once when the level stays at or above (Signal) or
+    /// below (Silence) the threshold for the time, and keeps the highest level heard.
+    /// </summary>
+    public class LevelDetector : ISignalDetector
+    {
+        readonly SignalDetectorParameters _parameters;
+        readonly Action<TimeSpan> _detected;
+        double _runMs;
+        bool _fired;
+
+        public LevelDetector(SignalDetectorParameters parameters, Action<TimeSpan> detected)
+        {
+            _parameters = parameters;
+            _detected = detected;
+            MaxLevelDb = -100;
+        }
+
+        public double MaxLevelDb { get; private set; }
+
+        public void OnFrame(short[] samples)
+        {
+            if (samples.Length == 0)
+                return;
+            double sum = 0;
+            foreach (var s in samples)
+                sum += (double)s * s;
+            double level = Math.Max(-100, 10 * Math.Log10(sum / samples.Length / (32768.0 * 32768.0)));
+            if (level > MaxLevelDb)
+                MaxLevelDb = level;
+            if (_fired)
+                return;
+            bool matches = _parameters.ExpectedSignalEventType == SignalEventType.Signal ? level >= _parameters.LevelThresholdDb : level < _parameters.LevelThresholdDb;
+            _runMs = matches ? _runMs + samples.Length / 8.0 : 0;
+            if (matches && _runMs >= _parameters.TimeThresholdMs)
+            {
+                _fired = true;
+                _detected(TimeSpan.FromMilliseconds(_runMs));
+            }
+        }
+    }
+
     public class TermPlayer : IPlayer, IPlayerEventHandler
     {
         class Done : IAsyncResult

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
+using SeldaLix.CallXml;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
 using Xunit;
@@ -199,9 +200,7 @@ namespace SeldaLix.Tests.Sip
 			var a1 = Call (_a, _portB, e => r1 = e);
 			var a2 = Call (_a, _portB, e => r2 = e);
 			WaitUntil (() => r1 == null && r2 == null && legs.Count == 2);
-			string tone = Path.Combine (_dir, "tone.wav"), recorded = Path.Combine (_dir, "rec.wav");
-			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
-				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
+			string tone = Tone (), recorded = Path.Combine (_dir, "rec.wav");
 
 			IDisposable recorder = null;
 			OnSskThread (() => {
@@ -218,6 +217,62 @@ namespace SeldaLix.Tests.Sip
 			Thread.Sleep (1000);
 			OnSskThread (() => { recorder.Dispose (); return 0; });
 			Assert.True (MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000) > 1000);
+		}
+
+		/// <summary>
+		/// A 1 s 1 kHz tone (about -15 dB) as a WAV file.
+		/// </summary>
+		string Tone ()
+		{
+			string tone = Path.Combine (_dir, "tone.wav");
+			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
+				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
+			return tone;
+		}
+
+		/// <summary>
+		/// B calls A, whose incoming CallXML runs the script; once answered, B's call plays the tone.
+		/// Returns A's session.
+		/// </summary>
+		CallXmlSession CallAWhileBPlaysATone (string incomingCallXml)
+		{
+			_mvm.IncomingCallXml = incomingCallXml;
+			string tone = Tone ();
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			OnSskThread (() => { outgoing.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null); return 0; });
+			return OnSskThread (() => _a.Calls.Select (c => c.CallXmlSession).Single (x => x != null));
+		}
+
+		[Fact]
+		public void WaitForSignal_AndMeasureSignal_HearTheToneThatTheOtherSidePlays ()
+		{
+			var session = CallAWhileBPlaysATone ("<callxml><accept/><waitforsignal level='-30' maxtime='5s' signaldelayvar='d'/>" +
+				"<measuresignal maxtime='300ms' maxlevelvar='level'/><wait value='10s'/></callxml>");
+			WaitUntil (() => OnSskThread (() => session.GetVariable ("level")) != "");
+			// detected before maxtime (which would give "5000"), measured near the tone's level
+			Assert.True (int.Parse (OnSskThread (() => session.GetVariable ("d"))) < 5000);
+			Assert.InRange (double.Parse (OnSskThread (() => session.GetVariable ("level")), StaticObjects.CultureInfoEnUs), -20, -10);
+		}
+
+		[Fact]
+		public void RecordCall_WritesTheReceivedAudioToTheWavFileItNames ()
+		{
+			var session = CallAWhileBPlaysATone ("<callxml><accept/><recordcall var='f'/><wait value='1500ms'/><hangup/></callxml>");
+			string file = OnSskThread (() => session.GetVariable ("f"));
+			try {
+				WaitUntil (() => _a.CallsCount == 0);
+				WaitUntil (() => {
+					try {
+						return MediaGatewayStandIn.Wav.Read (file).Count (x => Math.Abs ((int)x) > 4000) > 1000;
+					} catch (Exception) {
+						return false;
+					}
+				});
+			} finally {
+				File.Delete (file);
+			}
 		}
 
 		static Process Sipp (string args)

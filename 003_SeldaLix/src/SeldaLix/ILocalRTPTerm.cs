@@ -35,6 +35,11 @@ namespace SeldaLix
         /// </summary>
         void StartRecorder(string fileName);
         void StopRecorder();
+        /// <summary>
+        /// A level detector on the received audio: signalDetected hears (once) how long the level
+        /// stayed above (Signal) or below (Silence) the threshold for the time.
+        /// </summary>
+        ISignalDetector CreateSignalDetector(SignalDetectorParameters parameters, System.Action<System.TimeSpan> signalDetected);
         RtpTermInfo GetInfo();
         bool TryGetRtcpInfo(out RtcpInfo localRtcpInfo, out RtcpInfo remoteRtcpInfo);
     }

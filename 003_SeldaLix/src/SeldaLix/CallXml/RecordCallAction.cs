@@ -1,6 +1,7 @@
 using System;
 using System.Xml.Linq;
 using SeldaLix.Softswitch;
+using SeldaLix.Softswitch.PointsAlgorithms;
 
 namespace SeldaLix.CallXml
 {
@@ -32,17 +33,10 @@ namespace SeldaLix.CallXml
 					UploadToUrls = session.GetOptionalAttribute(e, "uploadToUrls")
 				};
 
-				// The recorder gets a context of its own, so the call's other contexts stay as they are.
-				var context = call.SSK.CreateContextInternal();
-				call.BeginAddToContext(context, MediaDirection.Both);
-				context.StartRecord(call.SipCallId, recorderDescription, call);
-				call.Disposed += () =>
-				{
-					if (!context.IsDisposed)
-					{
-						context.Dispose();
-					}
-				};
+				// The recorder is made on the call's own point (a context of one member gets no central
+				// point to record on), so the call's contexts stay as they are.
+				call.BeginGetProxyInprocessPoint(ar => Algorithms.BeginCreateRecordersOnSeparatePoint(call.SipCallId, call.SSK, null,
+					call.EndGetProxyInprocessPoint(ar), recorderDescription, call, ar2 => call.Disposed += Algorithms.EndCreateRecordersOnSeparatePoint(ar2).StopAllRecorders));
 			}
 
 			var varName = session.GetOptionalAttribute(e, "var");

@@ -656,7 +656,11 @@ namespace SeldaLix.Softswitch
 
         public ISignalDetector CreateCallXmlLevelSignalDetector(SignalDetectorParameters parameters, Action<DateTime, TimeSpan> signalDetectedCallback)
         {
-            throw new NotImplementedException("signal detection is not available");
+            return RtpTerm.CreateSignalDetector(parameters, duration =>
+            {
+                if (!IsDisposed)
+                    signalDetectedCallback(SSK.DateTimeNow - duration, duration);
+            });
         }
 
         public void CreateOfflineAudioVerifier(int maxTimeMs)
