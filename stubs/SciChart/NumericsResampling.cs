@@ -142,53 +142,13 @@ namespace Quasalia.Controls.SciChart.Numerics
 namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
 {
     /// <summary>
-    /// The double columns over [Min, Max] unchanged as points, like FloatPassThroughPointSeries.
+    /// The double columns over [Min, Max] unchanged as points: the generic pass-through with TY = double.
     /// </summary>
-    internal class DoublePassThroughPointSeries<TX> : PointSeriesBase where TX : IComparable
+    internal class DoublePassThroughPointSeries<TX> : GenericPassThroughPointSeries<TX, double> where TX : IComparable
     {
-        private readonly IndexRange _pointRange;
-        private readonly bool _useXIndices;
-        private readonly IList<TX> _xSeries;
-        private readonly IList<double> _ySeries;
-        private readonly int _count;
-
         internal DoublePassThroughPointSeries(IndexRange pointRange, IList<TX> xSeries, IList<double> ySeries, bool isFifo, bool useXIndices)
+            : base(pointRange, xSeries, ySeries, isFifo, useXIndices)
         {
-            _pointRange = pointRange;
-            _useXIndices = useXIndices;
-            _count = Math.Min(xSeries.Count, _pointRange.Max - _pointRange.Min + 1);
-            _xSeries = !isFifo ? xSeries : ((FifoSeriesColumn<TX>)xSeries).ToArray();
-            _ySeries = !isFifo ? ySeries : ((FifoSeriesColumn<double>)ySeries).ToArray();
-        }
-
-        public override int Count
-        {
-            get { return _count; }
-        }
-
-        public override IPoint this[int index]
-        {
-            get
-            {
-                var i = index + _pointRange.Min;
-                return new Point2D(_useXIndices ? i : _xSeries[i].ToDouble(), _ySeries[i]);
-            }
-        }
-
-        public override DoubleRange GetYRange()
-        {
-            var min = double.MaxValue;
-            var max = double.MinValue;
-            for (int i = 0; i < _count; i++)
-            {
-                var value = this[i].Y;
-                if (!double.IsNaN(value))
-                {
-                    min = min < value ? min : value;
-                    max = max > value ? max : value;
-                }
-            }
-            return new DoubleRange(min, max);
         }
     }
 
