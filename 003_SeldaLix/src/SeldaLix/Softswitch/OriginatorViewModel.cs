@@ -218,6 +218,7 @@ namespace SeldaLix.Softswitch
         public Filters Filters => _filters;
         public WebUserCommonFields WebUserCommonFields => _webUserCommonFields;
         public IEnumerable<string> AuthUserIds => AuthUsers.Select(x => x._user);
+        public IEnumerable<MoneyMovementViewModel> MoneyMovements => MainViewModel.Instance.MoneyMovements.Items.Where(x => x.ObjectType == "originator" && x.ObjectId == _originatorId && x.TenantId == (TenantId ?? "")).OrderByDescending(x => x.CreationTime);
 
         public OriginatorViewModel ParentOriginator =>
             string.IsNullOrEmpty(_parentOriginatorId) ? null : MainViewModel.Instance.Originators.GetById(_parentOriginatorId, TenantId);

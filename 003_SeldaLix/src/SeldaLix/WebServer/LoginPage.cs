@@ -50,6 +50,7 @@ namespace SeldaLix.WebServer
                     if (auxData != null && passwordSavedInSettings == password)
                     {
                         var cookieContent = webServerCore.SetAuthCookie(response, auxData);
+                        webServerCore.Firewall.GotRequestWithValidAuthentication(request);
 
                         // With noredirect=true the cookie content is returned in a
                         // SeldaLixAuthCookie header instead of a redirect.

@@ -14,7 +14,7 @@ namespace SeldaLix.WebServer
 {
     /// <summary>
     /// The server side of the placeholders: a path such as "MainViewModel/Mcs/McsForWebUi/{mcId}/Enabled"
-    /// starts at MainViewModel.Instance and follows public properties; a segment after a collection
+    /// starts at MainViewModel.Instance and follows public properties (or fields); a segment after a collection
     /// names an item by its IDataElementForHtmlTable.Id (or the id its table row is rendered with).
     /// /API/{path} reads (GET), writes, runs commands and takes uploads (POST/PUT) along such paths.
     /// </summary>
@@ -75,6 +75,9 @@ namespace SeldaLix.WebServer
             pi = FindProperty(obj.GetType(), segment);
             if (pi != null)
                 return pi.GetValue(obj, null);
+            var fi = obj.GetType().GetField(segment, BindingFlags.Public | BindingFlags.Instance);
+            if (fi != null)
+                return fi.GetValue(obj);
             if (obj is IEnumerable && !(obj is string))
                 return FindItem((IEnumerable)obj, segment);
             throw new WebApiException(string.Format("Property '{0}' is not found in type '{1}'", segment, obj.GetType()));
@@ -139,7 +142,7 @@ namespace SeldaLix.WebServer
         /// GET: the value as text; with ?table=true the rows of a table; with ?download=name the
         /// value (bytes or text, or the result of a method of that name) as a file.
         /// POST/PUT: an ICommand runs (?commandParameter=); a method runs (a file upload gives it
-        /// (fileName, data), form/query fields give it a Dictionary); a property is set from the body.
+        /// (fileName, data), form/query fields give it a Dictionary, the body gives it a string); a property is set from the body.
         /// The caller has checked the access rights.
         /// </summary>
         public static void ProcessApiRequest(IHttpRequest request, IHttpResponse response)
@@ -221,6 +224,8 @@ namespace SeldaLix.WebServer
                     return m.Invoke(obj, new object[] { fileName, request.Body.ToArray() });
                 if (fileName == null && ps.Length == 0)
                     return m.Invoke(obj, null);
+                if (fileName == null && ps.Length == 1 && ps[0].ParameterType == typeof(string))
+                    return m.Invoke(obj, new object[] { Encoding.UTF8.GetString(request.Body.ToArray()) });
                 if (fileName == null && ps.Length == 1 && ps[0].ParameterType == typeof(Dictionary<string, string>))
                 {
                     var parameters = new Dictionary<string, string>();
