@@ -238,8 +238,11 @@ namespace SeldaLix
             get
             {
                 // Callers that cannot work without a tenant use this getter and get an
-                // InvalidOperationException instead of a null.
+                // InvalidOperationException instead of a null. The admin (and everyone when no
+                // admin password is set) works in the admin tenant "".
                 var tenant = CurrentTenantCLnullable;
+                if (tenant == null && GetCurrentTenantIdOrEmptyStringForAdmin(false) == "")
+                    tenant = MainViewModel.Instance.Tenants.GetTenantById("", true);
                 if (tenant == null)
                     throw new System.InvalidOperationException("tenant is null in CurrentTenantCL");
                 return tenant;

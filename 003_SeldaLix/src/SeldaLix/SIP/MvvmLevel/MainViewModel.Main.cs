@@ -693,7 +693,7 @@ namespace SeldaLix.SIP.MvvmLevel
 
         #region web UI
 
-        public TenantViewModel CurrentTenant { get { return WebThreadContext.CurrentTenant; } }
+        public TenantViewModel CurrentTenant { get { return WebThreadContext.CurrentTenantCL; } }
 
         /// <summary>
         /// The web user's CDR filters and asynchronous CDR loading (see WebThreadContext).
@@ -931,10 +931,38 @@ namespace SeldaLix.SIP.MvvmLevel
                 UpdateGui_SskThread(false);
                 StepwiseTesting.OnTimer();
                 StepwiseTesting.OnTimer1s();
+                if (_callxmlEngine != null && _callxmlEngine.SSK != null && InitializingIsCompleted)
+                    OnTimer1s_SoftswitchEntities();
             }
             catch (Exception exc)
             {
                 OnException(exc);
+            }
+        }
+
+        private int _timer1sCount;
+
+        /// <summary>
+        /// The entities' periodic procedures, on this (the SSK's) thread; the "guithread" ones are
+        /// queued for the GUI thread; the 10-minute ones run every 600th second.
+        /// </summary>
+        private void OnTimer1s_SoftswitchEntities()
+        {
+            Originators.OnTimer1S();
+            Terminators.OnTimer1S();
+            Gateways.OnTimer1S();
+            Sims.OnTimer1S();
+            DialerCampaigns.OnTimer1S();
+            Jobs.OnTimer1S();
+            NotificationSettings.OnTimer1S_sskthread();
+            OssBssConnectionManager.SettingsManagerProcessorOnTimerOn1S();
+            TryBeginInvokeInGuiThread(Tenants.OnTimer1S_guithread);
+            if (++_timer1sCount % 600 == 0)
+            {
+                Originators.OnTimer10M();
+                Suppliers.OnTimer10M();
+                Tenants.OnTimer10min();
+                Employees.OnTimer_10min();
             }
         }
 
