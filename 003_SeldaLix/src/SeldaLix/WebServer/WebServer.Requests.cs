@@ -109,6 +109,7 @@ namespace SeldaLix.WebServer
         static readonly Dictionary<string, Tuple<string, bool>> _pages = new Dictionary<string, Tuple<string, bool>>(StringComparer.OrdinalIgnoreCase)
         {
             { "/Login.html", Page("LoginPage") },
+            { "/Signup.html", Page("SignupPage") },
             { "/Logout.html", Page("LogoutPage") },
             { "/SharedLink.html", Page("SharedLinkPage") },
             { "/Settings.html", Page("SettingsPage") },
@@ -122,6 +123,11 @@ namespace SeldaLix.WebServer
             { "/Jobs.html", Page("JobsPage") },
             { "/AudioFilesManager.html", Page("AudioFilesManagerPage") },
             { "/CallXmlDocumentation.html", Page("CallXmlDocumentationPage") },
+            { "/Originators.html", Page("OriginatorsPage") },
+            { "/OriginatorDetails.html", Page("OriginatorDetailsPage") },
+            { "/Terminators.html", Page("TerminatorsPage") },
+            { "/TerminatorDetails.html", Page("TerminatorDetailsPage") },
+            { "/DialerCampaigns.html", Page("DialerCampaignsPage") },
             { "/Companies.html", Page("CompaniesPage") },
             { "/CompanyDetails.html", Page("CompanyDetailsPage") },
             { "/Suppliers.html", Page("SuppliersPage") },
@@ -168,6 +174,7 @@ namespace SeldaLix.WebServer
             { "/Mcs.html", Page("McsPage", false, "SeldaLix.SMPP.") },
             { "/McDetails.html", Page("McDetailsPage", false, "SeldaLix.SMPP.") },
             { "/SmsCampaigns.html", Page("SmsCampaignsPage", false, "SeldaLix.SMPP.") },
+            { "/SmsCampaignDetails.html", Page("SmsCampaignDetailsPage", false, "SeldaLix.SMPP.") },
         };
 
         static Tuple<string, bool> Page(string className, bool flag = false, string ns = "SeldaLix.WebServer.")
@@ -175,10 +182,10 @@ namespace SeldaLix.WebServer
             return Tuple.Create(ns + className, flag);
         }
 
-        /// <summary>The report pages of the status portal (008) are opened by their test ID, without login.</summary>
+        /// <summary>The report pages of the status portal (008) are opened by their test ID, and sign-up, without login.</summary>
         static readonly HashSet<string> _pagesWithoutLogin = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "/Login.html", "/Logout.html", "/ContinuousTestResult.html", "/AudioVerificationTestResult.html", "/VoipStatusCallDetails.html"
+            "/Login.html", "/Logout.html", "/Signup.html", "/ContinuousTestResult.html", "/AudioVerificationTestResult.html", "/VoipStatusCallDetails.html"
         };
 
         partial void ProcessRequest(IHttpRequest request, IHttpResponse response, ref bool handled)
@@ -332,6 +339,7 @@ namespace SeldaLix.WebServer
         static readonly string[][] _menu =
         {
             new[] { "/Settings.html", "Settings" }, new[] { "/Tenants.html", "Tenants" }, new[] { "/Employees.html", "Employees" },
+            new[] { "/Originators.html", "Originators" }, new[] { "/Terminators.html", "Terminators" }, new[] { "/DialerCampaigns.html", "Dialer campaigns" },
             new[] { "/Companies.html", "Companies" }, new[] { "/Suppliers.html", "Suppliers" }, new[] { "/Tariffs.html", "Tariffs" },
             new[] { "/DestinationSets.html", "Destination sets" }, new[] { "/RoutingGroups.html", "Routing groups" },
             new[] { "/ServicePlans.html", "Service plans" }, new[] { "/DIDs.html", "DIDs" }, new[] { "/NumberLists.html", "Number lists" },

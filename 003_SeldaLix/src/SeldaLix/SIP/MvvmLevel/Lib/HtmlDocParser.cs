@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
 using System.IO;
 
 namespace SeldaLix.SIP.MvvmLevel.Lib
@@ -15,15 +14,18 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
     public static class HtmlDocParser
     {
         /// <summary>
-        /// A resource of this assembly's WPF resources as text. The WPF call stays in this method, so the class
-        /// loads without WPF (Mono) and the callers' try/catch gets the failure.
+        /// A help page embedded in this assembly (named by its path after "component/") as text.
         /// </summary>
-        private static string ReadWpfResourceText(string uri)
+        private static string ReadResourceText(string uri)
         {
-            var resourceInfo = Application.GetResourceStream(new Uri(uri, UriKind.Relative));
-            var embeddedResourceBytes = new byte[resourceInfo.Stream.Length];
-            resourceInfo.Stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
-            return Encoding.ASCII.GetString(embeddedResourceBytes);
+            using (var stream = typeof(HtmlDocParser).Assembly.GetManifestResourceStream(uri.Substring(uri.IndexOf("component/") + "component/".Length)))
+            {
+                if (stream == null)
+                    throw new FileNotFoundException("help page is not found: " + uri);
+                var embeddedResourceBytes = new byte[stream.Length];
+                stream.Read(embeddedResourceBytes, 0, embeddedResourceBytes.Length);
+                return Encoding.ASCII.GetString(embeddedResourceBytes);
+            }
         }
 
         private static string _sipTesterTutorialHtml;
@@ -40,7 +42,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
                 {
                     try
                     {
-                        _sipTesterTutorialHtml = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SipTesterTutorial.aspx");
+                        _sipTesterTutorialHtml = ReadResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SipTesterTutorial.aspx");
                     }
                     catch (Exception exc)
                     {
@@ -65,7 +67,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
                 {
                     try
                     {
-                        _softswitchTutorialHtml = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SoftswitchTutorial.aspx");
+                        _softswitchTutorialHtml = ReadResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/SoftswitchTutorial.aspx");
                     }
                     catch (Exception exc)
                     {
@@ -218,7 +220,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
             {
                 if (_callXmlTutorialAspx == null)
                 {
-                    _callXmlTutorialAspx = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/CallXmlDocumentation.aspx");
+                    _callXmlTutorialAspx = ReadResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/CallXmlDocumentation.aspx");
                 }
                 return _callXmlTutorialAspx;
             }
@@ -646,7 +648,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
             {
                 if (_setingsAspx == null)
                 {
-                    _setingsAspx = ReadWpfResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/Settings.aspx");
+                    _setingsAspx = ReadResourceText("SeldaLix.SIP;component/MvvmLevel/Resources/Settings.aspx");
                 }
                 return _setingsAspx;
             }
