@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SeldaLix.CallXml;
+using SeldaLix.SIP.MvvmLevel;
+using Xunit;
+
+namespace SeldaLix.Tests.Sip
+{
+	/// <summary>
+	/// The softswitch's web UI pages as the admin and a new user use them: the program's MainViewModel
+	/// (softswitch product) and its web server on 127.0.0.1 (free ports), driven over HTTP as the pages' scripts do.
+	/// </summary>
+	[Collection ("StaticObjects")]
+	public class WebPagesTests : IDisposable
+	{
+		class Launcher : IMainViewModelLauncher
+		{
+			public bool GuiIsEnabled { get { return false; } }
+			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
+			public void TryShowStringToUser (string str) { }
+			public void TrySetCliExitCode (int exitCode) { }
+			public void TryOutputCliString (string str, bool errorOrNormal) { }
+			public bool DontRetryToOpenLocalSipPort { get { return true; } }
+			public void ExitCli (int code) { }
+			public LauncherType LauncherType { get { return LauncherType.winService; } }
+		}
+
+		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-webpages-" + Guid.NewGuid ().ToString ("N"));
+		readonly MainViewModel _mvm;
+		readonly WebServer.WebServer _server;
+		readonly HttpClient _client = new HttpClient (new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+		readonly string _base, _admin;
+
+		public WebPagesTests ()
+		{
+			Directory.CreateDirectory (_dir);
+			var settings = Path.Combine (_dir, "s.xml");
+			File.WriteAllText (settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreePort (false) +
+				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreePort (true) + "</LocalSmppPorts></settings>");
+			ProductInfo.ProductIsSeldalixSoftswitch = true;
+			var initialized = new ManualResetEvent (false);
+			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
+			_mvm.InitializingCompleted += () => initialized.Set ();
+			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_server = new WebServer.WebServer (_mvm.Firewall);
+			_server.Start (IPAddress.Loopback, 0);
+			_base = "http://127.0.0.1:" + _server.Port;
+			_admin = Login ("admin", "secret");
+		}
+
+		public void Dispose ()
+		{
+			_server.Dispose ();
+			_client.Dispose ();
+			_mvm.Dispose (false);
+			ProductInfo.ProductIsSeldalixSoftswitch = false;
+			Directory.Delete (_dir, true);
+		}
+
+		static int FreePort (bool tcp)
+		{
+			if (tcp) {
+				var l = new TcpListener (IPAddress.Loopback, 0);
+				l.Start ();
+				var port = ((IPEndPoint)l.LocalEndpoint).Port;
+				l.Stop ();
+				return port;
+			}
+			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		HttpResponseMessage Send (HttpMethod method, string path, string cookie, string body = null)
+		{
+			var request = new HttpRequestMessage (method, _base + path);
+			if (cookie != null)
+				request.Headers.Add (WebServer.WebServer.AuthCookieName, cookie);
+			if (body != null)
+				request.Content = new StringContent (body, Encoding.UTF8, "application/x-www-form-urlencoded");
+			return _client.SendAsync (request).Result;
+		}
+
+		string Login (string user, string password)
+		{
+			var r = Send (HttpMethod.Post, "/Login.html?noredirect=true", null, "user=" + user + "&password=" + password);
+			return r.Headers.GetValues (WebServer.WebServer.AuthCookieName).Single ();
+		}
+
+		/// <summary>A page as the admin opens it: 200 and no error rendered into it.</summary>
+		string Page (string path)
+		{
+			var r = Send (HttpMethod.Get, path, _admin);
+			var html = r.Content.ReadAsStringAsync ().Result;
+			Assert.True (r.StatusCode == HttpStatusCode.OK, path + ": " + r.StatusCode + " " + html);
+			Assert.DoesNotContain ("color: red'>error:", html);
+			return html;
+		}
+
+		/// <summary>An /API call as the page's script makes it (a field's value, a command, a method).</summary>
+		HttpResponseMessage Api (string path, string body = "")
+		{
+			var r = Send (body == null ? HttpMethod.Get : HttpMethod.Post, "/API/" + path, _admin, body);
+			Assert.True (r.StatusCode == HttpStatusCode.OK, path + ": " + r.Content.ReadAsStringAsync ().Result);
+			return r;
+		}
+
+		string Table (string path)
+		{
+			return Api (path + "?table=true", null).Content.ReadAsStringAsync ().Result;
+		}
+
+		[Fact]
+		public void Admin_CreatesAndEditsOriginatorAndTerminator_AddsAuthUsersAndPayment ()
+		{
+			Page ("/Originators.html");
+			Api ("MainViewModel/Originators/NewOriginator/OriginatorId", "O1");
+			Api ("MainViewModel/Originators/NewOriginator/RoutingGroupId", "RG1");
+			Api ("MainViewModel/Originators/NewOriginator/ServicePlanId", "SP1");
+			var added = Api ("MainViewModel/Originators/AddNewOriginator");
+			Assert.Equal ("/OriginatorDetails.html?originatorId=O1", added.Headers.GetValues ("S3-Redirect").Single ());
+			Assert.Contains ("<h1>Originator O1</h1>", Page ("/OriginatorDetails.html?originatorId=O1"));
+			Assert.Equal (HttpStatusCode.Found, Send (HttpMethod.Get, "/OriginatorDetails.html?originatorId=nobody", _admin).StatusCode);
+			Api ("MainViewModel/Originators/Originators/O1/TechPrefix", "99");
+			Assert.Equal ("99", _mvm.Originators.GetById ("O1", "").TechPrefix);
+
+			Api ("MainViewModel/Originators/Originators/O1/AddNewAuthUsers_UserPrefix", "alice");
+			Api ("MainViewModel/Originators/Originators/O1/AddNewAuthUsers");
+			Page ("/OriginatorAuthUsers.html?originatorId=O1");
+			Assert.Contains ("value='alice1'", Table ("MainViewModel/Originators/Originators/O1/AuthUsers"));
+
+			Api ("MainViewModel/MoneyMovements/NewItemToAdd/Amount", "25.5");
+			Api ("MainViewModel/MoneyMovements/NewItemToAdd/ServiceDescription", "December calls");
+			Api ("MainViewModel/MoneyMovements/AddNewOriginatorPayment?commandParameter=O1");
+			Assert.Contains ("December calls", Page ("/Invoices.html?originator=O1"));
+			Assert.Equal (25.5m, _mvm.Originators.GetById ("O1", "").Balance);
+
+			Page ("/Terminators.html");
+			Api ("MainViewModel/Terminators/NewTerminator/TerminatorId", "T1");
+			Api ("MainViewModel/Terminators/NewTerminator/IpAddress", "127.0.0.1");
+			Api ("MainViewModel/Terminators/AddNewTerminator");
+			Assert.Contains ("TerminatorDetails.html?terminatorId=T1", Page ("/Terminators.html"));
+			Page ("/TerminatorDetails.html?terminatorId=T1");
+			Api ("MainViewModel/Terminators/Terminators/T1/Port", "5099");
+			Assert.Equal (5099, _mvm.Terminators.GetById ("T1", "").Port);
+		}
+
+		[Fact]
+		public void Admin_CreatesAndStartsJob_ScriptInTheBody ()
+		{
+			var r = Api ("MainViewModel/Jobs/CreateAndStart?JobGuid=job1&Name=first&MaxTotalExecutionsCount=1", "<callxml><wait value='1s'/></callxml>");
+			Assert.Equal ("OK", r.Content.ReadAsStringAsync ().Result);
+			var job = _mvm.Jobs.Jobs["job1"];
+			Assert.Equal ("first", job.Name);
+			Assert.Equal ("wait", job.CallxmlScript.Elements ().Single ().Name.LocalName);
+			Assert.Contains ("first", Table ("MainViewModel/Jobs/JobsForWebUi"));
+			Page ("/Jobs.html");
+		}
+
+		[Fact]
+		public void NewUser_SignsUp_LogsIn_SameNameIsRefused ()
+		{
+			var form = "user=bob&password=bobpw&email=bob%40example.org&routeType=CLI&ipAddress=127.0.0.2&techPrefix=55";
+			var html = Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result;
+			Assert.Contains ("your account is created", html);
+			var child = _mvm.Originators.GetById ("bob_CLI", "");
+			Assert.Equal ("bob", child.ParentOriginatorId);
+			Assert.Equal ("55", child.TechPrefix);
+			Assert.Equal (new[] { "127.0.0.2" }, child.AuthIpAddressesArr);
+			Assert.Equal ("/OriginatorHome.html", Send (HttpMethod.Get, "/", Login ("bob", "bobpw")).Headers.Location.OriginalString);
+			Assert.Contains ("already exists", Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result);
+		}
+
+		[Fact]
+		public void ValidLogin_ResetsBadPasswordCount ()
+		{
+			Send (HttpMethod.Post, "/Login.html?noredirect=true", null, "user=admin&password=wrong");
+			Assert.Equal (1, _mvm.Firewall.WebAttacksForWebUI.Single ().NumberOfBadPasswordRequests);
+			Login ("admin", "secret");
+			Assert.Empty (_mvm.Firewall.WebAttacksForWebUI);
+		}
+
+		[Fact]
+		public void HelpTexts_ListPagesRenderThem_CallXmlDocumentationHasEveryAction ()
+		{
+			Assert.Contains ("Suppliers own terminators", Page ("/Suppliers.html"));
+			foreach (var path in new[] { "/Tariffs.html", "/DestinationSets.html", "/RoutingGroups.html", "/ServicePlans.html", "/Esmes.html", "/Mcs.html", "/CDR2NL.html", "/DialerCampaigns.html", "/SmsCampaigns.html", "/Companies.html" })
+				Page (path);
+			var doc = Page ("/CallXmlDocumentation.html");
+			CallXmlActions.Initialize ();
+			var documented = CallXmlActions.ActionsByTag.Values.Distinct ().Count (t => CallXmlActions.ActionsByTag.Any (x => x.Value == t && doc.Contains ("<h3 style='margin: 0px;'>" + x.Key + "</h3>")));
+			Assert.Equal (CallXmlActions.ActionsByTag.Values.Distinct ().Count (), documented);
+		}
+	}
+}
