@@ -513,7 +513,7 @@ namespace SeldaLix.SMPP
 				r._systemId = (string) e.Attribute("systemId");
 				r._comments = (string) e.Attribute("comments");
 
-				r._password = StaticObjects.DecryptDemoEventMessage((string) e.Attribute("password"));
+				r._password = StaticObjects.DecryptDemoEventMessage((string) e.Attribute("password") ?? "");
 				r._maxConnections = XmlHelper.ToInt32Nullable(e.Attribute("maxConnections")) ?? 1;
 
 				// Re-parsing gives a separate copy of the script that is not tied to the settings

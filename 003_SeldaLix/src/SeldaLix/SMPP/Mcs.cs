@@ -631,7 +631,7 @@ namespace SeldaLix.SMPP
 				r._enabled= (bool)e.Attribute("enabled");
 				r._systemId= (string)e.Attribute("systemId");
 				r._comments= (string)e.Attribute("comments");
-				r._password = StaticObjects.DecryptDemoEventMessage((string)e.Attribute("password"));
+				r._password = StaticObjects.DecryptDemoEventMessage((string)e.Attribute("password") ?? "");
 				r._maxConnections=XmlHelper.ToInt32Nullable(e.Attribute("maxConnections")) ?? 1;
 
 				var callxml=e.Element("callxml");

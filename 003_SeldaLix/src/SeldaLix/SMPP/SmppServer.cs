@@ -83,14 +83,23 @@ namespace SeldaLix.SMPP
 
         public void SendSms(string systemId, Sms sms, Action submitCallback)
         {
-            // Returns without waiting. submitCallback is queued only after a client was found and
-            // a delivery attempted; when none is bound, the task ends in CallXmlException instead.
-            SendSmsAsync(systemId, sms, submitCallback);
+            // Returns without waiting. submitCallback is queued once delivery was attempted, or
+            // with the error in sms.TxError when no client is bound.
+            OnFaultedEnqueue(SendSmsAsync(systemId, sms, submitCallback), sms, submitCallback);
         }
 
         public void SendSmsByEsmeId(string tenantId, string esmeId, Sms sms, Action submitCallback)
         {
-            SendSmsByEsmeIdAsync(tenantId, esmeId, sms, submitCallback);
+            OnFaultedEnqueue(SendSmsByEsmeIdAsync(tenantId, esmeId, sms, submitCallback), sms, submitCallback);
+        }
+
+        private static void OnFaultedEnqueue(Task task, Sms sms, Action cb)
+        {
+            task.ContinueWith(t =>
+            {
+                sms.TxError = t.Exception.InnerException;
+                SmppModule.Instance.EnqueueInSSKThread(cb);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

@@ -167,6 +167,7 @@ namespace SeldaLix.WebServer
             { "/EsmeDetails.html", Page("EsmeDetailsPage", false, "SeldaLix.SMPP.") },
             { "/Mcs.html", Page("McsPage", false, "SeldaLix.SMPP.") },
             { "/McDetails.html", Page("McDetailsPage", false, "SeldaLix.SMPP.") },
+            { "/SmsCdr.html", Page("SmsCdrPage", false, "SeldaLix.SMPP.") },
             { "/SmsCampaigns.html", Page("SmsCampaignsPage", false, "SeldaLix.SMPP.") },
         };
 
@@ -338,6 +339,7 @@ namespace SeldaLix.WebServer
             new[] { "/CDRStatistics.html", "CDR statistics" }, new[] { "/CDR2NL.html", "CDR analyser" }, new[] { "/RatesAnalyser.html", "Rates analyser" },
             new[] { "/ImportedCdrSets.html", "Imported CDRs" }, new[] { "/Sims.html", "SIM cards" }, new[] { "/GatewayLocations.html", "Gateway locations" },
             new[] { "/Esmes.html", "ESMEs" }, new[] { "/Mcs.html", "MCs" }, new[] { "/SmsCampaigns.html", "SMS campaigns" },
+            new[] { "/SmsCdr.html", "SMS CDR" },
             new[] { "/DynamicBlackLists.html", "Dynamic blacklists" }, new[] { "/FirewallManagement.html", "Firewall" },
             new[] { "/NotificationSettings.html", "Notifications" }, new[] { "/Jobs.html", "Jobs" }, new[] { "/AudioFilesManager.html", "Audio files" },
             new[] { "/SystemLogFiles.html", "Logs" }, new[] { "/CallXmlDocumentation.html", "CallXML" }, new[] { "/OriginatorHome.html", "Home" },
