@@ -136,7 +136,7 @@ namespace SeldaLix.Softswitch
             if (call == null && create)
             {
                 call = new XElement("call", new XAttribute("value", "$cld;"), new XAttribute("callerid", "$cli;"), new XAttribute("maxringtime", "60s"),
-                    new XElement("on", new XAttribute("event", "answered"), new XElement("wait", new XAttribute("value", "30s")), new XElement("exit")));
+                    new XElement("on", new XAttribute("event", "answer"), new XElement("wait", new XAttribute("value", "30s")), new XElement("exit")));
                 _callxmlScript.Add(call);
             }
             return call;

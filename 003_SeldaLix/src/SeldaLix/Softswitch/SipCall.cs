@@ -558,6 +558,14 @@ namespace SeldaLix.Softswitch
             RtpTerm.SendDigits(digits);
         }
 
+        /// <summary>
+        /// Sends the received audio back to the remote side (on) or stops doing so.
+        /// </summary>
+        public void SetAudioLoopback(bool on)
+        {
+            RtpTerm.Connect(RtpTerm, on ? MediaDirection.Both : MediaDirection.None);
+        }
+
         public void SendSipInfo(string body)
         {
             AssertIsNotDisposed();

@@ -350,6 +350,9 @@ namespace SeldaLix.SIP.MvvmLevel
 
             if (Logs.LogLevel_flag_debug)
                 Logs.WriteToLog(LogModule.callxml, campaign, LogLevel.Debug, "@MakeCallForDialerCampaign() making call.. CallsCreated={0}", campaign.CallsCreated);
+            // CallsCreated rises when a <call> creates its call; a script without one counts each run, so it stops at the total.
+            if (!campaign.CallxmlScript.DescendantsAndSelf("call").Any())
+                campaign.CallsCreated++;
             this.CreateSingleCall(campaign.CallxmlScript, StaticObjects.BaseDirectory, true, variables, campaign.TenantId, campaign);
         }
 

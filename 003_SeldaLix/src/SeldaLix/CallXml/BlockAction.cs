@@ -1,0 +1,51 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Xml.Linq;
+
+namespace SeldaLix.CallXml
+{
+	/// <summary>
+	/// Runs its children, with the chance in "probability" (0..1, default 1; drawn from the session's
+	/// random numbers), else skips them.
+	/// </summary>
+	[ComVisible(false)]
+	[CallXmlAction("block")]
+	public class BlockAction : CallXmlAction
+	{
+		public override IAsyncResult BeginExecute(CallXmlSession session, XElement element, AsyncCallback userCallback)
+		{
+			var op = new Operation(userCallback);
+			double probability = session.GetOptionalDoubleAttribute(element, "probability") ?? 1;
+			if (!element.HasElements || CallXmlSession.GetRandomDouble() >= probability)
+			{
+				op.completedSynchronously = true;
+				op.DoCallback();
+				return op;
+			}
+
+			session.ExecuteNodes(element, session.CurrentRootNodeCallXmlLocationLocalPath, ar =>
+			{
+				try
+				{
+					session.EndExecuteNodes(ar);
+				}
+				catch (Exception exc)
+				{
+					op.DoCallbackWithException(exc);
+					return;
+				}
+				if (((Operation)ar).completedSynchronously)
+				{
+					op.completedSynchronously = true;
+				}
+				op.DoCallback();
+			});
+			return op;
+		}
+
+		public override void EndExecute(IAsyncResult ar)
+		{
+			Operation.End(ar);
+		}
+	}
+}
