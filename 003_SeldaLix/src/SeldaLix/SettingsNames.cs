@@ -61,5 +61,9 @@ namespace SeldaLix
         /// URL that SendDemoEvent posts events to; empty (the default) sends nothing.
         /// </summary>
         DemoEventsCollectorUrl,
+        /// <summary>URL of the VoIP status site's report handler that the test node pings; empty: no ping.</summary>
+        VoipStatusReportUrl,
+        /// <summary>The test node's API key on the VoIP status site.</summary>
+        VoipStatusApiKey,
     }
 }

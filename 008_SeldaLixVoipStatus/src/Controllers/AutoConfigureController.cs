@@ -30,7 +30,10 @@ namespace SeldaLix.VoipStatus.Controllers
                         var testNode = db.TestNodes.FirstOrDefault(x => x.SystemTenantId == systemTenant.SystemTenantId && x.Type == TestNodeType.VoipReadinessTest);
                         if (testNode != null)
                         {
-                            settings.Add(new XElement("VoipStatusResultsUrl", new XAttribute("value", baseUrl + "/TestNodes/VoipReadinessTestDetails/" + testNode.Id)));
+                            // settings of the readiness test (SeldaLix.SIP reads each element's text)
+                            settings.Add(new XElement("VoipStatusResultsUrl", baseUrl + "/TestNodes/VoipReadinessTestDetails/" + testNode.Id),
+                                new XElement("VoipStatusReportUrl", baseUrl + "/ContinousMonitoringReportsHandler"),
+                                new XElement("VoipStatusApiKey", testNode.TestNodeApiKey));
                         }
                     }
                 }

@@ -79,13 +79,19 @@ namespace SeldaLix.VoipStatus.Controllers
                 db.SaveChanges();
 
                 var response = new XElement("voipStatusPingResponse");
-                if (testNode.EnabledNonNullable && testNode.Type != TestNodeType.VoipReadinessTest)
+                if (testNode.EnabledNonNullable)
                 {
-                    response.Add(new XElement("scriptToExecute",
+                    var script = new XElement("scriptToExecute",
                         new XAttribute("id", "testNode" + testNode.Id),
                         new XAttribute("maxConcurrentCalls", testNode.MaxChannelsCount ?? 1),
                         new XAttribute("intervalMs", (int)(testNode.CallsPeriodMs ?? 60000)),
-                        GetCallXml(testNode)));
+                        GetCallXml(testNode));
+                    if (testNode.Type == TestNodeType.VoipReadinessTest)
+                    {
+                        // the readiness test runs once: its channels, one call each
+                        script.Add(new XAttribute("maxCallsToAttempt", testNode.MaxChannelsCount ?? 1));
+                    }
+                    response.Add(script);
                 }
                 return Content(new XDocument(response).ToString(), "text/xml");
             }
@@ -93,7 +99,8 @@ namespace SeldaLix.VoipStatus.Controllers
 
         /// <summary>
         /// The test call: to the number to dial (at the linked node for a network test), then an
-        /// audio verification for an IVR audio verification test.
+        /// audio verification for an IVR audio verification test, else the test's duration, and the
+        /// call's measurements.
         /// </summary>
         private static XElement GetCallXml(TestNode testNode)
         {
@@ -114,6 +121,12 @@ namespace SeldaLix.VoipStatus.Controllers
                     new XAttribute("maxtime", (testNode.AudioVerificationDurationS ?? 10).ToString(CultureInfo.InvariantCulture) + "s"),
                     new XAttribute("confidencevar", "avScore")));
             }
+            else if (testNode.MaxDurationOfTestS != null)
+            {
+                callxml.Add(new XElement("wait", new XAttribute("value", testNode.MaxDurationOfTestS.Value.ToString(CultureInfo.InvariantCulture) + "s")));
+            }
+            // the call's RTP and RTCP figures, which the node reports as MOS
+            callxml.Add(new XElement("getrtpmeasurements"));
             return callxml;
         }
 

@@ -931,6 +931,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 UpdateGui_SskThread(false);
                 StepwiseTesting.OnTimer();
                 StepwiseTesting.OnTimer1s();
+                PingVoipStatus();
             }
             catch (Exception exc)
             {

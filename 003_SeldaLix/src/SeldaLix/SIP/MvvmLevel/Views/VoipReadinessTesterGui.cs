@@ -12,7 +12,10 @@ namespace SeldaLix.SIP.MvvmLevel.Views
 	/// </summary>
 	public class VoipReadinessTesterGui : UserControl, IDisposable
 	{
-		public static readonly string[] SettingsFileNames = { "seldalix.voipreadinesstest.settings.xml" };
+		/// <summary>
+		/// The readiness tester saves the AutoConfigure answer under this name beside the downloaded SeldaLix.SIP.dll.
+		/// </summary>
+		public static readonly string[] SettingsFileNames = { System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(VoipReadinessTesterGui).Assembly.Location), "SeldaLix.VoipReadinessTester.settings.xml") };
 
 		private readonly MainViewModel _vm;
 		private readonly DispatcherTimer _timer;

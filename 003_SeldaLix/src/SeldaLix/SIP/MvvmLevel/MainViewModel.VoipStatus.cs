@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Xml.Linq;
+using SeldaLix.Softswitch;
+
+namespace SeldaLix.SIP.MvvmLevel
+{
+    /// <summary>
+    /// The node of the VoIP status site: when the settings VoipStatusReportUrl and VoipStatusApiKey are set, the
+    /// report is posted there every VoipStatusPingPeriodS seconds and as soon as a call of the site's scripts has
+    /// ended; the answer's scriptToExecute elements become the XyzApiInitiatedTimers. A script with
+    /// maxCallsToAttempt runs once; when all such scripts have been executed VoipStatusScriptsCompleted is raised.
+    /// </summary>
+    public partial class MainViewModel
+    {
+        const int VoipStatusPingPeriodS = 30;
+        DateTime? _voipStatusLastPingUtc, _voipStatusScriptsCompletedUtc;
+        DateTime _voipStatusLastReportedCallDestroyed = DateTime.MinValue;
+        bool _voipStatusPingIsRunning;
+        /// <summary>
+        /// Scripts with maxCallsToAttempt that were started: id, true when all of its calls have been executed.
+        /// </summary>
+        readonly Dictionary<string, bool> _voipStatusLimitedScripts = new Dictionary<string, bool>();
+
+        private void PingVoipStatus()
+        {
+            var url = StaticObjects.GetSettingsStringValue(SettingsNames.VoipStatusReportUrl);
+            var apiKey = StaticObjects.GetSettingsStringValue(SettingsNames.VoipStatusApiKey);
+            if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(apiKey) || !InitializingIsCompleted || _voipStatusPingIsRunning)
+                return;
+            List<CallViewModel> calls;
+            lock (Cdr.MemoryCalls)
+                calls = Cdr.MemoryCalls.Where(x => x.DateDestroyed > _voipStatusLastReportedCallDestroyed && x.SipCall != null
+                    && x.SipCall.CallXmlSession != null && x.SipCall.CallXmlSession.WebApiInitiatedTimer is XyzApiInitiatedTimer).ToList();
+            if (calls.Count == 0 && _voipStatusLastPingUtc != null && (DateTime.UtcNow - _voipStatusLastPingUtc.Value).TotalSeconds < VoipStatusPingPeriodS)
+                return;
+
+            var form = new NameValueCollection
+            {
+                { "softwareVersion", StaticObjects.AssemblyVersion },
+                { "status", _voipStatusScriptsCompletedUtc != null ? "test is complete" : "testing" },
+                { "timeStartedUtc", TimeStarted.ToUniversalTime().ToString("o") },
+            };
+            if (_voipStatusScriptsCompletedUtc != null)
+                form.Add("timeFinishedUtc", _voipStatusScriptsCompletedUtc.Value.ToString("o"));
+            AddAverageToVoipStatusReport(form, "upstreamMos", calls.Select(x => (double?)x.CalledToCallerRtpStreamG107MOS));
+            AddAverageToVoipStatusReport(form, "downstreamMos", calls.Select(x => (double?)x.RtcpCallerMOS));
+            AddAverageToVoipStatusReport(form, "delayMs", calls.Select(x => x.CallAnswerDelay == null ? (double?)null : x.CallAnswerDelay.Value.TotalMilliseconds));
+            if (calls.Count != 0)
+                _voipStatusLastReportedCallDestroyed = calls.Max(x => x.DateDestroyed.Value);
+
+            _voipStatusPingIsRunning = true;
+            _voipStatusLastPingUtc = DateTime.UtcNow;
+            var client = new WebClient();
+            client.UploadValuesCompleted += (s, e) =>
+            {
+                client.Dispose();
+                _voipStatusPingIsRunning = false;
+                try
+                {
+                    if (e.Error != null)
+                        Logs.WriteToLog(LogModule.mvvm, null, LogLevel.Warning, "VoIP status report to {0} failed: {1}", url, e.Error.Message);
+                    else
+                        OnVoipStatusPingResponse(XDocument.Parse(Encoding.UTF8.GetString(e.Result)).Root.Elements("scriptToExecute").ToList());
+                }
+                catch (Exception exc)
+                {
+                    OnException(exc);
+                }
+            };
+            client.UploadValuesAsync(new Uri(url + (url.Contains("?") ? "&" : "?") + "apiKey=" + Uri.EscapeDataString(apiKey)), form);
+        }
+
+        private static void AddAverageToVoipStatusReport(NameValueCollection form, string name, IEnumerable<double?> values)
+        {
+            var v = values.Where(x => x != null).ToList();
+            if (v.Count != 0)
+                form.Add(name, v.Average().Value.ToString(CultureInfo.InvariantCulture));
+        }
+
+        private void OnVoipStatusPingResponse(List<XElement> scriptToExecuteElements)
+        {
+            lock (_xyzApiInitiatedTimers)
+            {
+                // a script with a limit is not started again once its timer has made its calls
+                scriptToExecuteElements = scriptToExecuteElements.Where(e => !_voipStatusLimitedScripts.ContainsKey((string)e.Attribute("id"))
+                    || _xyzApiInitiatedTimers.ContainsKey((string)e.Attribute("id"))).ToList();
+                UpdateXyzApiInitiatedTimersFromVoipStatusPingResponse(scriptToExecuteElements);
+                foreach (var e in scriptToExecuteElements.Where(x => x.Attribute("maxCallsToAttempt") != null))
+                {
+                    XyzApiInitiatedTimer t;
+                    if (_xyzApiInitiatedTimers.TryGetValue((string)e.Attribute("id"), out t) && !_voipStatusLimitedScripts.ContainsKey(t.Id))
+                    {
+                        _voipStatusLimitedScripts.Add(t.Id, false);
+                        t.MaxCallsToAttempt = (int)e.Attribute("maxCallsToAttempt");
+                        t.AllScriptsExecuted = () => OnVoipStatusScriptExecuted(t.Id);
+                    }
+                }
+            }
+        }
+
+        private void OnVoipStatusScriptExecuted(string id)
+        {
+            lock (_xyzApiInitiatedTimers)
+            {
+                _voipStatusLimitedScripts[id] = true;
+                if (_voipStatusLimitedScripts.Values.Any(x => !x) || _voipStatusScriptsCompletedUtc != null)
+                    return;
+                _voipStatusScriptsCompletedUtc = DateTime.UtcNow;
+                _voipStatusLastPingUtc = null; // reports the finish at the next tick
+            }
+            Logs.WriteToLog(LogModule.mvvm, null, LogLevel.Info, "the VoIP status scripts are completed");
+            var h = VoipStatusScriptsCompleted;
+            if (h != null)
+                h();
+        }
+    }
+}
