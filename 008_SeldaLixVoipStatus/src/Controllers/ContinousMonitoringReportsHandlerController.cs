@@ -98,9 +98,9 @@ namespace SeldaLix.VoipStatus.Controllers
         }
 
         /// <summary>
-        /// The test call: to the number to dial (at the linked node for a network test), then an
-        /// audio verification for an IVR audio verification test, else the test's duration, and the
-        /// call's measurements.
+        /// The test call: to the number to dial (at the linked node for a network test); when it is
+        /// answered, an audio verification for an IVR audio verification test, else the test's
+        /// duration, then the call's measurements and the hangup.
         /// </summary>
         private static XElement GetCallXml(TestNode testNode)
         {
@@ -109,24 +109,26 @@ namespace SeldaLix.VoipStatus.Controllers
             {
                 destination += "@" + testNode.LinkedTestNode.SipIpAddress + ":" + (testNode.LinkedTestNode.SipPort ?? 5060);
             }
+            var answered = new XElement("on", new XAttribute("event", "answer"));
             var callxml = new XElement("callxml",
                 new XElement("call",
                     new XAttribute("value", "sip:" + destination),
                     new XAttribute("callerid", testNode.CallerId ?? ""),
-                    new XAttribute("maxringtime", testNode.MaxRingingTimeSNonNullable.ToString(CultureInfo.InvariantCulture) + "s")));
+                    new XAttribute("maxringtime", testNode.MaxRingingTimeSNonNullable.ToString(CultureInfo.InvariantCulture) + "s"),
+                    answered));
             if (testNode.Type == TestNodeType.ContinuousIvrAudioVerificationTest)
             {
-                callxml.Add(new XElement("verifyaudio",
+                answered.Add(new XElement("verifyaudio",
                     new XAttribute("reference", testNode.Id + ".wav"),
                     new XAttribute("maxtime", (testNode.AudioVerificationDurationS ?? 10).ToString(CultureInfo.InvariantCulture) + "s"),
                     new XAttribute("confidencevar", "avScore")));
             }
             else if (testNode.MaxDurationOfTestS != null)
             {
-                callxml.Add(new XElement("wait", new XAttribute("value", testNode.MaxDurationOfTestS.Value.ToString(CultureInfo.InvariantCulture) + "s")));
+                answered.Add(new XElement("wait", new XAttribute("value", testNode.MaxDurationOfTestS.Value.ToString(CultureInfo.InvariantCulture) + "s")));
             }
             // the call's RTP and RTCP figures, which the node reports as MOS
-            callxml.Add(new XElement("getrtpmeasurements"));
+            answered.Add(new XElement("getrtpmeasurements"), new XElement("hangup"));
             return callxml;
         }
 

@@ -219,6 +219,7 @@ namespace SeldaLix.Softswitch
             SSK.OnCallDisposed(this);
             var cvm = CallViewModel;
             cvm.DateAnswered = DateAnswered;
+            cvm.CallAnswerDelay = DateAnswered - cvm.DateCreated;
             cvm.DateDestroyed = SSK.DateTimeNow;
             cvm.AnsweredDuration = AnsweredDuration;
             cvm.SipCallReleaseCause = status;

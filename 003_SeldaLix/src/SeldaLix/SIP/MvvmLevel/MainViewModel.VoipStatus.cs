@@ -20,7 +20,10 @@ namespace SeldaLix.SIP.MvvmLevel
     {
         const int VoipStatusPingPeriodS = 30;
         DateTime? _voipStatusLastPingUtc, _voipStatusScriptsCompletedUtc;
-        DateTime _voipStatusLastReportedCallDestroyed = DateTime.MinValue;
+        /// <summary>
+        /// The calls of the site's scripts (seen each second while they go) that are not reported yet.
+        /// </summary>
+        readonly HashSet<CallViewModel> _voipStatusCalls = new HashSet<CallViewModel>();
         bool _voipStatusPingIsRunning;
         /// <summary>
         /// Scripts with maxCallsToAttempt that were started: id, true when all of its calls have been executed.
@@ -33,10 +36,9 @@ namespace SeldaLix.SIP.MvvmLevel
             var apiKey = StaticObjects.GetSettingsStringValue(SettingsNames.VoipStatusApiKey);
             if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(apiKey) || !InitializingIsCompleted || _voipStatusPingIsRunning)
                 return;
-            List<CallViewModel> calls;
-            lock (Cdr.MemoryCalls)
-                calls = Cdr.MemoryCalls.Where(x => x.DateDestroyed > _voipStatusLastReportedCallDestroyed && x.SipCall != null
-                    && x.SipCall.CallXmlSession != null && x.SipCall.CallXmlSession.WebApiInitiatedTimer is XyzApiInitiatedTimer).ToList();
+            foreach (var c in CallxmlEngine.SSK.Calls.Where(x => x.CallXmlSession != null && x.CallXmlSession.WebApiInitiatedTimer is XyzApiInitiatedTimer))
+                _voipStatusCalls.Add(c.CallViewModel);
+            var calls = _voipStatusCalls.Where(x => x.DateDestroyed != null).ToList();
             if (calls.Count == 0 && _voipStatusLastPingUtc != null && (DateTime.UtcNow - _voipStatusLastPingUtc.Value).TotalSeconds < VoipStatusPingPeriodS)
                 return;
 
@@ -51,8 +53,7 @@ namespace SeldaLix.SIP.MvvmLevel
             AddAverageToVoipStatusReport(form, "upstreamMos", calls.Select(x => (double?)x.CalledToCallerRtpStreamG107MOS));
             AddAverageToVoipStatusReport(form, "downstreamMos", calls.Select(x => (double?)x.RtcpCallerMOS));
             AddAverageToVoipStatusReport(form, "delayMs", calls.Select(x => x.CallAnswerDelay == null ? (double?)null : x.CallAnswerDelay.Value.TotalMilliseconds));
-            if (calls.Count != 0)
-                _voipStatusLastReportedCallDestroyed = calls.Max(x => x.DateDestroyed.Value);
+            _voipStatusCalls.ExceptWith(calls);
 
             _voipStatusPingIsRunning = true;
             _voipStatusLastPingUtc = DateTime.UtcNow;
