@@ -50,11 +50,13 @@ namespace SeldaLix.SIP.MvvmLevel
             };
             if (_voipStatusScriptsCompletedUtc != null)
                 form.Add("timeFinishedUtc", _voipStatusScriptsCompletedUtc.Value.ToString("o"));
+            // upstream and downstream as the node's own result page (ContinuousTestResultPage) names them
             AddAverageToVoipStatusReport(form, "upstreamMos", calls.Select(x => (double?)x.CalledToCallerRtpStreamG107MOS));
             AddAverageToVoipStatusReport(form, "downstreamMos", calls.Select(x => (double?)x.RtcpCallerMOS));
             AddAverageToVoipStatusReport(form, "delayMs", calls.Select(x => x.CallAnswerDelay == null ? (double?)null : x.CallAnswerDelay.Value.TotalMilliseconds));
             _voipStatusCalls.ExceptWith(calls);
 
+            var uri = new Uri(url + (url.Contains("?") ? "&" : "?") + "apiKey=" + Uri.EscapeDataString(apiKey));
             _voipStatusPingIsRunning = true;
             _voipStatusLastPingUtc = DateTime.UtcNow;
             var client = new WebClient();
@@ -74,7 +76,7 @@ namespace SeldaLix.SIP.MvvmLevel
                     OnException(exc);
                 }
             };
-            client.UploadValuesAsync(new Uri(url + (url.Contains("?") ? "&" : "?") + "apiKey=" + Uri.EscapeDataString(apiKey)), form);
+            client.UploadValuesAsync(uri, form);
         }
 
         private static void AddAverageToVoipStatusReport(NameValueCollection form, string name, IEnumerable<double?> values)
