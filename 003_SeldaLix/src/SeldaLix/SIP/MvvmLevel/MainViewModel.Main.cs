@@ -933,6 +933,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 StepwiseTesting.OnTimer1s();
                 if (_callxmlEngine != null && _callxmlEngine.SSK != null && InitializingIsCompleted)
                     OnTimer1s_SoftswitchEntities();
+                PingVoipStatus();
             }
             catch (Exception exc)
             {
