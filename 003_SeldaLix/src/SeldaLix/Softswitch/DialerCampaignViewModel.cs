@@ -39,7 +39,7 @@ namespace SeldaLix.Softswitch
         public double? _stopIfAcdLessThanThisThresholdSeconds;
 
         public int ApiSequenceNumber;
-        public int CallsCreated;
+        public int CallsCreated { get; set; }
         public DateTime? NextScheduledTimeForCallUtc;
 
         CdrStatisticsForStatus _cdrStatisticsForStatus = new CdrStatisticsForStatus();
