@@ -1,0 +1,237 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+using SeldaLix.CallXml;
+using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
+using Xunit;
+
+namespace SeldaLix.Tests.Sip
+{
+	/// <summary>
+	/// The CallXML tags that the program's own scripts use (exit, block, loopbackaudio, disconnect) and
+	/// dialer campaigns, run by the CallXML engine of the program's MainViewModel on 127.0.0.1; kernel B
+	/// (a second kernel beside it) or sipp is the far end.
+	/// </summary>
+	[Collection ("StaticObjects")]
+	public class CallXmlTagsTests : IDisposable
+	{
+		class Launcher : IMainViewModelLauncher
+		{
+			public bool GuiIsEnabled { get { return false; } }
+			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
+			public void TryShowStringToUser (string str) { }
+			public void TrySetCliExitCode (int exitCode) { }
+			public void TryOutputCliString (string str, bool errorOrNormal) { }
+			public bool DontRetryToOpenLocalSipPort { get { return true; } }
+			public void ExitCli (int code) { }
+			public LauncherType LauncherType { get { return LauncherType.CLI; } }
+		}
+
+		readonly string _dir = Path.Combine (Path.GetTempPath (), "callxml-tags-" + Guid.NewGuid ().ToString ("N"));
+		readonly MainViewModel _mvm;
+		readonly SoftswitchKernelCreator _creatorB = new SoftswitchKernelCreator ();
+		readonly SoftswitchKernel _a, _b;
+		readonly int _portA = FreeUdpPort (), _portB = FreeUdpPort ();
+
+		public CallXmlTagsTests ()
+		{
+			Directory.CreateDirectory (_dir);
+			var settings = Path.Combine (_dir, "s.xml");
+			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _portA + "</LocalSIPPort></settings>");
+			var initialized = new ManualResetEvent (false);
+			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
+			_mvm.InitializingCompleted += () => initialized.Set ();
+			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_a = _mvm.CallxmlEngine.SSK;
+			_b = OnSskThread (() => {
+				StaticObjects.SetSettingsValueAndSaveAndAply (SettingsNames.LocalSIPPort, _portB.ToString ());
+				return _creatorB.CreateSync (null, null, _mvm);
+			});
+		}
+
+		public void Dispose ()
+		{
+			OnSskThread (() => { _creatorB.Dispose (); return 0; });
+			_mvm.Dispose (false);
+			Directory.Delete (_dir, true);
+		}
+
+		static int FreeUdpPort ()
+		{
+			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		static T OnSskThread<T> (Func<T> f)
+		{
+			T r = default (T);
+			Exception error = null;
+			var done = new ManualResetEvent (false);
+			StaticObjects.Processor.Enqueue (() => {
+				try {
+					r = f ();
+				} catch (Exception e) {
+					error = e;
+				}
+				done.Set ();
+			});
+			Assert.True (done.WaitOne (5000));
+			if (error != null)
+				throw error;
+			return r;
+		}
+
+		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
+		{
+			var sw = Stopwatch.StartNew ();
+			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
+				Thread.Sleep (20);
+			Assert.True (condition ());
+		}
+
+		CallXmlSession Run (string script)
+		{
+			return OnSskThread (() => _mvm.CallxmlEngine.CreateSession (null, XElement.Parse (script), _dir, false, null));
+		}
+
+		[Fact]
+		public void Block_RunsItsChildrenOnlyWithItsProbability_AndExitEndsTheScript ()
+		{
+			// probability 0 skips the exit inside: the session waits
+			var skipped = Run ("<callxml><block probability='0'><exit/></block><wait value='5s'/></callxml>");
+			// default probability 1: the exit inside ends the session before the wait
+			var ran = Run ("<callxml><block><exit/></block><wait value='5s'/></callxml>");
+			Assert.True (ran.IsDisposed);
+			Assert.False (skipped.IsDisposed);
+			OnSskThread (() => { skipped.Dispose (); return 0; });
+		}
+
+		/// <summary>
+		/// B calls A, whose incoming CallXML runs the script; B plays a tone and records what it hears for 1 s.
+		/// Returns the number of loud samples B heard.
+		/// </summary>
+		int ToneHeardBackByB (string incomingCallXml)
+		{
+			_mvm.IncomingCallXml = incomingCallXml;
+			string tone = Path.Combine (_dir, "tone.wav"), recorded = Path.Combine (_dir, "rec.wav");
+			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
+				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			IDisposable recorder = null;
+			OnSskThread (() => {
+				outgoing.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null);
+				outgoing.BeginGetProxyInprocessPoint (ar => {
+					var point = outgoing.EndGetProxyInprocessPoint (ar);
+					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
+				});
+				return 0;
+			});
+			Thread.Sleep (1000);
+			OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
+			return MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000);
+		}
+
+		static SipCall Call (SoftswitchKernel ssk, int port, Action<Exception> callback)
+		{
+			var p = new SipCallCreationParametersCs ();
+			p.Caller = new SipCallUri ("100", "127.0.0.1");
+			p.Called = new SipCallUri ("200", "127.0.0.1", port);
+			var cpp = p.SipCallCreationParametersCpp;
+			cpp.Headers = MessageHeaders.UserAgentHeader;
+			cpp.FromUser = "100";
+			cpp.FromHeaderUri = "sip:100@127.0.0.1";
+			cpp.ToUser = "200";
+			cpp.TargetHost = "127.0.0.1";
+			cpp.ToHeaderUri = cpp.TargetUri = p.Called.ToString ();
+			return OnSskThread (() => SipCall.TryBeginCreateOutgoingCall (ssk, p, callback));
+		}
+
+		[Fact]
+		public void LoopbackAudio_SendsTheCallersAudioBack ()
+		{
+			Assert.True (ToneHeardBackByB ("<callxml><accept/><loopbackaudio maxtime='5s'/><exit/></callxml>") > 1000);
+			// without it the answered call sends silence
+			Assert.Equal (0, ToneHeardBackByB ("<callxml><accept/><wait value='5s'/><exit/></callxml>"));
+		}
+
+		[Fact]
+		public void Disconnect_ReleasesTheCall_AndTheScriptGoesOnWithoutIt ()
+		{
+			_mvm.IncomingCallXml = "<callxml><accept/><wait value='300ms'/><disconnect/><wait value='5s'/></callxml>";
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			var session = OnSskThread (() => _a.Calls.Select (c => c.CallXmlSession).Single (x => x != null));
+			WaitUntil (() => outgoing.IsDisposed);
+			Assert.True (outgoing.IsDisposedByRemoteSide);
+			OnSskThread (() => {
+				Assert.Null (session.SipCallNullable);
+				Assert.True (session.ExecutedDisconnectAfterHavingCall);
+				Assert.False (session.IsDisposed);
+				session.Dispose ();
+				return 0;
+			});
+		}
+
+		DialerCampaignViewModel Campaign (string id, XElement script, int total)
+		{
+			var dc = new DialerCampaignViewModel { TenantId = "", _dialerCampaignId = id, _callxmlScript = script, _maxCallsToAttempt = total, _maxCallsPerSecond = 5 };
+			lock (_mvm.DialerCampaigns.DialerCampaignsForAllTenants)
+				_mvm.DialerCampaigns.DialerCampaignsForAllTenants.Add (dc);
+			return dc;
+		}
+
+		[Fact]
+		public void DialerCampaign_WithTheDefaultScript_CallsItsNumberListThroughItsTerminator_AndStopsAtItsTotal ()
+		{
+			int port = FreeUdpPort ();
+			var terminators = _a.Terminators;
+			lock (terminators.TerminatorsForAllTenants)
+				terminators.TerminatorsForAllTenants.Add (new TerminatorViewModel (_a, terminators) { TerminatorId = "t1", _ipAddress = "127.0.0.1", _port = port, _enabled = true, TenantId = "" });
+			var list = new NumberList (_mvm.NumberListsManager, "", "nl-" + Guid.NewGuid ().ToString ("N"));
+			list.ReplaceFile2 (new MemoryStream (System.Text.Encoding.ASCII.GetBytes ("1001\n1002\n1003\n")));
+			// the form's default script, with its terminator; the answered call waits 1 s instead of 30 s
+			var form = new DialerCampaignViewModel (true);
+			form.GetCallElement (false).SetAttributeValue (CallAction.attr_terminatorId, "t1");
+			form.CallxmlScript.Descendants ("wait").Single ().SetAttributeValue ("value", "1s");
+			var dc = Campaign ("dc1", form.CallxmlScript, 3);
+			dc._numberListId_cld = list.Id;
+			var p = Process.Start (new ProcessStartInfo ("sipp", "-sn uas -i 127.0.0.1 -p " + port + " -m 3 -timeout 20s -nostdin -trace_msg -message_file " + Path.Combine (_dir, "msg.log")) {
+				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+			});
+			try {
+				p.BeginOutputReadLine ();
+				p.BeginErrorReadLine ();
+				Thread.Sleep (300);
+				dc._enabled = true;
+				Assert.True (p.WaitForExit (20000));
+				Assert.Equal (0, p.ExitCode);
+			} finally {
+				if (!p.HasExited)
+					p.Kill ();
+			}
+			var invites = File.ReadAllLines (Path.Combine (_dir, "msg.log")).Where (l => l.StartsWith ("INVITE ")).ToList ();
+			Assert.Equal (new[] { "1001", "1002", "1003" }, invites.Select (l => l.Split (' ') [1].Split ('@') [0].Substring (4)).OrderBy (x => x));
+			Assert.Equal (3, dc.CallsCreated);
+			Assert.False (dc.Enabled);
+		}
+
+		[Fact]
+		public void DialerCampaign_WhoseScriptMakesNoCall_StopsAtItsTotal ()
+		{
+			var dc = Campaign ("dc2", XElement.Parse ("<callxml><wait value='10ms'/></callxml>"), 2);
+			dc._enabled = true;
+			WaitUntil (() => !dc.Enabled);
+			Thread.Sleep (500);
+			Assert.Equal (2, dc.CallsCreated);
+		}
+	}
+}
