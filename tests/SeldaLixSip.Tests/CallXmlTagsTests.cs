@@ -181,6 +181,39 @@ namespace SeldaLix.Tests.Sip
 			});
 		}
 
+		[Fact]
+		public void IfConferenceExists_RunsItsChildrenOnlyWhenTheConferenceExists ()
+		{
+			_mvm.IncomingCallXml = "<callxml><accept/><wait value='5s'/></callxml>";
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			var session = OnSskThread (() => _a.Calls.Select (c => c.CallXmlSession).Single (x => x != null));
+			string conference = "conf-" + Guid.NewGuid ().ToString ("N");
+			OnSskThread (() => { session.JoinConference (conference, MediaDirection.Both, false, null, null, null); return 0; });
+			var other = Run ("<callxml><ifconferenceexists value='other'><exit/></ifconferenceexists><wait value='5s'/></callxml>");
+			var existing = Run ("<callxml><ifconferenceexists value='" + conference + "'><exit/></ifconferenceexists><wait value='5s'/></callxml>");
+			Assert.True (existing.IsDisposed);
+			Assert.False (other.IsDisposed);
+			OnSskThread (() => { other.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
+		}
+
+		[Fact]
+		public void CallMaxAnsweredTime_ReleasesTheAnsweredCallWhenItEnds ()
+		{
+			SipCall incoming = null;
+			_b.SipModule.IncomingCallCreated += call => call.BeginAnswer (null, null, null, PayloadType.Unknown, -1, null, false, 0, 0, null, ar => {
+				call.EndAnswer (ar);
+				incoming = call;
+			});
+			Run ("<callxml><call value='sip:200@127.0.0.1:" + _portB + "' maxansweredtime='500ms'/></callxml>");
+			WaitUntil (() => incoming != null);
+			var answered = Stopwatch.StartNew ();
+			WaitUntil (() => incoming.IsDisposed, 3000);
+			Assert.True (incoming.IsDisposedByRemoteSide);
+			Assert.InRange (answered.ElapsedMilliseconds, 300, 1500);
+		}
+
 		DialerCampaignViewModel Campaign (string id, XElement script, int total)
 		{
 			var dc = new DialerCampaignViewModel { TenantId = "", _dialerCampaignId = id, _callxmlScript = script, _maxCallsToAttempt = total, _maxCallsPerSecond = 5 };

@@ -15,8 +15,7 @@ namespace SeldaLix.CallXml
 		public override IAsyncResult BeginExecute(CallXmlSession session, XElement element, AsyncCallback userCallback)
 		{
 			var op = new Operation(userCallback);
-			double probability = session.GetOptionalDoubleAttribute(element, "probability") ?? 1;
-			if (!element.HasElements || CallXmlSession.GetRandomDouble() >= probability)
+			if (!element.HasElements || !RunsChildren(session, element))
 			{
 				op.completedSynchronously = true;
 				op.DoCallback();
@@ -43,9 +42,27 @@ namespace SeldaLix.CallXml
 			return op;
 		}
 
+		protected virtual bool RunsChildren(CallXmlSession session, XElement element)
+		{
+			return CallXmlSession.GetRandomDouble() < (session.GetOptionalDoubleAttribute(element, "probability") ?? 1);
+		}
+
 		public override void EndExecute(IAsyncResult ar)
 		{
 			Operation.End(ar);
+		}
+	}
+
+	/// <summary>
+	/// Runs its children when the conference named in "value" exists.
+	/// </summary>
+	[ComVisible(false)]
+	[CallXmlAction("ifconferenceexists")]
+	public class IfConferenceExistsAction : BlockAction
+	{
+		protected override bool RunsChildren(CallXmlSession session, XElement element)
+		{
+			return session.ConferenceExists(session.GetAttribute(element, "value"));
 		}
 	}
 }

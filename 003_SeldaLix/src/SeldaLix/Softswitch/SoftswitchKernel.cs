@@ -129,14 +129,24 @@ namespace SeldaLix.Softswitch
         }
 
         private int _lastSmppTimer1sSecond;
+        private int _lastMaxAnsweredTimeTick;
 
         /// <summary>
         /// Called by the SIP module's event loop about every 10 ms: runs the delayed events that
-        /// are due, and the SMPP module's 10 ms and (once a second) 1 s timers.
+        /// are due, the CallXML sessions' max answered time checks, and the SMPP module's 10 ms and
+        /// (once a second) 1 s timers.
         /// </summary>
         public void OnTimer10ms()
         {
             DelayedEvents.Execute();
+            // <call maxansweredtime>: each session checks its timer, every 100 ms
+            int tick100ms = Environment.TickCount / 100;
+            if (tick100ms != _lastMaxAnsweredTimeTick)
+            {
+                _lastMaxAnsweredTimeTick = tick100ms;
+                foreach (var call in Calls)
+                    call.CallXmlSession?.RaiseMaxAnsweredTimeHandler_IfNeeded();
+            }
             if (SmppModule != null)
             {
                 SmppModule.OnTimer10ms_sskThread();
