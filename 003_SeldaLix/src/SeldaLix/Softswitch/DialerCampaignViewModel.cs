@@ -260,7 +260,7 @@ namespace SeldaLix.Softswitch
         #endregion
 
         #region web UI commands
-        public string State => _enabled ? (_maxCallsToAttempt != null && CallsCreated >= _maxCallsToAttempt.Value ? "completed" : "running") : "paused";
+        public string State => _maxCallsToAttempt != null && CallsCreated >= _maxCallsToAttempt.Value ? "completed" : _enabled ? "running" : "paused";
         public string CurrentServerTimeStr => MainViewModel.Instance.DateTimeNowNonInterrupted.ToString("yyyy-MM-dd HH:mm:ss");
 
         public ICommand StartForWebUI => new DelegateCommand(() =>
