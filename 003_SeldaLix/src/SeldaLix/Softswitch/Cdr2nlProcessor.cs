@@ -200,7 +200,7 @@ namespace SeldaLix.Softswitch
 							{
 								// Runs even when Read throws, so the COM reader is released on
 								// every path.
-								Marshal.ReleaseComObject(cdrReader);
+								if (Marshal.IsComObject(cdrReader)) Marshal.ReleaseComObject(cdrReader);
 							}
 							// Sorted by call count, largest first, so the capped Results list
 							// shows the biggest groups.
@@ -279,7 +279,7 @@ namespace SeldaLix.Softswitch
 					cdra2Result = element.R_GetCDRA2()
 				});
 				// Each element is released right after its two results are copied out.
-				Marshal.ReleaseComObject(element);
+				if (Marshal.IsComObject(element)) Marshal.ReleaseComObject(element);
 			}
 		}
 

@@ -6,7 +6,7 @@ namespace SeldaLix
 {
     // The CDR reader: a native COM DLL that reads the CSV CDR files with column filters, calculates statistics,
     // groups calls (CDR2NL/CDRA2) and re-rates calls for the rates analyser. Declared here as its callers use it;
-    // its working replacement is a later issue, so InstantiateCdrReader throws until then.
+    // its replacement is stubs/CdrReader (CsvCdrReader).
 
     public static class CdrReaderDLL
     {
@@ -17,7 +17,7 @@ namespace SeldaLix
 
         public static ICdrReader InstantiateCdrReader()
         {
-            throw new NotImplementedException("the CDR reader (CdrReaderDLL) is replaced in a later issue");
+            return new CsvCdrReader();
         }
 
         /// <summary>

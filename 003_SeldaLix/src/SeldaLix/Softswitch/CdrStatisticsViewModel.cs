@@ -385,7 +385,7 @@ namespace SeldaLix.Softswitch {
                 finally {
                     // The COM reader is released on every exit path, including the cancel returns
                     // inside the loop.
-                    Marshal.ReleaseComObject(cdrReader);
+                    if (Marshal.IsComObject(cdrReader)) Marshal.ReleaseComObject(cdrReader);
                 }
 
                 statistics = caller.Statistics;

@@ -160,7 +160,7 @@ namespace SeldaLix.Softswitch
                             {
                                 // The native reader is released even when a read throws, before
                                 // the outer catch sets the error status.
-                                Marshal.ReleaseComObject(cdrReader);
+                                if (Marshal.IsComObject(cdrReader)) Marshal.ReleaseComObject(cdrReader);
                             }
                             sw.Stop();
                             if (foundAnyCdr)

@@ -391,6 +391,9 @@ namespace SeldaLix.SIP.MvvmLevel
                     callPropertyValueAsString = GatewayChannelCellId;
                     break;
                 default:
+                    // The CDR's own column names (CdrViewModel.GetColumns) give the column's raw CSV value.
+                    if (CdrViewModel.TryGetCsvField(this, userFriendlyColumnName_or_BoolExpressionSymbolName, out callPropertyValueAsString))
+                        break;
                     if (CustomCdrFields != null)
                     {
                         // When several custom fields share a name, the first one wins.

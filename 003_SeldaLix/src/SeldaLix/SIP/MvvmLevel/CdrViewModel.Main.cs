@@ -222,17 +222,90 @@ namespace SeldaLix.SIP.MvvmLevel
 
 		private void WriteCsvLine(CallViewModel call)
 		{
-			string delimiter = StaticObjects.GetSettingsStringValue_NonEmpty(SettingsNames.CsvDelimiter, ",");
+			string delimiter = StaticObjects.GetSettingsStringValue_NonEmpty(SettingsNames.CsvDelimiter, CallXml.CallXmlEngine.CsvReader.DefaultCsvDelimiter);
 			DateTime day = (call.DateDestroyed ?? _mainViewModel.DateTimeNowForCdr).ToUniversalTime();
 			string fileName = Path.Combine(CdrDirectory, day.ToString("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".csv");
+			var customFields = call.CustomCdrFields ?? new List<CustomCdrField>();
 			lock (_csvFileLock)
 			{
 				Directory.CreateDirectory(CdrDirectory);
 				var sb = new StringBuilder();
 				if (!File.Exists(fileName))
-					sb.AppendLine(call.GetTableHeader(delimiter));
-				sb.AppendLine(call.GetTableRow(delimiter));
+					sb.AppendLine(string.Join(delimiter, GetColumnNames().Concat(customFields.Select(x => x.FieldName))));
+				sb.AppendLine(string.Join(delimiter, GetCsvFields(call, true)));
 				File.AppendAllText(fileName, sb.ToString(), Encoding.UTF8);
+			}
+		}
+
+		/// <summary>
+		/// The call's CSV CDR fields in the order of GetColumns (then its custom fields), raw: the
+		/// values of the ODBC CDR insert, which binds them in that same order; dates in
+		/// CsvDateTimeFormat, delays and durations in ms, billed durations in minutes, invariant numbers.
+		/// </summary>
+		public static List<string> GetCsvFields(CallViewModel call, bool includeCustomCdrFields)
+		{
+			var fields = new List<string>();
+			InitOdbcInsertCdrCommandParameters(call, p => fields.Add(p.Value is DateTime ? CdrFieldToCsvString((DateTime)p.Value)
+				: p.Value is IFormattable ? ((IFormattable)p.Value).ToString(null, CultureInfo.InvariantCulture) : HttpUtility.HtmlEncode(Convert.ToString(p.Value))), includeCustomCdrFields);
+			return fields;
+		}
+
+		/// <summary>
+		/// The raw CSV value of a CDR column (names compared as GetPropertyValueByColumnName does:
+		/// lower case, '_' as ' '); false if the name is no CDR column.
+		/// </summary>
+		public static bool TryGetCsvField(CallViewModel call, string normalizedColumnName, out string value)
+		{
+			var names = GetColumnNames().Select(x => x.ToLowerInvariant().Replace("_", " ")).ToList();
+			int i = names.IndexOf(normalizedColumnName);
+			value = i == -1 ? null : GetCsvFields(call, false)[i];
+			return i != -1;
+		}
+
+		/// <summary>
+		/// The CallViewModel members that hold the CDR columns, where the member has another name than
+		/// the column ("A.B": field B of the struct property A); the other columns are the member of
+		/// their name. The same relation as the values of GetCsvFields.
+		/// </summary>
+		static readonly Dictionary<string, string> ColumnMembers = new Dictionary<string, string>
+		{
+			{ ColumnName_Created, "DateCreated" }, { ColumnName_Answered, "DateAnswered" }, { ColumnName_Destroyed, "DateDestroyed" },
+			{ ColumnName_SipCallId, "CallId" }, { ColumnName_CallerIp, "CallerIpAddress" }, { ColumnName_CalledIp, "CalledIpAddress" },
+			{ ColumnName_DisconnectionCode, "SipCallReleaseCause" }, { "DisconnectionStatus", "SipCallReleaseCause" },
+			{ ColumnName_Answer_Delay, "CallAnswerDelay" }, { "_100_Delay", "CallTryingDelay" }, { "_180_Delay", "CallRingingDelay" },
+			{ "_183_Delay", "CallSessionProgressDelay" }, { "_180_183_Delay", "CallRingingOrSessionProgressDelay" }, { "Audio_Signal_Delay", "Signal24dBDelay" },
+			{ "Latest_RBT_Delay", "LatestRbtTimestampMs" }, { "Early_Media_Peak_Signal_Level", "EarlyMediaPeakSignalLevelDb" },
+			{ "Active_Media_Peak_Signal_Level", "ActiveMediaPeakSignalLevelDb" }, { ColumnName_Recorded_RX_FileName, "RxDebugRecorderFileName" },
+			{ ColumnName_Recorded_TX_FileName, "TxDebugRecorderFileName" }, { ColumnName_Recorded_Mix_FileName, "MixedRecorderFileName" },
+			{ ColumnName_Answered_Duration, "AnsweredDuration" }, { "Current_Calls_Count", "AverageCurrentCalls" }, { "Calls_Per_Second", "AverageCPS" },
+			{ "Sip_Pcap_FileName", "SipPcapFileName" }, { "Sip_And_Rtp_Pcap_FileName", "SipAndRtpPcapFileName" }, { ColumnName_RTP_Codec, "PayloadType" },
+			{ ColumnName_RTP_Caller_Address, "CallerToCalledRtpStream.SetByCS_SourceAddress" }, { ColumnName_RTP_Caller_Port, "CallerToCalledRtpStream.SetByCS_SourcePort" },
+			{ ColumnName_RTP_Called_Address, "CalledToCallerRtpStream.SetByCS_SourceAddress" }, { ColumnName_RTP_Called_Port, "CalledToCallerRtpStream.SetByCS_SourcePort" },
+			{ ColumnName_RTP_Caller_Delay, "CallerToCalledRtpStreamFirstPacketDelayMs" }, { ColumnName_RTP_Called_Delay, "CalledToCallerRtpStreamFirstPacketDelayMs" },
+			{ ColumnName_RTP_Caller_DSCP, "CallerToCalledRtpStreamDscp" }, { ColumnName_RTP_Called_DSCP, "CalledToCallerRtpStreamDscp" },
+			{ ColumnName_SDP_RTP_Caller_Delay, "CallerToCalledRtpStreamAfterSdpnDelayMs" }, { ColumnName_SDP_RTP_Called_Delay, "CalledToCallerRtpStreamAfterSdpnDelayMs" },
+			{ ColumnName_RTCP_RTT_Max, "CallerRtcpInfo.RttMaxMs" }, { ColumnName_RTCP_RTT_Mean, "CallerRtcpInfo.RttMeanMs" },
+			{ ColumnName_RTCP_Caller_Jitter_Max, "CallerRtcpInfo.JitterMaxMs" }, { ColumnName_RTCP_Caller_Jitter_Mean, "CallerRtcpInfo.JitterMeanMs" },
+			{ ColumnName_RTCP_Called_Jitter_Max, "CalledRtcpInfo.JitterMaxMs" }, { ColumnName_RTCP_Called_Jitter_Mean, "CalledRtcpInfo.JitterMeanMs" },
+			{ ColumnName_RTCP_Caller_LostPackets, "RtcpCallerPacketLoss" }, { ColumnName_RTCP_Called_LostPackets, "RtcpCalledPacketLoss" },
+			{ ColumnName_Test_ID, "TestId" }, { ColumnName_RTP_RX_PacketsTotal, "LocalRxRtpInfo.PacketsTotal" },
+			{ ColumnName_RTP_RX_PacketsDiscarded, "LocalRxRtpInfo.PacketsDiscarded" }, { ColumnName_RTP_RX_PacketsDiscarded_Duplicated, "LocalRxRtpInfo.PacketsDiscarded_Duplicated" },
+			{ ColumnName_RTP_RX_PacketsDiscarded_Early, "LocalRxRtpInfo.PacketsDiscarded_Early" }, { ColumnName_RTP_RX_PacketsDiscarded_Late, "LocalRxRtpInfo.PacketsDiscarded_Late" },
+			{ ColumnName_RTP_RX_PacketsDiscarded_Error, "LocalRxRtpInfo.PacketsDiscarded_Error" }, { ColumnName_RTP_CodecSampleRate, null },
+			{ ColumnName_Billed_Duration, "BilledDurationInMinutes" }, { ColumnName_Billed_Terminator_Duration, "BilledTerminatorDurationInMinutes2" },
+			{ ColumnName_Billed_Rate, "BilledRatePerMinute" }, { ColumnName_Terminator_Rate, "TerminatorRatePerMinute" }, { ColumnName_CalledId_Description, "CalledIdDescription" },
+		};
+
+		static CdrViewModel()
+		{
+			// The RTP stream columns: a column "RTP_Caller_X" is field Y of the caller's stream, "RTP_Called_X" of the called side's.
+			foreach (var f in new[] { "SSRC:SsrcString", "G107R:G107R", "G107MOS:G107MOS", "PacketsCount:DetectedPacketsCount", "LostPackets:LostPacketsPercentage",
+				"MaxRfc3550Jitter:MaxRfc3550JitterMs", "MeanRfc3550Jitter:MeanRfc3550JitterMs", "MaxDelta:MaxDeltaMs", "MinDelta:MinDeltaMs", "PacketTime:PacketTimeMs",
+				"NonSilentPercentage:NonSilentRatio" })
+			{
+				var cf = f.Split(':');
+				ColumnMembers.Add("RTP_Caller_" + cf[0], "CallerToCalledRtpStream." + cf[1]);
+				ColumnMembers.Add("RTP_Called_" + cf[0], "CalledToCallerRtpStream." + cf[1]);
 			}
 		}
 
@@ -270,25 +343,34 @@ namespace SeldaLix.SIP.MvvmLevel
 		}
 
 		/// <summary>
-		/// A call from a CSV CDR line: each column sets the CallViewModel property of its name
-		/// (string, number, date; delays in milliseconds); other columns become custom CDR fields.
+		/// A call from a CSV CDR line: each column sets its CallViewModel member (ColumnMembers; string,
+		/// number, date, enum; delays and durations in milliseconds); columns that are no CDR column
+		/// become custom CDR fields.
 		/// </summary>
 		public static CallViewModel LoadFromCsvFields(string[] columnNames, string[] values)
 		{
 			var call = new CallViewModel();
 			var custom = new List<CustomCdrField>();
+			var cdrColumns = new HashSet<string>(GetColumnNames());
 			for (int i = 0; i < columnNames.Length && i < values.Length; i++)
 			{
 				string value = HttpUtility.HtmlDecode(values[i]);
-				var p = typeof(CallViewModel).GetProperty(columnNames[i].Replace(" ", "_"));
+				string member;
+				if (!ColumnMembers.TryGetValue(columnNames[i], out member))
+					member = columnNames[i].Replace(" ", "_");
+				var path = (member ?? "").Split('.');
+				var p = typeof(CallViewModel).GetProperty(path[0]);
 				if (p == null || !p.CanWrite || p.GetSetMethod() == null)
 				{
-					custom.Add(new CustomCdrField { FieldName = columnNames[i], FieldValue = value });
+					if (!cdrColumns.Contains(columnNames[i]))
+						custom.Add(new CustomCdrField { FieldName = columnNames[i], FieldValue = value });
 					continue;
 				}
 				if (string.IsNullOrEmpty(value))
 					continue;
-				var t = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+				var pt = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+				var field = path.Length > 1 ? pt.GetField(path[1]) : null;
+				var t = field != null ? field.FieldType : pt;
 				object v;
 				if (t == typeof(string))
 					v = value;
@@ -298,10 +380,19 @@ namespace SeldaLix.SIP.MvvmLevel
 					v = TimeSpan.FromMilliseconds(double.Parse(value, CultureInfo.InvariantCulture));
 				else if (t.IsEnum)
 					v = Enum.Parse(t, value, true);
-				else if (t == typeof(int) || t == typeof(double) || t == typeof(decimal) || t == typeof(float) || t == typeof(long))
-					v = Convert.ChangeType(double.Parse(value, CultureInfo.InvariantCulture), t, CultureInfo.InvariantCulture);
+				else if (t == typeof(decimal))
+					v = decimal.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
+				else if (t.IsPrimitive)
+					v = Convert.ChangeType(double.Parse(value, CultureInfo.InvariantCulture) / (path[path.Length - 1] == "NonSilentRatio" ? 100 : 1), t, CultureInfo.InvariantCulture);
 				else
 					continue;
+				if (field != null)
+				{
+					// A field of a struct member: set it on (a copy of) the struct and put that back.
+					object s = p.GetValue(call) ?? Activator.CreateInstance(pt);
+					field.SetValue(s, v);
+					v = s;
+				}
 				p.SetValue(call, v);
 			}
 			if (custom.Count > 0)
@@ -309,42 +400,167 @@ namespace SeldaLix.SIP.MvvmLevel
 			return call;
 		}
 
+		/// <summary>
+		/// Reads the CSV CDR files through the CDR reader (stubs/CdrReader): the rows of the files that
+		/// pass the filters and the Created bounds, with the values of the columns, each with its file
+		/// name; onRow returning false stops (the reader's aborted error), onStartingFile returning false
+		/// stops before the file.
+		/// </summary>
+		static void ReadCsvCdr(IEnumerable<string> files, List<CdrColumnFilter> filters, string[] columnNames, DateTime? minCreated, DateTime? maxCreated,
+			Func<string[], string, bool> onRow, Func<string, bool> onStartingFile = null)
+		{
+			var reader = CdrReaderDLL.InstantiateCdrReader();
+			double timeoutMs = StaticObjects.GetSettingsIntValue(SettingsNames.CdrStatisticsReadTimeoutS, 2 * 60 * 60) * 1000.0;
+			foreach (string file in files)
+			{
+				if (onStartingFile != null && !onStartingFile(file))
+					return;
+				var sw = System.Diagnostics.Stopwatch.StartNew();
+				reader.Read(StaticObjects.DefaultSettings, new CdrReaderDLL.CdrReaderCaller(filters.ToArray(), values => onRow(values, file)), new CdrReaderParameters
+				{
+					CsvFileName = file, SelectedColumnNames = columnNames, ReadCalls = true, ReadTimeoutMs = (int)timeoutMs,
+					MinCreatedTime = minCreated == null ? null : CdrFieldToCsvString(minCreated.Value),
+					MaxCreatedTime = maxCreated == null ? null : CdrFieldToCsvString(maxCreated.Value),
+				});
+				timeoutMs -= sw.Elapsed.TotalMilliseconds;
+			}
+		}
+
+		static bool IsAbortedRead(Exception exc)
+		{
+			return exc is System.Runtime.InteropServices.COMException && ((System.Runtime.InteropServices.COMException)exc).ErrorCode == CsvCdrReader.E_ABORTED_BY_CALLER;
+		}
+
+		/// <summary>
+		/// The call of the SIP Call-ID and direction from the CSV CDR (newest file first), null if none.
+		/// </summary>
 		public static CallViewModel QuerySingleCall(string sipCallId, string direction)
 		{
-			throw new NotImplementedException(CdrReaderPart);
+			var columnNames = GetColumnNames().ToArray();
+			CallViewModel call = null;
+			var filters = new List<CdrColumnFilter> {
+				new CdrColumnFilter { ColumnName = ColumnName_SipCallId, ColumnValue = sipCallId, Operator = CdrColumnFilterOperator.equals },
+				new CdrColumnFilter { ColumnName = ColumnName_Direction, ColumnValue = direction, Operator = CdrColumnFilterOperator.equals } };
+			try
+			{
+				ReadCsvCdr(EnumerateCsvCdrFiles(DateTime.MinValue, DateTime.MaxValue, true), filters, columnNames, null, null, (values, file) =>
+				{
+					call = LoadFromCsvFields(columnNames, values);
+					return false;
+				});
+			}
+			catch (Exception exc) when (IsAbortedRead(exc))
+			{
+			}
+			return call;
 		}
 
+		/// <summary>
+		/// The filters with the tenant's (null: the web user's tenant, if any) added.
+		/// </summary>
 		public static List<CdrColumnFilter> QueryCalls2_GetFilter(List<CdrColumnFilter> filters, string tenantId)
 		{
-			throw new NotImplementedException(CdrReaderPart);
+			var list = new List<CdrColumnFilter>(filters ?? new List<CdrColumnFilter>());
+			tenantId = tenantId ?? WebThreadContext.TenantIdForCdrFilter;
+			if (!string.IsNullOrEmpty(tenantId))
+				list.Add(new CdrColumnFilter { ColumnName = ColumnName_TenantId, ColumnValue = tenantId, Operator = CdrColumnFilterOperator.equals });
+			return list;
 		}
 
+		/// <summary>
+		/// The columns to read: all CDR columns, or the given ones and the visible CDR columns (those the tables show).
+		/// </summary>
 		public static string[] QueryCalls2_GetColumnNames(string[] columnNames, bool allColumns)
 		{
-			throw new NotImplementedException(CdrReaderPart);
+			if (allColumns)
+				return GetColumnNames().ToArray();
+			var visible = MainViewModel.Instance.CdrDataGridColumnVisibilityManager.BooleanExpressionSymbolColumns.Where(x => x.IsVisible).Select(x => x.UserFriendlyName);
+			return columnNames.Union(visible.Intersect(GetColumnNames())).ToArray();
 		}
 
+		/// <summary>
+		/// The calls of the CSV CDR files from minDestroyedDateTime to maxDestroyedDateTime (bounds of
+		/// their Created time; newest file first) that pass the filters, at most maxRecordsToBeProcessed;
+		/// a record whose columnsToCheckForEqualityWithPrevRecordColumn equal the previous one's is
+		/// skipped. onReadCall returning false stops with the reader's aborted error.
+		/// </summary>
 		public static void QueryCalls3(Func<CallViewModel, string, bool> onReadCall, int? maxRecordsToBeProcessed, DateTime? minDestroyedDateTime,
 			DateTime? maxDestroyedDateTime, List<CdrColumnFilter> filters, string[] columnNames, string[] columnsToCheckForEqualityWithPrevRecordColumn,
 			Func<string, bool> onStartingFile)
 		{
-			throw new NotImplementedException(CdrReaderPart);
-		}
-
-		public void QueryCalls(Action<CallViewModel> onReadCall, List<CdrColumnFilter> filters, string[] columnNames, DateTime? minCreatedDateTime,
-			DateTime? maxCreatedDateTime, string tenantId, int? maxCount, string expression, bool newestFirst)
-		{
-			throw new NotImplementedException(CdrReaderPart);
+			int count = 0;
+			string previous = null;
+			try
+			{
+				ReadCsvCdr(EnumerateCsvCdrFiles(minDestroyedDateTime ?? DateTime.MinValue, maxDestroyedDateTime ?? DateTime.MaxValue, true), filters, columnNames,
+					minDestroyedDateTime, maxDestroyedDateTime, (values, file) =>
+				{
+					if (columnsToCheckForEqualityWithPrevRecordColumn != null)
+					{
+						string key = string.Join("\n", columnsToCheckForEqualityWithPrevRecordColumn.Select(x => Array.IndexOf(columnNames, x)).Select(i => i == -1 ? "" : values[i]));
+						if (key == previous)
+							return true;
+						previous = key;
+					}
+					if (maxRecordsToBeProcessed != null && count++ >= maxRecordsToBeProcessed)
+						return false;
+					return onReadCall(LoadFromCsvFields(columnNames, values), file);
+				}, onStartingFile);
+			}
+			catch (Exception exc) when (IsAbortedRead(exc) && maxRecordsToBeProcessed != null && count > maxRecordsToBeProcessed)
+			{
+			}
 		}
 
 		/// <summary>
-		/// Whether the call passes the CDR boolean expression (null or empty passes every call).
+		/// The calls of the CSV CDR created from minCreatedDateTime to maxCreatedDateTime of the tenant
+		/// (null: all) that pass the filters and the CDR boolean expression, at most maxCount.
+		/// </summary>
+		public void QueryCalls(Action<CallViewModel> onReadCall, List<CdrColumnFilter> filters, string[] columnNames, DateTime? minCreatedDateTime,
+			DateTime? maxCreatedDateTime, string tenantId, int? maxCount, string expression, bool newestFirst)
+		{
+			columnNames = columnNames ?? GetColumnNames().ToArray();
+			int count = 0;
+			try
+			{
+				ReadCsvCdr(EnumerateCsvCdrFiles(minCreatedDateTime ?? DateTime.MinValue, maxCreatedDateTime ?? DateTime.MaxValue, newestFirst),
+					QueryCalls2_GetFilter(filters, tenantId), columnNames, minCreatedDateTime, maxCreatedDateTime, (values, file) =>
+				{
+					var call = LoadFromCsvFields(columnNames, values);
+					if (FilterCall(call, expression))
+					{
+						onReadCall(call);
+						count++;
+					}
+					return maxCount == null || count < maxCount;
+				});
+			}
+			catch (Exception exc) when (IsAbortedRead(exc) && maxCount != null && count >= maxCount)
+			{
+			}
+		}
+
+		/// <summary>
+		/// Whether the call passes the CDR boolean expression (null or empty passes every call): the
+		/// CallXML expression (ExpressionsEngine) with each symbol, a name of GetPropertyValueByColumnName
+		/// (e.g. CalledId, Answered_Duration, Disconnection_Status), replaced by the call's raw value.
 		/// </summary>
 		public static bool FilterCall(CallViewModel call, string expression)
 		{
 			if (string.IsNullOrWhiteSpace(expression))
 				return true;
-			throw new NotImplementedException("CDR boolean expressions are not written yet");
+			var columns = new HashSet<string>(GetColumnNames(), StringComparer.OrdinalIgnoreCase);
+			expression = System.Text.RegularExpressions.Regex.Replace(expression, "'[^']*'|\"[^\"]*\"|[A-Za-z_][A-Za-z0-9_.]*", m =>
+			{
+				if (m.Value[0] == '\'' || m.Value[0] == '"' || new[] { "and", "or" }.Contains(m.Value.ToLowerInvariant()))
+					return m.Value;
+				string v = call.GetPropertyValueByColumnName(m.Value, false);
+				if (v == null && !columns.Contains(m.Value))
+					return m.Value;
+				v = v ?? "";
+				return v.Contains("'") ? "\"" + v + "\"" : "'" + v + "'";
+			});
+			return Utils.ExpressionsEngine.EvaluateBooleanExpression(expression);
 		}
 
 		/// <summary>
