@@ -271,7 +271,7 @@ namespace SeldaLix.SIP.MvvmLevel
 		{
 			{ ColumnName_Created, "DateCreated" }, { ColumnName_Answered, "DateAnswered" }, { ColumnName_Destroyed, "DateDestroyed" },
 			{ ColumnName_SipCallId, "CallId" }, { ColumnName_CallerIp, "CallerIpAddress" }, { ColumnName_CalledIp, "CalledIpAddress" },
-			{ ColumnName_DisconnectionCode, "SipCallReleaseCause" }, { "DisconnectionStatus", "SipCallReleaseCause" },
+			{ ColumnName_DisconnectionCode, "SipCallReleaseCause" }, { "DisconnectionStatus", null },
 			{ ColumnName_Answer_Delay, "CallAnswerDelay" }, { "_100_Delay", "CallTryingDelay" }, { "_180_Delay", "CallRingingDelay" },
 			{ "_183_Delay", "CallSessionProgressDelay" }, { "_180_183_Delay", "CallRingingOrSessionProgressDelay" }, { "Audio_Signal_Delay", "Signal24dBDelay" },
 			{ "Latest_RBT_Delay", "LatestRbtTimestampMs" }, { "Early_Media_Peak_Signal_Level", "EarlyMediaPeakSignalLevelDb" },
