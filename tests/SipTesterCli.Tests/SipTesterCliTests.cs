@@ -12,7 +12,7 @@ namespace SeldaLix.Tests.SipTesterCli
 {
 	// Each test starts SeldaLixSIPTesterCLI.exe under mono from its own copy of the build output (the CLI keeps
 	// its settings file and Logs beside the exe), on 127.0.0.1 only.
-	public class SipTesterCliTests : IDisposable
+	public partial class SipTesterCliTests : IDisposable
 	{
 		static readonly string BinDir = Path.GetDirectoryName (typeof (SipTesterCliTests).Assembly.Location);
 		readonly List<string> _dirs = new List<string> ();

@@ -279,7 +279,7 @@ namespace SeldaLix.SIP.MvvmLevel
 			{ ColumnName_Recorded_TX_FileName, "TxDebugRecorderFileName" }, { ColumnName_Recorded_Mix_FileName, "MixedRecorderFileName" },
 			{ ColumnName_Answered_Duration, "AnsweredDuration" }, { "Current_Calls_Count", "AverageCurrentCalls" }, { "Calls_Per_Second", "AverageCPS" },
 			{ "Sip_Pcap_FileName", "SipPcapFileName" }, { "Sip_And_Rtp_Pcap_FileName", "SipAndRtpPcapFileName" }, { ColumnName_RTP_Codec, "PayloadType" },
-			{ ColumnName_RTP_Caller_Address, "CallerToCalledRtpStream.SetByCS_SourceAddress" }, { ColumnName_RTP_Caller_Port, "CallerToCalledRtpStream.SetByCS_SourcePort" },
+			{ ColumnName_RTP_Caller_Address, "CalledToCallerRtpStream.SetByCS_DestinationAddress" }, { ColumnName_RTP_Caller_Port, "CalledToCallerRtpStream.SetByCS_DestinationPort" },
 			{ ColumnName_RTP_Called_Address, "CalledToCallerRtpStream.SetByCS_SourceAddress" }, { ColumnName_RTP_Called_Port, "CalledToCallerRtpStream.SetByCS_SourcePort" },
 			{ ColumnName_RTP_Caller_Delay, "CallerToCalledRtpStreamFirstPacketDelayMs" }, { ColumnName_RTP_Called_Delay, "CalledToCallerRtpStreamFirstPacketDelayMs" },
 			{ ColumnName_RTP_Caller_DSCP, "CallerToCalledRtpStreamDscp" }, { ColumnName_RTP_Called_DSCP, "CalledToCallerRtpStreamDscp" },
