@@ -29,7 +29,13 @@ namespace SeldaLix.Tests.SipTesterCli
 			var file = Directory.GetFiles (Path.Combine (activeDir, "Logs", "CDR"), "*.csv").Single ();
 			var lines = File.ReadAllLines (file);
 			var header = lines [0].Split (',');
-			Assert.Equal (CdrViewModel.GetColumnNames ().Concat (new [] { "PreviousAnsweredCalls" }), header);
+			bool tester = ProductInfo.ProductIsSeldalixSipTester;
+			ProductInfo.ProductIsSeldalixSipTester = true; // as the CLI sets it
+			try {
+				Assert.Equal (CdrViewModel.GetColumnNames ().Concat (new [] { "PreviousAnsweredCalls" }), header);
+			} finally {
+				ProductInfo.ProductIsSeldalixSipTester = tester;
+			}
 			var rows = lines.Skip (1).Select (l => l.Split (',')).ToList ();
 			Assert.Equal (3, rows.Count);
 			Func<string [], string, string> v = (row, column) => row [Array.IndexOf (header, column)];
