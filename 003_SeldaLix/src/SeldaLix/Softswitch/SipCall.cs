@@ -223,6 +223,8 @@ namespace SeldaLix.Softswitch
             cvm.AnsweredDuration = AnsweredDuration;
             cvm.SipCallReleaseCause = status;
             cvm.ReleasedBy = byRemoteSide ? "remote" : "local";
+            if (_localSdpAgent != null && _localSdpAgent.RtpTerm.Codec != PayloadType.Unknown)
+                cvm.PayloadType = _localSdpAgent.RtpTerm.Codec;
             cvm.UpdateGui_OnTimer_OrWhenDestroyedAndMeasured_SskManagedCall(null, null, _localSdpAgent != null ? _localSdpAgent.RtpTerm.GetInfo() : (RtpTermInfo?)null, null, null, null, SSK.CallsCount, true);
             SSK.MainViewModel.Cdr.AddDestroyedCall(cvm);
             try
@@ -309,6 +311,13 @@ namespace SeldaLix.Softswitch
         protected void RaiseReceivedProvisionalResponse(StatusCode status, IMessageHeaders headers)
         {
             ReceivedProvisionalResponseP = true;
+            // the CDR's delays: from the call's creation to the first 100, 180, 183 (and 180 or 183)
+            var cvm = CallViewModel;
+            TimeSpan delay = _sinceCreated.Elapsed;
+            if ((int)status == 100 && cvm.CallTryingDelay == null) cvm.CallTryingDelay = delay;
+            if ((int)status == 180 && cvm.CallRingingDelay == null) cvm.CallRingingDelay = delay;
+            if ((int)status == 183 && cvm.CallSessionProgressDelay == null) cvm.CallSessionProgressDelay = delay;
+            if (((int)status == 180 || (int)status == 183) && cvm.CallRingingOrSessionProgressDelay == null) cvm.CallRingingOrSessionProgressDelay = delay;
             if (ReceivedProvisionalResponse != null) ReceivedProvisionalResponse(status, headers);
         }
 
@@ -318,6 +327,7 @@ namespace SeldaLix.Softswitch
         protected void OnAnswered()
         {
             DateAnswered = SSK.DateTimeNow;
+            CallViewModel.CallAnswerDelay = _sinceCreated.Elapsed;
             InviteSessionState = SessionState.INCALL;
             if (OutgoingCallAnswered != null) OutgoingCallAnswered();
         }
@@ -388,6 +398,7 @@ namespace SeldaLix.Softswitch
 
         Action<Exception> _outgoingCallCallback;
         ISDPAgent _localSdpAgent;
+        readonly System.Diagnostics.Stopwatch _sinceCreated = System.Diagnostics.Stopwatch.StartNew();
 
         /// <summary>
         /// Starts an outgoing call (INVITE); the callback gets null when it is answered, else the
@@ -528,6 +539,7 @@ namespace SeldaLix.Softswitch
                 CreateLocalSdpAgentOnAnswer(sdpAttributes, forcedCodec, forcedDynamicPayloadType, localRtpAddress, disableRtp, localRtpPort, dscp);
                 _sipUA.ChangeEarlyStatusUAS(StatusCode.OK, "OK", headers);
                 DateAnswered = SSK.DateTimeNow;
+                CallViewModel.CallAnswerDelay = _sinceCreated.Elapsed;
                 InviteSessionState = SessionState.INCALL;
                 op.DoCallback();
             }
