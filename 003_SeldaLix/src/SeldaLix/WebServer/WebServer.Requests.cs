@@ -159,6 +159,7 @@ namespace SeldaLix.WebServer
             { "/DynamicBlackLists.html", Page("DynamicBlacklistsPage") },
             { "/DynamicBlacklistDetails.html", Page("DynamicBlacklistDetailsPage") },
             { "/DialerCampaignDetails.html", Page("DialerCampaignDetailsPage") },
+            { "/CDR.html", Page("CdrPage") },
             { "/CallDetails.html", Page("CallDetailsPage") },
             { "/VoipStatusCallDetails.html", Page("VoipStatusCallDetailsPage") },
             { "/ContinuousTestResult.html", Page("ContinuousTestResultPage") },
