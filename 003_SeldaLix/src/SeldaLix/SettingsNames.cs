@@ -43,6 +43,10 @@ namespace SeldaLix
         MaxDisplayedCdrCallsCount,
         MaxRegistrationsPerSecond,
         OssBssWebServerUrl,
+        /// <summary>URL of the PayPal NVP API; empty: PayPal's sandbox or live API as the tenant chooses.</summary>
+        PaypalApiUrl,
+        /// <summary>PayPal's page where the payer approves an express checkout (the token is appended).</summary>
+        PaypalCheckoutUrl,
         SaveReportToFileDirectory_EnableYN,
         ShowSMD,
         SipThreadMaxQueueCountToRejectNewCall,

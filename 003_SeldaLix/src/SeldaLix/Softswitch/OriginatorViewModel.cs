@@ -534,10 +534,24 @@ namespace SeldaLix.Softswitch
         public string PaypalApiCurrentToken { get; set; }
         public decimal? PayWithPaypal_Amount { get; set; }
 
+        /// <summary>
+        /// Starts a PayPal express checkout (SetExpressCheckout) of PayWithPaypal_Amount and sends the browser to
+        /// PayPal to approve it; PayPal sends it back to /OriginatorPaypalConfirmation.html.
+        /// </summary>
         public ICommand PayWithPaypal => new DelegateCommand(() =>
         {
             WebThreadContext.AssertWriteAccessForWebAPI();
-            throw new NotImplementedException("PayPal payments need the PayPal API (a remote service), a later issue");
+            decimal amount = PayWithPaypal_Amount ?? 0;
+            AssertPaymentAmount(amount);
+            string webUi = WebThreadContext.CurrentRequest.Uri.GetLeftPart(UriPartial.Authority);
+            var r = PaypalApiRequest("SetExpressCheckout", "PAYMENTREQUEST_0_AMT", PaypalAmount(amount),
+                "PAYMENTREQUEST_0_CURRENCYCODE", Tenant.BaseCurrency, "PAYMENTREQUEST_0_PAYMENTACTION", "Sale",
+                "PAYMENTREQUEST_0_DESC", "balance of " + _originatorId,
+                "RETURNURL", webUi + "/OriginatorPaypalConfirmation.html", "CANCELURL", webUi + "/");
+            PaypalApiCurrentToken = r["TOKEN"];
+            WebThreadContext.CurrentResponse.AddHeader("S3-Redirect", StaticObjects.GetSettingsStringValue_NonEmpty(SettingsNames.PaypalCheckoutUrl,
+                Tenant.PaypalSandboxOrLive ? "https://www.sandbox.paypal.com/cgi-bin/webscr?cmd=_express-checkout&token=" : "https://www.paypal.com/cgi-bin/webscr?cmd=_express-checkout&token=")
+                + HttpUtility.UrlEncode(PaypalApiCurrentToken));
         });
 
         public ICommand PayWithPaypal_Cancel => new DelegateCommand(() => { PaypalApiCurrentToken = null; });
@@ -546,7 +560,20 @@ namespace SeldaLix.Softswitch
         {
             if (string.IsNullOrEmpty(PaypalApiCurrentToken))
                 throw new InvalidOperationException("there is no payment in progress");
-            throw new NotImplementedException("PayPal payments need the PayPal API (a remote service), a later issue");
+            string token = PaypalApiCurrentToken;
+            var d = PaypalApiRequest("GetExpressCheckoutDetails", "TOKEN", token);
+            if (string.IsNullOrEmpty(d["PAYERID"]))
+                throw new ApplicationException("not paid: the payment is not approved at PayPal (" + d["CHECKOUTSTATUS"] + ")");
+            var p = PaypalApiRequest("DoExpressCheckoutPayment", "TOKEN", token, "PAYERID", d["PAYERID"],
+                "PAYMENTREQUEST_0_AMT", d["PAYMENTREQUEST_0_AMT"], "PAYMENTREQUEST_0_CURRENCYCODE", d["PAYMENTREQUEST_0_CURRENCYCODE"],
+                "PAYMENTREQUEST_0_PAYMENTACTION", "Sale");
+            if (p["PAYMENTINFO_0_PAYMENTSTATUS"] != "Completed")
+                throw new ApplicationException("not paid: payment status is " + p["PAYMENTINFO_0_PAYMENTSTATUS"]);
+            amountGross = decimal.Parse(p["PAYMENTINFO_0_AMT"], System.Globalization.CultureInfo.InvariantCulture);
+            amountFee = decimal.Parse(p["PAYMENTINFO_0_FEEAMT"] ?? "0", System.Globalization.CultureInfo.InvariantCulture);
+            currency = p["PAYMENTINFO_0_CURRENCYCODE"];
+            PaypalApiCurrentToken = null;
+            OnPaidToPaypal(amountGross, "PayPal " + p["PAYMENTINFO_0_TRANSACTIONID"]);
         }
 
         /// <summary>
@@ -565,6 +592,100 @@ namespace SeldaLix.Softswitch
                 Logs.WriteToLog(LogModule.web, this, LogLevel.Debug, "PayPal payment is not confirmed: {0}", ex.Message);
             }
         }
+
+        void AssertPaymentAmount(decimal amount)
+        {
+            if (amount <= 0 || amount < Tenant.OriginatorMinPaymentAmount)
+                throw new ArgumentException(string.Format("amount must be at least {0} and greater than zero", Tenant.OriginatorMinPaymentAmount));
+        }
+
+        static string PaypalAmount(decimal amount) => amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// The paid amount rises the balance as a paid payment of the originator.
+        /// </summary>
+        void OnPaidToPaypal(decimal amount, string description)
+        {
+            MainViewModel.Instance.MoneyMovements.AddNewOriginatorPayment2(this,
+                new MoneyMovementViewModel(null) { _amount = amount, _paymentDescription = description }, true);
+        }
+
+        /// <summary>
+        /// One call of the PayPal NVP API (setting PaypalApiUrl; else PayPal's sandbox or live API as the tenant
+        /// chooses) with the tenant's API credentials; returns the answer's fields, throws when ACK is not success.
+        /// </summary>
+        System.Collections.Specialized.NameValueCollection PaypalApiRequest(string method, params string[] namesAndValues)
+        {
+            var t = Tenant;
+            var q = HttpUtility.ParseQueryString("");
+            q["METHOD"] = method;
+            q["VERSION"] = "124.0";
+            q["USER"] = t.PaypalApiUserName ?? "";
+            q["PWD"] = t.PaypalApiPassword ?? "";
+            q["SIGNATURE"] = t.PaypalApiSignature ?? "";
+            for (int i = 0; i + 1 < namesAndValues.Length; i += 2)
+                q[namesAndValues[i]] = namesAndValues[i + 1] ?? "";
+            string url = StaticObjects.GetSettingsStringValue_NonEmpty(SettingsNames.PaypalApiUrl,
+                t.PaypalSandboxOrLive ? "https://api-3t.sandbox.paypal.com/nvp" : "https://api-3t.paypal.com/nvp");
+            string answer;
+            using (var wc = new System.Net.WebClient())
+            {
+                wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                answer = wc.UploadString(url, q.ToString());
+            }
+            var r = HttpUtility.ParseQueryString(answer);
+            Logs.WriteToLog(LogModule.web, this, LogLevel.Debug, "PayPal {0}: {1}", method, r["ACK"]);
+            if (r["ACK"] != "Success" && r["ACK"] != "SuccessWithWarning")
+                throw new ApplicationException(string.Format("PayPal {0} failed: {1}", method, r["L_LONGMESSAGE0"] ?? r["ACK"]));
+            return r;
+        }
+
+        public string PayWithCreditCard_CardNumber { get; set; }
+        public string PayWithCreditCard_Expiry_Year { get; set; }
+        public IEnumerable<string> PayWithCreditCard_Expiry_Years => Enumerable.Range(DateTime.Now.Year, 11).Select(x => x.ToString());
+        public string PayWithCreditCard_Expiry_Month { get; set; }
+        public IEnumerable<string> PayWithCreditCard_Expiry_Months => Enumerable.Range(1, 12).Select(x => x.ToString("00"));
+        public string PayWithCreditCard_Expiry_CVV { get; set; }
+        public string PayWithCreditCard_FirstName { get; set; }
+        public string PayWithCreditCard_LastName { get; set; }
+        public string PayWithCreditCard_Street { get; set; }
+        public string PayWithCreditCard_Street2 { get; set; }
+        public string PayWithCreditCard_City { get; set; }
+        public string PayWithCreditCard_State { get; set; }
+        public string PayWithCreditCard_Country { get; set; }
+        public IEnumerable<string> PayWithCreditCard_Countries => System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures)
+            .Select(c => { try { return new System.Globalization.RegionInfo(c.Name).TwoLetterISORegionName; } catch (ArgumentException) { return null; } })
+            .Where(x => x != null && x.Length == 2).Distinct().OrderBy(x => x);
+        public string PayWithCreditCard_ZIP { get; set; }
+        public decimal? PayWithCreditCard_AmountUsd { get; set; }
+        public string PayWithCreditCard_Status { get; set; }
+
+        /// <summary>
+        /// Pays PayWithCreditCard_AmountUsd from the card of the form through PayPal (DoDirectPayment); the outcome
+        /// goes to PayWithCreditCard_Status, the paid amount to the balance.
+        /// </summary>
+        public ICommand PayWithCreditCardToPaypal => new DelegateCommand(() =>
+        {
+            WebThreadContext.AssertWriteAccessForWebAPI();
+            decimal amount = PayWithCreditCard_AmountUsd ?? 0;
+            AssertPaymentAmount(amount);
+            try
+            {
+                var r = PaypalApiRequest("DoDirectPayment", "PAYMENTACTION", "Sale", "AMT", PaypalAmount(amount), "CURRENCYCODE", Tenant.BaseCurrency,
+                    "ACCT", PayWithCreditCard_CardNumber, "EXPDATE", PayWithCreditCard_Expiry_Month + PayWithCreditCard_Expiry_Year,
+                    "CVV2", PayWithCreditCard_Expiry_CVV, "FIRSTNAME", PayWithCreditCard_FirstName, "LASTNAME", PayWithCreditCard_LastName,
+                    "STREET", PayWithCreditCard_Street, "STREET2", PayWithCreditCard_Street2, "CITY", PayWithCreditCard_City,
+                    "STATE", PayWithCreditCard_State, "COUNTRYCODE", PayWithCreditCard_Country, "ZIP", PayWithCreditCard_ZIP,
+                    "IPADDRESS", WebThreadContext.CurrentRequest.RemoteEndPoint.Address.ToString());
+                decimal paid = decimal.Parse(r["AMT"], System.Globalization.CultureInfo.InvariantCulture);
+                OnPaidToPaypal(paid, "PayPal credit card " + r["TRANSACTIONID"]);
+                PayWithCreditCard_Status = string.Format("paid {0} {1}, transaction {2}", r["AMT"], r["CURRENCYCODE"] ?? Tenant.BaseCurrency, r["TRANSACTIONID"]);
+            }
+            catch (Exception ex)
+            {
+                PayWithCreditCard_Status = "not paid: " + ex.Message;
+            }
+        });
         #endregion
 
         #region xml
