@@ -100,9 +100,90 @@ namespace SeldaLix.Softswitch
         /// </summary>
         public bool OnTimer1S_SimManagementMainTimerProcedure()
         {
-            if (GoipHttpChannel == null)
+            var channel = GoipHttpChannel;
+            if (channel == null || _simManagementRunning)
                 return false;
-            throw new NotImplementedException("SIM management requests need the GoIP gateway connection (GoipRemoteControlServer), a later issue");
+            DateTime now = MainViewModel.Instance.DateTimeUtcNowNonInterrupted;
+            bool statusIsDue = _lastStatusRequestUtc == null || (now - _lastStatusRequestUtc.Value).TotalSeconds >= channel.RemoteControlServer.PingAndReceiveSmsPeriodS;
+            var sims = MainViewModel.Instance.Sims.SimsForAllTenants.Values.Where(x => x.CurrentChannel != null && x.CurrentChannel.Gateway == this).ToList();
+            var balanceDue = sims.Where(x => x.AutomaticBalanceRequestIsDue(now)).ToList();
+            var msisdnDue = sims.Where(x => string.IsNullOrEmpty(x._msisdn) && x.Operator.AutomaticallyRequestMsisdn && x.UssdIsAllowed(now)).ToList();
+            if (!statusIsDue && balanceDue.Count == 0 && msisdnDue.Count == 0)
+                return false;
+            string description = "SIM management of gateway " + GatewayId;
+            if (!GatewaysViewModel.OnStartedSimManagementThread(description))
+                return false;
+            _simManagementRunning = true;
+            if (statusIsDue)
+                _lastStatusRequestUtc = now;
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    if (statusIsDue)
+                        RequestStatus(channel);
+                    // one SIM at a time unless the operator asks for batches
+                    foreach (var sim in balanceDue.Take(balanceDue.Any(x => x.Operator.AutomaticallyRequestBalance_RequestForAllSimsInGateway) ? balanceDue.Count : 1))
+                        sim.RequestBalanceNow();
+                    foreach (var sim in msisdnDue.Take(msisdnDue.Any(x => x.Operator.AutomaticallyRequestMsisdn_RequestForAllSimsInGateway) ? msisdnDue.Count : 1))
+                        sim.RequestMsisdnNow();
+                }
+                catch (Exception ex)
+                {
+                    Logs.WriteToLog(LogModule.sim, this, LogLevel.Warning, "SIM management request to gateway {0} failed: {1}", GatewayId, ex.Message);
+                }
+                finally
+                {
+                    _simManagementRunning = false;
+                    GatewaysViewModel.OnStoppedSimManagementThread(description);
+                }
+            });
+            return true;
+        }
+
+        volatile bool _simManagementRunning;
+        DateTime? _lastStatusRequestUtc;
+
+        /// <summary>
+        /// Asks the gateway for its channels' state (status.xml: l{channel}_gsm_sim Y/N, l{channel}_sim_iccid,
+        /// l{channel}_sim_imsi, l{channel}_gsm_cur_oper) and puts the SIMs it reports in their channels: a SIM seen
+        /// for the first time is added (enabled as its operator says for new SIMs), a SIM no longer there goes offline.
+        /// </summary>
+        void RequestStatus(GoipRemoteControlServer.HttpChannel channel)
+        {
+            var status = XElement.Parse(channel.RequestGateway_Get("/default/en_US/status.xml", _webUiAuthUser, _webUiAuthPassword));
+            var simsModule = MainViewModel.Instance.Sims;
+            bool added = false;
+            var present = new HashSet<SimViewModel>();
+            foreach (var ch in Channels)
+            {
+                string iccid = (string)status.Element("l" + ch.Id + "_sim_iccid");
+                if ((string)status.Element("l" + ch.Id + "_gsm_sim") != "Y" || string.IsNullOrEmpty(iccid))
+                    continue;
+                SimViewModel sim;
+                lock (simsModule.SimsForAllTenants)
+                {
+                    if (!simsModule.SimsForAllTenants.TryGetValue(iccid, out sim))
+                    {
+                        sim = new SimViewModel { ICCID = iccid, TenantId = TenantId ?? "", _operatorId = (string)status.Element("l" + ch.Id + "_gsm_cur_oper") };
+                        sim._enabled = sim.Operator.DefaultEnabledValueForNewSims;
+                        simsModule.SimsForAllTenants.Add(iccid, sim);
+                        added = true;
+                        Logs.WriteToLog(LogModule.sim, this, LogLevel.Info, "new SIM {0} in {1}", iccid, ch);
+                    }
+                }
+                string imsi = (string)status.Element("l" + ch.Id + "_sim_imsi");
+                if (!string.IsNullOrEmpty(imsi))
+                    sim._imsi = imsi;
+                sim.CurrentChannel = ch;
+                sim.LastGatewayIdWhereSimWasDetected = GatewayId;
+                present.Add(sim);
+            }
+            foreach (var sim in simsModule.SimsForAllTenants.Values.ToList())
+                if (sim.CurrentChannel != null && sim.CurrentChannel.Gateway == this && !present.Contains(sim))
+                    sim.CurrentChannel = null;
+            if (added)
+                StaticObjects.InvokeSaveSettingsModule(simsModule);
         }
 
         public ICommand Remove => new DelegateCommand(() =>

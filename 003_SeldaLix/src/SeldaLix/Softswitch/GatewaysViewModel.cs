@@ -23,7 +23,13 @@ namespace SeldaLix.Softswitch
     {
       StaticObjects.RegisterSettingsModule(this);
       SSK = ssk;
+      GoipRemoteControlServer = new GoipRemoteControlServer();
     }
+
+    /// <summary>
+    /// The server the GoIP gateways connect to (listens when SIM management is on).
+    /// </summary>
+    public readonly GoipRemoteControlServer GoipRemoteControlServer;
 
     void ISettingsModule.Load(XDocument settings)
     {
@@ -63,6 +69,7 @@ namespace SeldaLix.Softswitch
       {
         foreach (var x in this._gatewaysForAllTenants)
           x.Dispose();
+        GoipRemoteControlServer.Dispose();
       }
       catch (Exception e2)
       {
@@ -129,6 +136,7 @@ namespace SeldaLix.Softswitch
 
     public void OnTimer1S()
     {
+      GoipRemoteControlServer.OnTimer1S();
       try
       {
         #region process

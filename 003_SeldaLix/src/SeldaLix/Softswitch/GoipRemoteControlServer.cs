@@ -730,7 +730,8 @@ namespace SeldaLix.Softswitch {
 
 			public void WaitForCurrentlyRequestingDelegateFinalEvent() {
 				_currentlyRequestingDelegateFinalEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
-				if (!_currentlyRequestingDelegateFinalEvent.WaitOne(TimeSpan.FromSeconds(120))) {
+				// the gateway may have answered and closed before the handle was made
+				if (!ClosedGatewaySocket && !_currentlyRequestingDelegateFinalEvent.WaitOne(TimeSpan.FromSeconds(120))) {
 					throw new GoipTimeoutException();
 				}
 				if (_startedDisposing) {

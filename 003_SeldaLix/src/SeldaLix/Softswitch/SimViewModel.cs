@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using System.Windows.Input;
 using System.Xml.Linq;
@@ -64,13 +65,98 @@ namespace SeldaLix.Softswitch
         public ICommand RequestBalance => new DelegateCommand(() =>
         {
             WebThreadContext.AssertWriteAccessForWebAPI();
-            throw new NotImplementedException("USSD requests need the GoIP gateway connection (GoipRemoteControlServer), a later issue");
+            RequestBalanceNow();
         });
         public ICommand RequestMsisdn => new DelegateCommand(() =>
         {
             WebThreadContext.AssertWriteAccessForWebAPI();
-            throw new NotImplementedException("USSD requests need the GoIP gateway connection (GoipRemoteControlServer), a later issue");
+            RequestMsisdnNow();
         });
+
+        DateTime? _lastUssdUtc, _lastBalanceRequestUtc;
+
+        /// <summary>
+        /// The operator's minimal time between USSD requests has passed.
+        /// </summary>
+        public bool UssdIsAllowed(DateTime utcNow) => _lastUssdUtc == null || (utcNow - _lastUssdUtc.Value).TotalSeconds >= Operator.HbsParameters.MinTimeBetweenUssdS;
+
+        /// <summary>
+        /// The operator asks for the balance automatically and its interval (or the first request) is due.
+        /// </summary>
+        public bool AutomaticBalanceRequestIsDue(DateTime utcNow)
+        {
+            var op = Operator;
+            return op.AutomaticallyRequestBalance && UssdIsAllowed(utcNow)
+                && (_lastBalanceRequestUtc == null || (utcNow - _lastBalanceRequestUtc.Value).TotalMinutes >= (op.BalanceRequestIntervalM ?? 60));
+        }
+
+        /// <summary>
+        /// Sends a USSD code from the SIM's channel through its gateway's remote control connection and returns the
+        /// reply; the request is a SIM event.
+        /// </summary>
+        public string SendUssd(string code)
+        {
+            var channel = CurrentChannel;
+            if (channel == null)
+                throw new InvalidOperationException("the SIM is offline");
+            var gateway = channel.Gateway;
+            var http = gateway.GoipHttpChannel;
+            if (http == null)
+                throw new InvalidOperationException("gateway " + gateway.GatewayId + " is not connected");
+            _lastUssdUtc = MainViewModel.Instance.DateTimeUtcNowNonInterrupted;
+            string reply = http.RequestGateway_Post("/default/en_US/ussd_info.html", "line=" + channel.Id + "&action=USSD&telnum=" + HttpUtility.UrlEncode(code),
+                gateway.WebUiAuthUser, gateway.WebUiAuthPassword).Trim();
+            var events = MainViewModel.Instance.Sims.SimEventsForAllTenants;
+            lock (events)
+            {
+                events.AddFirst(new SimEvent { TenantId = TenantId, ICCID = ICCID, EventType = SimEvent.EventType_ussd, GatewayId = gateway.GatewayId, ChannelId = channel.Id,
+                    Time = MainViewModel.Instance.DateTimeNowNonInterrupted, P1 = code, P2 = reply });
+                while (events.Count > 1000)
+                    events.RemoveLast();
+            }
+            return reply;
+        }
+
+        /// <summary>
+        /// The part of a USSD reply that the operator's pattern takes: "[digits_N]" is the N-th number in it, anything
+        /// else a regular expression; null when it is not found.
+        /// </summary>
+        static string MatchUssdReply(string reply, string pattern)
+        {
+            if (string.IsNullOrEmpty(pattern))
+                return null;
+            var digits = System.Text.RegularExpressions.Regex.Match(pattern, @"^\[digits_(\d+)\]$");
+            if (digits.Success)
+            {
+                var numbers = System.Text.RegularExpressions.Regex.Matches(reply, @"\d+(?:[.,]\d+)?");
+                int n = int.Parse(digits.Groups[1].Value);
+                return numbers.Count >= n ? numbers[n - 1].Value : null;
+            }
+            var m = System.Text.RegularExpressions.Regex.Match(reply, pattern);
+            return m.Success ? m.Value : null;
+        }
+
+        public void RequestBalanceNow()
+        {
+            var op = Operator;
+            string reply = SendUssd(op.BalanceUssd);
+            _lastBalanceRequestUtc = MainViewModel.Instance.DateTimeUtcNowNonInterrupted;
+            var values = new[] { op.BalanceRegularExpression, op.Balance2RegularExpression, op.Balance3RegularExpression }
+                .Select(x => MatchUssdReply(reply, x)).Where(x => x != null).ToList();
+            _balanceHtml = values.Count == 0
+                ? "<span style='color: #a00'>not found in: " + HttpUtility.HtmlEncode(reply) + "</span>"
+                : HttpUtility.HtmlEncode(string.Join(" / ", values)) + " <i>(" + MainViewModel.Instance.DateTimeNowNonInterrupted.ToString("yyyy-MM-dd HH:mm") + ")</i>";
+        }
+
+        public void RequestMsisdnNow()
+        {
+            var op = Operator;
+            string msisdn = MatchUssdReply(SendUssd(op.MsisdnUssd), op.MsisdnRegularExpression);
+            if (msisdn == null)
+                throw new ApplicationException("MSISDN is not found in the USSD reply");
+            _msisdn = msisdn;
+            StaticObjects.InvokeSaveSettingsModule(MainViewModel.Instance.Sims);
+        }
 
         /// <summary>
         /// Called by SimState when the calls of the SIM look blocked by the operator.

@@ -164,6 +164,7 @@ namespace SeldaLix.Softswitch
             foreach (var call in Calls)
                 call.DisposeOnInternalCause(StatusCode.ServiceUnavailable, "shutting down");
             SipModule.Dispose();
+            Gateways.Dispose();
             if (SmppModule != null)
                 SmppModule.Dispose();
             SoftswitchCdrReaderProcessor.Dispose();
