@@ -272,6 +272,14 @@ namespace SeldaLix.Softswitch
                 StaticObjects.InvokeSaveSettingsModule(_originators);
             if (before > 0 && after <= 0)
                 MainViewModel.Instance.NotificationSettings.OnOriginatorOutOfBalance(this);
+            // the tenant's "balance is low" threshold: crossed downwards, the originator is told
+            var notifications = MainViewModel.Instance.NotificationSettings.NotificationsSettingsForAllTenants;
+            double? lowBalance = null;
+            lock (notifications)
+                if (notifications.TryGetValue(TenantId ?? "", out var forTenant) && forTenant.TryGetValue(NotificationSettingViewModel.EventId_OriginatorBalanceIsLow, out var n))
+                    lowBalance = n.Threshold;
+            if (lowBalance != null && before >= (decimal)lowBalance.Value && after < (decimal)lowBalance.Value)
+                MainViewModel.Instance.NotificationSettings.OnOriginatorLowBalance(this);
             return after;
         }
 

@@ -131,10 +131,10 @@ namespace SeldaLix.Softswitch
                 foreach (var child in tenants.Elements("tenant"))
                 {
                     var tenant = TenantViewModel.FromXml(this, child);
-                    // The first entry wins for a duplicate ID. The admin tenant "" is added in the
-                    // constructor before any load, so a saved "" tenant is ignored.
-                    if (!_tenantsById.ContainsKey(tenant.TenantId))
-                        _tenantsById.Add(tenant.TenantId, tenant);
+                    // The first entry wins for a duplicate ID. The admin tenant "" that the
+                    // constructor adds is replaced by the saved one (its e-mails and settings).
+                    if (!_tenantsById.ContainsKey(tenant.TenantId) || tenant.TenantId == "")
+                        _tenantsById[tenant.TenantId] = tenant;
                 }
         }
 

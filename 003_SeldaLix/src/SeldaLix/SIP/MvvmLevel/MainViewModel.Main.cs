@@ -928,7 +928,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 return;
             try
             {
-                UpdateGui_SskThread(false);
+                UpdateGui_SskThread(true);
                 StepwiseTesting.OnTimer();
                 StepwiseTesting.OnTimer1s();
                 if (_callxmlEngine != null && _callxmlEngine.SSK != null && InitializingIsCompleted)
