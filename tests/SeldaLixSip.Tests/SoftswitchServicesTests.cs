@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
+using SeldaLix.Stubs.GoipGateway;
+using SeldaLix.Stubs.OssBssServer;
+using SeldaLix.Stubs.PaypalApi;
+using Xunit;
+
+namespace SeldaLix.Tests.Sip
+{
+	/// <summary>
+	/// The softswitch's services, each from the program's start (MainViewModel as the service builds it, its web
+	/// UI, its timers) against the stand-ins on 127.0.0.1: e-mail notifications (an SMTP catcher here), OSS/BSS
+	/// sync, GoIP gateways and SIMs, PayPal payments.
+	/// </summary>
+	[Collection ("StaticObjects")]
+	public class SoftswitchServicesTests : IDisposable
+	{
+		class Launcher : IMainViewModelLauncher
+		{
+			public bool GuiIsEnabled { get { return false; } }
+			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
+			public void TryShowStringToUser (string str) { }
+			public void TrySetCliExitCode (int exitCode) { }
+			public void TryOutputCliString (string str, bool errorOrNormal) { }
+			public bool DontRetryToOpenLocalSipPort { get { return true; } }
+			public void ExitCli (int code) { }
+			public LauncherType LauncherType { get { return LauncherType.winService; } }
+		}
+
+		/// <summary>
+		/// A minimal SMTP server that keeps the DATA of every mail it receives.
+		/// </summary>
+		class SmtpCatcher : IDisposable
+		{
+			public readonly List<string> Mails = new List<string> ();
+			readonly TcpListener _listener = new TcpListener (IPAddress.Loopback, 0);
+			public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+			public SmtpCatcher ()
+			{
+				_listener.Start ();
+				new Thread (() => {
+					try {
+						while (true)
+							using (var c = _listener.AcceptTcpClient ())
+								Session (c.GetStream ());
+					} catch (Exception) {
+					}
+				}) { IsBackground = true }.Start ();
+			}
+
+			void Session (NetworkStream s)
+			{
+				var r = new StreamReader (s, Encoding.ASCII);
+				var w = new StreamWriter (s, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+				w.WriteLine ("220 catcher");
+				string line;
+				while ((line = r.ReadLine ()) != null) {
+					string cmd = line.Split (' ') [0].ToUpperInvariant ();
+					if (cmd == "DATA") {
+						w.WriteLine ("354 go on");
+						var data = new StringBuilder ();
+						while ((line = r.ReadLine ()) != null && line != ".")
+							data.AppendLine (line);
+						lock (Mails)
+							Mails.Add (data.ToString ());
+						w.WriteLine ("250 queued");
+					} else if (cmd == "QUIT") {
+						w.WriteLine ("221 bye");
+						return;
+					} else
+						w.WriteLine ("250 ok");
+				}
+			}
+
+			public void Dispose () => _listener.Stop ();
+		}
+
+		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-services-" + Guid.NewGuid ().ToString ("N"));
+		readonly HttpClient _client = new HttpClient (new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+		readonly List<IDisposable> _standIns = new List<IDisposable> ();
+		MainViewModel _mvm;
+		WebServer.WebServer _web;
+
+		public SoftswitchServicesTests ()
+		{
+			Directory.CreateDirectory (_dir);
+		}
+
+		public void Dispose ()
+		{
+			WebThreadContext.CurrentUserIsAdmin = false;
+			_web?.Dispose ();
+			_mvm?.Dispose (false);
+			foreach (var s in _standIns)
+				s.Dispose ();
+			_client.Dispose ();
+			ProductInfo.ProductIsSeldalixSoftswitch = false;
+			Directory.Delete (_dir, true);
+		}
+
+		static int FreeTcpPort ()
+		{
+			// below 45000: the GoIP server opens a browser port 20000 above its own
+			for (var random = new Random (); ; ) {
+				int port = random.Next (20000, 45000);
+				try {
+					var l = new TcpListener (IPAddress.Loopback, port);
+					l.Start ();
+					l.Stop ();
+					return port;
+				} catch (SocketException) {
+				}
+			}
+		}
+
+		static int FreeUdpPort ()
+		{
+			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		/// <summary>
+		/// Starts the softswitch as SoftSwitchService does (settings file, MainViewModel, web UI) on free ports.
+		/// </summary>
+		void StartSoftswitch (string settings)
+		{
+			var file = Path.Combine (_dir, "seldalix.softswitch.settings.xml");
+			File.WriteAllText (file, "<settings><LocalSIPPort>" + FreeUdpPort () + "</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" +
+				FreeTcpPort () + "</LocalSmppPorts><GoipRcsAddress>127.0.0.1</GoipRcsAddress><GoipRcsPort>" + FreeTcpPort () + "</GoipRcsPort>" +
+				"<WebAdminPassword>secret</WebAdminPassword><FirewallWebIsEnabled>0</FirewallWebIsEnabled>" + settings + "</settings>");
+			ProductInfo.ProductIsSeldalixSoftswitch = true;
+			var initialized = new ManualResetEvent (false);
+			_mvm = new MainViewModel (new Launcher (), null, false, "test", new [] { file });
+			_mvm.InitializingCompleted += () => initialized.Set ();
+			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_web = new WebServer.WebServer (_mvm.Firewall);
+			_web.Start (IPAddress.Loopback, 0);
+		}
+
+		HttpResponseMessage Send (HttpMethod method, string path, string cookie = null, string body = null)
+		{
+			var request = new HttpRequestMessage (method, "http://127.0.0.1:" + _web.Port + path);
+			if (cookie != null)
+				request.Headers.Add (WebServer.WebServer.AuthCookieName, cookie);
+			if (body != null)
+				request.Content = new StringContent (body, Encoding.UTF8, "application/x-www-form-urlencoded");
+			return _client.SendAsync (request).Result;
+		}
+
+		string Text (HttpMethod method, string path, string cookie, string body = null)
+		{
+			var response = Send (method, path, cookie, body);
+			var text = response.Content.ReadAsStringAsync ().Result;
+			Assert.True (response.StatusCode == HttpStatusCode.OK, path + ": " + response.StatusCode + " " + text);
+			return text;
+		}
+
+		string Login (string user, string password)
+		{
+			var login = Send (HttpMethod.Post, "/Login.html?noredirect=true", body: "user=" + user + "&password=" + password);
+			return login.Headers.GetValues (WebServer.WebServer.AuthCookieName).Single ();
+		}
+
+		static void WaitUntil (Func<bool> condition, int timeoutMs = 15000)
+		{
+			var sw = System.Diagnostics.Stopwatch.StartNew ();
+			while (!condition ()) {
+				Assert.True (sw.ElapsedMilliseconds < timeoutMs, "timeout");
+				Thread.Sleep (100);
+			}
+		}
+
+		static string OriginatorXml (string id, decimal balance, string email = "") =>
+			string.Format ("<originator id='{0}' tenantId='' enabled='true' webUiUserId='{0}' webUiPassword='{1}' balance='{2}' email='{3}' />",
+				id, StaticObjects.EncryptDemoEventMessage ("pw-" + id), balance, email);
+
+		[Fact]
+		public void LowDiskSpaceAndLowBalance_SendMailsThroughMailSender_ThatTheCatcherReceives ()
+		{
+			var catcher = new SmtpCatcher ();
+			_standIns.Add (catcher);
+			StartSoftswitch ("<MailSenderServer>127.0.0.1</MailSenderServer><MailSenderServerPort>" + catcher.Port + "</MailSenderServerPort>" +
+				"<MailSenderUseSsl>0</MailSenderUseSsl><MailSenderUserName>softswitch</MailSenderUserName><MailSenderFrom>softswitch@localhost</MailSenderFrom>" +
+				"<originators>" + OriginatorXml ("o1", 10m, "o1@localhost") + "</originators>");
+
+			WebThreadContext.CurrentUserIsAdmin = true;
+			var settings = _mvm.NotificationSettings.NotificationSettings.ToDictionary (x => x.EventId);
+			settings [NotificationSettingViewModel.EventId_OriginatorBalanceIsLow].Threshold = 5;
+			settings [NotificationSettingViewModel.EventId_OriginatorBalanceIsLow].Enabled = true;
+			var o1 = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "o1");
+			o1.AddBalance (-4);
+			o1.AddBalance (-2);
+			WaitUntil (() => { lock (catcher.Mails) return catcher.Mails.Count == 1; });
+			Assert.Contains ("Originator o1 balance is low", catcher.Mails [0]);
+			Assert.Contains ("o1@localhost", catcher.Mails [0]);
+
+			// more free disk than any disk has: the server alert goes to the admin's addresses
+			_mvm.Tenants.GetTenantById ("").EmailsCsv = "admin@localhost";
+			settings ["low disk space"].Threshold = 1e9;
+			settings ["low disk space"].Enabled = true;
+			WaitUntil (() => { lock (catcher.Mails) return catcher.Mails.Any (x => x.Contains ("free disk space is below 1000000000MB")); });
+			Assert.Contains ("admin@localhost", catcher.Mails.Last ());
+			Assert.True (_mvm.Tenants.GetTenantById ("").LowDiskSpaceNotificationAlerted);
+			Assert.Equal (2, catcher.Mails.Count);
+		}
+
+		[Fact]
+		public void OssBssSync_BringsTheStandInsOriginatorsAndTerminators_AndSavesThem ()
+		{
+			var config = Path.Combine (_dir, "ossbss.xml");
+			File.WriteAllText (config, "<ossbss><originators>" + OriginatorXml ("oss-o1", 0) + "</originators>" +
+				"<terminators><terminator id='oss-t1' tenantId='' enabled='true' ipAddress='127.0.0.1' port='5099' /></terminators></ossbss>");
+			var oss = new OssBssServer (config);
+			_standIns.Add (oss);
+			// a process starts with the full update due; earlier softswitches of this test process took it
+			typeof (MainViewModel).Assembly.GetType ("SeldaLix.OssBssConnectionManager")
+				.GetField ("_nextScheduledOssBssFullUpdateTimeUtc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue (null, DateTime.UtcNow);
+			StartSoftswitch ("<OssBssWebServerUrl>" + oss.BaseUrl + "</OssBssWebServerUrl>");
+
+			WaitUntil (() => _mvm.Terminators.TerminatorsForAllTenants.Any (x => x.TerminatorId == "oss-t1"));
+			Assert.Contains (_mvm.Originators.OriginatorsForAllTenants, x => x.OriginatorId == "oss-o1");
+			var cookie = Login ("admin", "secret");
+			Assert.Contains ("oss-o1", Text (HttpMethod.Get, "/API/MainViewModel/Originators/Originators?table=true", cookie));
+			WaitUntil (() => File.ReadAllText (Path.Combine (_dir, "seldalix.softswitch.settings.xml")).Contains ("oss-t1"));
+		}
+
+		[Fact]
+		public void GoipGateway_Connects_ItsSimsShowOnTheSimsPage_WithTheBalanceFromAUssdRequest ()
+		{
+			StartSoftswitch ("<gateways><gateway id='gw1' tenantId='' webUiAuthUser='admin' webUiAuthPassword='" + StaticObjects.EncryptDemoEventMessage ("gw-pw") +
+				"' vendor='GoIP/Dbltek' rcsId='rcs-gw1' channelsCount='2' /></gateways>");
+			var gateway = new GoipGateway ("127.0.0.1", _mvm.Gateways.GoipRemoteControlServer.LocalPort, "rcs-gw1", "admin", "gw-pw", new [] {
+				null, new GoipGateway.Sim { Iccid = "8938599001", Imsi = "219019001", Msisdn = "38591000001", Balance = 12.34m, Operator = "StandInGsm" } });
+			_standIns.Add (gateway);
+
+			WaitUntil (() => _mvm.Sims.Find ("8938599001")?.CurrentChannel != null);
+			var sim = _mvm.Sims.Find ("8938599001");
+			Assert.Equal (2, sim.CurrentChannel.Id);
+			Assert.Equal ("gw1", sim.LastGatewayIdWhereSimWasDetected);
+			Assert.Equal ("219019001", sim.IMSI);
+
+			var cookie = Login ("admin", "secret");
+			Assert.Contains ("/API/MainViewModel/Sims/SimsFiltered", Text (HttpMethod.Get, "/Sims.html", cookie));
+			var table = Text (HttpMethod.Get, "/API/MainViewModel/Sims/SimsFiltered?table=true", cookie);
+			Assert.Contains ("8938599001", table);
+			Assert.Contains ("gw1", table);
+
+			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/Sims/Sims/8938599001/RequestBalance", cookie, ""));
+			Assert.Contains ("12.34", Text (HttpMethod.Get, "/API/MainViewModel/Sims/Sims/8938599001/BalanceHtml", cookie));
+			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/Sims/Sims/8938599001/RequestMsisdn", cookie, ""));
+			Assert.Equal ("38591000001", sim.MSISDN);
+			Assert.Equal (new [] { "2:*121#", "2:*245#" }, gateway.UssdRequests);
+			Assert.Equal (new [] { "*245#", "*121#" }, _mvm.Sims.SimEventsForAllTenants.Select (x => x.P1));
+		}
+
+		[Fact]
+		public void PaypalPayment_EndsNotPaid_WithTheBalanceUnchanged_UntilThePayerApproves ()
+		{
+			var paypal = new PaypalApi ();
+			_standIns.Add (paypal);
+			StartSoftswitch ("<PaypalApiUrl>" + paypal.ApiUrl + "</PaypalApiUrl><PaypalCheckoutUrl>" + paypal.CheckoutUrl + "</PaypalCheckoutUrl>" +
+				"<originators>" + OriginatorXml ("o1", 3m) + "</originators>");
+			_mvm.Tenants.GetTenantById ("").PaypalApiEnableForOriginators = true;
+			var o1 = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "o1");
+			var cookie = Login ("o1", "pw-o1");
+
+			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithPaypal_Amount", cookie, "10"));
+			var pay = Send (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithPaypal", cookie, "");
+			Assert.Equal (HttpStatusCode.OK, pay.StatusCode);
+			string redirect = pay.Headers.GetValues ("S3-Redirect").Single ();
+			Assert.StartsWith (paypal.CheckoutUrl, redirect);
+			string token = Uri.UnescapeDataString (redirect.Substring (paypal.CheckoutUrl.Length));
+			Assert.Equal (token, o1.PaypalApiCurrentToken);
+			Assert.Contains ("is not paid", _client.GetStringAsync (redirect).Result);
+
+			Assert.Contains ("Payment is not confirmed: not paid", Text (HttpMethod.Get, "/OriginatorPaypalConfirmation.html", cookie));
+			Assert.Contains ("payment operation is in progress", Text (HttpMethod.Get, "/OriginatorHome.html", cookie));
+			Assert.Equal (3m, o1.Balance);
+
+			// by card: refused, not paid
+			foreach (var field in new [] { "CardNumber=4111111111111111", "Expiry_Month=01", "Expiry_Year=2030", "AmountUsd=5" })
+				Text (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithCreditCard_" + field.Split ('=') [0], cookie, field.Split ('=') [1]);
+			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithCreditCardToPaypal", cookie, ""));
+			Assert.StartsWith ("not paid: ", o1.PayWithCreditCard_Status);
+			Assert.Equal (3m, o1.Balance);
+
+			// this test's own call approves the checkout: then it is paid, once
+			paypal.Approve (token);
+			Assert.Contains ("Payment of 10.00 USD has been processed successfully. PayPal transaction fee: 0.59 USD", Text (HttpMethod.Get, "/OriginatorPaypalConfirmation.html", cookie));
+			Assert.Equal (13m, o1.Balance);
+			Assert.Null (o1.PaypalApiCurrentToken);
+			Assert.Contains ("Payment is not confirmed: there is no payment in progress", Text (HttpMethod.Get, "/OriginatorPaypalConfirmation.html", cookie));
+			Assert.Equal (13m, o1.Balance);
+		}
+	}
+}
