@@ -210,8 +210,11 @@ namespace SeldaLix.Tests.Sip
 			settings ["low disk space"].Enabled = true;
 			WaitUntil (() => { lock (catcher.Mails) return catcher.Mails.Any (x => x.Contains ("free disk space is below 1000000000MB")); });
 			Assert.Contains ("admin@localhost", catcher.Mails.Last ());
+			// the alert holds while the disk stays below the (default) back-to-normal threshold: no more mails
+			Thread.Sleep (2500);
 			Assert.True (_mvm.Tenants.GetTenantById ("").LowDiskSpaceNotificationAlerted);
-			Assert.Equal (2, catcher.Mails.Count);
+			lock (catcher.Mails)
+				Assert.Equal (2, catcher.Mails.Count);
 		}
 
 		[Fact]

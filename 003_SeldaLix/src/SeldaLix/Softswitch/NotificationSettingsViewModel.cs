@@ -167,13 +167,13 @@ namespace SeldaLix.Softswitch
                 }
 
 
-                // Same hysteresis as for RAM: the alert fires below 100 and clears only above 200
-                // by default.
+                // Same hysteresis as for RAM: the alert fires below 100000 and clears only above
+                // 200000 by default (the settings' defaults).
                 if (!tenantDefault.LowDiskSpaceNotificationAlerted)
                 {
                     var n = GetEnabledNotificationSetting("", "low disk space");
 
-                    double t = 100;
+                    double t = 100 * 1000;
                     if (n != null)
                         if (n.Threshold.HasValue)
                             t = n.Threshold.Value;
@@ -190,7 +190,7 @@ namespace SeldaLix.Softswitch
                 {
                     var n = GetEnabledNotificationSetting("", "low disk space - back to normal");
 
-                    double t = 200;
+                    double t = 200 * 1000;
                     if (n != null)
                         if (n.Threshold.HasValue)
                             t = n.Threshold.Value;
