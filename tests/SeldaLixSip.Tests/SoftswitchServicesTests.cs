@@ -241,7 +241,8 @@ namespace SeldaLix.Tests.Sip
 		public void GoipGateway_Connects_ItsSimsShowOnTheSimsPage_WithTheBalanceFromAUssdRequest ()
 		{
 			StartSoftswitch ("<gateways><gateway id='gw1' tenantId='' webUiAuthUser='admin' webUiAuthPassword='" + StaticObjects.EncryptDemoEventMessage ("gw-pw") +
-				"' vendor='GoIP/Dbltek' rcsId='rcs-gw1' channelsCount='2' /></gateways>");
+				"' vendor='GoIP/Dbltek' rcsId='rcs-gw1' channelsCount='2' /></gateways>" +
+				"<simRechargeCodes><c id='r1' tenantId='' operatorId='StandInGsm' code='*123*4455#' " + XmlHelper.ToXAttribute (DateTime.Now, "createdTime") + " /></simRechargeCodes>");
 			var gateway = new GoipGateway ("127.0.0.1", _mvm.Gateways.GoipRemoteControlServer.LocalPort, "rcs-gw1", "admin", "gw-pw", new [] {
 				null, new GoipGateway.Sim { Iccid = "8938599001", Imsi = "219019001", Msisdn = "38591000001", Balance = 12.34m, Operator = "StandInGsm" } });
 			_standIns.Add (gateway);
@@ -258,12 +259,19 @@ namespace SeldaLix.Tests.Sip
 			Assert.Contains ("8938599001", table);
 			Assert.Contains ("gw1", table);
 
+			// below the operator's thresholds the balance disables the SIM and recharges it with an unused recharge code
+			sim._enabled = true;
+			sim.Operator.BalanceThresholdToDisableSim = 20;
+			sim.Operator.BalanceThresholdForAutoRecharging = 50;
+			sim.Operator.AutoRechargingMethodId = "RC";
 			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/Sims/Sims/8938599001/RequestBalance", cookie, ""));
 			Assert.Contains ("12.34", Text (HttpMethod.Get, "/API/MainViewModel/Sims/Sims/8938599001/BalanceHtml", cookie));
+			Assert.False (sim.Enabled);
+			Assert.Equal ("8938599001", _mvm.Tenants.GetTenantById ("").SimRechargeCodes.SimRechargeCodes.Single ().UsedByICCID);
 			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/Sims/Sims/8938599001/RequestMsisdn", cookie, ""));
 			Assert.Equal ("38591000001", sim.MSISDN);
-			Assert.Equal (new [] { "2:*121#", "2:*245#" }, gateway.UssdRequests);
-			Assert.Equal (new [] { "*245#", "*121#" }, _mvm.Sims.SimEventsForAllTenants.Select (x => x.P1));
+			Assert.Equal (new [] { "2:*121#", "2:*123*4455#", "2:*245#" }, gateway.UssdRequests);
+			Assert.Equal (new [] { "*245#", "*123*4455#", "*121#" }, _mvm.Sims.SimEventsForAllTenants.Select (x => x.P1));
 		}
 
 		[Fact]

@@ -146,7 +146,31 @@ namespace SeldaLix.Softswitch
             _balanceHtml = values.Count == 0
                 ? "<span style='color: #a00'>not found in: " + HttpUtility.HtmlEncode(reply) + "</span>"
                 : HttpUtility.HtmlEncode(string.Join(" / ", values)) + " <i>(" + MainViewModel.Instance.DateTimeNowNonInterrupted.ToString("yyyy-MM-dd HH:mm") + ")</i>";
+            // the (first) balance against the operator's thresholds: disable the SIM, recharge it with a recharge USSD code
+            string number = values.Count == 0 ? null : MatchUssdReply(values[0], "[digits_1]");
+            if (number == null || !decimal.TryParse((op.DecimalSeparator ?? ".").Trim() == "," ? number.Replace(",", ".") : number,
+                System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal balance))
+                return;
+            if (op.BalanceThresholdToDisableSim != null && balance < op.BalanceThresholdToDisableSim.Value && _enabled)
+            {
+                _enabled = false;
+                Logs.WriteToLog(LogModule.sim, this, LogLevel.Warning, "SIM {0} is disabled: balance {1} is below {2}", ICCID, balance, op.BalanceThresholdToDisableSim);
+                StaticObjects.InvokeSaveSettingsModule(MainViewModel.Instance.Sims);
+            }
+            DateTime now = MainViewModel.Instance.DateTimeUtcNowNonInterrupted;
+            if (op.BalanceThresholdForAutoRecharging != null && balance < op.BalanceThresholdForAutoRecharging.Value && op.AutoRechargingMethodId == "RC"
+                && (_lastAutoRechargeUtc == null || (now - _lastAutoRechargeUtc.Value).TotalSeconds >= op.HbsParameters.MinTimeBetweenAutoRechargeS))
+            {
+                var code = MainViewModel.Instance.Tenants.GetTenantById(TenantId ?? "", true)?.SimRechargeCodes.TryGetSimRechargeCode(_operatorId);
+                if (code == null)
+                    return;
+                _lastAutoRechargeUtc = now;
+                code.MarkAsUsed(ICCID);
+                SendUssd(code.Code);
+            }
         }
+
+        DateTime? _lastAutoRechargeUtc;
 
         public void RequestMsisdnNow()
         {
