@@ -34,7 +34,10 @@ namespace SeldaLix.MediaGatewayStandIn
                 Respond(m, from, 403, "Forbidden", toTag);
                 return;
             }
-            if (authUser == null && AuthServer != null && AuthServer.AcceptInviteFromOriginatorWithFurtherAuthentication(from.Address.ToString(), fromUri, toUri, false))
+            // A call that no originator or DID claims (by IP, caller ID, called ID or DID) must
+            // authenticate by user and password; only the softswitch has originators to ask.
+            if (authUser == null && AuthServer != null && ProductInfo.ProductIsSeldalixSoftswitch
+                && !AuthServer.AcceptInviteFromOriginatorWithFurtherAuthentication(from.Address.ToString(), fromUri, toUri, m.Headers["TestCallFrom"] != null))
             {
                 var h = new SipHeaders();
                 h.Add("WWW-Authenticate", NewChallenge(LocalAddress));

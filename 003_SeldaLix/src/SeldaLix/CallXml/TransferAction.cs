@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using SeldaLix.SIP.MvvmLevel;
 using System.Xml.Linq;
 using SeldaLix.Softswitch;
 
@@ -19,6 +21,11 @@ namespace SeldaLix.CallXml
 		public override IAsyncResult BeginExecute(CallXmlSession session, XElement e, AsyncCallback userCallback)
 		{
 			var op = new Operation(userCallback);
+			if (session.GetOptionalAttribute(e, "value") == null || session.GetOptionalAttribute(e, CallAction.attr_terminatorId) != null)
+			{
+				BeginRouteToTerminators(session, e, op);
+				return op;
+			}
 
 			var mode = session.GetOptionalAttribute(e, "mode") ?? "bridged";
 			var targetUri = SipCallUri.ParseUri(session.GetAttribute(e, "value"));
@@ -30,6 +37,94 @@ namespace SeldaLix.CallXml
 				null, false, null, null, null, true, 0, null, maxAnsweredTime, (int)(maxRingTime?.TotalSeconds ?? 0), null, null, session.GetOptionalAttribute(e, "var"));
 
 			return op;
+		}
+
+		/// <summary>
+		/// &lt;transfer/&gt; without a target URI routes the call that performaaa authenticated: with
+		/// terminatorId to that terminator, else through the items of the originator's routing group
+		/// (RoutingGroupViewModel.GetItemsForRouting). A terminator that is not available, whose filters,
+		/// limits or rates refuse the call, or whose call fails with a code that is not a hunt-stop code of
+		/// the group, passes the call to the next item; "value" then is the CLD to send. When no terminator
+		/// takes the call, call A is rejected with the last failure code (503 when none was called).
+		/// </summary>
+		static void BeginRouteToTerminators(CallXmlSession session, XElement e, Operation op)
+		{
+			var ssk = session.CallXmlEngine.SSK;
+			var callA = session.SipCall;
+			var tenantId = callA.Originator?.TenantId ?? session.TenantIdFromSessionCreator ?? "";
+			TerminatorViewModel fixedTerminator = null;
+			IEnumerator<RoutingGroupItemViewModel> items;
+			var terminatorId = session.GetOptionalAttribute(e, CallAction.attr_terminatorId);
+			if (!string.IsNullOrEmpty(terminatorId))
+			{
+				lock (ssk.Terminators.TerminatorsForAllTenants)
+					fixedTerminator = ssk.Terminators.TerminatorsForAllTenants.FirstOrDefault(x => x.TenantId == tenantId && x.TerminatorId == terminatorId);
+				if (fixedTerminator == null)
+					throw new CallXmlException("terminator is not found by ID = " + terminatorId);
+				items = new List<RoutingGroupItemViewModel> { null }.GetEnumerator();
+			}
+			else
+			{
+				if (callA.Originator == null)
+					throw new CallXmlException("current call is not authorized, originator is NULL");
+				var routingGroup = MainViewModel.Instance.RoutingGroups.RoutingGroupsForAllTenants.FirstOrDefault(x => x.TenantId == tenantId && x.RoutingGroupId == callA.Originator.RoutingGroupId);
+				if (routingGroup == null)
+					throw new CallXmlException(string.Format("routing group '{0}' of originator '{1}' is not found", callA.Originator.RoutingGroupId, callA.Originator.OriginatorId));
+				items = routingGroup.GetItemsForRouting(callA).GetEnumerator();
+			}
+
+			var lastStatus = StatusCode.ServiceUnavailable;
+			bool completed = false;
+			Action complete = () => { if (!completed) { completed = true; op.DoCallback(); } };
+			Action next = null;
+			next = () =>
+			{
+				while (!callA.IsDisposed && items.MoveNext())
+				{
+					var item = items.Current;
+					var terminator = fixedTerminator;
+					if (terminator == null)
+					{
+						var id = item.TerminatorIdForRoutingInRealtime;
+						lock (ssk.Terminators.TerminatorsForAllTenants)
+							terminator = ssk.Terminators.TerminatorsForAllTenants.FirstOrDefault(x => x.TenantId == tenantId && x.TerminatorId == id);
+						if (terminator == null)
+						{
+							callA.WriteErrorToRoutingBillingLog("terminator '{0}' is not found", id);
+							continue;
+						}
+					}
+					if (!terminator.IsAvailableForCallRightNow(session))
+						continue;
+					var targetUri = terminator.GetTargetUriOrEnumerateNextTerminatorOrReject(session, item, e);
+					if (targetUri == null)
+						continue;
+					callA.WriteToRoutingBillingLog("calling terminator '{0}': {1}", terminator.TerminatorId, targetUri.Value);
+					bool failed = false;
+					var callB = BeginBridgedTransferToSingleTarget(new Operation(ar => { if (!failed) complete(); }), "bridged", terminator.TransferMode.Contains("proxydtmf"), false,
+						terminator.GetRingbackTone(), session, e, targetUri.Value, null, false, null, null, null, false, 0, terminator.LocalSipAddress, null, 0, null, exc =>
+						{
+							failed = true;
+							var sife = exc as SessionInitiationFailedException;
+							if (sife != null)
+								lastStatus = sife.statusCode;
+							callA.WriteToRoutingBillingLog("call to terminator '{0}' failed: {1}", terminator.TerminatorId, sife != null ? ((int)sife.statusCode).ToString() : exc?.Message);
+							if (sife != null && item != null && item.RoutingGroup.HuntStopSipCodesHS.Contains(sife.statusCode))
+								while (items.MoveNext()) { }
+							next();
+						}, session.GetOptionalAttribute(e, "var"));
+					if (callB != null)
+						terminator.OnCreatedCallLegB(callB, null);
+					return;
+				}
+				if (!callA.IsDisposed)
+				{
+					callA.WriteErrorToRoutingBillingLog("no terminator took the call, rejecting it with {0}", (int)lastStatus);
+					callA.TerminateSipSessionAndDispose(lastStatus);
+				}
+				complete();
+			};
+			next();
 		}
 
 		/// <summary>

@@ -83,7 +83,7 @@ namespace SeldaLix.Softswitch
                 // request.
                 if (InstanceToAddNewItems)
                 {
-                    return WebThreadContext.CurrentTenant;
+                    return WebThreadContext.CurrentTenantCL;
                 }
                 else
                 {

@@ -11,6 +11,13 @@ namespace SeldaLix.Softswitch
     public class IncomingCallScriptViewModel
     {
         /// <summary>
+        /// The softswitch's script while the settings hold none: authenticate and rate the call
+        /// (performaaa), run the tenant's script, then route it through the originator's routing
+        /// group (transfer without a target).
+        /// </summary>
+        public const string DefaultSoftswitchScript = "<callxml><performaaa/><runtenantscript/><transfer/></callxml>";
+
+        /// <summary>
         /// True when the incoming-call script runs the tenants' own scripts (has a &lt;runTenantScript&gt;
         /// element), so that the tenants' incoming-call pages apply.
         /// </summary>

@@ -110,7 +110,7 @@ namespace SeldaLix.Softswitch
             get
             {
                 if (WebThreadContext.ProcessingRequestNow && TenantId == null)
-                    return WebThreadContext.CurrentTenant;
+                    return WebThreadContext.CurrentTenantCL;
                 return MainViewModel.Instance.Tenants.GetTenantById(TenantId, false);
             }
         }
@@ -367,7 +367,7 @@ namespace SeldaLix.Softswitch
         /// Links the call to the originator, applies the originator's number translations to the called number
         /// (a custom destination from the calling card IVR, tech prefix, the first matching prefix of
         /// CalledIdPrefixesToRemoveFirst, CustomCalledId) and assigns the rate of the originator's tariff.
-        /// When the call ends, its billed duration is debited from the balance. Returns false when the tariff
+        /// When the call ends, its billed duration is debited from the balance. Returns false when the originator's filters refuse the call or the tariff
         /// has no enabled rate for the number.
         /// </summary>
         public bool OnAuthenticatedCall_ApplyNumberTranslationsAndAssignRate(SipCall sipCall, string customDestinationNumberFromCallingCardIVR, bool didForwardingMode, out ServicePlanViewModel servicePlan)
@@ -391,6 +391,11 @@ namespace SeldaLix.Softswitch
                 calledId = _customCalledId;
             sipCall.CalledIdWithOriginatorTranslations = calledId;
             sipCall.WriteToRoutingBillingLog("originator '{0}': CLD after translations = '{1}'", _originatorId, calledId);
+            sipCall.CallViewModel.TenantId = TenantId;
+            sipCall.CallViewModel.OriginatorId = _originatorId;
+            sipCall.BlockedByFilter = !_filters.PassCall(sipCall.CallerId.User ?? "", calledId, sipCall, TenantId);
+            if (sipCall.BlockedByFilter)
+                return false;
 
             servicePlan = ServicePlan;
             if (servicePlan != null)
@@ -418,13 +423,10 @@ namespace SeldaLix.Softswitch
         {
             TimeSpan? answeredDuration = sipCall.CallIsAnswered ? (TimeSpan?)sipCall.AnsweredDuration : null;
             _cdrStatisticsForStatus.OnCallEnded(sipCall.SipReleaseCause, answeredDuration, sipCall.SipReleaseCause == StatusCode.ServiceUnavailable, sipCall.BlockedByFilter, null);
-            var rate = sipCall.OriginatorRate;
-            if (answeredDuration != null && rate?.RatePerMinuteNow != null)
-            {
-                decimal cost = rate.RatePerMinuteNow.Value * PricelistRateViewModel.GetBilledDurationS(answeredDuration.Value, rate) / 60m;
-                if (cost != 0)
-                    AddBalance(-cost);
-            }
+            // The call's CDR holds the billed duration and rate (SipCall, when disposed).
+            decimal cost = sipCall.CallViewModel.BilledDurationInMinutes * sipCall.CallViewModel.BilledRatePerMinute;
+            if (cost != 0)
+                AddBalance(-cost);
         }
 
         public void OnRejectingCall(SipCall sipCall)

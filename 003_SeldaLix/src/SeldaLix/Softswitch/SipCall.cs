@@ -221,6 +221,20 @@ namespace SeldaLix.Softswitch
             cvm.DateAnswered = DateAnswered;
             cvm.DateDestroyed = SSK.DateTimeNow;
             cvm.AnsweredDuration = AnsweredDuration;
+            if (cvm.AnsweredDuration != null)
+            {
+                // Billing of an answered call by the originator's (tariff) and the terminator's rate.
+                if (OriginatorRate != null)
+                {
+                    cvm.BilledRatePerMinute = OriginatorRate.RatePerMinuteNow ?? 0m;
+                    cvm.BilledDurationInMinutes = PricelistRateViewModel.GetBilledDurationS(cvm.AnsweredDuration.Value, OriginatorRate) / 60m;
+                }
+                if (TerminatorRate != null)
+                {
+                    cvm.TerminatorRatePerMinute = TerminatorRate.RatePerMinuteNow ?? 0m;
+                    cvm.BilledTerminatorDurationInMinutes2 = PricelistRateViewModel.GetBilledDurationS(cvm.AnsweredDuration.Value, TerminatorRate) / 60m;
+                }
+            }
             cvm.SipCallReleaseCause = status;
             cvm.ReleasedBy = byRemoteSide ? "remote" : "local";
             cvm.UpdateGui_OnTimer_OrWhenDestroyedAndMeasured_SskManagedCall(null, null, _localSdpAgent != null ? _localSdpAgent.RtpTerm.GetInfo() : (RtpTermInfo?)null, null, null, null, SSK.CallsCount, true);

@@ -32,7 +32,7 @@ namespace SeldaLix.Softswitch
                 // A null TenantId inside a web request means the tenant of that request; otherwise
                 // the tenant is looked up by id.
                 if (WebThreadContext.ProcessingRequestNow && TenantId == null)
-                    return WebThreadContext.CurrentTenant;
+                    return WebThreadContext.CurrentTenantCL;
                 return MainViewModel.Instance.Tenants.GetTenantById(TenantId, false);
             }
         }

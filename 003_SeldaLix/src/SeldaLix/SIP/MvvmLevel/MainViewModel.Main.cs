@@ -94,7 +94,7 @@ namespace SeldaLix.SIP.MvvmLevel
 
             _outgoingCallXml = ReadSettingElement(OutgoingCallXmlSettingName);
             ParseOutgoingCallXml();
-            _incomingCallXml = ReadSettingElement(IncomingCallXmlSettingName);
+            _incomingCallXml = ReadSettingElement(IncomingCallXmlSettingName) ?? (ProductInfo.ProductIsSeldalixSoftswitch ? IncomingCallScriptViewModel.DefaultSoftswitchScript : null);
             ParseIncomingCallXml();
 
             Suppliers = new SuppliersViewModel();
