@@ -65,6 +65,11 @@ namespace SeldaLix.Softswitch
             }
         }
 
+        /// <summary>
+        /// Percent of the recent calls with detected looped FAS; null when there are no calls.
+        /// </summary>
+        public float? LoopedFasRate { get { lock (_recentCalls) return _recentCalls.Count == 0 ? null : (float?)(100.0f * _recentCalls.Count(x => x.LoopedFas) / _recentCalls.Count); } }
+
         public void OnCallEnded(StatusCode releaseCause, TimeSpan? answeredDuration, bool serviceUnavailable, bool blockedByFilter, bool? loopedFas)
         {
             lock (_recentCalls)

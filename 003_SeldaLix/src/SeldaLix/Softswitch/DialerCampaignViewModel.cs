@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Web;
 using System.Windows.Input;
@@ -37,6 +38,23 @@ namespace SeldaLix.Softswitch
         public string _pattern_cld;
         public double? _stopIfAsrLessThanThisThresholdPercents;
         public double? _stopIfAcdLessThanThisThresholdSeconds;
+        public double? _stopIfFasrHigherThanThisThresholdPercents;
+        public string _stopIfAcdAsrLessThanThresholdEmail;
+        public bool _restartThisServerIfNoResponseFromDestination;
+        public string _hourlyChartPointsStr;
+        public double? _maxChannelsCountDeviationPercents;
+        double _maxChannelsCountDeviationRandom;
+        public TimeSpan? _scheduleDailyStart;
+        public TimeSpan? _scheduleDailyStop;
+        public int? _maxDailyTotalConnectedMinutes;
+        public int? _maxMonthlyTotalConnectedMinutes;
+        public int _thisXxxConnectedSeconds_DC_DelimiterHour;
+        /// <summary>
+        /// The day (shifted back by the delimiter hour) that the daily and monthly connected seconds belong to.
+        /// </summary>
+        public DateTime _thisXxxConnectedSeconds_DC_Day;
+        public int _thisDayConnectedSeconds_DC;
+        public int _thisMonthConnectedSeconds_DC;
 
         public int ApiSequenceNumber;
         public int CallsCreated { get; set; }
@@ -93,6 +111,33 @@ namespace SeldaLix.Softswitch
         public string Pattern_cld { get { return _pattern_cld; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _pattern_cld = value; OnEdited(); } }
         public double? StopIfAsrLessThanThisThresholdPercents { get { return _stopIfAsrLessThanThisThresholdPercents; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _stopIfAsrLessThanThisThresholdPercents = value; OnEdited(); } }
         public double? StopIfAcdLessThanThisThresholdSeconds { get { return _stopIfAcdLessThanThisThresholdSeconds; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _stopIfAcdLessThanThisThresholdSeconds = value; OnEdited(); } }
+        public double? StopIfFasrHigherThanThisThresholdPercents { get { return _stopIfFasrHigherThanThisThresholdPercents; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _stopIfFasrHigherThanThisThresholdPercents = value; OnEdited(); } }
+        /// <summary>
+        /// Addresses (separated by ';' or ',') told when a threshold pauses the campaign.
+        /// </summary>
+        public string StopIfAcdAsrLessThanThresholdEmail { get { return _stopIfAcdAsrLessThanThresholdEmail; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _stopIfAcdAsrLessThanThresholdEmail = value; OnEdited(); } }
+        public bool RestartThisServerIfNoResponseFromDestination { get { return _restartThisServerIfNoResponseFromDestination; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _restartThisServerIfNoResponseFromDestination = value; OnEdited(); } }
+        /// <summary>
+        /// Points "[hour]-[coefficient 0..1]; ..." of the daily chart that scales MaxChannelsCount (see MaxChannelsCountNow).
+        /// </summary>
+        public string HourlyChartPointsStr { get { return _hourlyChartPointsStr; } set { WebThreadContext.AssertWriteAccessForWebAPI(); HourlyCoefficient(value, 0); _hourlyChartPointsStr = value; OnEdited(); } }
+        public double? MaxChannelsCountDeviationPercents { get { return _maxChannelsCountDeviationPercents; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxChannelsCountDeviationPercents = value; OnEdited(); } }
+        public string MaxDailyTotalConnectedMinutesStr { get { return _maxDailyTotalConnectedMinutes?.ToString() ?? ""; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxDailyTotalConnectedMinutes = string.IsNullOrEmpty(value) ? null : (int?)int.Parse(value); OnEdited(); } }
+        public string MaxMonthlyTotalConnectedMinutesStr { get { return _maxMonthlyTotalConnectedMinutes?.ToString() ?? ""; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxMonthlyTotalConnectedMinutes = string.IsNullOrEmpty(value) ? null : (int?)int.Parse(value); OnEdited(); } }
+        /// <summary>
+        /// Hour of the day when the daily and monthly connected minutes start again from 0.
+        /// </summary>
+        public int ThisXxxConnectedSeconds_DC_DelimiterHour { get { return _thisXxxConnectedSeconds_DC_DelimiterHour; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _thisXxxConnectedSeconds_DC_DelimiterHour = value; OnEdited(); } }
+        /// <summary>
+        /// Daily schedule (server time) in which the campaign makes calls, edited as hours and minutes; none while a start or stop hour is empty.
+        /// </summary>
+        public string ScheduleDailyStartHstr { get { return ScheduleHstr(_scheduleDailyStart); } set { WebThreadContext.AssertWriteAccessForWebAPI(); _scheduleDailyStart = ScheduleTime(value, ScheduleDailyStartMstr); OnEdited(); } }
+        public string ScheduleDailyStartMstr { get { return ScheduleMstr(_scheduleDailyStart); } set { WebThreadContext.AssertWriteAccessForWebAPI(); _scheduleDailyStart = ScheduleTime(ScheduleDailyStartHstr, value); OnEdited(); } }
+        public string ScheduleDailyStopHstr { get { return ScheduleHstr(_scheduleDailyStop); } set { WebThreadContext.AssertWriteAccessForWebAPI(); _scheduleDailyStop = ScheduleTime(value, ScheduleDailyStopMstr); OnEdited(); } }
+        public string ScheduleDailyStopMstr { get { return ScheduleMstr(_scheduleDailyStop); } set { WebThreadContext.AssertWriteAccessForWebAPI(); _scheduleDailyStop = ScheduleTime(ScheduleDailyStopHstr, value); OnEdited(); } }
+        static string ScheduleHstr(TimeSpan? t) => t == null ? "" : ((int)t.Value.TotalHours).ToString();
+        static string ScheduleMstr(TimeSpan? t) => t == null ? "" : t.Value.Minutes.ToString("00");
+        static TimeSpan? ScheduleTime(string h, string m) => string.IsNullOrEmpty(h) ? null : (TimeSpan?)new TimeSpan(int.Parse(h), string.IsNullOrEmpty(m) ? 0 : int.Parse(m), 0);
 
         /// <summary>
         /// The terminator of the script's &lt;call&gt; element.
@@ -110,6 +155,7 @@ namespace SeldaLix.Softswitch
 
         public IEnumerable<string> CallxmlScriptTypes => new[] { CallxmlScriptType_Custom };
         public string CallxmlScriptType => CallxmlScriptType_Custom;
+        public string CallxmlScriptDescription => "Your own CallXML script, run for each call of the campaign. Variables $cli; and $cld; hold the caller and called numbers from the campaign's number lists or patterns; the terminator is the 'terminatorId' attribute of its <call>.";
 
         public string CallxmlScriptType_custom_xml
         {
@@ -205,26 +251,89 @@ namespace SeldaLix.Softswitch
         public bool LimitsAreNotExceeded(SoftswitchKernel ssk, IEnumerable<SipCall> calls)
         {
             int n = GetCurrentCallsCount(ssk, calls);
-            return _maxChannelsCount == null || n < _maxChannelsCount.Value;
+            return LimitsAllowCall(n);
         }
+
+        /// <summary>
+        /// A new call is allowed below MaxChannelsCountNow, within the daily schedule and below the daily and monthly connected minutes.
+        /// </summary>
+        bool LimitsAllowCall(int currentCallsCount)
+        {
+            var max = MaxChannelsCountNow;
+            int live = LiveConnectedSeconds;
+            return (max == null || currentCallsCount < max.Value) && IsInDailySchedule(MainViewModel.Instance.DateTimeNowNonInterrupted.TimeOfDay)
+                && !(_thisDayConnectedSeconds_DC + live >= _maxDailyTotalConnectedMinutes * 60) && !(_thisMonthConnectedSeconds_DC + live >= _maxMonthlyTotalConnectedMinutes * 60);
+        }
+
+        bool IsInDailySchedule(TimeSpan t) => _scheduleDailyStart == null || _scheduleDailyStop == null ? true
+            : _scheduleDailyStart <= _scheduleDailyStop ? t >= _scheduleDailyStart && t < _scheduleDailyStop : t >= _scheduleDailyStart || t < _scheduleDailyStop;
+
+        /// <summary>
+        /// MaxChannelsCount times the daily chart's coefficient now, lowered by a random part (drawn each minute) of MaxChannelsCountDeviationPercents.
+        /// </summary>
+        public int? MaxChannelsCountNow => _maxChannelsCount == null ? null : (int?)Math.Round(_maxChannelsCount.Value * HourlyCoefficient(_hourlyChartPointsStr, MainViewModel.Instance.DateTimeNowNonInterrupted.TimeOfDay.TotalHours)
+            * (1 - (_maxChannelsCountDeviationPercents ?? 0) / 100 * _maxChannelsCountDeviationRandom));
+
+        /// <summary>
+        /// The coefficient at this hour, linear between the points (the first and last point hold before and after them); 1 without points.
+        /// </summary>
+        static double HourlyCoefficient(string pointsStr, double hour)
+        {
+            var points = (pointsStr ?? "").Split(';').Where(x => x.Trim() != "").Select(x => x.Split('-'))
+                .Select(x => new { H = double.Parse(x[0], StaticObjects.CultureInfoEnUs), C = double.Parse(x[1], StaticObjects.CultureInfoEnUs) }).OrderBy(x => x.H).ToList();
+            if (points.Count == 0) return 1;
+            var a = points.LastOrDefault(x => x.H <= hour) ?? points[0];
+            var b = points.FirstOrDefault(x => x.H > hour) ?? points[points.Count - 1];
+            return b.H == a.H ? a.C : a.C + (b.C - a.C) * (hour - a.H) / (b.H - a.H);
+        }
+
+        /// <summary>
+        /// Seconds since answer of the campaign's current calls.
+        /// </summary>
+        int LiveConnectedSeconds
+        {
+            get
+            {
+                var ssk = MainViewModel.Instance.CallxmlEngine.SSK;
+                lock (ssk.SipCalls)
+                    return (int)ssk.SipCalls.Values.Where(x => x.DialerCampaign == this && x.DateAnsweredSskCpuTime != null).Sum(x => (ssk.DateTimeNow - x.DateAnsweredSskCpuTime.Value).TotalSeconds);
+            }
+        }
+
+        public string ThisDayTotalConnectedMinutesStr => TimeSpan.FromSeconds(_thisDayConnectedSeconds_DC + LiveConnectedSeconds).TotalMinutes.ToString("0.0");
+        public string ThisMonthTotalConnectedMinutesStr => TimeSpan.FromSeconds(_thisMonthConnectedSeconds_DC + LiveConnectedSeconds).TotalMinutes.ToString("0.0");
 
         public void OnCallEnded(SipCall call, StatusCode releaseCause, TimeSpan? answeredDuration, Dictionary<string, string> variables)
         {
+            _thisDayConnectedSeconds_DC += (int)(answeredDuration?.TotalSeconds ?? 0);
+            _thisMonthConnectedSeconds_DC += (int)(answeredDuration?.TotalSeconds ?? 0);
             _cdrStatisticsForStatus.OnCallEnded(releaseCause, answeredDuration, releaseCause == StatusCode.ServiceUnavailable, call.BlockedByFilter, null);
+            if (_restartThisServerIfNoResponseFromDestination && answeredDuration == null && !call.ReceivedProvisionalResponseP)
+            {
+                Logs.WriteToLog(LogModule.callxml, this, LogLevel.Error, "no response from destination: restarting this server");
+                Process.Start("shutdown", "/r /f /t 0");
+            }
         }
 
+        /// <summary>
+        /// Pauses the campaign (and tells StopIfAcdAsrLessThanThresholdEmail) when, after more than 1000 calls, the recent ASR or ACD
+        /// is below its threshold or the FAS rate above its one.
+        /// </summary>
         void AsrAcdUpdated10Sec(float? asr, float? acd)
         {
-            if (!_enabled) return;
-            if (asr != null && _stopIfAsrLessThanThisThresholdPercents != null && asr.Value < _stopIfAsrLessThanThisThresholdPercents.Value)
+            if (!_enabled || CallsCreated <= 1000) return;
+            var fasr = _cdrStatisticsForStatus.LoopedFasRate;
+            string reason = asr < _stopIfAsrLessThanThisThresholdPercents ? string.Format("ASR {0:0.0}% is less than {1}%", asr, _stopIfAsrLessThanThisThresholdPercents)
+                : acd < _stopIfAcdLessThanThisThresholdSeconds ? string.Format("ACD {0:0.0}s is less than {1}s", acd, _stopIfAcdLessThanThisThresholdSeconds)
+                : fasr > _stopIfFasrHigherThanThisThresholdPercents ? string.Format("FAS rate {0:0.0}% is greater than {1}%", fasr, _stopIfFasrHigherThanThisThresholdPercents) : null;
+            if (reason == null) return;
+            Logs.WriteToLog(LogModule.callxml, this, LogLevel.Info, "stopping dialer campaign: {0}", reason);
+            Stop();
+            foreach (var email in (_stopIfAcdAsrLessThanThresholdEmail ?? "").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                Logs.WriteToLog(LogModule.callxml, this, LogLevel.Info, "stopping dialer campaign: ASR {0:0.0}% is less than {1}%", asr, _stopIfAsrLessThanThisThresholdPercents);
-                Stop();
-            }
-            else if (acd != null && _stopIfAcdLessThanThisThresholdSeconds != null && acd.Value < _stopIfAcdLessThanThisThresholdSeconds.Value)
-            {
-                Logs.WriteToLog(LogModule.callxml, this, LogLevel.Info, "stopping dialer campaign: ACD {0:0.0}s is less than {1}s", acd, _stopIfAcdLessThanThisThresholdSeconds);
-                Stop();
+                var del = MailSender.GetSendDelegate();
+                del.BeginInvoke(null, false, new MailSender.Parameters(email.Trim(), "dialer campaign '" + this + "' is paused", "Dialer campaign '" + this + "' is paused: " + reason,
+                    (exc) => { if (exc != null) MainViewModel.Instance.OnException(exc); }), del.EndInvoke, null);
             }
         }
 
@@ -243,6 +352,14 @@ namespace SeldaLix.Softswitch
         {
             if (!_enabled)
                 NextScheduledTimeForCallUtc = null;
+            var day = MainViewModel.Instance.DateTimeNowNonInterrupted.AddHours(-_thisXxxConnectedSeconds_DC_DelimiterHour).Date;
+            if (day != _thisXxxConnectedSeconds_DC_Day)
+            {
+                if (day.Month != _thisXxxConnectedSeconds_DC_Day.Month || day.Year != _thisXxxConnectedSeconds_DC_Day.Year)
+                    _thisMonthConnectedSeconds_DC = 0;
+                _thisDayConnectedSeconds_DC = 0;
+                _thisXxxConnectedSeconds_DC_Day = day;
+            }
         }
 
         int _callsCreatedOneMinuteAgo;
@@ -251,9 +368,10 @@ namespace SeldaLix.Softswitch
         /// </summary>
         public void DcWdtThread_TimerOn1m()
         {
+            _maxChannelsCountDeviationRandom = (_random ?? (_random = new Random())).NextDouble();
             int created = CallsCreated;
             if (_enabled && created == _callsCreatedOneMinuteAgo && (_maxCallsToAttempt == null || created < _maxCallsToAttempt.Value)
-                && (_maxChannelsCount == null || _currentCallsCount < _maxChannelsCount.Value))
+                && LimitsAllowCall(_currentCallsCount))
                 Logs.WriteToLog(LogModule.callxml, this, LogLevel.Warning, "dialer campaign created no calls during the last minute");
             _callsCreatedOneMinuteAgo = created;
         }
@@ -283,6 +401,20 @@ namespace SeldaLix.Softswitch
             WebThreadContext.AssertWriteAccessForWebAPI();
             CallsCreated = 0;
             ApiSequenceNumber = 0;
+        });
+
+        public ICommand ResetThisDayTotalConnectedTime => new DelegateCommand(() =>
+        {
+            WebThreadContext.AssertWriteAccessForWebAPI();
+            _thisDayConnectedSeconds_DC = 0;
+            OnEdited();
+        });
+
+        public ICommand ResetThisMonthTotalConnectedTime => new DelegateCommand(() =>
+        {
+            WebThreadContext.AssertWriteAccessForWebAPI();
+            _thisMonthConnectedSeconds_DC = 0;
+            OnEdited();
         });
 
         public ICommand CreateSingleCall => new DelegateCommand(() =>
@@ -325,6 +457,19 @@ namespace SeldaLix.Softswitch
                 string.IsNullOrEmpty(_pattern_cld) ? null : new XAttribute("pattern_cld", _pattern_cld),
                 _stopIfAsrLessThanThisThresholdPercents.ToXAttribute("stopIfAsrLessThan"),
                 _stopIfAcdLessThanThisThresholdSeconds.ToXAttribute("stopIfAcdLessThan"),
+                _stopIfFasrHigherThanThisThresholdPercents.ToXAttribute("stopIfFasrHigherThan"),
+                string.IsNullOrEmpty(_stopIfAcdAsrLessThanThresholdEmail) ? null : new XAttribute("stopEmail", _stopIfAcdAsrLessThanThresholdEmail),
+                _restartThisServerIfNoResponseFromDestination.ToXAttribute("restartThisServerIfNoResponse"),
+                string.IsNullOrEmpty(_hourlyChartPointsStr) ? null : new XAttribute("hourlyChartPoints", _hourlyChartPointsStr),
+                _maxChannelsCountDeviationPercents.ToXAttribute("maxChannelsCountDeviationPercents"),
+                _scheduleDailyStart == null ? null : new XAttribute("scheduleDailyStart", _scheduleDailyStart.Value),
+                _scheduleDailyStop == null ? null : new XAttribute("scheduleDailyStop", _scheduleDailyStop.Value),
+                _maxDailyTotalConnectedMinutes.ToXAttribute("maxDailyTotalConnectedMinutes"),
+                _maxMonthlyTotalConnectedMinutes.ToXAttribute("maxMonthlyTotalConnectedMinutes"),
+                _thisXxxConnectedSeconds_DC_DelimiterHour.ToXAttribute("connectedSecondsDelimiterHour"),
+                _thisXxxConnectedSeconds_DC_Day.ToXAttribute("connectedSecondsDay"),
+                _thisDayConnectedSeconds_DC.ToXAttribute("thisDayConnectedSeconds"),
+                _thisMonthConnectedSeconds_DC.ToXAttribute("thisMonthConnectedSeconds"),
                 _callxmlScript == null ? null : new XElement("script", new XElement(_callxmlScript)));
         }
 
@@ -346,6 +491,19 @@ namespace SeldaLix.Softswitch
                 _pattern_cld = (string)e.Attribute("pattern_cld"),
                 _stopIfAsrLessThanThisThresholdPercents = XmlHelper.ToDoubleNullable(e.Attribute("stopIfAsrLessThan")),
                 _stopIfAcdLessThanThisThresholdSeconds = XmlHelper.ToDoubleNullable(e.Attribute("stopIfAcdLessThan")),
+                _stopIfFasrHigherThanThisThresholdPercents = XmlHelper.ToDoubleNullable(e.Attribute("stopIfFasrHigherThan")),
+                _stopIfAcdAsrLessThanThresholdEmail = (string)e.Attribute("stopEmail"),
+                _restartThisServerIfNoResponseFromDestination = XmlHelper.ToBooleanDefaultFalse(e.Attribute("restartThisServerIfNoResponse")),
+                _hourlyChartPointsStr = (string)e.Attribute("hourlyChartPoints"),
+                _maxChannelsCountDeviationPercents = XmlHelper.ToDoubleNullable(e.Attribute("maxChannelsCountDeviationPercents")),
+                _scheduleDailyStart = (TimeSpan?)e.Attribute("scheduleDailyStart"),
+                _scheduleDailyStop = (TimeSpan?)e.Attribute("scheduleDailyStop"),
+                _maxDailyTotalConnectedMinutes = XmlHelper.ToInt32Nullable(e.Attribute("maxDailyTotalConnectedMinutes")),
+                _maxMonthlyTotalConnectedMinutes = XmlHelper.ToInt32Nullable(e.Attribute("maxMonthlyTotalConnectedMinutes")),
+                _thisXxxConnectedSeconds_DC_DelimiterHour = XmlHelper.ToInt32Nullable(e.Attribute("connectedSecondsDelimiterHour")) ?? 0,
+                _thisXxxConnectedSeconds_DC_Day = XmlHelper.ToDateTimeNullable(e.Attribute("connectedSecondsDay")) ?? default(DateTime),
+                _thisDayConnectedSeconds_DC = XmlHelper.ToInt32Nullable(e.Attribute("thisDayConnectedSeconds")) ?? 0,
+                _thisMonthConnectedSeconds_DC = XmlHelper.ToInt32Nullable(e.Attribute("thisMonthConnectedSeconds")) ?? 0,
                 _callxmlScript = e.Element("script")?.Elements().FirstOrDefault(),
             };
         }
