@@ -11,7 +11,7 @@ namespace SeldaLix.Softswitch
 {
     /// <summary>
     /// A dialer campaign: while enabled, MainViewModel starts its CallXML script (a &lt;call terminatorId&gt;
-    /// through a terminator) every IntervalMs, within MaxChannelsCount concurrent calls and up to
+    /// through a terminator) every IntervalMs, within its limits (LimitsAllowCall) and up to
     /// MaxCallsToAttempt calls. The caller and called numbers can come from number lists (variables "cli"
     /// and "cld" of the script). Stored under &lt;dialerCampaigns&gt;&lt;dialerCampaign&gt;.
     /// </summary>
@@ -120,7 +120,7 @@ namespace SeldaLix.Softswitch
         /// <summary>
         /// Points "[hour]-[coefficient 0..1]; ..." of the daily chart that scales MaxChannelsCount (see MaxChannelsCountNow).
         /// </summary>
-        public string HourlyChartPointsStr { get { return _hourlyChartPointsStr; } set { WebThreadContext.AssertWriteAccessForWebAPI(); HourlyCoefficient(value, 0); _hourlyChartPointsStr = value; OnEdited(); } }
+        public string HourlyChartPointsStr { get { return _hourlyChartPointsStr; } set { WebThreadContext.AssertWriteAccessForWebAPI(); HourlyCoefficient(value, 0); /* a wrong format throws here */ _hourlyChartPointsStr = value; OnEdited(); } }
         public double? MaxChannelsCountDeviationPercents { get { return _maxChannelsCountDeviationPercents; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxChannelsCountDeviationPercents = value; OnEdited(); } }
         public string MaxDailyTotalConnectedMinutesStr { get { return _maxDailyTotalConnectedMinutes?.ToString() ?? ""; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxDailyTotalConnectedMinutes = string.IsNullOrEmpty(value) ? null : (int?)int.Parse(value); OnEdited(); } }
         public string MaxMonthlyTotalConnectedMinutesStr { get { return _maxMonthlyTotalConnectedMinutes?.ToString() ?? ""; } set { WebThreadContext.AssertWriteAccessForWebAPI(); _maxMonthlyTotalConnectedMinutes = string.IsNullOrEmpty(value) ? null : (int?)int.Parse(value); OnEdited(); } }
