@@ -1,0 +1,262 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
+using Xunit;
+
+namespace SeldaLix.Tests.Sip
+{
+	/// <summary>
+	/// The softswitch as its service starts it (softswitch product, settings file with its
+	/// entities, the GUI queue pumped): sipp calls in as originators and plays the terminators;
+	/// the default incoming script authenticates, rates, routes through the routing group and bills.
+	/// </summary>
+	[Collection ("StaticObjects")]
+	public class RoutingTests : IDisposable
+	{
+		class Launcher : IMainViewModelLauncher
+		{
+			public bool GuiIsEnabled { get { return false; } }
+			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
+			public void TryShowStringToUser (string str) { }
+			public void TrySetCliExitCode (int exitCode) { }
+			public void TryOutputCliString (string str, bool errorOrNormal) { }
+			public bool DontRetryToOpenLocalSipPort { get { return true; } }
+			public void ExitCli (int code) { }
+			public LauncherType LauncherType { get { return LauncherType.winService; } }
+		}
+
+		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-routing-" + Guid.NewGuid ().ToString ("N"));
+		readonly int _port = FreeUdpPort (), _port1 = FreeUdpPort (), _port2 = FreeUdpPort ();
+		readonly MainViewModel _mvm;
+		readonly Processor _guiThread = new Processor ("test GUI thread");
+
+		/// <summary>
+		/// Routing group rg1 (hunt stops on 486) tries terminator t1 (port 1), then t2 (port 2);
+		/// originator "oip" calls from 127.0.0.1 and may call 38591 only; "oup" authenticates as
+		/// u1 / p1. Tariff 0.60, destination set 0.30 per minute, both balances 10.
+		/// </summary>
+		public RoutingTests ()
+		{
+			Directory.CreateDirectory (_dir);
+			var settings = Path.Combine (_dir, "s.xml");
+			string terminator = "<terminator id='{0}' tenantId='' ipAddress='127.0.0.1' port='{1}' enabled='true' maxChannelsCount='10' />";
+			string originator = "<originator id='{0}' tenantId='' enabled='true' authIpAddresses='{1}' authorizeByUserAndPassword='{2}' routingGroupId='rg1' servicePlanId='sp1' balance='10' maxCredit='0' calledIdAllowedPrefixes='{3}'>"
+				+ "<authUser user='{4}' password='" + StaticObjects.EncryptDemoEventMessage ("p1") + "' customCallerId='' /></originator>";
+			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _port + "</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreeTcpPort () + "</LocalSmppPorts>"
+				+ "<pricelists><pricelist id='tariff1' tenantId='' appliedTo='originator'><r prefix='385' rate='0.60' /></pricelist>"
+				+ "<pricelist id='ds1' tenantId='' appliedTo='terminator'><r prefix='385' rate='0.30' /></pricelist></pricelists>"
+				+ "<servicePlans><servicePlan id='sp1' tenantId='' pricelistId='tariff1' /></servicePlans>"
+				+ "<terminators>" + string.Format (terminator, "t1", _port1) + string.Format (terminator, "t2", _port2) + "</terminators>"
+				+ "<routingGroups><routingGroup id='rg1' tenantId='' allowNegativeMargin='false' routingPolicy='routing group item order' huntStopSipCodes='486'>"
+				+ "<item terminatorId='t1' pricelistId='ds1' weight='100' priority='0' enabled='true' /><item terminatorId='t2' pricelistId='ds1' weight='100' priority='0' enabled='true' /></routingGroup></routingGroups>"
+				+ "<originators>" + string.Format (originator, "oip", "127.0.0.1", "false", "38591", "user_1") + string.Format (originator, "oup", "", "true", "", "u1") + "</originators></settings>");
+			ProductInfo.ProductIsSeldalixSoftswitch = true;
+			var initialized = new ManualResetEvent (false);
+			_mvm = new MainViewModel (new Launcher (), null, false, "test", new[] { settings });
+			_mvm.InitializingCompleted += () => initialized.Set ();
+			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_guiThread.TimerOnAbout10ms += () => _mvm.ExecuteQueuedActionsInGuiThread ();
+		}
+
+		public void Dispose ()
+		{
+			_guiThread.Dispose ();
+			_mvm.Dispose (false);
+			ProductInfo.ProductIsSeldalixSoftswitch = false;
+			Directory.Delete (_dir, true);
+		}
+
+		static int FreeUdpPort ()
+		{
+			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		static int FreeTcpPort ()
+		{
+			var l = new TcpListener (IPAddress.Loopback, 0);
+			l.Start ();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop ();
+			return port;
+		}
+
+		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
+		{
+			var sw = Stopwatch.StartNew ();
+			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
+				Thread.Sleep (20);
+			Assert.True (condition ());
+		}
+
+		/// <summary>
+		/// sipp with a scenario (file written here, or built-in "-sn ..."); its messages go to a log.
+		/// </summary>
+		Process Sipp (string scenario, string args, string ip = "127.0.0.1")
+		{
+			if (scenario.StartsWith ("<")) {
+				string file = Path.Combine (_dir, Guid.NewGuid ().ToString ("N") + ".xml");
+				File.WriteAllText (file, ("<?xml version='1.0' encoding='ISO-8859-1' ?><scenario name='test'>" + scenario + "</scenario>").Replace ('\'', '"'));
+				scenario = "-sf " + file;
+			}
+			var p = Process.Start (new ProcessStartInfo ("sipp", scenario + " " + args + " -i " + ip + " -m 1 -timeout 15s -nostdin -trace_err -error_file /dev/null") {
+				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+			});
+			p.OutputDataReceived += (s, e) => { };
+			p.BeginOutputReadLine ();
+			p.BeginErrorReadLine ();
+			return p;
+		}
+
+		/// <summary>A terminator that rejects the call with the code.</summary>
+		Process Rejecting (int port, int code)
+		{
+			return Sipp ("<recv request='INVITE' /><send><![CDATA[\n\nSIP/2.0 " + code + " Rejected\n[last_Via:]\n[last_From:]\n[last_To:];tag=[pid]SIPpTag01[call_number]\n"
+				+ "[last_Call-ID:]\n[last_CSeq:]\nContent-Length: 0\n\n]]></send><recv request='ACK' />", "-p " + port);
+		}
+
+		const string Sdp = "Content-Type: application/sdp\nContent-Length: [len]\n\nv=0\no=user1 53655765 2353687637 IN IP[local_ip_type] [local_ip]\ns=-\nc=IN IP[media_ip_type] [media_ip]\nt=0 0\nm=audio [media_port] RTP/AVP 0\na=rtpmap:0 PCMU/8000\n";
+
+		static string Request (string method, int cseq, string extra = "", string body = "Content-Length: 0\n")
+		{
+			return "<send" + (method == "ACK" ? "" : " retrans='500'") + "><![CDATA[\n\n" + method + " sip:[service]@[remote_ip]:[remote_port] SIP/2.0\nVia: SIP/2.0/[transport] [local_ip]:[local_port];branch=[branch]\n"
+				+ "From: sipp <sip:100@[local_ip]:[local_port]>;tag=[pid]SIPpTag00[call_number]\nTo: <sip:[service]@[remote_ip]:[remote_port]>" + (method == "INVITE" ? "" : "[peer_tag_param]")
+				+ "\nCall-ID: [call_id]\nCSeq: " + cseq + " " + method + "\nContact: sip:100@[local_ip]:[local_port]\nMax-Forwards: 70\n" + extra + body + "\n]]></send>";
+		}
+
+		/// <summary>A caller from 127.0.0.1 that expects the final response code.</summary>
+		Process CallerExpecting (string cld, int code)
+		{
+			return Sipp (Request ("INVITE", 1, "", Sdp) + "<recv response='100' optional='true' /><recv response='180' optional='true' /><recv response='" + code + "' />" + Request ("ACK", 1),
+				"127.0.0.1:" + _port + " -s " + cld + " -p " + FreeUdpPort ());
+		}
+
+		/// <summary>
+		/// A caller from 127.0.0.2 that answers the 401 with digest credentials u1 / p1, talks 1 s
+		/// and hangs up.
+		/// </summary>
+		Process CallerWithPassword (string cld)
+		{
+			return Sipp (Request ("INVITE", 1, "", Sdp) + "<recv response='100' optional='true' /><recv response='401' auth='true' />" + Request ("ACK", 1)
+				+ Request ("INVITE", 2, "[authentication username=u1 password=p1]\n", Sdp) + "<recv response='100' optional='true' /><recv response='180' optional='true' /><recv response='200' />"
+				+ Request ("ACK", 2) + "<pause milliseconds='1000' />" + Request ("BYE", 3) + "<recv response='200' />", "127.0.0.1:" + _port + " -s " + cld + " -p " + FreeUdpPort (), "127.0.0.2");
+		}
+
+		CallViewModel LegA (string originatorId)
+		{
+			CallViewModel call = null;
+			WaitUntil (() => {
+				lock (_mvm.Cdr.MemoryCalls)
+					call = _mvm.Cdr.MemoryCalls.LastOrDefault (c => c.Direction == "in" && c.OriginatorId == originatorId);
+				return call != null;
+			});
+			return call;
+		}
+
+		int OutgoingLegsCount ()
+		{
+			lock (_mvm.Cdr.MemoryCalls)
+				return _mvm.Cdr.MemoryCalls.Count (c => c.Direction == "out");
+		}
+
+		static void AssertEnded (Process sipp, int exitCode = 0)
+		{
+			Assert.True (sipp.WaitForExit (15000));
+			Assert.Equal (exitCode, sipp.ExitCode);
+		}
+
+		static void Kill (params Process[] processes)
+		{
+			foreach (var p in processes) {
+				if (!p.HasExited)
+					p.Kill ();
+				p.Dispose ();
+			}
+		}
+
+		[Fact]
+		public void Originators_ByIpAndByPassword_RouteThroughTheRoutingGroup_FailOverFrom503_AndAreBilled ()
+		{
+			var originator = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "oip");
+			Process t1 = Rejecting (_port1, 503), t2 = Sipp ("-sn uas", "-p " + _port2), caller = null;
+			try {
+				Thread.Sleep (300);
+				caller = Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 1000 -p " + FreeUdpPort ());
+				AssertEnded (caller);
+				AssertEnded (t1);
+				AssertEnded (t2);
+			} finally {
+				Kill (t1, t2);
+				if (caller != null)
+					Kill (caller);
+			}
+			var a = LegA ("oip");
+			Assert.Equal ("t2", a.TerminatorId);
+			Assert.Equal (2, OutgoingLegsCount ());
+			int billedS = PricelistRateViewModel.GetBilledDurationS (a.AnsweredDuration.Value, null);
+			Assert.Equal (0.60m, a.BilledRatePerMinute);
+			Assert.Equal (0.30m, a.TerminatorRatePerMinute);
+			Assert.Equal (billedS / 60m, a.BilledDurationInMinutes);
+			Assert.Equal (billedS / 60m, a.BilledTerminatorDurationInMinutes2);
+			WaitUntil (() => originator.Balance == 10m - 0.60m * billedS / 60m);
+
+			// not known by its IP address: challenged, then authenticated by user and password
+			t1 = Rejecting (_port1, 503);
+			t2 = Sipp ("-sn uas", "-p " + _port2);
+			try {
+				Thread.Sleep (300);
+				caller = CallerWithPassword ("38599000");
+				AssertEnded (caller);
+				AssertEnded (t2);
+			} finally {
+				Kill (t1, t2, caller);
+			}
+			Assert.Equal ("t2", LegA ("oup").TerminatorId);
+		}
+
+		[Fact]
+		public void Routing_RefusesFilteredNumbers_StopsHuntingOnAHuntStopCode_RejectsWithTheLastCode ()
+		{
+			// the originator may call 38591 only: no terminator is called
+			var caller = CallerExpecting ("38599123", 503);
+			try {
+				AssertEnded (caller);
+			} finally {
+				Kill (caller);
+			}
+			Assert.Equal (0, OutgoingLegsCount ());
+
+			// 486 is a hunt-stop code of the group: the caller gets it, t2 is not called
+			Process t1 = Rejecting (_port1, 486), t2 = Sipp ("-sn uas", "-p " + _port2);
+			try {
+				Thread.Sleep (300);
+				caller = CallerExpecting ("38591000", 486);
+				AssertEnded (caller);
+				AssertEnded (t1);
+				Assert.False (t2.WaitForExit (500));
+			} finally {
+				Kill (t1, t2, caller);
+			}
+			Assert.Equal (1, OutgoingLegsCount ());
+
+			// neither terminator takes the call: the caller gets the last one's code
+			t1 = Rejecting (_port1, 503);
+			t2 = Rejecting (_port2, 500);
+			try {
+				Thread.Sleep (300);
+				caller = CallerExpecting ("38591000", 500);
+				AssertEnded (caller);
+				AssertEnded (t1);
+				AssertEnded (t2);
+			} finally {
+				Kill (t1, t2, caller);
+			}
+		}
+	}
+}
