@@ -142,6 +142,31 @@ namespace SeldaLix.MediaGatewayStandIn
                 throw new NotSupportedException("the sound card module is not available");
         }
 
+        public IHeadsetTerm CreateHeadset(string address)
+        {
+            throw new NotSupportedException("the headset (sound card module) is not available");
+        }
+
+        // Simulated loss: Receive drops this share of the SIP packets (all with total loss), the media thread the RTP share.
+        double _sipLossShare;
+        volatile bool _sipTotalLoss;
+        readonly Random _sipLossRandom = new Random();
+
+        public void SimulateSipPacketsLoss(double share)
+        {
+            _sipLossShare = share;
+        }
+
+        public void SimulateSipPacketsLoss(bool totalLoss)
+        {
+            _sipTotalLoss = totalLoss;
+        }
+
+        public void SimulateRtpPacketsLoss(double share)
+        {
+            Media.RtpLossShare = share;
+        }
+
         public int GetMaxParallelCallsCount()
         {
             return FreewareMaxParallelCalls;
@@ -368,6 +393,7 @@ namespace SeldaLix.MediaGatewayStandIn
                     continue;
                 }
                 if (n < 8) continue;
+                if (_sipTotalLoss || _sipLossRandom.NextDouble() < _sipLossShare) continue;
                 var text = Encoding.UTF8.GetString(buffer, 0, n);
                 var endPoint = (IPEndPoint)from;
                 Post(() => OnDatagram(text, endPoint));

@@ -365,6 +365,11 @@ namespace SeldaLix.MediaGatewayStandIn
             return new TermPlayer(this);
         }
 
+        public void CreateVoiceProcessor(bool enable, double expandRatio)
+        {
+            throw new NotSupportedException("the voice processor is not available");
+        }
+
         public void StopPlayer()
         {
             lock (_lock)
@@ -1030,6 +1035,11 @@ namespace SeldaLix.MediaGatewayStandIn
         readonly List<RtpProxy> _proxies = new List<RtpProxy>();
         readonly Thread _thread;
         volatile bool _stop;
+        /// <summary>
+        /// The share (0..1) of received RTP packets dropped (IMediaGateway.SimulateRtpPacketsLoss).
+        /// </summary>
+        public double RtpLossShare;
+        readonly Random _lossRandom = new Random();
 
         public MediaThread()
         {
@@ -1092,6 +1102,7 @@ namespace SeldaLix.MediaGatewayStandIn
                             {
                                 EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                                 int n = s.ReceiveFrom(buffer, ref from);
+                                if (_lossRandom.NextDouble() < RtpLossShare) continue;
                                 var t = terms.FirstOrDefault(x => x.Socket == s);
                                 var rtcp = t == null ? terms.FirstOrDefault(x => x.RtcpSocket == s) : null;
                                 if (t != null)

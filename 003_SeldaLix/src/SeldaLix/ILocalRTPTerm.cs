@@ -31,6 +31,10 @@ namespace SeldaLix
         /// </summary>
         IPlayer CreatePlayer();
         /// <summary>
+        /// Processes the termination's voice (the expand ratio stretches it); enable false removes it.
+        /// </summary>
+        void CreateVoiceProcessor(bool enable, double expandRatio);
+        /// <summary>
         /// Records what the termination hears to a WAV file until StopRecorder.
         /// </summary>
         void StartRecorder(string fileName);

@@ -50,6 +50,24 @@ namespace SeldaLix
         /// </summary>
         void StartRegistration(IRegisterClientEventHandler handler, string user, string authUser, string password, string registrarAddress, int registrarPort, int expiresS);
         void StopRegistration(IRegisterClientEventHandler handler);
+        /// <summary>
+        /// An RTP termination on the sound card (headset) at the address.
+        /// </summary>
+        IHeadsetTerm CreateHeadset(string address);
+        /// <summary>
+        /// Drops this share (0..1) of the SIP packets; with totalLoss, all of them.
+        /// </summary>
+        void SimulateSipPacketsLoss(double share);
+        void SimulateSipPacketsLoss(bool totalLoss);
+        /// <summary>
+        /// Drops this share (0..1) of the RTP packets.
+        /// </summary>
+        void SimulateRtpPacketsLoss(double share);
+    }
+
+    public interface IHeadsetTerm
+    {
+        void StartAnnouncement(string descriptor, int repeatCount);
     }
 
     /// <summary>

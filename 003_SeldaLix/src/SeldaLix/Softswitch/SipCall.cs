@@ -558,6 +558,23 @@ namespace SeldaLix.Softswitch
             RtpTerm.SendDigits(digits);
         }
 
+        public void CreateVoiceProcessor(bool enable, double expandRatio)
+        {
+            RtpTerm.CreateVoiceProcessor(enable, expandRatio);
+        }
+
+        public void SendRefer(SipCallUri referTo, string referredBy, IReferer referer)
+        {
+            AssertIsNotDisposed();
+            _sipUA.SendRefer(referTo.ToString(), referredBy, referer);
+        }
+
+        public void SendByeRequest()
+        {
+            AssertIsNotDisposed();
+            _sipUA.SendByeRequest();
+        }
+
         public void SendSipInfo(string body)
         {
             AssertIsNotDisposed();

@@ -8,19 +8,14 @@ using System.Xml;
 using System.Xml.Linq;
 using System.IO;
 
-using CYNOVIA.SIP;
-using CYNOVIA.SemanticTypes;
-using CYNOVIA.Application;
-using CYNOVIA.Softswitch;
-using CYNOVIA.Media;
-using Standards.ITU;
-using CYNOVIA.RTP;
-using CYNOVIA.KernelAbstractionLayer;
-using CYNOVIA.Tools;
+using SeldaLix;
+using SeldaLix.CallXml;
+using SeldaLix.Softswitch;
+using SeldaLix.SIP.MvvmLevel;
 
 namespace CYNOVIA.SIPTester
 {
-	public partial class TesterForm : Form, IDatabaseForCallXmlRuntime
+	public partial class TesterForm : Form, IScriptProviderForIncomingCalls, IMainViewModelLauncher
 	{
 		#region Fields
 
@@ -33,7 +28,7 @@ namespace CYNOVIA.SIPTester
 		private int totalIncomingCallsCount;
 		private int totalOutgoingCallsCount;
 
-		private readonly ApplicationServer applicationServer;
+		private readonly CallXmlEngine applicationServer;
 		private bool closing;
 
 		FolderCleaner folderCleaner;
@@ -41,7 +36,7 @@ namespace CYNOVIA.SIPTester
 
 		readonly Queue<QueueDelegate> queue = new Queue<QueueDelegate>();
 
-		private XmlAttribute incomingFileNameAttribute, outgoingFileNameAttribute;
+		private XElement incomingFileNameAttribute, outgoingFileNameAttribute;
 
 		private Timer outgoingCallsCreationTimer;
 		private double timeTillNextOutgoingCall;
@@ -84,10 +79,10 @@ namespace CYNOVIA.SIPTester
 			folderCleaner = new FolderCleaner();
 			recordFolderService = folderCleaner.CreateService();
 
-			this.Text = string.Format("SeldaLix SIP tester v.{0} (port = {1})", StaticObjects.AssemblyVersion, StaticObjects.localSipPort);
+			this.Text = string.Format("SeldaLix SIP tester v.{0} (port = {1})", StaticObjects.AssemblyVersion, StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060));
 
-			OutgoingCallXmlCallValue = string.Format("sip:test@localhost:{0}", StaticObjects.localSipPort);
-			textBoxRedirectionNumber.Text = string.Format("sip:redirected@localhost:{0}", StaticObjects.localSipPort);
+			OutgoingCallXmlCallValue = string.Format("sip:test@localhost:{0}", StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060));
+			textBoxRedirectionNumber.Text = string.Format("sip:redirected@localhost:{0}", StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060));
 
 			// create application server
 			try
@@ -95,11 +90,10 @@ namespace CYNOVIA.SIPTester
 				Debug("creating");
 				// If construction fails, only a message is shown. The server stays null, and later
 				// handlers that use it throw.
-				applicationServer = new ApplicationServer(this as IDatabaseForCallXmlRuntime, "mc.siptester.settings.xml", string.Format("SipTester{0}", StaticObjects.localSipPort), false);
-				textBoxSettings.Text = StaticObjects.xmlSettings.InnerXml;
+				applicationServer = new MainViewModel(this, null, false, string.Format("SipTester{0}", StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060)), Program.SettingsFileNames).CallxmlEngine;
+				textBoxSettings.Text = StaticObjects.XmlSettingsDocument_readonly.ToString();
 				Debug("created");
-				applicationServer.ssk.Error += msg => WriteToLog(msg);
-				applicationServer.ssk.TimerOn1s += (s, ea) => packetLossSimulator_OnTimer(1000);
+				StaticObjects.Processor.TimerOn1s += () => packetLossSimulator_OnTimer(1000);
 			}
 			catch (Exception e)
 			{
@@ -107,21 +101,21 @@ namespace CYNOVIA.SIPTester
 			}
 
 			// incoming com xml folder setting
-			incomingFileNameAttribute = StaticObjects.GetSettingsAttribute(settingName_IncomingCallXMLFileName, true);
+			incomingFileNameAttribute = StaticObjects.GetSettingsElement(StaticObjects.XmlSettingsDocument_readonly, settingName_IncomingCallXMLFileName, true);
 			// An empty or missing path setting is replaced with a default next to the executable
 			// and saved at once, so later Save clicks always have a target.
 			if (string.IsNullOrEmpty(incomingFileNameAttribute.Value))
 			{
 				incomingFileNameAttribute.Value = Path.Combine(StaticObjects.BaseDirectory, "mc.siptester.incoming.xml");
-				StaticObjects.SaveAndApplySettings(incomingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 
 			// outgoing com xml folder setting
-			outgoingFileNameAttribute = StaticObjects.GetSettingsAttribute(settingName_OutgoingCallXMLFileName, true);
+			outgoingFileNameAttribute = StaticObjects.GetSettingsElement(StaticObjects.XmlSettingsDocument_readonly, settingName_OutgoingCallXMLFileName, true);
 			if (string.IsNullOrEmpty(outgoingFileNameAttribute.Value))
 			{
 				outgoingFileNameAttribute.Value = Path.Combine(StaticObjects.BaseDirectory, "mc.siptester.outgoing.xml");
-				StaticObjects.SaveAndApplySettings(outgoingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 
 			// load callxml
@@ -142,6 +136,9 @@ namespace CYNOVIA.SIPTester
 			if (Disposing || closing) return;
 			try
 			{
+				applicationServer.MainViewModel.ExecuteQueuedActionsInGuiThread();
+				// The engine starts its kernel asynchronously (MainViewModel.InitializingCompleted).
+				if (applicationServer.SSK == null) return;
 				labelSystemStatus.Text = string.Format("memory: {0}MB", Process.GetCurrentProcess().PagedMemorySize64 / 1024 / 1024);
 
 				// Reads the call count on the processor thread, then hands the label update back
@@ -149,14 +146,14 @@ namespace CYNOVIA.SIPTester
 				StaticObjects.Processor.Enqueue(() =>
 				{
 					string info = string.Format("current: {0} call(s);   total: {1} incoming, {2} outgoing calls",
-							applicationServer.ssk.Calls.Count,
+							applicationServer.SSK.Calls.Count,
 							totalIncomingCallsCount,
 							totalOutgoingCallsCount);
 					var r = Enqueue(() => labelStatus.Text = info);
 				});
 
-				incomingCallsCount.Text = applicationServer.ssk.sipModule.incomingCallsCounter.Report;
-				outgoingCallsCount.Text = applicationServer.ssk.sipModule.outgoingCallsCounter.Report;
+				incomingCallsCount.Text = applicationServer.SSK.SipModule._incomingCallsCounter.Report;
+				outgoingCallsCount.Text = applicationServer.SSK.SipModule._outgoingCallsCounter.Report;
 				PollQueue();
 			}
 			catch (Exception exc)
@@ -178,7 +175,7 @@ namespace CYNOVIA.SIPTester
 			// The creation timer is stopped before the server is disposed, so no new calls get
 			// queued against a disposed server.
 			StopOutgoingCallsCreationTimer();
-			applicationServer.Dispose();
+			applicationServer.MainViewModel.Dispose(false);
 			folderCleaner.Dispose();
 		}
 
@@ -234,7 +231,7 @@ namespace CYNOVIA.SIPTester
 		{
 			get
 			{
-				var calls = applicationServer.ssk.Calls;
+				var calls = applicationServer.SSK.Calls;
 				if (calls.Count != 1)
 					throw new Exception(string.Format("you have {0} active calls. this action requires 1 active call", calls.Count));
 				return calls[0];
@@ -321,42 +318,44 @@ namespace CYNOVIA.SIPTester
 				return Int32.Parse(textBoxMaxNumberOfOutgoingCalls.Text);
 			}
 		}
-		void LogEventHandler(Session s, string msg)
+		void LogEventHandler(CallXmlSession s, string msg)
 		{
 			WriteToLog("[{0}] {1}", s, msg);
 		}
 		#endregion
 
-		#region IDatabaseForCallXmlRuntime Members
+		#region IScriptProviderForIncomingCalls Members
 
 		/// <summary>
 		/// The route is built on the UI thread through the form queue, because it reads the
 		/// incoming XML text box. The incoming counter is bumped only after the callback completes.
+		/// The engine asks synchronously, so this waits for the form queue to build it.
 		/// </summary>
-		IAsyncResult IDatabaseForCallXmlRuntime.BeginGetInboundRoute(string callerId, AbstractCallUri calledId, FileCache callXmlFileCache, AsyncCallback userCallback)
+		void IScriptProviderForIncomingCalls.GetCallXmlRootElementForIncomingCall(string callerId, SipCallUri calledId, out XElement callXmlRootElement, out string callXmlRootElementLocalPath, out Dictionary<string, string> optionalVariables)
 		{
-			var op = new Operation(userCallback);
+			var op = new Operation(null);
 			var enqueueResult = Enqueue(() =>
 			{
 				var o = (Operation)op;
 
-				var data = new ClientDataForCallXmlRuntime(
-					"SIPTester",
-					IncomingCallXmlRootNode,
-					new Uri("file://" + Path.GetDirectoryName(incomingFileNameAttribute.Value)),
-					null,
-					applicationServer.RegistrarRouter,
-					null);
-				data.writeToLogEventHandler = new AbstractClientDataForCallXmlRuntime.WriteToLogEventHandler(LogEventHandler);
-				o.DoCallback(data);
+				// A script that does not parse fails the call instead of leaving the engine waiting.
+				try
+				{
+					o.DoCallback(Tuple.Create(IncomingCallXmlRootNode, Path.GetDirectoryName(incomingFileNameAttribute.Value)));
+				}
+				catch (Exception exc)
+				{
+					o.DoCallbackWithException(exc);
+					throw;
+				}
 				totalIncomingCallsCount++;
 
 			});
-			return op;
-		}
-		AbstractClientDataForCallXmlRuntime IDatabaseForCallXmlRuntime.EndGetInboundRoute(IAsyncResult ar)
-		{
-			return (AbstractClientDataForCallXmlRuntime)Operation.End(ar);
+			op.AsyncWaitHandle.WaitOne();
+			var data = (Tuple<XElement, string>)Operation.End(op);
+			callXmlRootElement = data.Item1;
+			callXmlRootElementLocalPath = data.Item2;
+			optionalVariables = null;
 		}
 
 		#endregion
@@ -447,7 +446,7 @@ namespace CYNOVIA.SIPTester
 						// ones included. A batch of callsPerOnce calls can therefore go past the
 						// limit: with 9 calls, a limit of 10 and 5 per batch, the total reaches
 						// 14.
-						if (applicationServer.ssk.Calls.Count < MaxNumberOfOutgoingCalls)
+						if (applicationServer.SSK.Calls.Count < MaxNumberOfOutgoingCalls)
 						{
 							try
 							{
@@ -501,16 +500,7 @@ namespace CYNOVIA.SIPTester
 		}
 		void CreateSingleCall(XElement callXmlRootNode, Uri callXmlLocation)
 		{
-			applicationServer.CreateSession(null, null,
-				new ClientDataForCallXmlRuntime(
-				"SIPTester",
-				callXmlRootNode,
-				callXmlLocation,
-				null,
-				applicationServer.RegistrarRouter,
-				null)
-				{ writeToLogEventHandler = LogEventHandler },
-				callXmlRootNode, callXmlLocation);
+			applicationServer.MainViewModel.CreateSingleCall(callXmlRootNode, callXmlLocation.LocalPath, true);
 			totalOutgoingCallsCount++;
 		}
 		#endregion
@@ -521,11 +511,11 @@ namespace CYNOVIA.SIPTester
 		{
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
 					try
 					{
-						call.TerminateSipSessionAndDispose(StatusCode.OK, null, null);
+						call.TerminateSipSessionAndDispose(StatusCode.OK);
 					}
 					catch (Exception exc)
 					{
@@ -539,7 +529,7 @@ namespace CYNOVIA.SIPTester
 		{
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
 					try
 					{
@@ -557,9 +547,9 @@ namespace CYNOVIA.SIPTester
 		{
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
-					if (call.role == TransactionRole.Uas)
+					if (!call.OutgoingOrIncoming)
 					{
 						RedirectCall(call);
 					}
@@ -571,9 +561,9 @@ namespace CYNOVIA.SIPTester
 		{
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
-					if (call.role == TransactionRole.Uac)
+					if (call.OutgoingOrIncoming)
 					{
 						RedirectCall(call);
 					}
@@ -585,7 +575,7 @@ namespace CYNOVIA.SIPTester
 		{
 			try
 			{
-				var uri = AbstractCallUri.ParseUri(textBoxRedirectionNumber.Text);
+				var uri = SipCallUri.ParseUri(textBoxRedirectionNumber.Text);
 				call.SendRefer(uri, null, null);
 			}
 			catch (Exception exc)
@@ -598,7 +588,7 @@ namespace CYNOVIA.SIPTester
 		{
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
 					try
 					{
@@ -627,7 +617,7 @@ namespace CYNOVIA.SIPTester
 
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
 					// Every call gets the same file name. When receiving, all calls write to that
 					// one path.
@@ -658,7 +648,7 @@ namespace CYNOVIA.SIPTester
 
 			StaticObjects.Processor.Enqueue(() =>
 			{
-				foreach (var call in applicationServer.ssk.Calls)
+				foreach (var call in applicationServer.SSK.Calls)
 				{
 					call.BeginFaxOperation(dlg.FileName, false, ar =>
 					{
@@ -699,7 +689,7 @@ namespace CYNOVIA.SIPTester
 			SipCall callA = null;
 			// A is placed first. B is dialled only from A's completion callback, so B is never
 			// created if A fails.
-			callA = SipCall.BeginCreateOutgoingCall(applicationServer.ssk, null, AbstractCallUri.ParseUri(textBoxA.Text), null, VoicePayloadTypes.Undefined, VoicePayloadTypes.Undefined, null, null, exc =>
+			callA = SipCall.TryBeginCreateOutgoingCall(applicationServer.SSK, new SipCallCreationParametersCs { Called = SipCallUri.ParseUri(textBoxA.Text) }, exc =>
 			{
 				if (exc != null)
 				{
@@ -710,11 +700,11 @@ namespace CYNOVIA.SIPTester
 
 				// A single context is shared by both legs, and each leg joins it inactive. B's
 				// failure path releases A and disposes the context.
-				var context = applicationServer.ssk.CreateContextInternal(false);
-				callA.BeginAddToContext(context, MediaDirection.inactive);
+				var context = applicationServer.SSK.CreateContextInternal();
+				callA.BeginAddToContext(context, MediaDirection.None);
 
 				SipCall callB = null;
-				callB = SipCall.BeginCreateOutgoingCall(applicationServer.ssk, null, AbstractCallUri.ParseUri(textBoxB.Text), null, VoicePayloadTypes.Undefined, VoicePayloadTypes.Undefined, null, null, exc2 =>
+				callB = SipCall.TryBeginCreateOutgoingCall(applicationServer.SSK, new SipCallCreationParametersCs { Called = SipCallUri.ParseUri(textBoxB.Text) }, exc2 =>
 				{
 					if (exc2 == null)
 						OnConnectedAB(context, callA, callB);
@@ -726,7 +716,7 @@ namespace CYNOVIA.SIPTester
 					}
 				});
 				// This runs right after B is started and does not wait for B to answer.
-				callB.BeginAddToContext(context, MediaDirection.inactive);
+				callB.BeginAddToContext(context, MediaDirection.None);
 			});
 		}
 
@@ -792,7 +782,7 @@ namespace CYNOVIA.SIPTester
 		{
 			try
 			{
-				headsetTerm = applicationServer.ssk.CreateHeadset(textBoxHeadsetAddress.Text);
+				headsetTerm = applicationServer.SSK.SipModule.MG.CreateHeadset(textBoxHeadsetAddress.Text);
 			}
 			catch (Exception exc)
 			{
@@ -832,20 +822,20 @@ namespace CYNOVIA.SIPTester
 						// been applied, not on every normal tick.
 						if (packetLossSimilatorOn)
 						{
-							applicationServer.ssk.sipModule.MG.SimulateSipPacketsLoss(0);
-							applicationServer.ssk.sipModule.MG.SimulateSipPacketsLoss(false);
+							applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(0);
+							applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(false);
 						}
 						break;
 					case PacketLossSimulatorState.randomLoss:
 						// Integer percent from the text box converted to a fraction; for example,
 						// 70 gives 0.7. A value that is not an integer throws and is logged by the
 						// catch below.
-						applicationServer.ssk.sipModule.MG.SimulateSipPacketsLoss(int.Parse(textBoxPacketLossPercentage.Text) / 100.0);
-						applicationServer.ssk.sipModule.MG.SimulateSipPacketsLoss(false);
+						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(int.Parse(textBoxPacketLossPercentage.Text) / 100.0);
+						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(false);
 						packetLossSimilatorOn = true;
 						break;
 					case PacketLossSimulatorState.totalLoss:
-						applicationServer.ssk.sipModule.MG.SimulateSipPacketsLoss(true);
+						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(true);
 						packetLossSimilatorOn = true;
 						break;
 				}
@@ -863,26 +853,26 @@ namespace CYNOVIA.SIPTester
 							if (random.NextDouble() < periodMs / 60000) // after 1min
 							{
 								packetLossSimulatorState = PacketLossSimulatorState.randomLoss;
-								Logs.Write("packet loss simulator state is '{0}'", packetLossSimulatorState);
+								Logs.WriteToLog(LogModule.mvvm, this, LogLevel.Info, "packet loss simulator state is '{0}'", packetLossSimulatorState);
 							}
 							break;
 						case PacketLossSimulatorState.randomLoss:
 							if (random.NextDouble() < periodMs / 20000) // after 20sec
 							{
 								packetLossSimulatorState = PacketLossSimulatorState.normal;
-								Logs.Write("packet loss simulator state is '{0}'", packetLossSimulatorState);
+								Logs.WriteToLog(LogModule.mvvm, this, LogLevel.Info, "packet loss simulator state is '{0}'", packetLossSimulatorState);
 							}
 							else if (random.NextDouble() < periodMs / 40000) // after 40sec
 							{
 								packetLossSimulatorState = PacketLossSimulatorState.totalLoss;
-								Logs.Write("packet loss simulator state is '{0}'", packetLossSimulatorState);
+								Logs.WriteToLog(LogModule.mvvm, this, LogLevel.Info, "packet loss simulator state is '{0}'", packetLossSimulatorState);
 							}
 							break;
 						case PacketLossSimulatorState.totalLoss:
 							if (random.NextDouble() < periodMs / 20000) // after 20sec
 							{
 								packetLossSimulatorState = PacketLossSimulatorState.randomLoss;
-								Logs.Write("packet loss simulator state is '{0}'", packetLossSimulatorState);
+								Logs.WriteToLog(LogModule.mvvm, this, LogLevel.Info, "packet loss simulator state is '{0}'", packetLossSimulatorState);
 							}
 							break;
 					}
@@ -902,7 +892,7 @@ namespace CYNOVIA.SIPTester
 		{
 			try
 			{
-				applicationServer.ssk.sipModule.MG.SimulateRtpPacketsLoss(double.Parse(textBoxRtpPacketLossPercentage.Text) * 0.01);
+				applicationServer.SSK.SipModule.MG.SimulateRtpPacketsLoss(double.Parse(textBoxRtpPacketLossPercentage.Text) * 0.01);
 			}
 			catch (Exception exc)
 			{
@@ -922,7 +912,7 @@ namespace CYNOVIA.SIPTester
 			{
 				incomingCallXml.Text = File.ReadAllText(dlg.FileName);
 				incomingFileNameAttribute.Value = dlg.FileName;
-				StaticObjects.SaveAndApplySettings(incomingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 		}
 		private void linkLabelSaveIncomingCallXml_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -939,7 +929,7 @@ namespace CYNOVIA.SIPTester
 				// The attribute is updated before the shared Save handler runs, because that
 				// handler writes to whatever path the attribute holds.
 				linkLabelSaveIncomingCallXml_LinkClicked(sender, e);
-				StaticObjects.SaveAndApplySettings(incomingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 		}
 		private void linkLabelLoadOutgoingCallXml_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -950,7 +940,7 @@ namespace CYNOVIA.SIPTester
 			{
 				outgoingCallXml.Text = File.ReadAllText(dlg.FileName);
 				outgoingFileNameAttribute.Value = dlg.FileName;
-				StaticObjects.SaveAndApplySettings(outgoingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 		}
 		private void linkLabelSaveOutgoingCallXml_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -965,7 +955,7 @@ namespace CYNOVIA.SIPTester
 			{
 				outgoingFileNameAttribute.Value = dlg.FileName;
 				linkLabelSaveOutgoingCallXml_LinkClicked(sender, e);
-				StaticObjects.SaveAndApplySettings(outgoingFileNameAttribute.OwnerDocument);
+				StaticObjects.InvokeDirectSettingsModificationAndSave(d => { });
 			}
 		}
 
@@ -1021,10 +1011,9 @@ namespace CYNOVIA.SIPTester
 			{
 				try
 				{
-					var doc = new XmlDocument();
-					doc.LoadXml(textBoxSettings.Text);
-					StaticObjects.SaveAndApplySettings(doc);
-					applicationServer.ssk.LoadProfile("update from SIPTester", false);
+					var doc = XDocument.Parse(textBoxSettings.Text);
+					StaticObjects.InvokeDirectSettingsModificationAndSave(d => d.Root.ReplaceWith(doc.Root));
+					applicationServer.SSK.SipModule.ApplySettings();
 				}
 				catch (Exception exc)
 				{
@@ -1057,9 +1046,9 @@ namespace CYNOVIA.SIPTester
 		{
 			int maxNumberOfCalls;
 			if (Int32.TryParse(textBoxMaxNumberOfOutgoingCalls.Text, out maxNumberOfCalls) &&
-				applicationServer != null && applicationServer.ssk != null && applicationServer.ssk.sipModule.MG != null)
+				applicationServer != null && applicationServer.SSK != null && applicationServer.SSK.SipModule.MgIsCreated)
 			{
-				var maxCallsCountAllowed = applicationServer.ssk.sipModule.MG.GetMaxCallsCount();
+				var maxCallsCountAllowed = applicationServer.SSK.SipModule.MG.GetMaxParallelCallsCount();
 				if (maxNumberOfCalls > maxCallsCountAllowed)
 				{
 					MessageBox.Show(string.Format("Maximum number of calls is limited to {0}. Please contact tech support if you want to get version with more calls.", maxCallsCountAllowed));

@@ -4,8 +4,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using MC;
-using MC.Softswitch;
+using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
 
 namespace SeldaLix.SIPTester
 {
@@ -203,7 +203,7 @@ namespace SeldaLix.SIPTester
         /// Raises notifications for the counters that have no notifying setters, then recomputes
         /// the values derived from the current list of incomplete calls and the two event counters.
         /// </summary>
-        public void UpdateGui(List<MC.Tuple<SipCall, RTPTermMediaStatistics>> incompleteCalls, EventsCounter incomingCallsCounter, EventsCounter outgoingCallsCounter)
+        public void UpdateGui(List<Tuple<SipCall, RtpTermInfo>> incompleteCalls, EventsCounter incomingCallsCounter, EventsCounter outgoingCallsCounter)
         {
             RaisePropertyChanged(() => AttemptedCallsCount);
             RaisePropertyChanged(() => AnsweredOutgoingCallsCount);
@@ -218,7 +218,7 @@ namespace SeldaLix.SIPTester
 
             // Only calls whose invite session is INCALL count as active; IncompleteCallsCount
             // below counts every entry in the list, so it is always at least ActiveCallsCount.
-            ActiveCallsCount = incompleteCalls.Count(x => x.Item1.InviteSessionState == MC.SessionState.INCALL);
+            ActiveCallsCount = incompleteCalls.Count(x => x.Item1.InviteSessionState == SessionState.INCALL);
             RaisePropertyChanged(() => ActiveCallsCount);
             IncompleteCallsCount = incompleteCalls.Count;
             IncomingCallsCounterReport = incomingCallsCounter.Report;

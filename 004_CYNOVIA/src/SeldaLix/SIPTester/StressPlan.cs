@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using SeldaLix.SIP.MvvmLevel;
 
 namespace SeldaLix.SIPTester
 {

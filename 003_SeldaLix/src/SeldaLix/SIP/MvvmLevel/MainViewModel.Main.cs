@@ -114,7 +114,8 @@ namespace SeldaLix.SIP.MvvmLevel
             GatewayLocations = new GatewayLocationsViewModel();
             IvrAudioFilesManager = new IvrAudioFilesManager();
 
-            _callxmlEngine = new CallXmlEngine(this, settingsFileNames, logFileNamePrefix, this, () =>
+            // A launcher that gives the scripts for incoming calls (the tester window) answers them.
+            _callxmlEngine = new CallXmlEngine(launcher as IScriptProviderForIncomingCalls ?? this, settingsFileNames, logFileNamePrefix, this, () =>
             {
                 Companies = new Companies(_callxmlEngine.SSK);
                 InitializingIsCompleted = true;
