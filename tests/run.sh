@@ -3,6 +3,8 @@
 # and prints the totals as "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
+# The tester window's tests (SipTesterForm.Tests) need an X display: without one, run under Xvfb.
+[ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null && exec xvfb-run -a bash "$0" "$@"
 dotnet build SeldaLix.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)
 dlls=$(ls tests/*/bin/Debug/net48/*.Tests.dll)

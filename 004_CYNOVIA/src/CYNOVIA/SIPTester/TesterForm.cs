@@ -91,6 +91,8 @@ namespace CYNOVIA.SIPTester
 				// If construction fails, only a message is shown. The server stays null, and later
 				// handlers that use it throw.
 				applicationServer = new MainViewModel(this, null, false, string.Format("SipTester{0}", StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060)), Program.SettingsFileNames).CallxmlEngine;
+				// The form shows no CDR grid: the CDR files get their columns as in the CLI.
+				applicationServer.MainViewModel.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui();
 				textBoxSettings.Text = StaticObjects.XmlSettingsDocument_readonly.ToString();
 				Debug("created");
 				StaticObjects.Processor.TimerOn1s += () => packetLossSimulator_OnTimer(1000);
