@@ -165,6 +165,28 @@ namespace SeldaLix.Tests.SipTesterForm
 			Assert.Empty (LogLines ());
 		}
 
+		Process CallTheForm (StringBuilder output, int formPort, string report) => StartCli (output, "TotalCalls 1 LocalSIPPort", FreeUdpPort (), "WebServerPort 0",
+			"OutgoingCallXmlFile", Write ("cli-out.xml", "<callxml><call value=\"sip:test@127.0.0.1:" + formPort + "\" maxringtime=\"5\"/></callxml>"), "HtmlReportFile", report);
+
+		[Fact]
+		public void IncomingScriptThatDoesNotParse_RefusesTheCall_AndTheEngineGoesOnAnswering ()
+		{
+			int formPort = FreeUdpPort ();
+			StartForm (formPort, "<callxml>", "<callxml/>");
+			var output = new StringBuilder ();
+			var cli = CallTheForm (output, formPort, Path.Combine (_dir, "cli1.htm"));
+			Assert.True (cli.WaitForExit (30000), output.ToString ());
+			Assert.Matches ("Answered calls +0 ", ReportText (Path.Combine (_dir, "cli1.htm")));
+			WaitFor (() => LogLines ().Length > 0, 10, "the log line");
+			Assert.StartsWith ("exception: ", LogLines () [0]);
+
+			OnForm (() => Find ("incomingCallXml").Text = "<callxml><accept/><wait value=\"1\"/><hangup/></callxml>");
+			cli = CallTheForm (output, formPort, Path.Combine (_dir, "cli2.htm"));
+			Assert.True (cli.WaitForExit (30000), output.ToString ());
+			Assert.Matches ("Answered calls +1 ", ReportText (Path.Combine (_dir, "cli2.htm")));
+			WaitFor (() => TextOf ("labelStatus").Contains ("total: 1 incoming, 0 outgoing calls"), 10, "1 incoming call in the status line");
+		}
+
 		[Fact]
 		public void EmptyOutgoingScript_IsReportedInTheLog_AndNoCallIsMade ()
 		{
