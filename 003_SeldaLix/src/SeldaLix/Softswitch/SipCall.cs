@@ -558,6 +558,12 @@ namespace SeldaLix.Softswitch
             RtpTerm.SendDigits(digits);
         }
 
+        public void SendSipInfo(string body)
+        {
+            AssertIsNotDisposed();
+            _sipUA.SendInfo(body, "text/plain");
+        }
+
         public void CreateVoiceProcessor(bool enable, double expandRatio)
         {
             RtpTerm.CreateVoiceProcessor(enable, expandRatio);
@@ -573,12 +579,6 @@ namespace SeldaLix.Softswitch
         {
             AssertIsNotDisposed();
             _sipUA.SendByeRequest();
-        }
-
-        public void SendSipInfo(string body)
-        {
-            AssertIsNotDisposed();
-            _sipUA.SendInfo(body, "text/plain");
         }
 
         class AnnouncementStoppedHandler : IPlayerEventHandler
