@@ -599,6 +599,23 @@ namespace SeldaLix.Softswitch
             _sipUA.SendInfo(body, "text/plain");
         }
 
+        public void CreateVoiceProcessor(bool enable, double expandRatio)
+        {
+            RtpTerm.CreateVoiceProcessor(enable, expandRatio);
+        }
+
+        public void SendRefer(SipCallUri referTo, string referredBy, IReferer referer)
+        {
+            AssertIsNotDisposed();
+            _sipUA.SendRefer(referTo.ToString(), referredBy, referer);
+        }
+
+        public void SendByeRequest()
+        {
+            AssertIsNotDisposed();
+            _sipUA.SendByeRequest();
+        }
+
         class AnnouncementStoppedHandler : IPlayerEventHandler
         {
             public OperationCompletedEventHandler Stopped;
