@@ -14,32 +14,7 @@ namespace SeldaLix.CallXml
 	{
 		public override IAsyncResult BeginExecute(CallXmlSession session, XElement element, AsyncCallback userCallback)
 		{
-			var op = new Operation(userCallback);
-			if (!element.HasElements || !RunsChildren(session, element))
-			{
-				op.completedSynchronously = true;
-				op.DoCallback();
-				return op;
-			}
-
-			session.ExecuteNodes(element, session.CurrentRootNodeCallXmlLocationLocalPath, ar =>
-			{
-				try
-				{
-					session.EndExecuteNodes(ar);
-				}
-				catch (Exception exc)
-				{
-					op.DoCallbackWithException(exc);
-					return;
-				}
-				if (((Operation)ar).completedSynchronously)
-				{
-					op.completedSynchronously = true;
-				}
-				op.DoCallback();
-			});
-			return op;
+			return IfAction.ExecuteChildren(session, element.HasElements && RunsChildren(session, element) ? element : null, new Operation(userCallback));
 		}
 
 		protected virtual bool RunsChildren(CallXmlSession session, XElement element)

@@ -37,6 +37,14 @@ namespace SeldaLix.CallXml
 				}
 			}
 
+			return ExecuteChildren(session, branch, op);
+		}
+
+		/// <summary>
+		/// Runs the children of branch (none when it is null) and completes op when they have run.
+		/// </summary>
+		internal static IAsyncResult ExecuteChildren(CallXmlSession session, XElement branch, Operation op)
+		{
 			if (branch == null || !branch.HasElements)
 			{
 				op.completedSynchronously = true;
