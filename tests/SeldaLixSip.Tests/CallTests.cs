@@ -2,14 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using SeldaLix.CallXml;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -19,102 +18,10 @@ namespace SeldaLix.Tests.Sip
 	/// SoftswitchKernelCreator creates beside it on another SIP port; sipp plays the far end.
 	/// </summary>
 	[Collection ("StaticObjects")]
-	public class CallTests : IDisposable
+	public class CallTests : TwoKernelsTests
 	{
-		class Launcher : IMainViewModelLauncher
+		public CallTests () : base ("sip-calls-", "<UasCredentials>" + RegisterAuthServer.ToSettingsElement ("300", "secret") + "</UasCredentials>")
 		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.CLI; } }
-		}
-
-		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-calls-" + Guid.NewGuid ().ToString ("N"));
-		readonly MainViewModel _mvm;
-		readonly SoftswitchKernelCreator _creatorB = new SoftswitchKernelCreator ();
-		readonly SoftswitchKernel _a, _b;
-		readonly int _portA = FreeUdpPort (), _portB = FreeUdpPort ();
-
-		public CallTests ()
-		{
-			Directory.CreateDirectory (_dir);
-			var settings = Path.Combine (_dir, "s.xml");
-			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _portA + "</LocalSIPPort><UasCredentials>" +
-				RegisterAuthServer.ToSettingsElement ("300", "secret") + "</UasCredentials></settings>");
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
-			_a = _mvm.CallxmlEngine.SSK;
-			_b = OnSskThread (() => {
-				StaticObjects.SetSettingsValueAndSaveAndAply (SettingsNames.LocalSIPPort, _portB.ToString ());
-				return _creatorB.CreateSync (null, null, _mvm);
-			});
-		}
-
-		public void Dispose ()
-		{
-			OnSskThread (() => { _creatorB.Dispose (); return 0; });
-			_mvm.Dispose (false);
-			Directory.Delete (_dir, true);
-		}
-
-		static int FreeUdpPort ()
-		{
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		/// <summary>
-		/// Runs code on the kernels' thread (the processor that pumps the engine's events).
-		/// </summary>
-		static T OnSskThread<T> (Func<T> f)
-		{
-			T r = default (T);
-			Exception error = null;
-			var done = new ManualResetEvent (false);
-			StaticObjects.Processor.Enqueue (() => {
-				try {
-					r = f ();
-				} catch (Exception e) {
-					error = e;
-				}
-				done.Set ();
-			});
-			Assert.True (done.WaitOne (5000));
-			if (error != null)
-				throw error;
-			return r;
-		}
-
-		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
-		{
-			var sw = Stopwatch.StartNew ();
-			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
-				Thread.Sleep (20);
-			Assert.True (condition ());
-		}
-
-		/// <summary>
-		/// An outgoing call as CallXmlSession fills its parameters.
-		/// </summary>
-		static SipCall Call (SoftswitchKernel ssk, int port, Action<Exception> callback)
-		{
-			var p = new SipCallCreationParametersCs ();
-			p.Caller = new SipCallUri ("100", "127.0.0.1");
-			p.Called = new SipCallUri ("200", "127.0.0.1", port);
-			var cpp = p.SipCallCreationParametersCpp;
-			cpp.Headers = MessageHeaders.UserAgentHeader;
-			cpp.FromUser = "100";
-			cpp.FromHeaderUri = "sip:100@127.0.0.1";
-			cpp.ToUser = "200";
-			cpp.TargetHost = "127.0.0.1";
-			cpp.ToHeaderUri = cpp.TargetUri = p.Called.ToString ();
-			return OnSskThread (() => SipCall.TryBeginCreateOutgoingCall (ssk, p, callback));
 		}
 
 		void AnswerOnB (Action<SipCall> answered = null)
@@ -220,17 +127,6 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		/// <summary>
-		/// A 1 s 1 kHz tone (about -15 dB) as a WAV file.
-		/// </summary>
-		string Tone ()
-		{
-			string tone = Path.Combine (_dir, "tone.wav");
-			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
-				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
-			return tone;
-		}
-
-		/// <summary>
 		/// B calls A, whose incoming CallXML runs the script; once answered, B's call plays the tone.
 		/// Returns A's session.
 		/// </summary>
@@ -277,13 +173,7 @@ namespace SeldaLix.Tests.Sip
 
 		static Process Sipp (string args)
 		{
-			var p = Process.Start (new ProcessStartInfo ("sipp", args + " -i 127.0.0.1 -m 1 -timeout 15s -nostdin -trace_err -error_file /dev/null") {
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			});
-			p.OutputDataReceived += (s, e) => { };
-			p.BeginOutputReadLine ();
-			p.BeginErrorReadLine ();
-			return p;
+			return TestSupport.Sipp (args + " -i 127.0.0.1");
 		}
 
 		[Fact]

@@ -2,14 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using SeldaLix.CallXml;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -19,80 +18,10 @@ namespace SeldaLix.Tests.Sip
 	/// (a second kernel beside it) or sipp is the far end.
 	/// </summary>
 	[Collection ("StaticObjects")]
-	public class CallXmlTagsTests : IDisposable
+	public class CallXmlTagsTests : TwoKernelsTests
 	{
-		class Launcher : IMainViewModelLauncher
+		public CallXmlTagsTests () : base ("callxml-tags-")
 		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.CLI; } }
-		}
-
-		readonly string _dir = Path.Combine (Path.GetTempPath (), "callxml-tags-" + Guid.NewGuid ().ToString ("N"));
-		readonly MainViewModel _mvm;
-		readonly SoftswitchKernelCreator _creatorB = new SoftswitchKernelCreator ();
-		readonly SoftswitchKernel _a, _b;
-		readonly int _portA = FreeUdpPort (), _portB = FreeUdpPort ();
-
-		public CallXmlTagsTests ()
-		{
-			Directory.CreateDirectory (_dir);
-			var settings = Path.Combine (_dir, "s.xml");
-			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _portA + "</LocalSIPPort></settings>");
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
-			_a = _mvm.CallxmlEngine.SSK;
-			_b = OnSskThread (() => {
-				StaticObjects.SetSettingsValueAndSaveAndAply (SettingsNames.LocalSIPPort, _portB.ToString ());
-				return _creatorB.CreateSync (null, null, _mvm);
-			});
-		}
-
-		public void Dispose ()
-		{
-			OnSskThread (() => { _creatorB.Dispose (); return 0; });
-			_mvm.Dispose (false);
-			Directory.Delete (_dir, true);
-		}
-
-		static int FreeUdpPort ()
-		{
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		static T OnSskThread<T> (Func<T> f)
-		{
-			T r = default (T);
-			Exception error = null;
-			var done = new ManualResetEvent (false);
-			StaticObjects.Processor.Enqueue (() => {
-				try {
-					r = f ();
-				} catch (Exception e) {
-					error = e;
-				}
-				done.Set ();
-			});
-			Assert.True (done.WaitOne (5000));
-			if (error != null)
-				throw error;
-			return r;
-		}
-
-		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
-		{
-			var sw = Stopwatch.StartNew ();
-			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
-				Thread.Sleep (20);
-			Assert.True (condition ());
 		}
 
 		CallXmlSession Run (string script)
@@ -119,9 +48,7 @@ namespace SeldaLix.Tests.Sip
 		int ToneHeardBackByB (string incomingCallXml)
 		{
 			_mvm.IncomingCallXml = incomingCallXml;
-			string tone = Path.Combine (_dir, "tone.wav"), recorded = Path.Combine (_dir, "rec.wav");
-			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
-				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
+			string tone = Tone (), recorded = Path.Combine (_dir, "rec.wav");
 			Exception result = new Exception ("no answer yet");
 			var outgoing = Call (_b, _portA, e => result = e);
 			WaitUntil (() => result == null);
@@ -137,21 +64,6 @@ namespace SeldaLix.Tests.Sip
 			Thread.Sleep (1000);
 			OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
 			return MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000);
-		}
-
-		static SipCall Call (SoftswitchKernel ssk, int port, Action<Exception> callback)
-		{
-			var p = new SipCallCreationParametersCs ();
-			p.Caller = new SipCallUri ("100", "127.0.0.1");
-			p.Called = new SipCallUri ("200", "127.0.0.1", port);
-			var cpp = p.SipCallCreationParametersCpp;
-			cpp.Headers = MessageHeaders.UserAgentHeader;
-			cpp.FromUser = "100";
-			cpp.FromHeaderUri = "sip:100@127.0.0.1";
-			cpp.ToUser = "200";
-			cpp.TargetHost = "127.0.0.1";
-			cpp.ToHeaderUri = cpp.TargetUri = p.Called.ToString ();
-			return OnSskThread (() => SipCall.TryBeginCreateOutgoingCall (ssk, p, callback));
 		}
 
 		[Fact]

@@ -4,12 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using SeldaLix.SIP.MvvmLevel;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -20,42 +19,23 @@ namespace SeldaLix.Tests.Sip
 	[Collection ("StaticObjects")]
 	public class DialerCampaignPageTests : IDisposable
 	{
-		class Launcher : IMainViewModelLauncher
-		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.winService; } }
-		}
-
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "dc-page-" + Guid.NewGuid ().ToString ("N"));
 		readonly string _settings;
 		readonly MainViewModel _mvm;
-		readonly WebServer.WebServer _server;
-		readonly HttpClient _client = new HttpClient (new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-		readonly string _base, _admin;
+		readonly WebClientForTests _web;
+		readonly string _admin;
 		const string Dc = "MainViewModel/DialerCampaigns/DialerCampaigns/dc1/";
 
 		public DialerCampaignPageTests ()
 		{
 			Directory.CreateDirectory (_dir);
 			_settings = Path.Combine (_dir, "s.xml");
-			File.WriteAllText (_settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreePort (false) +
-				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreePort (true) + "</LocalSmppPorts></settings>");
+			File.WriteAllText (_settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreeUdpPort () +
+				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreeTcpPort () + "</LocalSmppPorts></settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { _settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
-			_server = new WebServer.WebServer (_mvm.Firewall);
-			_server.Start (IPAddress.Loopback, 0);
-			_base = "http://127.0.0.1:" + _server.Port;
-			var login = Send ("/Login.html?noredirect=true", null, "user=admin&password=secret");
-			_admin = login.Headers.GetValues (WebServer.WebServer.AuthCookieName).Single ();
+			_mvm = StartMainViewModel (LauncherType.winService, _settings, true);
+			_web = new WebClientForTests (_mvm);
+			_admin = _web.Login ("admin", "secret");
 			// a terminator and a campaign, created as their pages' forms do
 			Api ("MainViewModel/Terminators/NewTerminator/TerminatorId", "t1");
 			Api ("MainViewModel/Terminators/NewTerminator/IpAddress", "127.0.0.1");
@@ -67,46 +47,21 @@ namespace SeldaLix.Tests.Sip
 
 		public void Dispose ()
 		{
-			_server.Dispose ();
-			_client.Dispose ();
+			_web.Dispose ();
 			_mvm.Dispose (false);
 			ProductInfo.ProductIsSeldalixSoftswitch = false;
 			Directory.Delete (_dir, true);
 		}
 
-		static int FreePort (bool tcp)
-		{
-			if (tcp) {
-				var l = new TcpListener (IPAddress.Loopback, 0);
-				l.Start ();
-				var port = ((IPEndPoint)l.LocalEndpoint).Port;
-				l.Stop ();
-				return port;
-			}
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		HttpResponseMessage Send (string path, string cookie, string body)
-		{
-			var request = new HttpRequestMessage (body == null ? HttpMethod.Get : HttpMethod.Post, _base + path);
-			if (cookie != null)
-				request.Headers.Add (WebServer.WebServer.AuthCookieName, cookie);
-			if (body != null)
-				request.Content = new StringContent (body, Encoding.UTF8, "application/x-www-form-urlencoded");
-			return _client.SendAsync (request).Result;
-		}
-
 		void Api (string path, string body = "")
 		{
-			var r = Send ("/API/" + path, _admin, body);
-			Assert.True (r.StatusCode == HttpStatusCode.OK, path + ": " + r.Content.ReadAsStringAsync ().Result);
+			_web.Api (_admin, path, body);
 		}
 
 		[Fact]
 		public void DetailsPage_RendersEveryBinding_AndItsEditsAreSavedInTheSettings ()
 		{
-			var r = Send ("/DialerCampaignDetails.html?id=dc1", _admin, null);
+			var r = _web.Send (HttpMethod.Get, "/DialerCampaignDetails.html?id=dc1", _admin);
 			var html = r.Content.ReadAsStringAsync ().Result;
 			Assert.Equal (HttpStatusCode.OK, r.StatusCode);
 			Assert.Contains ("Details of dialer campaign", html);

@@ -2,12 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -19,18 +18,6 @@ namespace SeldaLix.Tests.Sip
 	[Collection ("StaticObjects")]
 	public class RoutingTests : IDisposable
 	{
-		class Launcher : IMainViewModelLauncher
-		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.winService; } }
-		}
-
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-routing-" + Guid.NewGuid ().ToString ("N"));
 		readonly int _port = FreeUdpPort (), _port1 = FreeUdpPort (), _port2 = FreeUdpPort ();
 		readonly MainViewModel _mvm;
@@ -57,10 +44,7 @@ namespace SeldaLix.Tests.Sip
 				+ "<item terminatorId='t1' pricelistId='ds1' weight='100' priority='0' enabled='true' /><item terminatorId='t2' pricelistId='ds1' weight='100' priority='0' enabled='true' /></routingGroup></routingGroups>"
 				+ "<originators>" + string.Format (originator, "oip", "127.0.0.1", "false", "38591", "user_1") + string.Format (originator, "oup", "", "true", "", "u1") + "</originators></settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, false, "test", new[] { settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_mvm = StartMainViewModel (LauncherType.winService, settings, false);
 			_guiThread.TimerOnAbout10ms += () => _mvm.ExecuteQueuedActionsInGuiThread ();
 		}
 
@@ -70,29 +54,6 @@ namespace SeldaLix.Tests.Sip
 			_mvm.Dispose (false);
 			ProductInfo.ProductIsSeldalixSoftswitch = false;
 			Directory.Delete (_dir, true);
-		}
-
-		static int FreeUdpPort ()
-		{
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		static int FreeTcpPort ()
-		{
-			var l = new TcpListener (IPAddress.Loopback, 0);
-			l.Start ();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop ();
-			return port;
-		}
-
-		static void WaitUntil (Func<bool> condition, int timeoutMs = 5000)
-		{
-			var sw = Stopwatch.StartNew ();
-			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
-				Thread.Sleep (20);
-			Assert.True (condition ());
 		}
 
 		/// <summary>
@@ -105,13 +66,7 @@ namespace SeldaLix.Tests.Sip
 				File.WriteAllText (file, ("<?xml version='1.0' encoding='ISO-8859-1' ?><scenario name='test'>" + scenario + "</scenario>").Replace ('\'', '"'));
 				scenario = "-sf " + file;
 			}
-			var p = Process.Start (new ProcessStartInfo ("sipp", scenario + " " + args + " -i " + ip + " -m 1 -timeout 15s -nostdin -trace_err -error_file /dev/null") {
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			});
-			p.OutputDataReceived += (s, e) => { };
-			p.BeginOutputReadLine ();
-			p.BeginErrorReadLine ();
-			return p;
+			return TestSupport.Sipp (scenario + " " + args + " -i " + ip);
 		}
 
 		/// <summary>A terminator that rejects the call with the code.</summary>

@@ -1,13 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Linq;
 using SeldaLix.SMPP;
 using Solsanex.SMPP.Common;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -33,15 +32,6 @@ namespace SeldaLix.Tests.Sip
 			Directory.Delete (_dir, true);
 		}
 
-		static int FreePort ()
-		{
-			var l = new TcpListener (IPAddress.Loopback, 0);
-			l.Start ();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop ();
-			return port;
-		}
-
 		/// <summary>
 		/// Runs the module's timers as the kernel's thread does (the 1 s tick retries a failed
 		/// connect, e.g. one made before the listener was up).
@@ -60,7 +50,7 @@ namespace SeldaLix.Tests.Sip
 		[Fact]
 		public void McPoolBindsToEsmeServer_AndSubmittedSmsArrivesAsReceivedSms ()
 		{
-			int port = FreePort ();
+			int port = FreeTcpPort ();
 			File.WriteAllText (Path.Combine (_dir, "s.xml"), "<settings><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + port + "</LocalSmppPorts>" +
 				"<esmes><esme id='e1' tenantId='' enabled='true' systemId='sys1' maxConnections='2' /></esmes></settings>");
 			StaticObjects.Initialize (new[] { Path.Combine (_dir, "s.xml") }, "test");
@@ -98,7 +88,7 @@ namespace SeldaLix.Tests.Sip
 		[Fact]
 		public void WrongPasswordFailsTheBind_AndTheConnectionLeavesThePool ()
 		{
-			int port = FreePort ();
+			int port = FreeTcpPort ();
 			File.WriteAllText (Path.Combine (_dir, "s.xml"), "<settings><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + port + "</LocalSmppPorts>" +
 				"<esmes><esme id='e1' tenantId='' enabled='true' systemId='sys1' /></esmes></settings>");
 			StaticObjects.Initialize (new[] { Path.Combine (_dir, "s.xml") }, "test");

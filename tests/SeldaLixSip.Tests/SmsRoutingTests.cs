@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.SMPP;
@@ -12,6 +10,7 @@ using Solsanex.SMPP;
 using Solsanex.SMPP.Common;
 using Solsanex.SMPP.PDU;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -23,18 +22,6 @@ namespace SeldaLix.Tests.Sip
 	[Collection ("StaticObjects")]
 	public class SmsRoutingTests : IDisposable
 	{
-		class Launcher : IMainViewModelLauncher
-		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.winService; } }
-		}
-
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-sms-" + Guid.NewGuid ().ToString ("N"));
 		readonly int _smppPort = FreeTcpPort ();
 		readonly SmppServer _mcServer;
@@ -68,27 +55,9 @@ namespace SeldaLix.Tests.Sip
 			Directory.Delete (_dir, true);
 		}
 
-		static int FreeTcpPort ()
+		static void WaitUntil (Func<bool> condition)
 		{
-			var l = new TcpListener (IPAddress.Loopback, 0);
-			l.Start ();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop ();
-			return port;
-		}
-
-		static int FreeUdpPort ()
-		{
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		static void WaitUntil (Func<bool> condition, int timeoutMs = 8000)
-		{
-			var sw = Stopwatch.StartNew ();
-			while (!condition () && sw.ElapsedMilliseconds < timeoutMs)
-				Thread.Sleep (20);
-			Assert.True (condition ());
+			TestSupport.WaitUntil (condition, 8000);
 		}
 
 		/// <summary>
@@ -105,10 +74,7 @@ namespace SeldaLix.Tests.Sip
 				"' systemId='ss'>" + mcScript + "</mc></mcs>" +
 				"<smsCampaigns>" + smsCampaigns + "</smsCampaigns></settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
+			_mvm = StartMainViewModel (LauncherType.winService, settings, true);
 			WaitUntil (() => _mvm.Mcs.McsForAllTenants.Single ().Available);
 		}
 

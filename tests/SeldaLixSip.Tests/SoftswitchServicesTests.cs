@@ -13,6 +13,7 @@ using SeldaLix.Stubs.GoipGateway;
 using SeldaLix.Stubs.OssBssServer;
 using SeldaLix.Stubs.PaypalApi;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -24,18 +25,6 @@ namespace SeldaLix.Tests.Sip
 	[Collection ("StaticObjects")]
 	public class SoftswitchServicesTests : IDisposable
 	{
-		class Launcher : IMainViewModelLauncher
-		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.winService; } }
-		}
-
 		/// <summary>
 		/// A minimal SMTP server that keeps the DATA of every mail it receives.
 		/// </summary>
@@ -86,10 +75,9 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-services-" + Guid.NewGuid ().ToString ("N"));
-		readonly HttpClient _client = new HttpClient (new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 		readonly List<IDisposable> _standIns = new List<IDisposable> ();
 		MainViewModel _mvm;
-		WebServer.WebServer _web;
+		WebClientForTests _web;
 
 		public SoftswitchServicesTests ()
 		{
@@ -103,7 +91,6 @@ namespace SeldaLix.Tests.Sip
 			_mvm?.Dispose (false);
 			foreach (var s in _standIns)
 				s.Dispose ();
-			_client.Dispose ();
 			ProductInfo.ProductIsSeldalixSoftswitch = false;
 			Directory.Delete (_dir, true);
 		}
@@ -123,12 +110,6 @@ namespace SeldaLix.Tests.Sip
 			}
 		}
 
-		static int FreeUdpPort ()
-		{
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
 		/// <summary>
 		/// Starts the softswitch as SoftSwitchService does (settings file, MainViewModel, web UI) on free ports.
 		/// </summary>
@@ -139,45 +120,21 @@ namespace SeldaLix.Tests.Sip
 				FreeTcpPort () + "</LocalSmppPorts><GoipRcsAddress>127.0.0.1</GoipRcsAddress><GoipRcsPort>" + FreeTcpPort () + "</GoipRcsPort>" +
 				"<WebAdminPassword>secret</WebAdminPassword><FirewallWebIsEnabled>0</FirewallWebIsEnabled>" + settings + "</settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, false, "test", new [] { file });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
-			_web = new WebServer.WebServer (_mvm.Firewall);
-			_web.Start (IPAddress.Loopback, 0);
-		}
-
-		HttpResponseMessage Send (HttpMethod method, string path, string cookie = null, string body = null)
-		{
-			var request = new HttpRequestMessage (method, "http://127.0.0.1:" + _web.Port + path);
-			if (cookie != null)
-				request.Headers.Add (WebServer.WebServer.AuthCookieName, cookie);
-			if (body != null)
-				request.Content = new StringContent (body, Encoding.UTF8, "application/x-www-form-urlencoded");
-			return _client.SendAsync (request).Result;
+			_mvm = StartMainViewModel (LauncherType.winService, file, false);
+			_web = new WebClientForTests (_mvm);
 		}
 
 		string Text (HttpMethod method, string path, string cookie, string body = null)
 		{
-			var response = Send (method, path, cookie, body);
+			var response = _web.Send (method, path, cookie, body);
 			var text = response.Content.ReadAsStringAsync ().Result;
 			Assert.True (response.StatusCode == HttpStatusCode.OK, path + ": " + response.StatusCode + " " + text);
 			return text;
 		}
 
-		string Login (string user, string password)
+		static void WaitUntil (Func<bool> condition)
 		{
-			var login = Send (HttpMethod.Post, "/Login.html?noredirect=true", body: "user=" + user + "&password=" + password);
-			return login.Headers.GetValues (WebServer.WebServer.AuthCookieName).Single ();
-		}
-
-		static void WaitUntil (Func<bool> condition, int timeoutMs = 15000)
-		{
-			var sw = System.Diagnostics.Stopwatch.StartNew ();
-			while (!condition ()) {
-				Assert.True (sw.ElapsedMilliseconds < timeoutMs, "timeout");
-				Thread.Sleep (100);
-			}
+			TestSupport.WaitUntil (condition, 15000);
 		}
 
 		static string OriginatorXml (string id, decimal balance, string email = "") =>
@@ -232,7 +189,7 @@ namespace SeldaLix.Tests.Sip
 
 			WaitUntil (() => _mvm.Terminators.TerminatorsForAllTenants.Any (x => x.TerminatorId == "oss-t1"));
 			Assert.Contains (_mvm.Originators.OriginatorsForAllTenants, x => x.OriginatorId == "oss-o1");
-			var cookie = Login ("admin", "secret");
+			var cookie = _web.Login ("admin", "secret");
 			Assert.Contains ("oss-o1", Text (HttpMethod.Get, "/API/MainViewModel/Originators/Originators?table=true", cookie));
 			WaitUntil (() => File.ReadAllText (Path.Combine (_dir, "seldalix.softswitch.settings.xml")).Contains ("oss-t1"));
 		}
@@ -253,7 +210,7 @@ namespace SeldaLix.Tests.Sip
 			Assert.Equal ("gw1", sim.LastGatewayIdWhereSimWasDetected);
 			Assert.Equal ("219019001", sim.IMSI);
 
-			var cookie = Login ("admin", "secret");
+			var cookie = _web.Login ("admin", "secret");
 			Assert.Contains ("/API/MainViewModel/Sims/SimsFiltered", Text (HttpMethod.Get, "/Sims.html", cookie));
 			var table = Text (HttpMethod.Get, "/API/MainViewModel/Sims/SimsFiltered?table=true", cookie);
 			Assert.Contains ("8938599001", table);
@@ -283,16 +240,16 @@ namespace SeldaLix.Tests.Sip
 				"<originators>" + OriginatorXml ("o1", 3m) + "</originators>");
 			_mvm.Tenants.GetTenantById ("").PaypalApiEnableForOriginators = true;
 			var o1 = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "o1");
-			var cookie = Login ("o1", "pw-o1");
+			var cookie = _web.Login ("o1", "pw-o1");
 
 			Assert.Equal ("ok", Text (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithPaypal_Amount", cookie, "10"));
-			var pay = Send (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithPaypal", cookie, "");
+			var pay = _web.Send (HttpMethod.Post, "/API/MainViewModel/CurrentOriginator/PayWithPaypal", cookie, "");
 			Assert.Equal (HttpStatusCode.OK, pay.StatusCode);
 			string redirect = pay.Headers.GetValues ("S3-Redirect").Single ();
 			Assert.StartsWith (paypal.CheckoutUrl, redirect);
 			string token = Uri.UnescapeDataString (redirect.Substring (paypal.CheckoutUrl.Length));
 			Assert.Equal (token, o1.PaypalApiCurrentToken);
-			Assert.Contains ("is not paid", _client.GetStringAsync (redirect).Result);
+			Assert.Contains ("is not paid", _web.Client.GetStringAsync (redirect).Result);
 
 			Assert.Contains ("Payment is not confirmed: not paid", Text (HttpMethod.Get, "/OriginatorPaypalConfirmation.html", cookie));
 			Assert.Contains ("payment operation is in progress", Text (HttpMethod.Get, "/OriginatorHome.html", cookie));

@@ -3,12 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using SeldaLix.CallXml;
 using SeldaLix.SIP.MvvmLevel;
 using Xunit;
+using static SeldaLix.Tests.Sip.TestSupport;
 
 namespace SeldaLix.Tests.Sip
 {
@@ -19,83 +17,35 @@ namespace SeldaLix.Tests.Sip
 	[Collection ("StaticObjects")]
 	public class WebPagesTests : IDisposable
 	{
-		class Launcher : IMainViewModelLauncher
-		{
-			public bool GuiIsEnabled { get { return false; } }
-			public DateTime DateTimeNowForScheduler { get { return DateTime.Now; } }
-			public void TryShowStringToUser (string str) { }
-			public void TrySetCliExitCode (int exitCode) { }
-			public void TryOutputCliString (string str, bool errorOrNormal) { }
-			public bool DontRetryToOpenLocalSipPort { get { return true; } }
-			public void ExitCli (int code) { }
-			public LauncherType LauncherType { get { return LauncherType.winService; } }
-		}
-
 		readonly string _dir = Path.Combine (Path.GetTempPath (), "sip-webpages-" + Guid.NewGuid ().ToString ("N"));
 		readonly MainViewModel _mvm;
-		readonly WebServer.WebServer _server;
-		readonly HttpClient _client = new HttpClient (new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
-		readonly string _base, _admin;
+		readonly WebClientForTests _web;
+		readonly string _admin;
 
 		public WebPagesTests ()
 		{
 			Directory.CreateDirectory (_dir);
 			var settings = Path.Combine (_dir, "s.xml");
-			File.WriteAllText (settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreePort (false) +
-				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreePort (true) + "</LocalSmppPorts></settings>");
+			File.WriteAllText (settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreeUdpPort () +
+				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreeTcpPort () + "</LocalSmppPorts></settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
-			var initialized = new ManualResetEvent (false);
-			_mvm = new MainViewModel (new Launcher (), null, true, "test", new[] { settings });
-			_mvm.InitializingCompleted += () => initialized.Set ();
-			Assert.True (_mvm.InitializingIsCompleted || initialized.WaitOne (10000));
-			_server = new WebServer.WebServer (_mvm.Firewall);
-			_server.Start (IPAddress.Loopback, 0);
-			_base = "http://127.0.0.1:" + _server.Port;
-			_admin = Login ("admin", "secret");
+			_mvm = StartMainViewModel (LauncherType.winService, settings, true);
+			_web = new WebClientForTests (_mvm);
+			_admin = _web.Login ("admin", "secret");
 		}
 
 		public void Dispose ()
 		{
-			_server.Dispose ();
-			_client.Dispose ();
+			_web.Dispose ();
 			_mvm.Dispose (false);
 			ProductInfo.ProductIsSeldalixSoftswitch = false;
 			Directory.Delete (_dir, true);
 		}
 
-		static int FreePort (bool tcp)
-		{
-			if (tcp) {
-				var l = new TcpListener (IPAddress.Loopback, 0);
-				l.Start ();
-				var port = ((IPEndPoint)l.LocalEndpoint).Port;
-				l.Stop ();
-				return port;
-			}
-			using (var u = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0)))
-				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-		}
-
-		HttpResponseMessage Send (HttpMethod method, string path, string cookie, string body = null)
-		{
-			var request = new HttpRequestMessage (method, _base + path);
-			if (cookie != null)
-				request.Headers.Add (WebServer.WebServer.AuthCookieName, cookie);
-			if (body != null)
-				request.Content = new StringContent (body, Encoding.UTF8, "application/x-www-form-urlencoded");
-			return _client.SendAsync (request).Result;
-		}
-
-		string Login (string user, string password)
-		{
-			var r = Send (HttpMethod.Post, "/Login.html?noredirect=true", null, "user=" + user + "&password=" + password);
-			return r.Headers.GetValues (WebServer.WebServer.AuthCookieName).Single ();
-		}
-
 		/// <summary>A page as the admin opens it: 200 and no error rendered into it.</summary>
 		string Page (string path)
 		{
-			var r = Send (HttpMethod.Get, path, _admin);
+			var r = _web.Send (HttpMethod.Get, path, _admin);
 			var html = r.Content.ReadAsStringAsync ().Result;
 			Assert.True (r.StatusCode == HttpStatusCode.OK, path + ": " + r.StatusCode + " " + html);
 			Assert.DoesNotContain ("color: red'>error:", html);
@@ -105,9 +55,7 @@ namespace SeldaLix.Tests.Sip
 		/// <summary>An /API call as the page's script makes it (a field's value, a command, a method).</summary>
 		HttpResponseMessage Api (string path, string body = "")
 		{
-			var r = Send (body == null ? HttpMethod.Get : HttpMethod.Post, "/API/" + path, _admin, body);
-			Assert.True (r.StatusCode == HttpStatusCode.OK, path + ": " + r.Content.ReadAsStringAsync ().Result);
-			return r;
+			return _web.Api (_admin, path, body);
 		}
 
 		string Table (string path)
@@ -125,7 +73,7 @@ namespace SeldaLix.Tests.Sip
 			var added = Api ("MainViewModel/Originators/AddNewOriginator");
 			Assert.Equal ("/OriginatorDetails.html?originatorId=O1", added.Headers.GetValues ("S3-Redirect").Single ());
 			Assert.Contains ("<h1>Originator O1</h1>", Page ("/OriginatorDetails.html?originatorId=O1"));
-			Assert.Equal (HttpStatusCode.Found, Send (HttpMethod.Get, "/OriginatorDetails.html?originatorId=nobody", _admin).StatusCode);
+			Assert.Equal (HttpStatusCode.Found, _web.Send (HttpMethod.Get, "/OriginatorDetails.html?originatorId=nobody", _admin).StatusCode);
 			Api ("MainViewModel/Originators/Originators/O1/TechPrefix", "99");
 			Assert.Equal ("99", _mvm.Originators.GetById ("O1", "").TechPrefix);
 
@@ -166,22 +114,22 @@ namespace SeldaLix.Tests.Sip
 		public void NewUser_SignsUp_LogsIn_SameNameIsRefused ()
 		{
 			var form = "user=bob&password=bobpw&email=bob%40example.org&routeType=CLI&ipAddress=127.0.0.2&techPrefix=55";
-			var html = Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result;
+			var html = _web.Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result;
 			Assert.Contains ("your account is created", html);
 			var child = _mvm.Originators.GetById ("bob_CLI", "");
 			Assert.Equal ("bob", child.ParentOriginatorId);
 			Assert.Equal ("55", child.TechPrefix);
 			Assert.Equal (new[] { "127.0.0.2" }, child.AuthIpAddressesArr);
-			Assert.Equal ("/OriginatorHome.html", Send (HttpMethod.Get, "/", Login ("bob", "bobpw")).Headers.Location.OriginalString);
-			Assert.Contains ("already exists", Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result);
+			Assert.Equal ("/OriginatorHome.html", _web.Send (HttpMethod.Get, "/", _web.Login ("bob", "bobpw")).Headers.Location.OriginalString);
+			Assert.Contains ("already exists", _web.Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result);
 		}
 
 		[Fact]
 		public void ValidLogin_ResetsBadPasswordCount ()
 		{
-			Send (HttpMethod.Post, "/Login.html?noredirect=true", null, "user=admin&password=wrong");
+			_web.Send (HttpMethod.Post, "/Login.html?noredirect=true", null, "user=admin&password=wrong");
 			Assert.Equal (1, _mvm.Firewall.WebAttacksForWebUI.Single ().NumberOfBadPasswordRequests);
-			Login ("admin", "secret");
+			_web.Login ("admin", "secret");
 			Assert.Empty (_mvm.Firewall.WebAttacksForWebUI);
 		}
 
