@@ -24,7 +24,7 @@ namespace SeldaLix.Tests.Sip
 		readonly Processor _guiThread = new Processor ("test GUI thread");
 
 		/// <summary>
-		/// Routing group rg1 (hunt stops on 486) tries terminator t1 (port 1), then t2 (port 2);
+		/// Routing group rg1 (hunt stops on 486) tries terminator t1 (port 1, 18x timeout 1 s), then t2 (port 2);
 		/// originator "oip" calls from 127.0.0.1 and may call 38591 only; "oup" authenticates as
 		/// u1 / p1. Tariff 0.60, destination set 0.30 per minute, both balances 10.
 		/// </summary>
@@ -32,14 +32,14 @@ namespace SeldaLix.Tests.Sip
 		{
 			Directory.CreateDirectory (_dir);
 			var settings = Path.Combine (_dir, "s.xml");
-			string terminator = "<terminator id='{0}' tenantId='' ipAddress='127.0.0.1' port='{1}' enabled='true' maxChannelsCount='10' />";
+			string terminator = "<terminator id='{0}' tenantId='' ipAddress='127.0.0.1' port='{1}' enabled='true' maxChannelsCount='10' {2}/>";
 			string originator = "<originator id='{0}' tenantId='' enabled='true' authIpAddresses='{1}' authorizeByUserAndPassword='{2}' routingGroupId='rg1' servicePlanId='sp1' balance='10' maxCredit='0' calledIdAllowedPrefixes='{3}'>"
 				+ "<authUser user='{4}' password='" + StaticObjects.EncryptDemoEventMessage ("p1") + "' customCallerId='' /></originator>";
 			File.WriteAllText (settings, "<settings><LocalSIPPort>" + _port + "</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreeTcpPort () + "</LocalSmppPorts>"
 				+ "<pricelists><pricelist id='tariff1' tenantId='' appliedTo='originator'><r prefix='385' rate='0.60' /></pricelist>"
 				+ "<pricelist id='ds1' tenantId='' appliedTo='terminator'><r prefix='385' rate='0.30' /></pricelist></pricelists>"
 				+ "<servicePlans><servicePlan id='sp1' tenantId='' pricelistId='tariff1' /></servicePlans>"
-				+ "<terminators>" + string.Format (terminator, "t1", _port1) + string.Format (terminator, "t2", _port2) + "</terminators>"
+				+ "<terminators>" + string.Format (terminator, "t1", _port1, "_18xTimeoutS='1' ") + string.Format (terminator, "t2", _port2, "") + "</terminators>"
 				+ "<routingGroups><routingGroup id='rg1' tenantId='' allowNegativeMargin='false' routingPolicy='routing group item order' huntStopSipCodes='486'>"
 				+ "<item terminatorId='t1' pricelistId='ds1' weight='100' priority='0' enabled='true' /><item terminatorId='t2' pricelistId='ds1' weight='100' priority='0' enabled='true' /></routingGroup></routingGroups>"
 				+ "<originators>" + string.Format (originator, "oip", "127.0.0.1", "false", "38591", "user_1") + string.Format (originator, "oup", "", "true", "", "u1") + "</originators></settings>");
@@ -212,6 +212,29 @@ namespace SeldaLix.Tests.Sip
 			} finally {
 				Kill (t1, t2, caller);
 			}
+		}
+
+		[Fact]
+		public void Routing_FailsOverFromATerminatorThatSendsNo18xWithinItsTimeout ()
+		{
+			// t1 takes the INVITE and never responds: after its 18x timeout (1 s) it gets a CANCEL, t2 the call
+			Process t1 = Sipp ("<recv request='INVITE' /><recv request='CANCEL' />", "-p " + _port1), t2 = Sipp ("-sn uas", "-p " + _port2), caller = null;
+			try {
+				Thread.Sleep (300);
+				var started = Stopwatch.StartNew ();
+				caller = Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 500 -p " + FreeUdpPort ());
+				AssertEnded (caller);
+				Assert.InRange (started.ElapsedMilliseconds, 1000, 6000);
+				AssertEnded (t1);
+				AssertEnded (t2);
+			} finally {
+				Kill (t1, t2);
+				if (caller != null)
+					Kill (caller);
+			}
+			Assert.Equal ("t2", LegA ("oip").TerminatorId);
+			lock (_mvm.Cdr.MemoryCalls)
+				Assert.Contains (_mvm.Cdr.MemoryCalls, c => c.Direction == "out" && (int)c.SipCallReleaseCause == 408);
 		}
 	}
 }

@@ -44,7 +44,8 @@ namespace SeldaLix.CallXml
 		/// terminatorId to that terminator, else through the items of the originator's routing group
 		/// (RoutingGroupViewModel.GetItemsForRouting). A terminator that is not available, whose filters,
 		/// limits or rates refuse the call, or whose call fails with a code that is not a hunt-stop code of
-		/// the group, passes the call to the next item; "value" then is the CLD to send. When no terminator
+		/// the group (408 when no 18x / no answer came within the terminator's 18x / 2xx timeout), passes
+		/// the call to the next item; an answered call is released after the terminator's max connected time; "value" then is the CLD to send. When no terminator
 		/// takes the call, call A is rejected with the last failure code (503 when none was called).
 		/// </summary>
 		static void BeginRouteToTerminators(CallXmlSession session, XElement e, Operation op)
@@ -102,7 +103,8 @@ namespace SeldaLix.CallXml
 					callA.WriteToRoutingBillingLog("calling terminator '{0}': {1}", terminator.TerminatorId, targetUri.Value);
 					bool failed = false;
 					var callB = BeginBridgedTransferToSingleTarget(new Operation(ar => { if (!failed) complete(); }), "bridged", terminator.TransferMode.Contains("proxydtmf"), false,
-						terminator.GetRingbackTone(), session, e, targetUri.Value, null, false, null, null, null, false, 0, terminator.LocalSipAddress, null, 0, null, exc =>
+						terminator.GetRingbackTone(), session, e, targetUri.Value, null, false, null, null, null, false, 0, terminator.LocalSipAddress,
+						terminator.MaxConnectedTimeM != null ? TimeSpan.FromMinutes(terminator.MaxConnectedTimeM.Value) : (TimeSpan?)null, terminator._2xxTimeoutS ?? 0, null, exc =>
 						{
 							failed = true;
 							var sife = exc as SessionInitiationFailedException;
@@ -115,6 +117,13 @@ namespace SeldaLix.CallXml
 						}, session.GetOptionalAttribute(e, "var"));
 					if (callB != null)
 						terminator.OnCreatedCallLegB(callB, null);
+					// no 18x from the terminator within its 18x timeout: call B fails as timed out (408)
+					if (callB != null && terminator._18xTimeoutS != null)
+						ssk.DelayedEvents.Add(TimeSpan.FromSeconds(terminator._18xTimeoutS.Value), () =>
+						{
+							if (!callB.IsDisposed && callB.DateAnswered == null && callB.CallViewModel.CallRingingOrSessionProgressDelay == null)
+								callB.FailOutgoingCallOnTimeout();
+						});
 					return;
 				}
 				if (!callA.IsDisposed)
@@ -334,6 +343,7 @@ namespace SeldaLix.CallXml
 					{
 						session.RaiseEvent("maxringtime");
 					}
+					callBFailed?.Invoke(new SessionInitiationFailedException((StatusCode)408, "Request Timeout", null));
 					end(487);
 				});
 			}

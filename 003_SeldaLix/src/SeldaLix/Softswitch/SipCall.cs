@@ -454,6 +454,18 @@ namespace SeldaLix.Softswitch
             return call;
         }
 
+        /// <summary>
+        /// Ends this unanswered outgoing call (CANCEL) as timed out: its creation callback gets the
+        /// failure 408, as when the engine's INVITE transaction times out.
+        /// </summary>
+        public void FailOutgoingCallOnTimeout()
+        {
+            var cb = _outgoingCallCallback;
+            _outgoingCallCallback = null;
+            ReleaseAndDispose((StatusCode)408);
+            if (cb != null) cb(new SessionInitiationFailedException((StatusCode)408, "Request Timeout", null));
+        }
+
         #endregion
 
         #region engine's session events (ISIPUserAgentManager, ILocalRTPTermEventHandler)
