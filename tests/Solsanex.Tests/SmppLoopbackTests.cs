@@ -27,9 +27,9 @@ namespace SeldaLix.Tests.Solsanex
 		{
 			var submits = new ConcurrentQueue<(string Text, Concatenation Concat)>();
 			string replacedText = null, cancelledId = null;
-			var enquireLink = new TaskCompletionSource<bool>();
-			var unbound = new TaskCompletionSource<bool>();
-			var disconnected = new TaskCompletionSource<bool>();
+			var enquireLink = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+			var unbound = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+			var disconnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 			int messageNumber = 0;
 
 			var server = new SmppServer(new IPEndPoint(IPAddress.Loopback, 0));
@@ -66,7 +66,7 @@ namespace SeldaLix.Tests.Solsanex
 				}
 
 				var client = new SmppClient { EnquireInterval = TimeSpan.FromMilliseconds(300) };
-				var receipt = new TaskCompletionSource<DeliverSm>();
+				var receipt = new TaskCompletionSource<DeliverSm>(TaskCreationOptions.RunContinuationsAsynchronously);
 				client.evDeliverSm += (s, d) => receipt.TrySetResult(d);
 				Assert.True(await client.ConnectAsync(new IPEndPoint(IPAddress.Loopback, port)));
 				var bindResp = await client.BindAsync("esme", "secret", ConnectionMode.Transceiver);
