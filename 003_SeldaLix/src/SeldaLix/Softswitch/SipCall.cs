@@ -342,6 +342,7 @@ namespace SeldaLix.Softswitch
         protected void OnAnswered()
         {
             DateAnswered = SSK.DateTimeNow;
+            CallViewModel.DateAnswered = DateAnswered;
             CallViewModel.CallAnswerDelay = _sinceCreated.Elapsed;
             InviteSessionState = SessionState.INCALL;
             if (OutgoingCallAnswered != null) OutgoingCallAnswered();
@@ -566,6 +567,7 @@ namespace SeldaLix.Softswitch
                 CreateLocalSdpAgentOnAnswer(sdpAttributes, forcedCodec, forcedDynamicPayloadType, localRtpAddress, disableRtp, localRtpPort, dscp);
                 _sipUA.ChangeEarlyStatusUAS(StatusCode.OK, "OK", headers);
                 DateAnswered = SSK.DateTimeNow;
+                CallViewModel.DateAnswered = DateAnswered;
                 CallViewModel.CallAnswerDelay = _sinceCreated.Elapsed;
                 InviteSessionState = SessionState.INCALL;
                 op.DoCallback();

@@ -1220,6 +1220,14 @@ namespace SeldaLix.Softswitch
                 _thisDayConnectedSeconds_DC_LastDelimiterResetTime = dtn;
                 _thisDayConnectedSeconds_DC = 0;
             }
+
+            var ssk = _ssk;
+            if (ssk != null)
+            {
+                var calls = ssk.Calls.Where(x => x.Terminator == this).ToList();
+                CurrentChannelsCount = calls.Count;
+                CurrentConnectedChannelsCount = calls.Count(x => x.CallIsAnswered);
+            }
         }
 
         /// <summary>

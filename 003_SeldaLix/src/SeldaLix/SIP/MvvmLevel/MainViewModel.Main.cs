@@ -724,11 +724,18 @@ namespace SeldaLix.SIP.MvvmLevel
             }
         }
 
-        public int MaxDisplayedCurrentCallsForWebUI { get; set; } = 100;
+        /// <summary>
+        /// The web user's own count (WebUserCommonFields).
+        /// </summary>
+        public int MaxDisplayedCurrentCallsForWebUI
+        {
+            get { return WebUserCommonFields.MaxDisplayedCurrentCallsForWebUI; }
+            set { WebUserCommonFields.MaxDisplayedCurrentCallsForWebUI = value; }
+        }
 
         /// <summary>
-        /// The current calls of the web user's tenant (all for the admin), newest first, at most
-        /// MaxDisplayedCurrentCallsForWebUI; the rows render as current calls.
+        /// The current calls of the web user's tenant (all for the admin; an originator's own, a supplier's through
+        /// its terminators), newest first, at most MaxDisplayedCurrentCallsForWebUI; the rows render as current calls.
         /// </summary>
         public List<CallViewModel> DisplayedCurrentCallsForWebUI
         {
@@ -758,7 +765,10 @@ namespace SeldaLix.SIP.MvvmLevel
             if (ssk == null)
                 return new List<CallViewModel>();
             string tenantId = WebThreadContext.CurrentTenantIdOrEmptyStringForAdmin;
-            return ssk.Calls.Select(x => x.CallViewModel).Where(x => x != null && (tenantId == "" || x.TenantId == tenantId))
+            var originator = WebThreadContext.CurrentOriginator;
+            var supplierTerminatorIds = WebThreadContext.CurrentSupplier?.TerminatorIds;
+            return ssk.Calls.Select(x => x.CallViewModel).Where(x => x != null && (tenantId == "" || x.TenantId == tenantId)
+                && (originator == null || x.OriginatorId == originator.OriginatorId) && (supplierTerminatorIds == null || supplierTerminatorIds.Contains(x.TerminatorId)))
                 .OrderByDescending(x => x.DateCreated).Take(MaxDisplayedCurrentCallsForWebUI).ToList();
         }
 
