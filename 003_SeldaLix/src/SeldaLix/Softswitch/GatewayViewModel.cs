@@ -234,8 +234,8 @@ namespace SeldaLix.Softswitch
 
         string IDataElementForHtmlTable.HtmlTableHeader => "<tr><th>Id</th><th>Vendor</th><th>Location</th><th>Status</th><th></th></tr>";
         string IDataElementForHtmlTable.HtmlTableRow => string.Format(
-            "<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td><s3Button text='delete' command='Remove' refreshTable='true' confirmation='Do you really want to delete the gateway?' /></td></tr>",
-            HttpUtility.HtmlEncode(GatewayId), HttpUtility.HtmlEncode(_vendor), HttpUtility.HtmlEncode(_locationId), GoipHttpChannel != null ? "connected" : "<span style='color: #777'>not connected</span>");
+            "<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td><a href='/GatewayDetails.html?gatewayId={4}'>details...</a> <s3Button text='delete' command='Remove' refreshTable='true' confirmation='Do you really want to delete the gateway?' /></td></tr>",
+            HttpUtility.HtmlEncode(GatewayId), HttpUtility.HtmlEncode(_vendor), HttpUtility.HtmlEncode(_locationId), GoipHttpChannel != null ? "connected" : "<span style='color: #777'>not connected</span>", HttpUtility.UrlEncode(GatewayId));
         string IDataElementForHtmlTable.Id => GatewayId;
     }
 
