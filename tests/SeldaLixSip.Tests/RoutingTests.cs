@@ -176,6 +176,40 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void CallInProgress_IsOnTheStatusAndCurrentCallsPages_NotOnAnotherOriginators_DisconnectEndsIt ()
+		{
+			var oup = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "oup");
+			oup._webUiUserId = "oup";
+			oup._webUiPassword = "pw-oup";
+			_mvm.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui (); // as the service does
+			Process t1 = Sipp ("-sn uas", "-p " + _port1), caller = null;
+			try {
+				using (var web = new WebClientForTests (_mvm)) {
+					Thread.Sleep (300);
+					caller = Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 12000 -p " + FreeUdpPort ());
+					Func<string, string> get = path => web.Send (System.Net.Http.HttpMethod.Get, path).Content.ReadAsStringAsync ().Result;
+					// leg A: the originator's rate and the margin over the terminator's, the time since answer; t1 counts its channel
+					WaitUntil (() => System.Text.RegularExpressions.Regex.IsMatch (get ("/Status.html"), "<td>00:00:0\\d</td><td>0.6000</td><td>100.0%</td><td>oip</td><td>t1</td>"));
+					WaitUntil (() => get ("/API/MainViewModel/Terminators/TerminatorsForStatus?table=true").Contains (">1/1</span>"));
+					var current = get ("/CurrentCalls.html");
+					Assert.Contains ("38591123", current);
+					string callId = System.Text.RegularExpressions.Regex.Match (current, "'Disconnect', true, '([^']+)'").Groups [1].Value;
+
+					string other = web.Login ("oup", "pw-oup");
+					Assert.DoesNotContain ("38591123", web.Send (System.Net.Http.HttpMethod.Get, "/CurrentCalls.html", other).Content.ReadAsStringAsync ().Result);
+
+					web.Api (null, "MainViewModel/DisplayedCurrentCallsForWebUI/" + Uri.EscapeDataString (callId) + "/Disconnect");
+					WaitUntil (() => !_mvm.CallxmlEngine.SSK.Calls.Any ());
+					AssertEnded (t1);
+				}
+			} finally {
+				Kill (t1);
+				if (caller != null)
+					Kill (caller);
+			}
+		}
+
+		[Fact]
 		public void Routing_RefusesFilteredNumbers_StopsHuntingOnAHuntStopCode_RejectsWithTheLastCode ()
 		{
 			// the originator may call 38591 only: no terminator is called

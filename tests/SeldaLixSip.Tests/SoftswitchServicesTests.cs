@@ -195,12 +195,21 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
-		public void GoipGateway_Connects_ItsSimsShowOnTheSimsPage_WithTheBalanceFromAUssdRequest ()
+		public void GoipGateway_AddedOnItsPages_Connects_ItsSimsShowOnTheSimsPage_WithTheBalanceFromAUssdRequest_AndUseARechargeCode ()
 		{
-			StartSoftswitch ("<gateways><gateway id='gw1' tenantId='' webUiAuthUser='admin' webUiAuthPassword='" + StaticObjects.EncryptDemoEventMessage ("gw-pw") +
-				"' vendor='GoIP/Dbltek' rcsId='rcs-gw1' channelsCount='2' /></gateways>" +
-				"<simRechargeCodes><c id='r1' tenantId='' operatorId='StandInGsm' code='*123*4455#' " + XmlHelper.ToXAttribute (DateTime.Now, "createdTime") + " /></simRechargeCodes>");
-			var gateway = new GoipGateway ("127.0.0.1", _mvm.Gateways.GoipRemoteControlServer.LocalPort, "rcs-gw1", "admin", "gw-pw", new [] {
+			StartSoftswitch ("<gatewayLocations><location id='loc1' tenantId='' /></gatewayLocations>");
+			var cookie = _web.Login ("admin", "secret");
+			// added on /Gateways.html (its fields, then its Add button), given two channels on its details page
+			Text (HttpMethod.Get, "/Gateways.html", cookie);
+			foreach (var field in new [] { "GatewayId=gw1", "LocationId=loc1", "WebUiAuthUser=admin", "WebUiAuthPassword=gw-pw" })
+				_web.Api (cookie, "MainViewModel/Gateways/NewGateway/" + field.Split ('=') [0], field.Split ('=') [1]);
+			Assert.Equal ("/GatewayDetails.html?gatewayId=gw1", _web.Api (cookie, "MainViewModel/Gateways/AddNewGateway").Headers.GetValues ("S3-Redirect").Single ());
+			Assert.Contains ("not connected", Text (HttpMethod.Get, "/GatewayDetails.html?gatewayId=gw1", cookie));
+			_web.Api (cookie, "MainViewModel/Gateways/Gateways/gw1/ChannelsCount", "2");
+			string rcsId = Text (HttpMethod.Get, "/API/MainViewModel/Gateways/Gateways/gw1/RcsId", cookie);
+			Assert.Contains ("channelsCount=\"2\"", File.ReadAllText (Path.Combine (_dir, "seldalix.softswitch.settings.xml")));
+
+			var gateway = new GoipGateway ("127.0.0.1", _mvm.Gateways.GoipRemoteControlServer.LocalPort, rcsId, "admin", "gw-pw", new [] {
 				null, new GoipGateway.Sim { Iccid = "8938599001", Imsi = "219019001", Msisdn = "38591000001", Balance = 12.34m, Operator = "StandInGsm" } });
 			_standIns.Add (gateway);
 
@@ -209,8 +218,13 @@ namespace SeldaLix.Tests.Sip
 			Assert.Equal (2, sim.CurrentChannel.Id);
 			Assert.Equal ("gw1", sim.LastGatewayIdWhereSimWasDetected);
 			Assert.Equal ("219019001", sim.IMSI);
+			Assert.Contains ("connected from 127.0.0.1", Text (HttpMethod.Get, "/GatewayDetails.html?gatewayId=gw1", cookie));
 
-			var cookie = _web.Login ("admin", "secret");
+			// a recharge code of the SIM's operator, added on /SimRechargeCodes.html
+			Text (HttpMethod.Get, "/SimRechargeCodes.html", cookie);
+			_web.Api (cookie, "MainViewModel/CurrentTenant/SimRechargeCodes/NewSimRechargeCodeToAdd/OperatorId", "StandInGsm");
+			_web.Api (cookie, "MainViewModel/CurrentTenant/SimRechargeCodes/NewSimRechargeCodeToAdd/Code", "*123*4455#");
+			_web.Api (cookie, "MainViewModel/CurrentTenant/SimRechargeCodes/AddNewSimRechargeCode");
 			Assert.Contains ("/API/MainViewModel/Sims/SimsFiltered", Text (HttpMethod.Get, "/Sims.html", cookie));
 			var table = Text (HttpMethod.Get, "/API/MainViewModel/Sims/SimsFiltered?table=true", cookie);
 			Assert.Contains ("8938599001", table);
