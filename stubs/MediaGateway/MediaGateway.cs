@@ -396,6 +396,7 @@ namespace SeldaLix.MediaGatewayStandIn
                 if (_sipTotalLoss || _sipLossRandom.NextDouble() < _sipLossShare) continue;
                 var text = Encoding.UTF8.GetString(buffer, 0, n);
                 var endPoint = (IPEndPoint)from;
+                PacketAnalyser.Capture(buffer, n, endPoint.Address.ToString(), endPoint.Port, LocalAddress, LocalPort);
                 Post(() => OnDatagram(text, endPoint));
             }
         }
@@ -406,7 +407,9 @@ namespace SeldaLix.MediaGatewayStandIn
             var text = m.ToString();
             try
             {
-                _socket.SendTo(Encoding.UTF8.GetBytes(text), to);
+                var bytes = Encoding.UTF8.GetBytes(text);
+                _socket.SendTo(bytes, to);
+                PacketAnalyser.Capture(bytes, bytes.Length, LocalAddress, LocalPort, to.Address.ToString(), to.Port);
             }
             catch (Exception e)
             {

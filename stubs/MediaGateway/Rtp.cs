@@ -682,6 +682,7 @@ namespace SeldaLix.MediaGatewayStandIn
             try
             {
                 Socket.SendTo(packet, Remote);
+                PacketAnalyser.Capture(packet, packet.Length, LocalAddress, LocalPort, Remote.Address.ToString(), Remote.Port);
                 if (RtcpSocket != null && ++_rtcpTicks % 100 == 0)
                     RtcpSocket.SendTo(BuildSenderReport(), new IPEndPoint(Remote.Address, Remote.Port + 1));
             }
@@ -1106,7 +1107,10 @@ namespace SeldaLix.MediaGatewayStandIn
                                 var t = terms.FirstOrDefault(x => x.Socket == s);
                                 var rtcp = t == null ? terms.FirstOrDefault(x => x.RtcpSocket == s) : null;
                                 if (t != null)
+                                {
+                                    PacketAnalyser.Capture(buffer, n, ((IPEndPoint)from).Address.ToString(), ((IPEndPoint)from).Port, t.LocalAddress, t.LocalPort);
                                     t.OnPacket(buffer, n, (IPEndPoint)from);
+                                }
                                 else if (rtcp != null)
                                     rtcp.OnRtcpPacket(buffer, n);
                                 else

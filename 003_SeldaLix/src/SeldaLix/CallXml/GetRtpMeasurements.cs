@@ -70,7 +70,7 @@ namespace SeldaLix.CallXml
 					// at once, so it is not held until finalization.
 					if( analyser != null && analyser.TryGetDetectedSipCallInfo(callVM.CallId, false, out var foundSipCallInfo, out var sipCallPackets) )
 					{
-						if( sipCallPackets != null )
+						if( sipCallPackets != null && Marshal.IsComObject(sipCallPackets) )
 						{
 							Marshal.ReleaseComObject(sipCallPackets);
 						}
@@ -86,7 +86,7 @@ namespace SeldaLix.CallXml
 						// mapping above.
 						if( analyser.TryGetDetectedRtpStreamStatistics(term.Value.RemoteAddress, term.Value.RemotePort, term.Value.LocalAddress, term.Value.LocalPort, false, out var foundStatsCaller, out var rxPackets) )
 						{
-							if( rxPackets != null )
+							if( rxPackets != null && Marshal.IsComObject(rxPackets) )
 							{
 								Marshal.ReleaseComObject(rxPackets);
 							}
@@ -109,7 +109,7 @@ namespace SeldaLix.CallXml
 						// the opposite role from the received stream.
 						if( analyser.TryGetDetectedRtpStreamStatistics(term.Value.LocalAddress, term.Value.LocalPort, term.Value.RemoteAddress, term.Value.RemotePort, false, out var foundStatsCalled, out var txPackets) )
 						{
-							if( txPackets != null )
+							if( txPackets != null && Marshal.IsComObject(txPackets) )
 							{
 								Marshal.ReleaseComObject(txPackets);
 							}

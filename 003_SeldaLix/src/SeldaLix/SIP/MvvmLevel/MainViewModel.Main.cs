@@ -88,6 +88,7 @@ namespace SeldaLix.SIP.MvvmLevel
             OutgoingCallsStressParameters = new StressParameters(this);
             MeasuredEffect = new MeasuredEffect(this) { TimeStarted = TimeStarted };
             PacketAnalyser = new PacketAnalyserViewModel(this);
+            PacketAnalyser.PacketAnalyser = new MediaGatewayStandIn.PacketAnalyser(this);
             StepwiseTesting = new StepwiseTesting(this);
             OperationMode = OperationMode_Active;
             EnableCallMeasurements = true;
