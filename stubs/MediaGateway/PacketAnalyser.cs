@@ -411,7 +411,6 @@ namespace SeldaLix.MediaGatewayStandIn
                 else if (m.StatusCode >= 300 && m.StatusCode != 401 && m.StatusCode != 407)
                 {
                     c.Info.StatusCode = m.StatusCode;
-                    c.Info.Destroyed = p.Time;
                     ends = true;
                 }
             }

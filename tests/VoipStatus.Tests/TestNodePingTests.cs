@@ -102,6 +102,8 @@ namespace SeldaLix.Tests.VoipStatus
 
 			string details = null;
 			WaitUntil (() => Regex.IsMatch (details = Site.Text (_site.Get (node.Item2, null)), "Downstream MOS</td><td[^>]*>[1-4]\\.[0-9]{2}<"), 20000);
+			// the upstream MOS: the E-model MOS of the stream that the node's calls receive (getrtpmeasurements)
+			WaitUntil (() => Regex.IsMatch (details = Site.Text (_site.Get (node.Item2, null)), "Upstream MOS</td><td[^>]*>4\\.[0-9]{2}<"), 10000);
 			Assert.Contains ("online", details);
 			Assert.Contains ("testing", details);
 
