@@ -444,7 +444,7 @@ namespace SeldaLix.MediaGatewayStandIn
             if (!m.IsRequest)
             {
                 ClientTransaction tx;
-                if (m.TopViaBranch != null && _transactions.TryGetValue(m.TopViaBranch, out tx))
+                if (m.TopViaBranch != null && _transactions.TryGetValue(m.TopViaBranch + m.CSeqMethod, out tx))
                     tx.OnResponse(m);
                 else
                 {
@@ -535,14 +535,15 @@ namespace SeldaLix.MediaGatewayStandIn
         public ClientTransaction SendRequest(SipMessage request, IPEndPoint to, Action<SipMessage> onResponse)
         {
             var tx = new ClientTransaction(this, request, to, onResponse);
-            _transactions[request.TopViaBranch] = tx;
+            // keyed by branch and method: a CANCEL has its INVITE's branch, and both transactions live
+            _transactions[request.TopViaBranch + request.Method] = tx;
             Send(request, to);
             return tx;
         }
 
         public void RemoveTransaction(ClientTransaction tx)
         {
-            _transactions.Remove(tx.Request.TopViaBranch);
+            _transactions.Remove(tx.Request.TopViaBranch + tx.Request.Method);
         }
 
         #endregion
