@@ -810,7 +810,7 @@ namespace SeldaLix.CallXml
             }
             else
             {
-                callParams.SipCallCreationParametersCpp.ToHeaderUri = targetUri.FromToHeaderValue;
+                callParams.SipCallCreationParametersCpp.ToHeaderUri = targetUri.ToString();
                 callParams.SipCallCreationParametersCpp.ToUser = targetUri.User;
 
                 callParams.Called = targetUri;
