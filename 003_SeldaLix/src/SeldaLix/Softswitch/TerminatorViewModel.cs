@@ -1597,9 +1597,10 @@ namespace SeldaLix.Softswitch
                 OnCallEnded(answeredDuration);
             };
 
-            // CDR view model fields are linked on the GUI thread. A failure there is only logged,
-            // so call setup is not affected.
-            MainViewModel.Instance.TryBeginInvokeInGuiThread(() =>
+            // CDR view model fields are linked here, on the kernel thread that writes the legs' CDR
+            // rows when they end, so every row carries them. A failure is only logged, so call
+            // setup is not affected.
+            try
             {
                 var avmb = callB.CallViewModel;
                 if(avmb == null) throw new InvalidOperationException("CallB.CallViewModel is null 639");
@@ -1624,7 +1625,11 @@ namespace SeldaLix.Softswitch
                 {
                     Logs.OnException(ex, callB, "linking CDR fields from leg A 345f6", true);
                 }
-            }, true);
+            }
+            catch (Exception ex)
+            {
+                Logs.OnException(ex, callB, "linking CDR fields of leg B", true);
+            }
         }
 
         /// <param name="answeredDuration">if null, call was never answered</param>
