@@ -142,7 +142,7 @@ namespace SeldaLix.CallXml
 		/// call could be created.
 		/// </summary>
 		/// <param name="answerCallABeforeCallingB">answer A before B is called (else when B answers)</param>
-		/// <param name="ringbackToneFileName">played to A until B answers (relative to the script)</param>
+		/// <param name="ringbackToneFileName">played to A from B's ringing (at once when A is answered) until B answers (relative to the script)</param>
 		/// <param name="raiseEvents">raise 'callfailure' and 'answer' in the session for B</param>
 		/// <param name="localSipPort">0: the default</param>
 		/// <param name="maxRingTimeSec">0: no limit for B's ringing</param>
@@ -202,7 +202,7 @@ namespace SeldaLix.CallXml
 				});
 			}
 
-			if (!string.IsNullOrEmpty(ringbackToneFileName))
+			Action startRingbackTone = () =>
 			{
 				playingRingbackTone = true;
 				callA.BeginPlayAnnouncement(new PlayerDescription()
@@ -216,7 +216,24 @@ namespace SeldaLix.CallXml
 						session.OnException(exc, "playing ringback tone");
 					}
 				});
+			};
+			// an answered call A hears the tone at once, an unanswered one from B's first 180 / 183
+			if (!string.IsNullOrEmpty(ringbackToneFileName) && callA.CallIsAnswered)
+			{
+				startRingbackTone();
 			}
+
+			Action bridge = () =>
+			{
+				if (context != null)
+				{
+					return;
+				}
+				context = ssk.CreateContextInternal();
+				context.ProxyDtmf = proxyDtmf;
+				callA.BeginAddToContext(context, MediaDirection.Both);
+				callB.BeginAddToContext(context, MediaDirection.Both);
+			};
 
 			callB = session.TryBeginCreateOutgoingCall(targetUri, e, destinationResourceId, exc =>
 			{
@@ -273,10 +290,7 @@ namespace SeldaLix.CallXml
 							}
 						});
 					}
-					context = ssk.CreateContextInternal();
-					context.ProxyDtmf = proxyDtmf;
-					callA.BeginAddToContext(context, MediaDirection.Both);
-					callB.BeginAddToContext(context, MediaDirection.Both);
+					bridge();
 
 					if (maxAnsweredTime != null)
 					{
@@ -312,6 +326,34 @@ namespace SeldaLix.CallXml
 			}
 
 			session.SipCall_LegB = callB;
+
+			// B's ringing reaches unanswered A: with a ringback tone A gets 183 and the tone from B's
+			// first 180 / 183; else B's 180 as 180, and B's 183 as 183 with B's early media bridged
+			callB.ReceivedProvisionalResponse += (status, headers) =>
+			{
+				if (((int)status != 180 && status != StatusCode.SessionProgress) || callA.IsDisposed || callA.CallIsAnswered || playingRingbackTone || callBAnsweredFlag)
+				{
+					return;
+				}
+				try
+				{
+					if (!string.IsNullOrEmpty(ringbackToneFileName))
+					{
+						callA.AnswerToInitialOfferWithEarlyMedia(null, null, null, null, StatusCode.SessionProgress, null, () => { });
+						startRingbackTone();
+						return;
+					}
+					callA.AnswerToInitialOfferWithEarlyMedia(null, null, null, null, status, null, () => { });
+					if (status == StatusCode.SessionProgress)
+					{
+						bridge();
+					}
+				}
+				catch (Exception exc)
+				{
+					Logs.OnException(exc, session, "passing call B's " + (int)status + " to call A");
+				}
+			};
 
 			callB.Disposed += () =>
 			{
