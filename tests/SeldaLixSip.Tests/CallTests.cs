@@ -188,6 +188,27 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void Kernel_CancelsItsRingingCall_AndAcknowledgesThe487 ()
+		{
+			// sipp rings, takes the CANCEL and sends 487 again until it is acknowledged
+			string scenario = Path.Combine (_dir, "cancelled.xml"), to = "[last_To:];tag=[pid]SIPpTag01[call_number]\n[last_Call-ID:]\n";
+			File.WriteAllText (scenario, ("<?xml version='1.0' encoding='ISO-8859-1' ?><scenario name='cancelled'><recv request='INVITE' />"
+				+ "<send><![CDATA[\n\nSIP/2.0 180 Ringing\n[last_Via:]\n[last_From:]\n" + to + "[last_CSeq:]\nContent-Length: 0\n\n]]></send><recv request='CANCEL' />"
+				+ "<send><![CDATA[\n\nSIP/2.0 200 OK\n[last_Via:]\n[last_From:]\n" + to + "[last_CSeq:]\nContent-Length: 0\n\n]]></send>"
+				+ "<send retrans='500'><![CDATA[\n\nSIP/2.0 487 Request Terminated\n[last_Via:]\n[last_From:]\n" + to + "CSeq: 1 INVITE\nContent-Length: 0\n\n]]></send>"
+				+ "<recv request='ACK' /></scenario>").Replace ('\'', '"'));
+			int port = FreeUdpPort ();
+			using (var sipp = Sipp ("-sf " + scenario + " -p " + port)) {
+				Thread.Sleep (300);
+				var call = Call (_a, port, e => { });
+				WaitUntil (() => call.ReceivedProvisionalResponseP);
+				OnSskThread (() => { call.ReleaseAndDispose (); return 0; });
+				Assert.True (sipp.WaitForExit (10000));
+				Assert.Equal (0, sipp.ExitCode);
+			}
+		}
+
+		[Fact]
 		public void Kernel_CallsSippUas_AndHangsUp ()
 		{
 			int port = FreeUdpPort ();

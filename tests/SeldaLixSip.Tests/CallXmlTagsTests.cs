@@ -163,8 +163,11 @@ namespace SeldaLix.Tests.Sip
 				if (!p.HasExited)
 					p.Kill ();
 			}
-			var invites = File.ReadAllLines (Path.Combine (_dir, "msg.log")).Where (l => l.StartsWith ("INVITE ")).ToList ();
+			var messages = File.ReadAllLines (Path.Combine (_dir, "msg.log"));
+			var invites = messages.Where (l => l.StartsWith ("INVITE ")).ToList ();
 			Assert.Equal (new[] { "1001", "1002", "1003" }, invites.Select (l => l.Split (' ') [1].Split ('@') [0].Substring (4)).OrderBy (x => x));
+			// each To header is one name-addr
+			Assert.All (messages.Where (l => l.StartsWith ("To:")), l => Assert.Matches ("^To: <sip:[^<>]+>(;tag=[^<>]+)?$", l));
 			Assert.Equal (3, dc.CallsCreated);
 			Assert.False (dc.Enabled);
 		}

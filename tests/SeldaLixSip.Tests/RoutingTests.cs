@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using SeldaLix.SIP.MvvmLevel;
 using SeldaLix.Softswitch;
@@ -24,13 +27,16 @@ namespace SeldaLix.Tests.Sip
 		readonly Processor _guiThread = new Processor ("test GUI thread");
 
 		/// <summary>
-		/// Routing group rg1 (hunt stops on 486) tries terminator t1 (port 1, 18x timeout 1 s), then t2 (port 2);
+		/// Routing group rg1 (hunt stops on 486) tries terminator t1 (port 1, 18x timeout 1 s, a ringback tone), then t2 (port 2);
 		/// originator "oip" calls from 127.0.0.1 and may call 38591 only; "oup" authenticates as
 		/// u1 / p1. Tariff 0.60, destination set 0.30 per minute, both balances 10.
 		/// </summary>
 		public RoutingTests ()
 		{
 			Directory.CreateDirectory (_dir);
+			string tone = Path.Combine (_dir, "rbt.wav");
+			using (var w = new MediaGatewayStandIn.Wav.Writer (tone))
+				w.Write (Tone (8000));
 			var settings = Path.Combine (_dir, "s.xml");
 			string terminator = "<terminator id='{0}' tenantId='' ipAddress='127.0.0.1' port='{1}' enabled='true' maxChannelsCount='10' {2}/>";
 			string originator = "<originator id='{0}' tenantId='' enabled='true' authIpAddresses='{1}' authorizeByUserAndPassword='{2}' routingGroupId='rg1' servicePlanId='sp1' balance='10' maxCredit='0' calledIdAllowedPrefixes='{3}'>"
@@ -39,7 +45,7 @@ namespace SeldaLix.Tests.Sip
 				+ "<pricelists><pricelist id='tariff1' tenantId='' appliedTo='originator'><r prefix='385' rate='0.60' /></pricelist>"
 				+ "<pricelist id='ds1' tenantId='' appliedTo='terminator'><r prefix='385' rate='0.30' /></pricelist></pricelists>"
 				+ "<servicePlans><servicePlan id='sp1' tenantId='' pricelistId='tariff1' /></servicePlans>"
-				+ "<terminators>" + string.Format (terminator, "t1", _port1, "_18xTimeoutS='1' ") + string.Format (terminator, "t2", _port2, "") + "</terminators>"
+				+ "<terminators>" + string.Format (terminator, "t1", _port1, "_18xTimeoutS='1' customRingbackTones='" + tone + "' ") + string.Format (terminator, "t2", _port2, "") + "</terminators>"
 				+ "<routingGroups><routingGroup id='rg1' tenantId='' allowNegativeMargin='false' routingPolicy='routing group item order' huntStopSipCodes='486'>"
 				+ "<item terminatorId='t1' pricelistId='ds1' weight='100' priority='0' enabled='true' /><item terminatorId='t2' pricelistId='ds1' weight='100' priority='0' enabled='true' /></routingGroup></routingGroups>"
 				+ "<originators>" + string.Format (originator, "oip", "127.0.0.1", "false", "38591", "user_1") + string.Format (originator, "oup", "", "true", "", "u1") + "</originators></settings>");
@@ -59,21 +65,44 @@ namespace SeldaLix.Tests.Sip
 		/// <summary>
 		/// sipp with a scenario (file written here, or built-in "-sn ..."); its messages go to a log.
 		/// </summary>
-		Process Sipp (string scenario, string args, string ip = "127.0.0.1")
+		Process Sipp (string scenario, string args, string ip = "127.0.0.1", int calls = 1)
 		{
 			if (scenario.StartsWith ("<")) {
 				string file = Path.Combine (_dir, Guid.NewGuid ().ToString ("N") + ".xml");
 				File.WriteAllText (file, ("<?xml version='1.0' encoding='ISO-8859-1' ?><scenario name='test'>" + scenario + "</scenario>").Replace ('\'', '"'));
 				scenario = "-sf " + file;
 			}
-			return TestSupport.Sipp (scenario + " " + args + " -i " + ip);
+			return TestSupport.Sipp (scenario + " " + args + " -i " + ip, calls);
 		}
 
-		/// <summary>A terminator that rejects the call with the code.</summary>
-		Process Rejecting (int port, int code)
+		/// <summary>A terminator that rejects the calls with the code.</summary>
+		Process Rejecting (int port, int code, int calls = 1)
 		{
 			return Sipp ("<recv request='INVITE' /><send><![CDATA[\n\nSIP/2.0 " + code + " Rejected\n[last_Via:]\n[last_From:]\n[last_To:];tag=[pid]SIPpTag01[call_number]\n"
-				+ "[last_Call-ID:]\n[last_CSeq:]\nContent-Length: 0\n\n]]></send><recv request='ACK' />", "-p " + port);
+				+ "[last_Call-ID:]\n[last_CSeq:]\nContent-Length: 0\n\n]]></send><recv request='ACK' />", "-p " + port, calls: calls);
+		}
+
+		static short[] Tone (int samples)
+		{
+			return Enumerable.Range (0, samples).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ();
+		}
+
+		static string Response (int code, string to, string body)
+		{
+			return "<send><![CDATA[\n\nSIP/2.0 " + code + " X\n[last_Via:]\n[last_From:]\n" + to + "\n[last_Call-ID:]\n[last_CSeq:]\n" + body + "\n]]></send>";
+		}
+
+		/// <summary>
+		/// A terminator that sends the provisional response (a 183 with SDP and 0.6 s of tone from its
+		/// media port), answers 1 s later and takes the BYE.
+		/// </summary>
+		Process Ringing (int port, int provisional)
+		{
+			string tone = Path.Combine (_dir, "tone.ulaw"), to = "[last_To:];tag=[pid]SIPpTag01[call_number]";
+			File.WriteAllBytes (tone, MediaGatewayStandIn.G711.Encode (Tone (4800), PayloadType.G711U));
+			return Sipp ("<recv request='INVITE' />" + (provisional == 183 ? Response (183, to, Sdp) + "<nop><action><exec rtp_stream='" + tone + ",1,0' /></action></nop>" : Response (180, to, "Content-Length: 0\n"))
+				+ "<pause milliseconds='1000' />" + Response (200, to, Sdp) + "<recv request='ACK' /><recv request='BYE' />" + Response (200, "[last_To:]", "Content-Length: 0\n"),
+				"-p " + port + " -mp " + FreeUdpPort ());
 		}
 
 		const string Sdp = "Content-Type: application/sdp\nContent-Length: [len]\n\nv=0\no=user1 53655765 2353687637 IN IP[local_ip_type] [local_ip]\ns=-\nc=IN IP[media_ip_type] [media_ip]\nt=0 0\nm=audio [media_port] RTP/AVP 0\na=rtpmap:0 PCMU/8000\n";
@@ -86,10 +115,49 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		/// <summary>A caller from 127.0.0.1 that expects the final response code.</summary>
-		Process CallerExpecting (string cld, int code)
+		Process CallerExpecting (string cld, int code, int calls = 1)
 		{
 			return Sipp (Request ("INVITE", 1, "", Sdp) + "<recv response='100' optional='true' /><recv response='180' optional='true' /><recv response='" + code + "' />" + Request ("ACK", 1),
-				"127.0.0.1:" + _port + " -s " + cld + " -p " + FreeUdpPort ());
+				"127.0.0.1:" + _port + " -s " + cld + " -p " + FreeUdpPort (), calls: calls);
+		}
+
+		/// <summary>
+		/// A call to 38591123 that t1 refuses (503) and t2 takes, or that t1 takes: the terminator sends
+		/// the provisional response and answers 1 s later; the caller needs the response it expects
+		/// before the 200. Returns the number of loud RTP packets (a tone) that reached the caller.
+		/// </summary>
+		int LoudPacketsOfRingingCall (bool t1Refuses, int sent, int expected)
+		{
+			int loud = 0;
+			using (var media = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0))) {
+				new Thread (() => {
+					try {
+						var from = new IPEndPoint (IPAddress.Any, 0);
+						while (true) {
+							var p = media.Receive (ref from);
+							if (MediaGatewayStandIn.G711.Decode (p, 12, p.Length - 12, PayloadType.G711U).Count (x => Math.Abs ((int)x) > 4000) > 40)
+								Interlocked.Increment (ref loud);
+						}
+					} catch (Exception) {
+					}
+				}) { IsBackground = true }.Start ();
+				var terminators = t1Refuses ? new[] { Rejecting (_port1, 503), Ringing (_port2, sent) } : new[] { Ringing (_port1, sent) };
+				Process caller = null;
+				try {
+					Thread.Sleep (300);
+					caller = Sipp (Request ("INVITE", 1, "", Sdp.Replace ("[media_port]", ((IPEndPoint)media.Client.LocalEndPoint).Port.ToString ()))
+						+ "<recv response='100' optional='true' /><recv response='" + expected + "' /><recv response='200' />" + Request ("ACK", 1) + Request ("BYE", 2) + "<recv response='200' />",
+						"127.0.0.1:" + _port + " -s 38591123 -p " + FreeUdpPort ());
+					AssertEnded (caller);
+					foreach (var t in terminators)
+						AssertEnded (t);
+				} finally {
+					Kill (terminators);
+					if (caller != null)
+						Kill (caller);
+				}
+			}
+			return loud;
 		}
 
 		/// <summary>
@@ -212,6 +280,44 @@ namespace SeldaLix.Tests.Sip
 			} finally {
 				Kill (t1, t2, caller);
 			}
+		}
+
+		[Fact]
+		public void TheTerminatorsRinging_ReachesTheCaller_As180_As183WithItsEarlyMedia_OrAs183WithTheRingbackTone ()
+		{
+			// t1 refuses, t2 rings: its 180 reaches the caller before the 200
+			Assert.Equal (0, LoudPacketsOfRingingCall (true, 180, 180));
+			// t2's 183 with SDP: the caller gets 183 and t2's tone before the answer
+			Assert.InRange (LoudPacketsOfRingingCall (true, 183, 183), 10, 1000);
+			// t1 has a ringback tone: from its 180 on the caller gets 183 and the tone
+			Assert.InRange (LoudPacketsOfRingingCall (false, 180, 183), 10, 1000);
+		}
+
+		[Fact]
+		public void EveryCdrRowOfCallsThatBothTerminatorsRefused_NamesTheOriginator_AndTheTerminator ()
+		{
+			string file = Path.Combine (CdrViewModel.CdrDirectory, DateTime.UtcNow.ToString ("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".csv");
+			int before = File.Exists (file) ? File.ReadAllLines (file).Length : 1;
+			Process t1 = Rejecting (_port1, 503, 10), t2 = Rejecting (_port2, 500, 10), caller = null;
+			try {
+				Thread.Sleep (300);
+				caller = CallerExpecting ("38591000", 500, 10);
+				AssertEnded (caller);
+				AssertEnded (t1);
+				AssertEnded (t2);
+			} finally {
+				Kill (t1, t2);
+				if (caller != null)
+					Kill (caller);
+			}
+			// the rows as written when each leg ended
+			var columns = CdrViewModel.GetColumnNames ().ToList ();
+			System.Collections.Generic.List<string[]> rows = null;
+			WaitUntil (() => (rows = File.ReadAllLines (file).Skip (before).Select (l => l.Split (',')).ToList ()).Count == 30);
+			Func<string[], string, string> field = (row, column) => row[columns.IndexOf (column)];
+			Assert.All (rows, r => Assert.Equal ("oip", field (r, "OriginatorId")));
+			Assert.Equal (new[] { "in t2 500", "out t1 503", "out t2 500" }, rows.Select (r => field (r, "Direction") + " " + field (r, "TerminatorId") + " " + field (r, "DisconnectionCode")).Distinct ().OrderBy (x => x));
+			Assert.Equal (10, rows.Count (r => field (r, "Direction") == "in"));
 		}
 
 		[Fact]

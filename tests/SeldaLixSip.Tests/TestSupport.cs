@@ -115,11 +115,11 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		/// <summary>
-		/// sipp for one call (at most 15 s) with the arguments; its output is read and dropped.
+		/// sipp for one call, or the calls given (at most 15 s), with the arguments; its output is read and dropped.
 		/// </summary>
-		public static Process Sipp (string args)
+		public static Process Sipp (string args, int calls = 1)
 		{
-			var p = Process.Start (new ProcessStartInfo ("sipp", args + " -m 1 -timeout 15s -nostdin -trace_err -error_file /dev/null") {
+			var p = Process.Start (new ProcessStartInfo ("sipp", args + " -m " + calls + " -timeout 15s -nostdin -trace_err -error_file /dev/null") {
 				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
 			});
 			p.OutputDataReceived += (s, e) => { };
