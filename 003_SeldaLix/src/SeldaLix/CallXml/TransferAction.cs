@@ -137,7 +137,8 @@ namespace SeldaLix.CallXml
 		}
 
 		/// <summary>
-		/// Creates call leg B to targetUri for the session's call A and bridges them when B answers;
+		/// Creates call leg B to targetUri for the session's call A and bridges them when B answers
+		/// (or, without a ringback tone, when B sends 183 with early media);
 		/// op completes when B has failed or ended (or when A ends first). Returns B, or null when no
 		/// call could be created.
 		/// </summary>
