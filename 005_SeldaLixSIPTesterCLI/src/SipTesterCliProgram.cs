@@ -341,8 +341,7 @@ namespace SeldaLix.SIPTester.CLI
                         // Rows without a registrar address or user name are dropped. A file that
                         // cannot be read is reported, and the test continues without custom
                         // registrations.
-                        var registrations = uacRegistrationsCollection.Where(x => !string.IsNullOrEmpty(x.RegistrarAddress) && !string.IsNullOrEmpty(x.UserName)).ToList();
-                        launcher.CustomUacRegistrations = registrations.Select(x => x.RegistrationInfo).ToList();
+                        uacRegistrationsCollection = new ObservableCollection<UacRegistration>(uacRegistrationsCollection.Where(x => !string.IsNullOrEmpty(x.RegistrarAddress) && !string.IsNullOrEmpty(x.UserName)));
                     }
                     catch (IOException e)
                     {
@@ -435,7 +434,7 @@ namespace SeldaLix.SIPTester.CLI
                         var sw = Stopwatch.StartNew();
 
                         // Registration status is polled once per second for at most about 30
-                        // seconds. The loop stops early on the first failed status, and call
+                        // seconds. The loop stops once every registration is registered, and call
                         // generation starts afterwards in either case.
                         while (true)
                         {
@@ -447,7 +446,7 @@ namespace SeldaLix.SIPTester.CLI
                                     bool success;
                                     _vm.GetUacRegistrationsStatus(out text, out success);
                                     System.Console.WriteLine("UAC registrations status: " + text);
-                                    if (!success)
+                                    if (success)
                                         break;
                                 }
                                 catch (Exception e)
@@ -680,7 +679,7 @@ namespace SeldaLix.SIPTester.CLI
                         // All four conditions must hold: no outgoing target left, no incoming
                         // target left, no live calls and no pending measurements. The first idle
                         // tick saves the reports early, so they exist even if the process is
-                        // killed during the grace period.
+                        // killed during the grace period; the exit saves them again with every call.
                         if (!activeModeAndInOutgoingCallsGenerationState && !activeModeAndInIncomingCallsGenerationState && currentActiveCallsCount == 0 && pendingMeasurementsCount == 0)
                         {
                             if (_exitTimer == null)
@@ -697,6 +696,7 @@ namespace SeldaLix.SIPTester.CLI
                                 if (_exitTimer.Elapsed.TotalSeconds > 2)
                                 {
                                     Logs.WriteToLog(LogModule.MW1, null, LogLevel.Info, "stopping test: all calls complete");
+                                    SaveReportHtmFileBeforeDisposing();
                                     StopTest();
                                     Exit();
                                 }
@@ -787,8 +787,6 @@ namespace SeldaLix.SIPTester.CLI
             {
                 get { return LauncherType.CLI; }
             }
-
-            public IEnumerable<RegisterClients.RegistrationInfo> CustomUacRegistrations { get; set; }
 
             public void Dispose()
             {

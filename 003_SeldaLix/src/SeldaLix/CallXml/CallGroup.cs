@@ -133,8 +133,6 @@ namespace SeldaLix.CallXml {
 					DoCallback();
 					return;
 				}
-				BeginGetRouteAndCall();
-
 				var ssk = session.CallXmlEngine.SSK;
 				var sipCall = session.SipCall;
 				var ringbackToneFileName = session.GetOptionalAttribute(xElement, "ringbacktone");
@@ -156,6 +154,7 @@ namespace SeldaLix.CallXml {
 				} else {
 					addToContextBeforeAnswer = true;
 				}
+				BeginGetRouteAndCall();
 			}
 
 			private void BeginGetRouteAndCall() {

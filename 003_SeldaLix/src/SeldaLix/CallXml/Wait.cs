@@ -50,8 +50,7 @@ namespace SeldaLix.CallXml
                             if (Logs.LogLevel_flag_debug)
                                 Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "waiting is complete: call {0} is destroyed, breaking callxml script", session.SipCallNullable);
 
-                            // Returning without the callback leaves the action uncompleted, which
-                            // stops the script as described above.
+                            session.Dispose();
                             return;
                         }
 

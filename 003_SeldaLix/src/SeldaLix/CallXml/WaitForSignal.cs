@@ -104,10 +104,9 @@ namespace SeldaLix.CallXml
             {
                 call.DtmfEventHandlers.Add((string digit) =>
                                                 {
-                                                    // A digit only marks the action ended and does not
-                                                    // complete it. Later detector or timeout events then
-                                                    // do nothing.
-                                                    _ended = true;
+                                                    // A digit ends the action. Later detector or timeout
+                                                    // events then do nothing.
+                                                    EndIfNotAlreadyEnded(e, session, op, null, null, sd);
                                                     return false;
                                                 } );
             }

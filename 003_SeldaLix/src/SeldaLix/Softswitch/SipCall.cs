@@ -240,7 +240,8 @@ namespace SeldaLix.Softswitch
             cvm.ReleasedBy = byRemoteSide ? "remote" : "local";
             if (_localSdpAgent != null && _localSdpAgent.RtpTerm.Codec != PayloadType.Unknown)
                 cvm.PayloadType = _localSdpAgent.RtpTerm.Codec;
-            cvm.UpdateGui_OnTimer_OrWhenDestroyedAndMeasured_SskManagedCall(null, null, _localSdpAgent != null ? _localSdpAgent.RtpTerm.GetInfo() : (RtpTermInfo?)null, null, null, null, SSK.CallsCount, true);
+            if (SSK.MainViewModel.EnableCallMeasurements)
+                cvm.UpdateGui_OnTimer_OrWhenDestroyedAndMeasured_SskManagedCall(null, null, _localSdpAgent != null ? _localSdpAgent.RtpTerm.GetInfo() : (RtpTermInfo?)null, null, null, null, SSK.CallsCount, true);
             SSK.MainViewModel.Cdr.AddDestroyedCall(cvm);
             try
             {

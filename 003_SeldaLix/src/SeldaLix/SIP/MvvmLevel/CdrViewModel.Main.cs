@@ -172,7 +172,8 @@ namespace SeldaLix.SIP.MvvmLevel
 		/// <summary>
 		/// Takes a call that ended: counts it as answered or failed, adds it to the calls of the
 		/// stress parameters in force, keeps it in memory (at most MaxDisplayedCallsCount calls),
-		/// shows it and writes its CSV line.
+		/// shows it and writes its CSV line; without call measurements (EnableCallMeasurements
+		/// false) it only counts it.
 		/// </summary>
 		public void AddDestroyedCall(CallViewModel call)
 		{
@@ -185,6 +186,8 @@ namespace SeldaLix.SIP.MvvmLevel
 			if (p != null)
 				lock (p.Calls)
 					p.Calls.Add(call);
+			if (!_mainViewModel.EnableCallMeasurements)
+				return;
 			lock (MemoryCalls)
 			{
 				MemoryCalls.AddLast(call);
