@@ -153,6 +153,42 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void WaitForSignal_InterruptableByDtmf_EndsOnADigit_AndTheScriptGoesOn ()
+		{
+			_mvm.IncomingCallXml = "<callxml><accept/><waitforsignal level='-30' maxtime='10s' interruptableByDtmf='true'/><hangup/></callxml>";
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			OnSskThread (() => { outgoing.EnqueueSendDtmf ("5"); return 0; });
+			// the hangup after waitforsignal ends the call long before maxtime
+			WaitUntil (() => outgoing.IsDisposedByRemoteSide, 3000);
+		}
+
+		[Fact]
+		public void CallGroupSerial_JoinsTheCallerWithTheLegThatAnswers ()
+		{
+			string tone = Tone (), recorded = Path.Combine (_dir, "rec.wav");
+			// B answers the group's leg and plays the tone on it; B's call to A records what A passes on
+			AnswerOnB (call => call.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null));
+			_mvm.IncomingCallXml = "<callxml><callgroups><group name='g' mode='serial'><callgroupitem value='sip:200@127.0.0.1:" + _portB +
+				"'/></group></callgroups><callgroup value='g'/></callxml>";
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null);
+			IDisposable recorder = null;
+			OnSskThread (() => {
+				outgoing.BeginGetProxyInprocessPoint (ar => {
+					var point = outgoing.EndGetProxyInprocessPoint (ar);
+					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
+				});
+				return 0;
+			});
+			Thread.Sleep (1000);
+			OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
+			Assert.True (MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000) > 1000);
+		}
+
+		[Fact]
 		public void RecordCall_WritesTheReceivedAudioToTheWavFileItNames ()
 		{
 			var session = CallAWhileBPlaysATone ("<callxml><accept/><recordcall var='f'/><wait value='1500ms'/><hangup/></callxml>");

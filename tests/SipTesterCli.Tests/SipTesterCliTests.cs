@@ -249,15 +249,71 @@ namespace SeldaLix.Tests.SipTesterCli
 		{
 			int registrarPort = FreeUdpPort ();
 			var dir = NewInstanceDir ();
-			var sipp = StartSipp (dir, "-sf", Path.Combine (BinDir, "Data", "register_uas.xml"), "-p", registrarPort.ToString (), "-m", "1");
+			var sipp = StartSipp (dir, "-sf", Path.Combine (BinDir, "Data", "register_uas.xml"), "-p", registrarPort.ToString (), "-m", "2");
 			System.Threading.Thread.Sleep (500);
+			// the CSV's row without a user is left out; the CLI goes on once the two others are registered
 			var cli = Start (dir, "TotalCalls", "0", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerPort", "0",
 				"UacRegistrationsCsvFile", Script (dir, "registrations.csv", registrarPort));
-			cli.WaitForExit (30);
+			cli.WaitForExit (25);
 			sipp.WaitForExit (10);
 			Assert.True (sipp.ExitCode == 0, sipp.Text);
 			Assert.True (cli.ExitCode == 0, cli.Text);
-			Assert.Contains ("UAC registrations status: alice@127.0.0.1: registered", cli.Text);
+			Assert.Contains ("UAC registrations status: alice@127.0.0.1: registered; bob@127.0.0.1: registered" + Environment.NewLine, cli.Text);
+			Assert.DoesNotContain ("wait timeout", cli.Text);
+		}
+
+		// The callee hangs up while the caller's script waits: the session ends with its call, so the next call is made.
+		[Fact]
+		public void CalleeHangsUpDuringAWait_TheSessionEnds_AndTheNextCallIsMade ()
+		{
+			int passivePort = FreeUdpPort ();
+			string passiveDir = NewInstanceDir (), activeDir = NewInstanceDir ();
+			var passive = Start (passiveDir, "IncomingCallsOnly", "true", "TotalIncomingCalls", "2", "IncomingCallsExitTimeoutSec", "20",
+				"LocalSIPPort", passivePort.ToString (), "WebServerPort", "0", "IncomingCallXmlFile", Script (passiveDir, "incoming.xml", 0));
+			passive.WaitUntilListening ();
+			var active = Start (activeDir, "TotalCalls", "2", "MaxCurrentCalls", "1", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerPort", "0",
+				"OutgoingCallXmlFile", Script (activeDir, "outgoing_wait.xml", passivePort));
+			active.WaitForExit (30);
+			passive.WaitForExit (20);
+			Assert.True (active.ExitCode == 0, active.Text);
+			Assert.Equal (2, CdrRows (activeDir).Length);
+		}
+
+		// The session places its call after the first idle tick of the CLI: the reports saved at the exit hold the call.
+		[Fact]
+		public void CallPlacedAfterTheFirstIdleTick_IsInTheReportsWrittenAtExit ()
+		{
+			int passivePort = FreeUdpPort ();
+			string passiveDir = NewInstanceDir (), activeDir = NewInstanceDir ();
+			var passive = Start (passiveDir, "IncomingCallsOnly", "true", "TotalIncomingCalls", "1", "IncomingCallsExitTimeoutSec", "20",
+				"LocalSIPPort", passivePort.ToString (), "WebServerPort", "0", "IncomingCallXmlFile", Script (passiveDir, "incoming.xml", 0));
+			passive.WaitUntilListening ();
+			var active = Start (activeDir, "TotalCalls", "1", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerPort", "0",
+				"OutgoingCallXmlFile", Script (activeDir, "outgoing_late_call.xml", passivePort), "HtmlReportFile", Path.Combine (activeDir, "report.htm"),
+				"JsonReportFile", Path.Combine (activeDir, "report.json"));
+			active.WaitForExit (30);
+			passive.WaitForExit (20);
+			Assert.True (active.ExitCode == 0, active.Text);
+			Assert.Matches ("Answered calls +1 ", ReportText (Path.Combine (activeDir, "report.htm")));
+			Assert.Contains ("\"Answered calls\": \"1\"", File.ReadAllText (Path.Combine (activeDir, "report.json")));
+		}
+
+		[Fact]
+		public void EnableCallMeasurementsFalse_WritesNoCdrRows_ButCountsTheCalls ()
+		{
+			int passivePort = FreeUdpPort ();
+			string passiveDir = NewInstanceDir (), activeDir = NewInstanceDir ();
+			var passive = Start (passiveDir, "IncomingCallsOnly", "true", "TotalIncomingCalls", "1", "IncomingCallsExitTimeoutSec", "20",
+				"LocalSIPPort", passivePort.ToString (), "WebServerPort", "0", "IncomingCallXmlFile", Script (passiveDir, "incoming.xml", 0));
+			passive.WaitUntilListening ();
+			var active = Start (activeDir, "TotalCalls", "1", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerPort", "0", "EnableCallMeasurements", "false",
+				"OutgoingCallXmlFile", Script (activeDir, "outgoing.xml", passivePort), "JsonReportFile", Path.Combine (activeDir, "report.json"));
+			active.WaitForExit (30);
+			passive.WaitForExit (20);
+			Assert.True (active.ExitCode == 0, active.Text);
+			Assert.Empty (CdrRows (activeDir));
+			Assert.Equal (1, CdrRows (passiveDir).Length);
+			Assert.Contains ("\"Answered calls\": \"1\"", File.ReadAllText (Path.Combine (activeDir, "report.json")));
 		}
 	
 		[Fact]

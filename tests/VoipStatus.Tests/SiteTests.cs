@@ -33,6 +33,7 @@ namespace SeldaLix.Tests.VoipStatus
 			CopyDirectory (Path.Combine (source, "bin"), Path.Combine (Root, "bin"));
 			CopyDirectory (Path.Combine (source, "Views"), Path.Combine (Root, "Views"));
 			CopyDirectory (Path.Combine (source, "App_Data/VoipReadinessTest"), Path.Combine (Root, "App_Data/VoipReadinessTest"));
+			CopyDirectory (Path.Combine (source, "App_Data/SipTesterBinaries"), Path.Combine (Root, "App_Data/SipTesterBinaries"));
 			var webConfig = File.ReadAllText (Path.Combine (source, "Web.config"));
 			File.WriteAllText (Path.Combine (Root, "Web.config"), editWebConfig == null ? webConfig : editWebConfig (webConfig));
 			File.Copy (Path.Combine (source, "Global.asax"), Path.Combine (Root, "Global.asax"));
@@ -191,10 +192,8 @@ namespace SeldaLix.Tests.VoipStatus
 		[Fact]
 		public void AutoConfigureGivesTheXmlAndBinariesThatTheReadinessTestReads ()
 		{
+			// the build puts SeldaLix.SIP.dll and its dependencies there
 			var binaries = Path.Combine (_site.Root, "App_Data/SipTesterBinaries");
-			Directory.CreateDirectory (binaries);
-			File.WriteAllText (Path.Combine (binaries, "SeldaLix.SIP.dll"), "dll");
-			File.WriteAllText (Path.Combine (binaries, "Other.dll"), "other");
 
 			var config = XDocument.Parse (Site.Text (_site.Get ("/AutoConfigure", null))).Root.Element ("voipReadinessTestConfig");
 			var binariesUrl = (string) config.Attribute ("sipTesterBinariesUrl");
@@ -202,8 +201,13 @@ namespace SeldaLix.Tests.VoipStatus
 
 			var path = binariesUrl.Substring (_site.BaseUrl.Length);
 			var names = Site.Text (_site.Get (path, null)).Split (new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-			Assert.Equal (new[] { "Other.dll", "SeldaLix.SIP.dll" }, names);
-			Assert.Equal ("dll", Site.Text (_site.Get (path + "?fileName=SeldaLix.SIP.dll", null)));
+			Assert.Equal (Directory.GetFiles (binaries).Select (Path.GetFileName).OrderBy (x => x), names);
+			Assert.Contains ("SeldaLix.SIP.dll", names);
+			using (var response = _site.Get (path + "?fileName=SeldaLix.SIP.dll", null))
+			using (var memory = new MemoryStream ()) {
+				response.GetResponseStream ().CopyTo (memory);
+				Assert.Equal (File.ReadAllBytes (Path.Combine (binaries, "SeldaLix.SIP.dll")), memory.ToArray ());
+			}
 		}
 
 		[Fact]

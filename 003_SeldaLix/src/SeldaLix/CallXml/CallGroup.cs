@@ -152,7 +152,9 @@ namespace SeldaLix.CallXml {
 					playingRingbacktone = true;
 					addToContextBeforeAnswer = false;
 				} else {
-					addToContextBeforeAnswer = true;
+					// Without a ringback tone the legs join at once when call A has media (it is answered),
+					// else when call B answers.
+					addToContextBeforeAnswer = sipCall.CallIsAnswered;
 				}
 				BeginGetRouteAndCall();
 			}
