@@ -133,8 +133,6 @@ namespace SeldaLix.CallXml {
 					DoCallback();
 					return;
 				}
-				BeginGetRouteAndCall();
-
 				var ssk = session.CallXmlEngine.SSK;
 				var sipCall = session.SipCall;
 				var ringbackToneFileName = session.GetOptionalAttribute(xElement, "ringbacktone");
@@ -154,8 +152,11 @@ namespace SeldaLix.CallXml {
 					playingRingbacktone = true;
 					addToContextBeforeAnswer = false;
 				} else {
-					addToContextBeforeAnswer = true;
+					// Without a ringback tone the legs join at once when call A has media (it is answered),
+					// else when call B answers.
+					addToContextBeforeAnswer = sipCall.CallIsAnswered;
 				}
+				BeginGetRouteAndCall();
 			}
 
 			private void BeginGetRouteAndCall() {
