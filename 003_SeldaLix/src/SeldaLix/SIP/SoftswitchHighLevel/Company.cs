@@ -230,7 +230,7 @@ namespace SeldaLix.SIP.SoftswitchHighLevel
         /// </summary>
         string IDataElementForHtmlTable.HtmlTableRow => string.Format("<tr>" +
                 "<td>{0}</td>" +
-                "<td><s3EditText value='BalanceForWebUI' width='65px' refreshTable='true' /> <a href='/Invoices.html?originator={1}' title='invoices' style='text-decoration: none'>+</a></td>" +
+                "<td><s3EditText value='BalanceForWebUI' width='65px' refreshTable='true' /> <a href='/Invoices.html?company={1}' title='invoices' style='text-decoration: none'>+</a></td>" +
                 "<td><a href='/CompanyDetails.html?companyId={1}'>details...</a> <a href='/Invoices.html?company={1}' >invoices...</a> <s3Button text='delete' command='Remove' refreshTable='true' confirmation='Do you really want to delete the company?' /></td>" +
             "</tr>"
             , HttpUtility.HtmlEncode(CompanyId), HttpUtility.UrlEncode(CompanyId));
