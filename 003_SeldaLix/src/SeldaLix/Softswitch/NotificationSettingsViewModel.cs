@@ -138,10 +138,10 @@ namespace SeldaLix.Softswitch
                         if (n.Threshold.HasValue)
                             t = n.Threshold.Value;
 
-                    if (m.SipTesterMemoryMb > t)
+                    // A disabled alert leaves the flag alone, so enabling it later still mails.
+                    // With no addresses the flag flips and only the mail is skipped.
+                    if (n != null && m.SipTesterMemoryMb > t)
                     {
-                        // The flag flips even when there is no enabled setting or no addresses.
-                        // State stays in sync and only the mail is skipped.
                         tenantDefault.RamOverflowNotificationAlerted = true;
 
                         if (n != null && !string.IsNullOrEmpty(tenantEmailsCsv))
@@ -178,7 +178,7 @@ namespace SeldaLix.Softswitch
                         if (n.Threshold.HasValue)
                             t = n.Threshold.Value;
 
-                    if (m.FreeDiskSpace_min < t)
+                    if (n != null && m.FreeDiskSpace_min < t)
                     {
                         tenantDefault.LowDiskSpaceNotificationAlerted = true;
 
