@@ -40,15 +40,16 @@ namespace SeldaLix.WebServer
                         _webUiPassword = form["password"],
                         _email = form["email"],
                     };
+                    // The child first: an IP address and tech. prefix in use refuse it before the parent is added.
                     lock (MainViewModel.Instance.Originators.OriginatorsForAllTenants)
                     {
-                        MainViewModel.Instance.Originators.OriginatorsForAllTenants.Add(parent);
                         CreateChildOriginator("", user, routeType, form["techPrefix"] ?? "", form["ipAddress"] ?? "");
+                        MainViewModel.Instance.Originators.OriginatorsForAllTenants.Add(parent);
                     }
                     MainViewModel.Instance.Originators.OnOriginatorEdited(parent);
                     message = "<br/>your account is created: <a href='/Login.html'>log in</a>";
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex)
                 {
                     message = "<br/><span style='color: red'>" + HttpUtility.HtmlEncode(ex.Message) + "</span>";
                 }
