@@ -47,13 +47,9 @@ function s3_refreshTableOf(elementId) {
 
 // --- buttons
 
+// the fields applied with the command: those inside the element with id root (the button's applyValuesRoot), else all
 function s3_applyValues(root, onDone) {
-  var fields = [];
-  var all = document.querySelectorAll("[applyWithCommand='true']");
-  for (var i = 0; i < all.length; i++) {
-    var url = all[i].getAttribute('valueApiUrl');
-    if (!root || url.indexOf(root) == 0) fields.push(all[i]);
-  }
+  var fields = (root ? document.getElementById(root) : document).querySelectorAll("[applyWithCommand='true']");
   var next = function (i) {
     if (i >= fields.length) { onDone(); return; }
     var f = fields[i];
