@@ -1220,5 +1220,39 @@ namespace SeldaLix.Softswitch
 			}
 			_tenants.OnTenantEdited(this, false);
 		}
+
+		/// <summary>
+		/// The CDR columns with the tenant's visibility of each (/CDRColumns.html); the default is the column's own.
+		/// </summary>
+		public List<CdrColumnForWebUI> CdrColumnsForWebUI
+		{
+			get
+			{
+				lock (MainViewModel.Instance.CdrDataGridColumnVisibilityManager.BooleanExpressionSymbolColumns)
+					return MainViewModel.Instance.CdrDataGridColumnVisibilityManager.BooleanExpressionSymbolColumns.Select(x => new CdrColumnForWebUI(this, x)).ToList();
+			}
+		}
+
+		public class CdrColumnForWebUI : IDataElementForHtmlTable
+		{
+			readonly TenantViewModel _tenant;
+			readonly CdrDataGridColumnVisibilityManager.ColumnViewModel _column;
+
+			public CdrColumnForWebUI(TenantViewModel tenant, CdrDataGridColumnVisibilityManager.ColumnViewModel column)
+			{
+				_tenant = tenant;
+				_column = column;
+			}
+
+			public bool Visible
+			{
+				get { return _tenant.IsCdrColumnVisible(_column.UserFriendlyName, _column.IsVisible); }
+				set { _tenant.SetCdrColumnVisible(_column.UserFriendlyName, value); }
+			}
+
+			public string Id => _column.UserFriendlyName;
+			string IDataElementForHtmlTable.HtmlTableHeader => "<tr><th>Column</th><th>Visible</th></tr>";
+			string IDataElementForHtmlTable.HtmlTableRow => string.Format("<tr><td>{0}</td><td><s3CheckBox value='Visible' /></td></tr>", System.Web.HttpUtility.HtmlEncode(Id));
+		}
 	}
 }

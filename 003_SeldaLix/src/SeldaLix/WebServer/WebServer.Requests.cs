@@ -166,6 +166,9 @@ namespace SeldaLix.WebServer
             { "/DynamicBlacklistDetails.html", Page("DynamicBlacklistDetailsPage") },
             { "/DialerCampaignDetails.html", Page("DialerCampaignDetailsPage") },
             { "/CDR.html", Page("CdrPage") },
+            { "/CDRColumns.html", Page("CdrColumnsPage") },
+            { "/Incoming.html", Page("IncomingPage", false) },
+            { "/IncomingVisual.html", Page("IncomingPage", true) },
             { "/CallDetails.html", Page("CallDetailsPage") },
             { "/VoipStatusCallDetails.html", Page("VoipStatusCallDetailsPage") },
             { "/ContinuousTestResult.html", Page("ContinuousTestResultPage") },
@@ -351,6 +354,7 @@ namespace SeldaLix.WebServer
             new[] { "/SmsCdr.html", "SMS CDR" },
             new[] { "/DynamicBlackLists.html", "Dynamic blacklists" }, new[] { "/FirewallManagement.html", "Firewall" },
             new[] { "/NotificationSettings.html", "Notifications" }, new[] { "/Jobs.html", "Jobs" }, new[] { "/AudioFilesManager.html", "Audio files" },
+            new[] { "/Incoming.html", "Incoming script" },
             new[] { "/SystemLogFiles.html", "Logs" }, new[] { "/CallXmlDocumentation.html", "CallXML" }, new[] { "/OriginatorHome.html", "Home" },
         };
 

@@ -359,8 +359,8 @@ namespace SeldaLix.SIP.MvvmLevel
             {
                 StringBuilder row = new StringBuilder();
                 row.Append("<tr>");
-                // This is always HTML with the default column set.
-                row.Append(GetTableRow(null));
+                // This is always HTML with the columns of the web user's tenant.
+                row.Append(GetTableRow(null, ColumnsForWebUI));
                 row.Append("</tr>");
                 return row.ToString();
             }

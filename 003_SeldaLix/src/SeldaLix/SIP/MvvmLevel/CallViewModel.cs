@@ -519,6 +519,19 @@ namespace SeldaLix.SIP.MvvmLevel
         }
 
         /// <summary>
+        /// The CDR columns as the web user's tenant (the admin's: "") shows them: copies with the
+        /// tenant's visibility (TenantViewModel.IsCdrColumnVisible, /CDRColumns.html).
+        /// </summary>
+        static List<CdrDataGridColumnVisibilityManager.ColumnViewModel> ColumnsForWebUI
+        {
+            get
+            {
+                var tenant = WebThreadContext.CurrentTenantCLnullable ?? MainViewModel.Instance.Tenants.GetTenantById("", true);
+                return tenant?.CdrColumnsForWebUI.Select(x => new CdrDataGridColumnVisibilityManager.ColumnViewModel { UserFriendlyName = x.Id, IsVisible = x.Visible }).ToList();
+            }
+        }
+
+        /// <summary>
         /// Wraps the HTML form of the header, with a null delimiter, in a single table row.
         /// </summary>
         string IDataElementForHtmlTable.HtmlTableHeader
@@ -527,7 +540,7 @@ namespace SeldaLix.SIP.MvvmLevel
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("<tr>");
-                sb.Append(GetTableHeader(null));
+                sb.Append(GetTableHeader(null, ColumnsForWebUI));
                 sb.Append("</tr>");
                 return sb.ToString();
             }

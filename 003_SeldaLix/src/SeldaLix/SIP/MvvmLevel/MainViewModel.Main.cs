@@ -654,12 +654,45 @@ namespace SeldaLix.SIP.MvvmLevel
         }
 
         /// <summary>
-        /// The incoming calls' script as the web UI's CallXML editor reads and writes it.
+        /// The incoming calls' script as the web UI's pages (/Incoming.html, the CallXML editor of
+        /// /IncomingVisual.html) read and write it: a tenant's own script (run by &lt;runtenantscript&gt;)
+        /// for a tenant, else the system's. A script that does not parse is refused and the old one stays.
         /// </summary>
         public string IncomingCallXmlForVisualWebUI
         {
-            get { WebThreadContext.AssertReadAccessForWebAPI(); return IncomingCallXml; }
-            set { WebThreadContext.AssertWriteAccessForWebAPI(); IncomingCallXml = value; }
+            get
+            {
+                WebThreadContext.AssertReadAccessForWebAPI();
+                var tenant = WebThreadContext.CurrentTenant;
+                return tenant == null ? IncomingCallXml : (tenant.Script ?? new XElement("callxml")).ToString();
+            }
+            set
+            {
+                WebThreadContext.AssertWriteAccessForWebAPI();
+                var script = XElement.Parse(value);
+                if (WebThreadContext.CurrentTenant != null)
+                    WebThreadContext.CurrentTenant.Script = script;
+                else
+                    IncomingCallXml = value;
+            }
+        }
+
+        /// <summary>
+        /// The CallXML editor's help: the documentation of each action by its tag.
+        /// </summary>
+        public Dictionary<string, Lib.HtmlDocParser.CallXmlActionDoc> CallXmlActionDocs { get { return Lib.HtmlDocParser.CallXmlDocs; } }
+
+        /// <summary>
+        /// The CallXML editor's list of actions: &lt;actions&gt;&lt;action tag requiredAttrs (names
+        /// separated by ';')/&gt;...&lt;/actions&gt;.
+        /// </summary>
+        public string CallXmlActionsInfoXml
+        {
+            get
+            {
+                return new XElement("actions", Lib.HtmlDocParser.CallXmlDocs.Values.Select(x => new XElement("action", new XAttribute("tag", x.TagName),
+                    new XAttribute("requiredAttrs", string.Join(";", x.ParsedAttributes.Where(a => a.Optionality == "required").Select(a => a.Name)))))).ToString();
+            }
         }
 
         /// <summary>
