@@ -161,7 +161,10 @@ namespace SeldaLix.Tests.Sip
 			Assert.Contains ("Originator o1 balance is low", catcher.Mails [0]);
 			Assert.Contains ("o1@localhost", catcher.Mails [0]);
 
-			// more free disk than any disk has: the server alert goes to the admin's addresses
+			// the alert, disabled through some 1 s checks (the free disk below its 100000 MB fallback, as here), leaves its state alone
+			Thread.Sleep (2500);
+			Assert.False (_mvm.Tenants.GetTenantById ("").LowDiskSpaceNotificationAlerted);
+			// enabled later, with more free disk than any disk has: the server alert goes to the admin's addresses
 			_mvm.Tenants.GetTenantById ("").EmailsCsv = "admin@localhost";
 			settings ["low disk space"].Threshold = 1e9;
 			settings ["low disk space"].Enabled = true;

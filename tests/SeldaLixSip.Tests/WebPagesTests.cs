@@ -3,8 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using SeldaLix.CallXml;
 using SeldaLix.SIP.MvvmLevel;
+using SeldaLix.Softswitch;
 using Xunit;
 using static SeldaLix.Tests.Sip.TestSupport;
 
@@ -21,12 +23,13 @@ namespace SeldaLix.Tests.Sip
 		readonly MainViewModel _mvm;
 		readonly WebClientForTests _web;
 		readonly string _admin;
+		readonly int _sipPort = FreeUdpPort ();
 
 		public WebPagesTests ()
 		{
 			Directory.CreateDirectory (_dir);
 			var settings = Path.Combine (_dir, "s.xml");
-			File.WriteAllText (settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + FreeUdpPort () +
+			File.WriteAllText (settings, "<settings><WebAdminPassword>secret</WebAdminPassword><LocalSIPPort>" + _sipPort +
 				"</LocalSIPPort><LocalSmppAddress>127.0.0.1</LocalSmppAddress><LocalSmppPorts>" + FreeTcpPort () + "</LocalSmppPorts></settings>");
 			ProductInfo.ProductIsSeldalixSoftswitch = true;
 			_mvm = StartMainViewModel (LauncherType.winService, settings, true);
@@ -61,6 +64,25 @@ namespace SeldaLix.Tests.Sip
 		string Table (string path)
 		{
 			return Api (path + "?table=true", null).Content.ReadAsStringAsync ().Result;
+		}
+
+		/// <summary>An originator that calls from 127.0.0.1, so that sipp's calls are claimed without a password.</summary>
+		void IpOriginator ()
+		{
+			Api ("MainViewModel/Originators/NewOriginator/OriginatorId", "O1");
+			Api ("MainViewModel/Originators/NewOriginator/RoutingGroupId", "RG1");
+			Api ("MainViewModel/Originators/NewOriginator/ServicePlanId", "SP1");
+			Api ("MainViewModel/Originators/AddNewOriginator");
+			Api ("MainViewModel/Originators/Originators/O1/AuthIpAddresses", "127.0.0.1");
+		}
+
+		/// <summary>One call of sipp's uac to the softswitch: its exit code (0: answered).</summary>
+		int SippCall ()
+		{
+			using (var sipp = Sipp ("-sn uac 127.0.0.1:" + _sipPort + " -i 127.0.0.1 -p " + FreeUdpPort ())) {
+				Assert.True (sipp.WaitForExit (15000));
+				return sipp.ExitCode;
+			}
 		}
 
 		[Fact]
@@ -122,6 +144,78 @@ namespace SeldaLix.Tests.Sip
 			Assert.Equal (new[] { "127.0.0.2" }, child.AuthIpAddressesArr);
 			Assert.Equal ("/OriginatorHome.html", _web.Send (HttpMethod.Get, "/", _web.Login ("bob", "bobpw")).Headers.Location.OriginalString);
 			Assert.Contains ("already exists", _web.Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result);
+			// bob's IP address and tech. prefix: refused with the reason, and no account is left
+			form = "user=carol&password=carolpw&routeType=CLI&ipAddress=127.0.0.2&techPrefix=55";
+			Assert.Contains ("There is another with originator auth. IP address", _web.Send (HttpMethod.Post, "/Signup.html", null, form).Content.ReadAsStringAsync ().Result);
+			Assert.Null (_mvm.Originators.GetById ("carol", ""));
+		}
+
+		[Fact]
+		public void Admin_EditsTheIncomingScript_AsTextAndInTheCallXmlEditor_TheNextCallRunsIt ()
+		{
+			IpOriginator ();
+			Assert.Contains ("&lt;runtenantscript/&gt;", Page ("/Incoming.html"));
+			Api ("MainViewModel/IncomingCallXmlForVisualWebUI", "<callxml><accept/><wait value='5'/></callxml>");
+			Assert.Equal (0, SippCall ());
+
+			// the editor loads the script, the actions with their required attributes and their help, and puts the whole script back
+			Assert.Contains ("s3_callxml_load('/API/MainViewModel/IncomingCallXmlForVisualWebUI'", Page ("/IncomingVisual.html"));
+			Assert.Contains ("<action tag=\"callgroup\" requiredAttrs=\"value\" />", Api ("MainViewModel/CallXmlActionsInfoXml", null).Content.ReadAsStringAsync ().Result);
+			Assert.Contains ("s3_callxml_attrName='value'", Api ("MainViewModel/CallXmlActionDocs/hangup/HtmlForExistingElementFullParameters", null).Content.ReadAsStringAsync ().Result);
+			var put = _web.Send (HttpMethod.Put, "/API/MainViewModel/IncomingCallXmlForVisualWebUI?rnd=a1&authToken=", _admin, "<callxml><hangup/><accept/><wait value=\"5\"/></callxml>");
+			Assert.Equal (HttpStatusCode.OK, put.StatusCode);
+			Assert.Equal (1, SippCall ());
+		}
+
+		[Fact]
+		public void IncomingScript_ThatDoesNotParseIsRefused_ATenantEditsItsOwn ()
+		{
+			Assert.Equal (HttpStatusCode.InternalServerError, _web.Send (HttpMethod.Post, "/API/MainViewModel/IncomingCallXmlForVisualWebUI", _admin, "<callxml><accept>").StatusCode);
+			Assert.Equal (IncomingCallScriptViewModel.DefaultSoftswitchScript, _mvm.IncomingCallXml);
+
+			Api ("MainViewModel/Tenants/NewTenant/TenantId", "ten1");
+			Api ("MainViewModel/Tenants/NewTenant/Password", "tenpw");
+			Api ("MainViewModel/Tenants/AddNewTenant");
+			var tenant = _web.Login ("ten1", "tenpw");
+			Assert.Equal (HttpStatusCode.OK, _web.Send (HttpMethod.Get, "/Incoming.html", tenant).StatusCode);
+			_web.Api (tenant, "MainViewModel/IncomingCallXmlForVisualWebUI", "<callxml><hangup/></callxml>");
+			Assert.Equal ("hangup", _mvm.Tenants.GetTenantById ("ten1").Script.Elements ().Single ().Name.LocalName);
+			Assert.Equal (IncomingCallScriptViewModel.DefaultSoftswitchScript, _mvm.IncomingCallXml);
+		}
+
+		/// <summary>The CDR table of /CDR.html once its "load" has read the CSV CDR.</summary>
+		string CdrTable ()
+		{
+			Page ("/CDR.html");
+			Api ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_BeginLoading");
+			WaitUntil (() => Table ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_Calls").Contains ("<td"), 10000);
+			return Table ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_Calls");
+		}
+
+		[Fact]
+		public void HidingACdrColumn_OnCdrColumnsPage_HidesItOnTheCdrPage ()
+		{
+			_mvm.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui (); // as SoftSwitchService does
+			IpOriginator ();
+			Api ("MainViewModel/IncomingCallXmlForVisualWebUI", "<callxml><accept/><wait value='5'/></callxml>");
+			Assert.Equal (0, SippCall ());
+			Assert.Contains ("<th>CallerId</th>", CdrTable ());
+
+			Assert.Contains ("<td>CallerId</td>", Page ("/CDRColumns.html"));
+			Api ("MainViewModel/CurrentTenant/CdrColumnsForWebUI/CallerId/Visible", "false");
+			var table = CdrTable ();
+			Assert.DoesNotContain ("<th>CallerId</th>", table);
+			var rows = Regex.Matches (table, "<tr>.*?</tr>", RegexOptions.Singleline).Cast<Match> ().Select (x => x.Value).ToList ();
+			Assert.Equal (Regex.Matches (rows [0], "<th").Count, Regex.Matches (rows [1], "<td").Count);
+		}
+
+		[Fact]
+		public void CompanyRow_PlusLink_OpensTheCompanysInvoices ()
+		{
+			Api ("MainViewModel/Companies/NewCompany/CompanyId", "comp1");
+			Api ("MainViewModel/Companies/AddNewCompany");
+			var link = Regex.Match (Table ("MainViewModel/Companies/CompaniesForWebUI"), "href='([^']*)' title='invoices'").Groups [1].Value;
+			Assert.Contains ("Invoices for company 'comp1'", Page (link));
 		}
 
 		[Fact]
