@@ -183,13 +183,11 @@ namespace SeldaLix.Tests.Sip
 			Assert.Equal (IncomingCallScriptViewModel.DefaultSoftswitchScript, _mvm.IncomingCallXml);
 		}
 
-		/// <summary>The CDR table of /CDR.html once its "load" has read the CSV CDR.</summary>
+		/// <summary>The CDR table of /CDR.html ("" while the reader task is adding to it).</summary>
 		string CdrTable ()
 		{
-			Page ("/CDR.html");
-			Api ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_BeginLoading");
-			WaitUntil (() => Table ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_Calls").Contains ("<td"), 10000);
-			return Table ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_Calls");
+			var r = _web.Send (HttpMethod.Get, "/API/MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_Calls?table=true", _admin);
+			return r.StatusCode == HttpStatusCode.OK ? r.Content.ReadAsStringAsync ().Result : "";
 		}
 
 		[Fact]
@@ -199,6 +197,10 @@ namespace SeldaLix.Tests.Sip
 			IpOriginator ();
 			Api ("MainViewModel/IncomingCallXmlForVisualWebUI", "<callxml><accept/><wait value='5'/></callxml>");
 			Assert.Equal (0, SippCall ());
+			Assert.Contains ("/CDRColumns.html", Page ("/CDR.html"));
+			Api ("MainViewModel/Cdr/WebUserCommonFields/MaxDisplayedCallsCount", "1");
+			Api ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_BeginLoading");
+			WaitUntil (() => CdrTable ().Contains ("<td"), 10000);
 			Assert.Contains ("<th>CallerId</th>", CdrTable ());
 
 			Assert.Contains ("<td>CallerId</td>", Page ("/CDRColumns.html"));

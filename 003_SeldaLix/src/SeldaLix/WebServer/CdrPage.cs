@@ -12,7 +12,7 @@ namespace SeldaLix.WebServer
         static public void ProcessPage(WebServer webServerCore, StreamWriter writer)
         {
             const string path = "MainViewModel/Cdr/WebUserCommonFields/";
-            var page = new StringBuilder("<h1>CDR</h1><a href='/CDRColumns.html'>columns...</a><div style='background:#DDD; padding:3px'><table>");
+            var page = new StringBuilder("<h1>CDR</h1>" + (WebThreadContext.ReadAccessToWebPage("/CDRColumns.html") ? "<a href='/CDRColumns.html'>columns...</a>" : "") + "<div style='background:#DDD; padding:3px'><table>");
             foreach (var filter in new[] { "MinDisplayedDestroyedDateTime", "MaxDisplayedDestroyedDateTime", "FilterCallerId", "FilterCalledId", "FilterCallerIdPrefixes",
                 "FilterCalledIdPrefixes", "FilterCallerIp", "FilterOriginatorId", "FilterTerminatorId", "FilterDialerCampaignId", "FilterStatusCodes", "MaxDisplayedCallsCount" })
                 page.AppendFormat("<tr><td>{0}</td><td><s3EditText value='{1}{0}' refreshPage='true' /></td></tr>", filter, path);
