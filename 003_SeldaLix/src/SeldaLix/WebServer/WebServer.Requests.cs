@@ -171,6 +171,9 @@ namespace SeldaLix.WebServer
             { "/CDR.html", Page("CdrPage") },
             { "/Status.html", Page("StatusPage") },
             { "/CurrentCalls.html", Page("CurrentCallsPage") },
+            { "/CDRColumns.html", Page("CdrColumnsPage") },
+            { "/Incoming.html", Page("IncomingPage", false) },
+            { "/IncomingVisual.html", Page("IncomingPage", true) },
             { "/CallDetails.html", Page("CallDetailsPage") },
             { "/VoipStatusCallDetails.html", Page("VoipStatusCallDetailsPage") },
             { "/ContinuousTestResult.html", Page("ContinuousTestResultPage") },
@@ -358,6 +361,7 @@ namespace SeldaLix.WebServer
             new[] { "/SmsCdr.html", "SMS CDR" },
             new[] { "/DynamicBlackLists.html", "Dynamic blacklists" }, new[] { "/FirewallManagement.html", "Firewall" },
             new[] { "/NotificationSettings.html", "Notifications" }, new[] { "/Jobs.html", "Jobs" }, new[] { "/AudioFilesManager.html", "Audio files" },
+            new[] { "/Incoming.html", "Incoming script" },
             new[] { "/SystemLogFiles.html", "Logs" }, new[] { "/CallXmlDocumentation.html", "CallXML" }, new[] { "/OriginatorHome.html", "Home" },
         };
 
