@@ -201,7 +201,11 @@ namespace SeldaLix.Tests.Sip
 			Api ("MainViewModel/Cdr/WebUserCommonFields/MaxDisplayedCallsCount", "1");
 			Api ("MainViewModel/Cdr/WebUserCommonFields/AsyncCdrDisplay_BeginLoading");
 			WaitUntil (() => CdrTable ().Contains ("<td"), 10000);
-			Assert.Contains ("<th>CallerId</th>", CdrTable ());
+			// the status page's calls table leaves the web threads rendering CDR rows in CDR columns
+			for (int i = 0; i < 3; i++) {
+				Table ("MainViewModel/DisplayedCurrentCallsForStatusWebUI");
+				Assert.Contains ("<th>CallerId</th>", CdrTable ());
+			}
 
 			Assert.Contains ("<td>CallerId</td>", Page ("/CDRColumns.html"));
 			Api ("MainViewModel/CurrentTenant/CdrColumnsForWebUI/CallerId/Visible", "false");

@@ -207,6 +207,8 @@ namespace SeldaLix.WebServer
             WebThreadContext.ProcessingRequestNow = true;
             WebThreadContext.DemoMode = false;
             WebThreadContext.WebAuthenticationSetup = false;
+            // a list of calls sets its own mode (the status page's), else calls render as CDR rows
+            CallViewModel.DisplayMode = CallViewModel.DisplayModes.None;
             object identity = null;
             try
             {
