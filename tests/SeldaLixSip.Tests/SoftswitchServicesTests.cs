@@ -216,7 +216,7 @@ namespace SeldaLix.Tests.Sip
 				null, new GoipGateway.Sim { Iccid = "8938599001", Imsi = "219019001", Msisdn = "38591000001", Balance = 12.34m, Operator = "StandInGsm" } });
 			_standIns.Add (gateway);
 
-			WaitUntil (() => _mvm.Sims.Find ("8938599001")?.CurrentChannel != null);
+			WaitUntil (() => { lock (_mvm.Sims.SimsForAllTenants) return _mvm.Sims.Find ("8938599001")?.CurrentChannel != null; });
 			var sim = _mvm.Sims.Find ("8938599001");
 			Assert.Equal (2, sim.CurrentChannel.Id);
 			Assert.Equal ("gw1", sim.LastGatewayIdWhereSimWasDetected);
