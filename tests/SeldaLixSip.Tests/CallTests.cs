@@ -167,7 +167,7 @@ namespace SeldaLix.Tests.Sip
 		[Fact]
 		public void CallGroupSerial_JoinsTheCallerWithTheLegThatAnswers ()
 		{
-			string tone = Tone (), recorded = Path.Combine (_dir, "rec.wav");
+			string tone = Tone ();
 			// B answers the group's leg and plays the tone on it; B's call to A records what A passes on
 			AnswerOnB (call => call.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null));
 			_mvm.IncomingCallXml = "<callxml><callgroups><group name='g' mode='serial'><callgroupitem value='sip:200@127.0.0.1:" + _portB +
@@ -175,17 +175,7 @@ namespace SeldaLix.Tests.Sip
 			Exception result = new Exception ("no answer yet");
 			var outgoing = Call (_b, _portA, e => result = e);
 			WaitUntil (() => result == null);
-			IDisposable recorder = null;
-			OnSskThread (() => {
-				outgoing.BeginGetProxyInprocessPoint (ar => {
-					var point = outgoing.EndGetProxyInprocessPoint (ar);
-					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
-				});
-				return 0;
-			});
-			Thread.Sleep (1000);
-			OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
-			Assert.True (MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000) > 1000);
+			Assert.True (LoudSamplesHeardOn (outgoing) > 1000);
 		}
 
 		[Fact]

@@ -48,22 +48,12 @@ namespace SeldaLix.Tests.Sip
 		int ToneHeardBackByB (string incomingCallXml)
 		{
 			_mvm.IncomingCallXml = incomingCallXml;
-			string tone = Tone (), recorded = Path.Combine (_dir, "rec.wav");
+			string tone = Tone ();
 			Exception result = new Exception ("no answer yet");
 			var outgoing = Call (_b, _portA, e => result = e);
 			WaitUntil (() => result == null);
-			IDisposable recorder = null;
-			OnSskThread (() => {
-				outgoing.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null);
-				outgoing.BeginGetProxyInprocessPoint (ar => {
-					var point = outgoing.EndGetProxyInprocessPoint (ar);
-					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
-				});
-				return 0;
-			});
-			Thread.Sleep (1000);
-			OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
-			return MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000);
+			OnSskThread (() => { outgoing.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null); return 0; });
+			return LoudSamplesHeardOn (outgoing);
 		}
 
 		[Fact]

@@ -173,6 +173,25 @@ namespace SeldaLix.Tests.Sip
 				w.Write (Enumerable.Range (0, 8000).Select (i => (short)(8000 * Math.Sin (i * Math.PI / 4))).ToArray ());
 			return tone;
 		}
+
+		/// <summary>
+		/// Records what the call hears for 1 s, then hangs it up; returns the number of loud samples.
+		/// </summary>
+		protected int LoudSamplesHeardOn (SipCall outgoing)
+		{
+			string recorded = Path.Combine (_dir, "rec.wav");
+			IDisposable recorder = null;
+			TestSupport.OnSskThread (() => {
+				outgoing.BeginGetProxyInprocessPoint (ar => {
+					var point = outgoing.EndGetProxyInprocessPoint (ar);
+					point.BeginCreateRecorder (new RecorderDescription (recorded), ar2 => recorder = point.EndCreateRecorder (ar2));
+				});
+				return 0;
+			});
+			Thread.Sleep (1000);
+			TestSupport.OnSskThread (() => { recorder.Dispose (); outgoing.ReleaseAndDispose (); return 0; });
+			return MediaGatewayStandIn.Wav.Read (recorded).Count (x => Math.Abs ((int)x) > 4000);
+		}
 	}
 
 	/// <summary>
