@@ -80,8 +80,11 @@ namespace SeldaLix.Tests.SipTesterForm
 				.Save (Path.Combine (BinDir, Program.SettingsFileNames [0]));
 			_formThread = new Thread (() => {
 				StaticObjects.Initialize (Program.SettingsFileNames, "SipTester");
-				_form = new TesterForm ();
-				Application.Run (_form);
+				var form = new TesterForm ();
+				// The test gets the window once it is shown: under Mono it has a handle while it still creates its
+				// controls (WM_SHOWWINDOW), and an Invoke until then runs the call on the test's thread.
+				form.Shown += (s, e) => _form = form;
+				Application.Run (form);
 			});
 			_formThread.SetApartmentState (ApartmentState.STA);
 			_formThread.Start ();
