@@ -88,7 +88,7 @@ namespace SeldaLix.Tests.SipTesterForm
 			});
 			_formThread.SetApartmentState (ApartmentState.STA);
 			_formThread.Start ();
-			WaitFor (() => _form != null && _form.IsHandleCreated && MainViewModel.Instance != null && MainViewModel.Instance.InitializingIsCompleted, 20, "the window and its engine");
+			WaitFor (() => _form != null && MainViewModel.Instance != null && MainViewModel.Instance.InitializingIsCompleted && TextOf ("labelStatus").StartsWith ("current: "), 20, "the window and its engine");
 		}
 
 		T OnForm<T> (Func<T> f) => (T) _form.Invoke (f);
