@@ -80,12 +80,15 @@ namespace SeldaLix.Tests.SipTesterForm
 				.Save (Path.Combine (BinDir, Program.SettingsFileNames [0]));
 			_formThread = new Thread (() => {
 				StaticObjects.Initialize (Program.SettingsFileNames, "SipTester");
-				_form = new TesterForm ();
-				Application.Run (_form);
+				var form = new TesterForm ();
+				// The test gets the window once it is shown: under Mono it has a handle while it still creates its
+				// controls (WM_SHOWWINDOW), and an Invoke until then runs the call on the test's thread.
+				form.Shown += (s, e) => _form = form;
+				Application.Run (form);
 			});
 			_formThread.SetApartmentState (ApartmentState.STA);
 			_formThread.Start ();
-			WaitFor (() => _form != null && _form.IsHandleCreated && MainViewModel.Instance != null && MainViewModel.Instance.InitializingIsCompleted, 20, "the window and its engine");
+			WaitFor (() => _form != null && MainViewModel.Instance != null && MainViewModel.Instance.InitializingIsCompleted && TextOf ("labelStatus").StartsWith ("current: "), 20, "the window and its engine");
 		}
 
 		T OnForm<T> (Func<T> f) => (T) _form.Invoke (f);
