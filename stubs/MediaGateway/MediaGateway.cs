@@ -408,8 +408,9 @@ namespace SeldaLix.MediaGatewayStandIn
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(text);
-                _socket.SendTo(bytes, to);
+                // taken before it goes: the answer can be received (and taken) before SendTo returns
                 PacketAnalyser.Capture(bytes, bytes.Length, LocalAddress, LocalPort, to.Address.ToString(), to.Port);
+                _socket.SendTo(bytes, to);
             }
             catch (Exception e)
             {

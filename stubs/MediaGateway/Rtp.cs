@@ -681,8 +681,8 @@ namespace SeldaLix.MediaGatewayStandIn
             }
             try
             {
-                Socket.SendTo(packet, Remote);
                 PacketAnalyser.Capture(packet, packet.Length, LocalAddress, LocalPort, Remote.Address.ToString(), Remote.Port);
+                Socket.SendTo(packet, Remote);
                 if (RtcpSocket != null && ++_rtcpTicks % 100 == 0)
                     RtcpSocket.SendTo(BuildSenderReport(), new IPEndPoint(Remote.Address, Remote.Port + 1));
             }
