@@ -194,6 +194,28 @@ namespace SeldaLix.Tests.Sip
 			Assert.Equal (exitCode, sipp.ExitCode);
 		}
 
+		/// <summary>
+		/// Starts the caller once both terminators listen; the three end well (else are killed). Returns the caller's time in ms.
+		/// </summary>
+		static long CallThrough (Process t1, Process t2, Func<Process> startCaller)
+		{
+			Process caller = null;
+			try {
+				Thread.Sleep (300);
+				var started = Stopwatch.StartNew ();
+				caller = startCaller ();
+				AssertEnded (caller);
+				long ms = started.ElapsedMilliseconds;
+				AssertEnded (t1);
+				AssertEnded (t2);
+				return ms;
+			} finally {
+				Kill (t1, t2);
+				if (caller != null)
+					Kill (caller);
+			}
+		}
+
 		static void Kill (params Process[] processes)
 		{
 			foreach (var p in processes) {
@@ -207,18 +229,8 @@ namespace SeldaLix.Tests.Sip
 		public void Originators_ByIpAndByPassword_RouteThroughTheRoutingGroup_FailOverFrom503_AndAreBilled ()
 		{
 			var originator = _mvm.Originators.OriginatorsForAllTenants.Single (x => x.OriginatorId == "oip");
-			Process t1 = Rejecting (_port1, 503), t2 = Sipp ("-sn uas", "-p " + _port2), caller = null;
-			try {
-				Thread.Sleep (300);
-				caller = Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 1000 -p " + FreeUdpPort ());
-				AssertEnded (caller);
-				AssertEnded (t1);
-				AssertEnded (t2);
-			} finally {
-				Kill (t1, t2);
-				if (caller != null)
-					Kill (caller);
-			}
+			CallThrough (Rejecting (_port1, 503), Sipp ("-sn uas", "-p " + _port2),
+				() => Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 1000 -p " + FreeUdpPort ()));
 			var a = LegA ("oip");
 			Assert.Equal ("t2", a.TerminatorId);
 			Assert.Equal (2, OutgoingLegsCount ());
@@ -230,8 +242,7 @@ namespace SeldaLix.Tests.Sip
 			WaitUntil (() => originator.Balance == 10m - 0.60m * billedS / 60m);
 
 			// not known by its IP address: challenged, then authenticated by user and password
-			t1 = Rejecting (_port1, 503);
-			t2 = Sipp ("-sn uas", "-p " + _port2);
+			Process t1 = Rejecting (_port1, 503), t2 = Sipp ("-sn uas", "-p " + _port2), caller = null;
 			try {
 				Thread.Sleep (300);
 				caller = CallerWithPassword ("38599000");
@@ -332,18 +343,7 @@ namespace SeldaLix.Tests.Sip
 		{
 			string file = Path.Combine (CdrViewModel.CdrDirectory, DateTime.UtcNow.ToString ("yyyy_MM_dd", CultureInfo.InvariantCulture) + ".csv");
 			int before = File.Exists (file) ? File.ReadAllLines (file).Length : 1;
-			Process t1 = Rejecting (_port1, 503, 10), t2 = Rejecting (_port2, 500, 10), caller = null;
-			try {
-				Thread.Sleep (300);
-				caller = CallerExpecting ("38591000", 500, 10);
-				AssertEnded (caller);
-				AssertEnded (t1);
-				AssertEnded (t2);
-			} finally {
-				Kill (t1, t2);
-				if (caller != null)
-					Kill (caller);
-			}
+			CallThrough (Rejecting (_port1, 503, 10), Rejecting (_port2, 500, 10), () => CallerExpecting ("38591000", 500, 10));
 			// the rows as written when each leg ended
 			var columns = CdrViewModel.GetColumnNames ().ToList ();
 			System.Collections.Generic.List<string[]> rows = null;
@@ -358,20 +358,8 @@ namespace SeldaLix.Tests.Sip
 		public void Routing_FailsOverFromATerminatorThatSendsNo18xWithinItsTimeout ()
 		{
 			// t1 takes the INVITE and never responds: after its 18x timeout (1 s) it gets a CANCEL, t2 the call
-			Process t1 = Sipp ("<recv request='INVITE' /><recv request='CANCEL' />", "-p " + _port1), t2 = Sipp ("-sn uas", "-p " + _port2), caller = null;
-			try {
-				Thread.Sleep (300);
-				var started = Stopwatch.StartNew ();
-				caller = Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 500 -p " + FreeUdpPort ());
-				AssertEnded (caller);
-				Assert.InRange (started.ElapsedMilliseconds, 1000, 6000);
-				AssertEnded (t1);
-				AssertEnded (t2);
-			} finally {
-				Kill (t1, t2);
-				if (caller != null)
-					Kill (caller);
-			}
+			Assert.InRange (CallThrough (Sipp ("<recv request='INVITE' /><recv request='CANCEL' />", "-p " + _port1), Sipp ("-sn uas", "-p " + _port2),
+				() => Sipp ("-sn uac", "127.0.0.1:" + _port + " -s 38591123 -d 500 -p " + FreeUdpPort ())), 1000, 6000);
 			Assert.Equal ("t2", LegA ("oip").TerminatorId);
 			lock (_mvm.Cdr.MemoryCalls)
 				Assert.Contains (_mvm.Cdr.MemoryCalls, c => c.Direction == "out" && (int)c.SipCallReleaseCause == 408);
