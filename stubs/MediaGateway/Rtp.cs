@@ -221,7 +221,7 @@ namespace SeldaLix.MediaGatewayStandIn
         uint _timestamp = (uint)new Random(Guid.NewGuid().GetHashCode()).Next();
         bool _marker = true;
 
-        readonly Queue<short[]> _received = new Queue<short[]>();
+        readonly Queue<short> _received = new Queue<short>();
         public short[] Own = new short[FrameSamples];
         public readonly Dictionary<RtpTerm, MediaDirection> Connections = new Dictionary<RtpTerm, MediaDirection>();
 
@@ -565,10 +565,11 @@ namespace SeldaLix.MediaGatewayStandIn
                 }
                 _lastTransit = transit;
                 var samples = G711.Decode(p, headerLength, length - headerLength, pt == 8 ? PayloadType.G711A : PayloadType.G711U);
-                _received.Enqueue(samples);
+                foreach (var x in samples)
+                    _received.Enqueue(x);
                 foreach (var d in _detectors)
                     d.OnFrame(samples);
-                while (_received.Count > 10)
+                while (_received.Count > 10 * FrameSamples)
                     _received.Dequeue();
             }
         }
@@ -582,18 +583,14 @@ namespace SeldaLix.MediaGatewayStandIn
             lock (_lock)
             {
                 if (Socket != null)
-                    Own = _received.Count > 0 ? Fit(_received.Dequeue()) : new short[FrameSamples];
+                {
+                    Own = new short[FrameSamples];
+                    for (int i = 0; i < FrameSamples && _received.Count > 0; i++)
+                        Own[i] = _received.Dequeue();
+                }
                 else
                     Own = NextPlayerFrame() ?? new short[FrameSamples];
             }
-        }
-
-        static short[] Fit(short[] s)
-        {
-            if (s.Length == FrameSamples) return s;
-            var r = new short[FrameSamples];
-            Array.Copy(s, r, Math.Min(s.Length, FrameSamples));
-            return r;
         }
 
         /// <summary>

@@ -214,7 +214,7 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
-		public void Kernel_CancelsItsRingingCall_AndAcknowledgesThe487 ()
+		public void Kernel_CancelsItsRingingCall_AndAcknowledgesThe487_ItsCdrSays487 ()
 		{
 			// sipp rings, takes the CANCEL and sends 487 again until it is acknowledged
 			string scenario = Path.Combine (_dir, "cancelled.xml"), to = "[last_To:];tag=[pid]SIPpTag01[call_number]\n[last_Call-ID:]\n";
@@ -231,6 +231,7 @@ namespace SeldaLix.Tests.Sip
 				OnSskThread (() => { call.ReleaseAndDispose (); return 0; });
 				Assert.True (sipp.WaitForExit (10000));
 				Assert.Equal (0, sipp.ExitCode);
+				Assert.Equal (StatusCode.RequestTerminated, call.CallViewModel.SipCallReleaseCause);
 			}
 		}
 

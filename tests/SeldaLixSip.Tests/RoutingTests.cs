@@ -93,14 +93,26 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		/// <summary>
-		/// A terminator that sends the provisional response (a 183 with SDP and 0.6 s of tone from its
-		/// media port), answers 1 s later and takes the BYE.
+		/// A terminator that sends the provisional response (a 183 with SDP and 0.6 s of tone in 30 ms
+		/// packets from its media port), answers 1 s later and takes the BYE.
 		/// </summary>
 		Process Ringing (int port, int provisional)
 		{
-			string tone = Path.Combine (_dir, "tone.ulaw"), to = "[last_To:];tag=[pid]SIPpTag01[call_number]";
-			File.WriteAllBytes (tone, MediaGatewayStandIn.G711.Encode (Tone (4800), PayloadType.G711U));
-			return Sipp ("<recv request='INVITE' />" + (provisional == 183 ? Response (183, to, Sdp) + "<nop><action><exec rtp_stream='" + tone + ",1,0' /></action></nop>" : Response (180, to, "Content-Length: 0\n"))
+			string tone = Path.Combine (_dir, "tone.pcap"), to = "[last_To:];tag=[pid]SIPpTag01[call_number]";
+			var ulaw = MediaGatewayStandIn.G711.Encode (Tone (4800), PayloadType.G711U);
+			using (var w = new BinaryWriter (File.Create (tone))) {
+				w.Write (new uint [] { 0xa1b2c3d4, 0x00040002, 0, 0, 65535, 1 }.SelectMany (BitConverter.GetBytes).ToArray ());
+				for (int i = 0; i < 20; i++) {
+					// Ethernet, IPv4 127.0.0.1 to 127.0.0.1 (280 bytes), UDP 6000 to 6002 (260 bytes), RTP PCMU
+					var frame = new byte [294];
+					new byte [] { 8, 0, 0x45, 0, 1, 24, 0, 0, 0, 0, 64, 17, 0, 0, 127, 0, 0, 1, 127, 0, 0, 1, 23, 112, 23, 114, 1, 4, 0, 0, 0x80, 0, 0, (byte)i }.CopyTo (frame, 12);
+					BitConverter.GetBytes (IPAddress.HostToNetworkOrder (240 * i)).CopyTo (frame, 46);
+					Array.Copy (ulaw, 240 * i, frame, 54, 240);
+					w.Write (new [] { 0, 30000 * i, 294, 294 }.SelectMany (BitConverter.GetBytes).ToArray ());
+					w.Write (frame);
+				}
+			}
+			return Sipp ("<recv request='INVITE' />" + (provisional == 183 ? Response (183, to, Sdp) + "<nop><action><exec play_pcap_audio='" + tone + "' /></action></nop>" : Response (180, to, "Content-Length: 0\n"))
 				+ "<pause milliseconds='1000' />" + Response (200, to, Sdp) + "<recv request='ACK' /><recv request='BYE' />" + Response (200, "[last_To:]", "Content-Length: 0\n"),
 				"-p " + port + " -mp " + FreeUdpPort ());
 		}
@@ -124,19 +136,20 @@ namespace SeldaLix.Tests.Sip
 		/// <summary>
 		/// A call to 38591123 that t1 refuses (503) and t2 takes, or that t1 takes: the terminator sends
 		/// the provisional response and answers 1 s later; the caller needs the response it expects
-		/// before the 200. Returns the number of loud RTP packets (a tone) that reached the caller.
+		/// before the 200. Returns the number of loud RTP packets (a tone) that reached the caller, which
+		/// come in one run, without a silent packet between them.
 		/// </summary>
 		int LoudPacketsOfRingingCall (bool t1Refuses, int sent, int expected)
 		{
-			int loud = 0;
+			var heard = new System.Collections.Generic.List<bool> ();
 			using (var media = new UdpClient (new IPEndPoint (IPAddress.Loopback, 0))) {
 				new Thread (() => {
 					try {
 						var from = new IPEndPoint (IPAddress.Any, 0);
 						while (true) {
 							var p = media.Receive (ref from);
-							if (MediaGatewayStandIn.G711.Decode (p, 12, p.Length - 12, PayloadType.G711U).Count (x => Math.Abs ((int)x) > 4000) > 40)
-								Interlocked.Increment (ref loud);
+							lock (heard)
+								heard.Add (MediaGatewayStandIn.G711.Decode (p, 12, p.Length - 12, PayloadType.G711U).Count (x => Math.Abs ((int)x) > 4000) > 40);
 						}
 					} catch (Exception) {
 					}
@@ -157,7 +170,10 @@ namespace SeldaLix.Tests.Sip
 						Kill (caller);
 				}
 			}
-			return loud;
+			lock (heard) {
+				Assert.DoesNotContain (false, heard.SkipWhile (x => !x).Reverse ().SkipWhile (x => !x));
+				return heard.Count (x => x);
+			}
 		}
 
 		/// <summary>

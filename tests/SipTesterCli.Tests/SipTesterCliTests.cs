@@ -208,6 +208,19 @@ namespace SeldaLix.Tests.SipTesterCli
 		}
 
 		[Fact]
+		public void CallsThatCannotBeCreated_FailThroughCallfailure_AndTheTestEnds ()
+		{
+			var dir = NewInstanceDir ();
+			var active = Start (dir, "TotalCalls", "2", "MaxCurrentCalls", "1", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerPort", "0",
+				"OutgoingCallXmlFile", Script (dir, "outgoing_uncreatable.xml", 0), "JsonReportFile", Path.Combine (dir, "report.json"));
+			active.WaitForExit (30);
+			Assert.True (active.ExitCode == 0, active.Text);
+			Assert.Contains ("\"Failed calls\": \"2\"", File.ReadAllText (Path.Combine (dir, "report.json")));
+			var log = string.Concat (Directory.GetFiles (Path.Combine (dir, "Logs"), "*.log", SearchOption.AllDirectories).Select (File.ReadAllText));
+			Assert.Equal (2, log.Split (new [] { "call failed: 503" }, StringSplitOptions.None).Length - 1);
+		}
+
+		[Fact]
 		public void SippUac_CallsIncomingOnlyInstance ()
 		{
 			int port = FreeUdpPort ();

@@ -300,6 +300,7 @@ namespace SeldaLix.CallXml
         {
           Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "no call was created (e.g. because of max calls limit)");
         }
+        InvokeCallbackIfNotInvoked(op);
         return;
       }
       session.SipCallNullable_ToReturnInCreateCallApi = thisCall;

@@ -169,11 +169,12 @@ namespace SeldaLix.Softswitch
         }
 
         /// <summary>
-        /// Releases the call (status null: a normal release) and disposes it.
+        /// Releases the call (status null: a normal release; an unanswered outgoing call is cancelled,
+        /// 487) and disposes it.
         /// </summary>
         public void ReleaseAndDispose(StatusCode? status = null)
         {
-            DisposeOnInternalCause(status ?? StatusCode.OK, null);
+            DisposeOnInternalCause(status ?? (OutgoingOrIncoming && DateAnswered == null ? StatusCode.RequestTerminated : StatusCode.OK), null);
         }
 
         public void Dispose()
@@ -420,7 +421,7 @@ namespace SeldaLix.Softswitch
         /// <summary>
         /// Starts an outgoing call (INVITE); the callback gets null when it is answered, else the
         /// failure (SessionInitiationFailedException for a final error response). Returns null
-        /// when the call could not be created.
+        /// when the call could not be created, after the callback got the failure as 503.
         /// </summary>
         public static SipCall TryBeginCreateOutgoingCall(SoftswitchKernel ssk, SipCallCreationParametersCs parameters, Action<Exception> callback)
         {
@@ -439,8 +440,9 @@ namespace SeldaLix.Softswitch
                 if (parameters.OptionalSdpAttributeLines != null)
                     call._localSdpAgent.AttributeLines = parameters.OptionalSdpAttributeLines;
                 bool viaProxy = !string.IsNullOrEmpty(p.ProxyAddress);
+                var target = string.IsNullOrEmpty(p.TargetUri) ? parameters.Called : SipCallUri.ParseUri(p.TargetUri);
                 call._sipUA = mg.CreateSession_UAC(call.ToString(), callId, p.FromHeaderUri, p.ToHeaderUri, p.TargetUri,
-                    viaProxy ? p.ProxyAddress : parameters.Called.Host, viaProxy ? p.ProxyPort : parameters.Called.Port ?? 5060,
+                    viaProxy ? p.ProxyAddress : target.Host, viaProxy ? p.ProxyPort : target.Port ?? 5060,
                     p.AuthUserName, p.AuthPassword, p.Headers, p.FromUser, call._localSdpAgent, call);
             }
             catch (Exception exc)
@@ -450,6 +452,8 @@ namespace SeldaLix.Softswitch
                     call._localSdpAgent.RtpTerm.Destroy();
                 call._outgoingCallCallback = null;
                 call.DisposeInternal(StatusCode.ServiceUnavailable, false);
+                if (callback != null)
+                    callback(new SessionInitiationFailedException(StatusCode.ServiceUnavailable, exc.Message, null));
                 return null;
             }
             ssk.SipModule._outgoingCallsCounter.OnEventOccured();
