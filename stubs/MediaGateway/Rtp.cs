@@ -262,6 +262,7 @@ namespace SeldaLix.MediaGatewayStandIn
         double _rttSum, _rttMax, _remoteJitterSum, _remoteJitterMax;
         int _rttCount, _remoteJitterCount;
         long? _remoteCumulativeLost;
+        double _remoteLossPercent;
 
         public RtpTerm(MediaGateway mg, string name, ILocalRTPTermEventHandler eventHandler, RtpTermCreationParameters parameters, bool withSocket)
         {
@@ -451,6 +452,7 @@ namespace SeldaLix.MediaGatewayStandIn
         {
             lock (_lock)
             {
+                var expected = _baseSeq == null ? 0 : (long)_cycles * 65536 + _maxSeqExtended - _baseSeq.Value + 1;
                 float rttMean = _rttCount == 0 ? -1 : (float)(_rttSum / _rttCount), rttMax = _rttCount == 0 ? -1 : (float)_rttMax;
                 local = new RtcpInfo
                 {
@@ -458,7 +460,8 @@ namespace SeldaLix.MediaGatewayStandIn
                     RttMeanMs = rttMean,
                     JitterMeanMs = _jitterCount == 0 ? -1 : (float)(_jitterSum / _jitterCount / 8.0),
                     JitterMaxMs = _jitterCount == 0 ? -1 : (float)(_jitterMax / 8.0),
-                    PacketsTotal = _packetsTotal
+                    PacketsTotal = _packetsTotal,
+                    PacketLossPercent = expected == 0 ? 0 : Math.Max(0, expected - (_packetsTotal - _duplicated - _late)) * 100f / expected
                 };
                 remote = new RtcpInfo
                 {
@@ -466,7 +469,8 @@ namespace SeldaLix.MediaGatewayStandIn
                     RttMeanMs = rttMean,
                     JitterMeanMs = _remoteJitterCount == 0 ? -1 : (float)(_remoteJitterSum / _remoteJitterCount),
                     JitterMaxMs = _remoteJitterCount == 0 ? -1 : (float)_remoteJitterMax,
-                    PacketsTotal = _remoteCumulativeLost == null ? -1 : _sentPackets - _remoteCumulativeLost.Value
+                    PacketsTotal = _remoteCumulativeLost == null ? -1 : _sentPackets - _remoteCumulativeLost.Value,
+                    PacketLossPercent = _remoteCumulativeLost == null ? -1 : (float)_remoteLossPercent
                 };
                 return _packetsTotal > 0 || _remoteCumulativeLost != null;
             }
@@ -774,6 +778,7 @@ namespace SeldaLix.MediaGatewayStandIn
                         if (Get32(b, o) != _ssrc)
                             continue;
                         _remoteCumulativeLost = (b[o + 5] << 16) | (b[o + 6] << 8) | b[o + 7];
+                        _remoteLossPercent = _sentPackets == 0 ? 0 : _remoteCumulativeLost.Value * 100.0 / _sentPackets;
                         double jitterMs = Get32(b, o + 12) / 8.0;
                         _remoteJitterSum += jitterMs;
                         _remoteJitterCount++;

@@ -70,6 +70,25 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void GetRtpMeasurements_TakesTheLossThatTheFarEndsRtcpReportsGive_IntoTheCdrAndTheDownstreamMos ()
+		{
+			AnswerOnB ();
+			// B drops a fifth of the RTP that it receives: its RTCP reports (every 2 s) give A that loss
+			_b.SipModule.MG.SimulateRtpPacketsLoss (0.2);
+			OnSskThread (() => _mvm.CallxmlEngine.CreateSession (null, XElement.Parse ("<callxml><call value='sip:200@127.0.0.1:" + _portB
+				+ "'><on event='answer'><wait value='3s'/><getrtpmeasurements/><hangup/></on></call></callxml>"), _dir, false, null));
+			CallViewModel call = null;
+			// the launcher's GUI thread runs getrtpmeasurements' part there
+			WaitUntil (() => { _mvm.ExecuteQueuedActionsInGuiThread (); lock (_mvm.Cdr.MemoryCalls) return (call = _mvm.Cdr.MemoryCalls.FirstOrDefault (c => c.Direction == "out")) != null; }, 10000);
+			Assert.InRange (call.RtcpCallerPacketLoss.Value, 5, 40);
+			string column;
+			Assert.True (CdrViewModel.TryGetCsvField (call, "rtcp caller lostpackets", out column));
+			Assert.Equal (call.RtcpCallerPacketLoss.Value, double.Parse (column, System.Globalization.CultureInfo.InvariantCulture), 4);
+			// without loss the MOS is about 4.4
+			Assert.InRange (call.RtcpCallerMOS.Value, 1, 3);
+		}
+
+		[Fact]
 		public void RejectedCall_FailsWithTheStatusOfTheFinalResponse ()
 		{
 			_b.SipModule.IncomingCallCreated += call => call.ReleaseAndDispose ((StatusCode)486);

@@ -101,9 +101,10 @@ namespace SeldaLix.Tests.VoipStatus
 				+ node.Item1 + "</VoipStatusApiKey></settings>", "s.xml");
 
 			string details = null;
-			WaitUntil (() => Regex.IsMatch (details = Site.Text (_site.Get (node.Item2, null)), "Downstream MOS</td><td[^>]*>[1-4]\\.[0-9]{2}<"), 20000);
 			// the upstream MOS: the E-model MOS of the stream that the node's calls receive (getrtpmeasurements)
-			WaitUntil (() => Regex.IsMatch (details = Site.Text (_site.Get (node.Item2, null)), "Upstream MOS</td><td[^>]*>4\\.[0-9]{2}<"), 10000);
+			WaitUntil (() => Regex.IsMatch (details = Site.Text (_site.Get (node.Item2, null)), "Upstream MOS</td><td[^>]*>4\\.[0-9]{2}<"), 20000);
+			// the downstream MOS needs the far end's RTCP reports, which sipp does not send: none is shown
+			Assert.Matches ("Downstream MOS</td><td[^>]*></td>", details);
 			Assert.Contains ("online", details);
 			Assert.Contains ("testing", details);
 

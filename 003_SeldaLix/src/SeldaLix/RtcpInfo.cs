@@ -14,6 +14,10 @@ namespace SeldaLix
         public float JitterMeanMs;
         public float JitterMaxMs;
         public float PacketsTotal;
+        /// <summary>
+        /// Lost packets, % (remote: the cumulative lost of the far end's latest receiver report).
+        /// </summary>
+        public float PacketLossPercent;
     }
 
     /// <summary>

@@ -39,6 +39,12 @@ namespace SeldaLix.CallXml
 			// RTCP info is read on the calling thread before the GUI dispatch. The lambda only
 			// uses the captured results.
 			var success = session.SipCall.TryGetRtcpInfo(out var localRtcpInfo, out var remoteRtcpInfo);
+			// Where no RTCP report came from the far end, the engine gives its figures as -1: they
+			// stay empty.
+			if( remoteRtcpInfo?.PacketLossPercent < 0 )
+			{
+				remoteRtcpInfo = null;
+			}
 			MainViewModel.Instance.TryBeginInvokeInGuiThread(() =>
 			{
 				try
@@ -62,6 +68,8 @@ namespace SeldaLix.CallXml
 							callVM.CallerRtcpInfo = localRtcpInfo;
 							callVM.CalledRtcpInfo = remoteRtcpInfo;
 						}
+						callVM.RtcpCallerPacketLoss = callVM.CallerRtcpInfo?.PacketLossPercent;
+						callVM.RtcpCalledPacketLoss = callVM.CalledRtcpInfo?.PacketLossPercent;
 					}
 
 					DetectedSipCallInfo? detectedSipCallInfo = null;

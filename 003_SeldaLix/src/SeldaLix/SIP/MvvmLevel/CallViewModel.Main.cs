@@ -303,7 +303,7 @@ namespace SeldaLix.SIP.MvvmLevel
         public RtcpInfo? CallerRtcpInfo { get; set; }
         public RtcpInfo? CalledRtcpInfo { get; set; }
         /// <summary>
-        /// Lost packets, %, that RTCP reports (the engine sets them).
+        /// Lost packets, %, that RTCP reports (getrtpmeasurements takes them from the engine's RTCP figures).
         /// </summary>
         public float? RtcpCallerPacketLoss { get; set; }
         public float? RtcpCalledPacketLoss { get; set; }
