@@ -272,7 +272,13 @@ namespace SeldaLix.Tests.Sip
 					WaitUntil (() => get ("/API/MainViewModel/Terminators/TerminatorsForStatus?table=true").Contains (">1/1</span>"));
 					var current = get ("/CurrentCalls.html");
 					Assert.Contains ("38591123", current);
-					string callId = System.Text.RegularExpressions.Regex.Match (current, "'Disconnect', true, '([^']+)'").Groups [1].Value;
+					// the Disconnect control: a link around its image, which the web server serves
+					var control = System.Text.RegularExpressions.Regex.Match (current, "'Disconnect', true, '([^']+)'[^>]*><img src='([^']+)'");
+					string callId = control.Groups [1].Value;
+					var image = web.Send (System.Net.Http.HttpMethod.Get, control.Groups [2].Value);
+					Assert.Equal (System.Net.HttpStatusCode.OK, image.StatusCode);
+					Assert.Equal ("image/png", image.Content.Headers.ContentType.MediaType);
+					Assert.Equal ("PNG", System.Text.Encoding.ASCII.GetString (image.Content.ReadAsByteArrayAsync ().Result, 1, 3));
 
 					string other = web.Login ("oup", "pw-oup");
 					Assert.DoesNotContain ("38591123", web.Send (System.Net.Http.HttpMethod.Get, "/CurrentCalls.html", other).Content.ReadAsStringAsync ().Result);

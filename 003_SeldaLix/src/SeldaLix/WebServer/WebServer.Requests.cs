@@ -248,6 +248,14 @@ namespace SeldaLix.WebServer
                     return;
                 }
 
+                if (path == "/disconnect_call.png")
+                {
+                    var data = GetResourceData("disconnect_call.png");
+                    response.ContentType = MimeMapping.GetMimeMapping(path);
+                    response.Body.Write(data, 0, data.Length);
+                    return;
+                }
+
                 if (path == "/")
                 {
                     response.Redirect(identity == null ? "/Login.html"
