@@ -421,11 +421,23 @@ namespace SeldaLix.MediaGatewayStandIn
             return d;
         }
 
+        /// <summary>
+        /// The packets that the received sequence numbers say were sent here, and of them the lost
+        /// (RFC 3550 A.3).
+        /// </summary>
+        long ExpectedPackets(out long lost)
+        {
+            long expected = _baseSeq == null ? 0 : (long)_cycles * 65536 + _maxSeqExtended - _baseSeq.Value + 1;
+            lost = Math.Max(0, expected - (_packetsTotal - _duplicated - _late));
+            return expected;
+        }
+
         public RtpTermInfo GetInfo()
         {
             lock (_lock)
             {
-                var expected = _baseSeq == null ? 0 : (long)_cycles * 65536 + _maxSeqExtended - _baseSeq.Value + 1;
+                long lost;
+                ExpectedPackets(out lost);
                 return new RtpTermInfo
                 {
                     LocalAddress = LocalAddress,
@@ -434,7 +446,7 @@ namespace SeldaLix.MediaGatewayStandIn
                     RemotePort = Remote == null ? 0 : Remote.Port,
                     TxSSRC = _ssrc,
                     PacketsTotal = _packetsTotal,
-                    PacketsLost = Math.Max(0, expected - (_packetsTotal - _duplicated - _late)),
+                    PacketsLost = lost,
                     PacketsDiscarded = _duplicated + _late + _errors,
                     PacketsDiscarded_Duplicated = _duplicated,
                     PacketsDiscarded_Late = _late,
@@ -452,7 +464,7 @@ namespace SeldaLix.MediaGatewayStandIn
         {
             lock (_lock)
             {
-                var expected = _baseSeq == null ? 0 : (long)_cycles * 65536 + _maxSeqExtended - _baseSeq.Value + 1;
+                long lost, expected = ExpectedPackets(out lost);
                 float rttMean = _rttCount == 0 ? -1 : (float)(_rttSum / _rttCount), rttMax = _rttCount == 0 ? -1 : (float)_rttMax;
                 local = new RtcpInfo
                 {
@@ -461,7 +473,7 @@ namespace SeldaLix.MediaGatewayStandIn
                     JitterMeanMs = _jitterCount == 0 ? -1 : (float)(_jitterSum / _jitterCount / 8.0),
                     JitterMaxMs = _jitterCount == 0 ? -1 : (float)(_jitterMax / 8.0),
                     PacketsTotal = _packetsTotal,
-                    PacketLossPercent = expected == 0 ? 0 : Math.Max(0, expected - (_packetsTotal - _duplicated - _late)) * 100f / expected
+                    PacketLossPercent = expected == 0 ? 0 : lost * 100f / expected
                 };
                 remote = new RtcpInfo
                 {
@@ -729,9 +741,8 @@ namespace SeldaLix.MediaGatewayStandIn
                 Put32(b, 20, (uint)_sentPackets); Put32(b, 24, (uint)_sentOctets);
                 if (rc == 1)
                 {
-                    long expected = (long)_cycles * 65536 + _maxSeqExtended - _baseSeq.Value + 1;
+                    long lost, expected = ExpectedPackets(out lost);
                     long received = _packetsTotal - _duplicated - _late;
-                    long lost = Math.Max(0, expected - received);
                     long expectedInterval = expected - _expectedPrior, lostInterval = expectedInterval - (received - _receivedPrior);
                     _expectedPrior = expected;
                     _receivedPrior = received;

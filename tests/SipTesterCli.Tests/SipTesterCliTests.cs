@@ -165,6 +165,9 @@ namespace SeldaLix.Tests.SipTesterCli
 
 		static string ReportText (string htmlFile) => System.Text.RegularExpressions.Regex.Replace (File.ReadAllText (htmlFile), "<[^>]*>", " ");
 
+		// every log file that the instance wrote
+		static string LogText (string dir) => string.Concat (Directory.GetFiles (Path.Combine (dir, "Logs"), "*.log", SearchOption.AllDirectories).Select (File.ReadAllText));
+
 		[Fact]
 		public void ActiveInstance_Makes5CallsTo_IncomingOnlyInstance_BothExitZero_ReportsAndCdr ()
 		{
@@ -216,7 +219,7 @@ namespace SeldaLix.Tests.SipTesterCli
 			active.WaitForExit (30);
 			Assert.True (active.ExitCode == 0, active.Text);
 			Assert.Contains ("\"Failed calls\": \"2\"", File.ReadAllText (Path.Combine (dir, "report.json")));
-			var log = string.Concat (Directory.GetFiles (Path.Combine (dir, "Logs"), "*.log", SearchOption.AllDirectories).Select (File.ReadAllText));
+			var log = LogText (dir);
 			Assert.Equal (2, log.Split (new [] { "call failed: 503" }, StringSplitOptions.None).Length - 1);
 		}
 
@@ -343,7 +346,7 @@ namespace SeldaLix.Tests.SipTesterCli
 			passive.WaitForExit (20);
 			Assert.True (active.ExitCode == 0, active.Text);
 			Assert.True (passive.ExitCode == 0, passive.Text);
-			var log = string.Concat (Directory.GetFiles (Path.Combine (passiveDir, "Logs"), "*.log", SearchOption.AllDirectories).Select (File.ReadAllText));
+			var log = LogText (passiveDir);
 			foreach (var error in new [] {
 				"exception in say <say value=\"hello\" /> line 6: text to speech is not available",
 				"line 9: T.38 fax library initialization failed",
