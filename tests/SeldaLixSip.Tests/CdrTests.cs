@@ -206,5 +206,26 @@ namespace SeldaLix.Tests.Sip
 				CdrViewModel.InitializeColumns ();
 			}
 		}
+
+		// The engine gives an RTT that no RTCP report measured as -1: the CDR row leaves it empty, the call loaded back
+		// from the row (as /ContinuousTestResult.html loads it) has none, and the RTCP MOS takes no round trip.
+		[Fact]
+		public void RttThatNoReportMeasured_IsEmptyInTheRow_NoneWhenLoadedBack_AndNoDelayInTheMos ()
+		{
+			var call = new CallViewModel {
+				CallerRtcpInfo = new RtcpInfo { RttMaxMs = -1, RttMeanMs = -1, JitterMaxMs = 2, JitterMeanMs = 1 }, RtcpCallerPacketLoss = 0,
+				CalledRtcpInfo = new RtcpInfo { RttMaxMs = -1, RttMeanMs = -1, JitterMaxMs = 3, JitterMeanMs = 1 },
+			};
+			Assert.Null (call.RtcpMaxRtt);
+			Assert.Null (call.RtcpMeanRtt);
+			string max = null, mean = null;
+			Assert.True (CdrViewModel.TryGetCsvField (call, "rtcp rtt max", out max) && CdrViewModel.TryGetCsvField (call, "rtcp rtt mean", out mean));
+			Assert.Equal (new[] { "", "" }, new[] { max, mean });
+			var loaded = CdrViewModel.LoadFromCsvFields (CdrViewModel.GetColumnNames ().ToArray (), CdrViewModel.GetCsvFields (call, false).ToArray ());
+			Assert.Equal (3f, loaded.RtcpCalledJitter);
+			Assert.Null (loaded.RtcpMaxRtt);
+			var noDelay = new CallViewModel { CallerRtcpInfo = new RtcpInfo { RttMeanMs = 0 }, RtcpCallerPacketLoss = 0 };
+			Assert.Equal (noDelay.RtcpCallerMOS, call.RtcpCallerMOS);
+		}
 	}
 }

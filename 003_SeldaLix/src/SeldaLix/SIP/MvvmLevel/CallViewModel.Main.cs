@@ -316,8 +316,8 @@ namespace SeldaLix.SIP.MvvmLevel
         {
             get
             {
-                var a = CallerRtcpInfo?.RttMaxMs;
-                var b = CalledRtcpInfo?.RttMaxMs;
+                var a = MeasuredRtt(CallerRtcpInfo?.RttMaxMs);
+                var b = MeasuredRtt(CalledRtcpInfo?.RttMaxMs);
                 if (a == null)
                     return b;
                 return b == null ? a : Math.Max(a.Value, b.Value);
@@ -328,8 +328,8 @@ namespace SeldaLix.SIP.MvvmLevel
         {
             get
             {
-                var a = CallerRtcpInfo?.RttMeanMs;
-                var b = CalledRtcpInfo?.RttMeanMs;
+                var a = MeasuredRtt(CallerRtcpInfo?.RttMeanMs);
+                var b = MeasuredRtt(CalledRtcpInfo?.RttMeanMs);
                 if (a == null)
                     return b;
                 return b == null ? a : (a.Value + b.Value) / 2;
@@ -337,8 +337,14 @@ namespace SeldaLix.SIP.MvvmLevel
         }
 
         /// <summary>
+        /// An RTT of the engine's RTCP figures; null where no report measured it (-1).
+        /// </summary>
+        static float? MeasuredRtt(float? rttMs) { return rttMs >= 0 ? rttMs : null; }
+
+        /// <summary>
         /// MOS of the caller's side from its RTCP figures: the E-model (ITU-T G.107, G.711 with
-        /// packet loss concealment) with the one-way delay of half the round trip and the packet loss.
+        /// packet loss concealment) with the one-way delay of half the round trip (none where no RTT
+        /// was measured) and the packet loss.
         /// </summary>
         public float? RtcpCallerMOS
         {
@@ -347,7 +353,7 @@ namespace SeldaLix.SIP.MvvmLevel
                 var r = CallerRtcpInfo;
                 if (r == null)
                     return null;
-                double delayMs = r.Value.RttMeanMs / 2;
+                double delayMs = (MeasuredRtt(r.Value.RttMeanMs) ?? 0) / 2;
                 double id = 0.024 * delayMs + (delayMs > 177.3 ? 0.11 * (delayMs - 177.3) : 0);
                 double ppl = RtcpCallerPacketLoss ?? 0;
                 double ieEff = 95 * ppl / (ppl + 4.3);

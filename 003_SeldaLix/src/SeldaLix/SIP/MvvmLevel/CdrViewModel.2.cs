@@ -201,8 +201,10 @@ namespace SeldaLix.SIP.MvvmLevel
             float ? calledPacketLoss = destroyedCall.RtcpCalledPacketLoss;
             if (destroyedCall.CallerRtcpInfo.HasValue)
             {
-                callerRttMaxMs              = destroyedCall.CallerRtcpInfo.Value.RttMaxMs;
-                callerRttMeanMs             = destroyedCall.CallerRtcpInfo.Value.RttMeanMs;
+                if (destroyedCall.CallerRtcpInfo.Value.RttMaxMs >= 0)       // -1: no report measured it
+                    callerRttMaxMs          = destroyedCall.CallerRtcpInfo.Value.RttMaxMs;
+                if (destroyedCall.CallerRtcpInfo.Value.RttMeanMs >= 0)
+                    callerRttMeanMs         = destroyedCall.CallerRtcpInfo.Value.RttMeanMs;
                 // Only jitter in the range 0 to 9999.999 ms is kept. Anything else is stored as
                 // NULL, so 12000 gives NULL and -1 gives NULL.
                 if (destroyedCall.CallerRtcpInfo.Value.JitterMeanMs >= 0)       // Could be -1

@@ -391,8 +391,9 @@ namespace SeldaLix.SIP.MvvmLevel
 					continue;
 				if (field != null)
 				{
-					// A field of a struct member: set it on (a copy of) the struct and put that back.
-					object s = p.GetValue(call) ?? Activator.CreateInstance(pt);
+					// A field of a struct member: set it on (a copy of) the struct and put that back. An
+					// RTT that no column gives (none for the called side) stays unmeasured (-1).
+					object s = p.GetValue(call) ?? (pt == typeof(RtcpInfo) ? new RtcpInfo { RttMaxMs = -1, RttMeanMs = -1 } : Activator.CreateInstance(pt));
 					field.SetValue(s, v);
 					v = s;
 				}
