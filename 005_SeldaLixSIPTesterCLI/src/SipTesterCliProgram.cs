@@ -32,6 +32,7 @@ namespace SeldaLix.SIPTester.CLI
 
         private static Timer _timer;
         private static MainViewModel _vm;
+        private static SeldaLix.WebServer.WebServer _webServer;
         private static Stopwatch _stopwatch;
         private static int _alreadyStopingTest = 0;
         private static Stopwatch _exitTimer;
@@ -355,6 +356,9 @@ namespace SeldaLix.SIPTester.CLI
                 
                 // Without a GUI the CDR columns (CSV CDR files, reports) come from CdrViewModel.
                 _vm.CdrDataGridColumnVisibilityManager.BeginInitializeColumnsFromXamlResourcesForNonGui();
+                // The web UI, as the softswitch's: WebServerAddress:WebServerPort of the settings (port 0: none).
+                _webServer = new SeldaLix.WebServer.WebServer(_vm.Firewall);
+                _webServer.Start();
                 _vm.EnableCallMeasurements = enableCallMeasurements;
                 _vm.DontUpdateVersionAutomatically = true;
 
@@ -539,6 +543,8 @@ namespace SeldaLix.SIPTester.CLI
 
             Logs.WriteToLog(LogModule.MW1, null, LogLevel.Info, ">> SipTesterCliProgram.StopTest() stack: {0}", new StackTrace(true));
 
+            if (_webServer != null)
+                _webServer.Dispose();
             if (_vm != null)
             {
                 _vm.Dispose(false);

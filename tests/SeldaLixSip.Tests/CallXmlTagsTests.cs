@@ -160,6 +160,10 @@ namespace SeldaLix.Tests.Sip
 			Assert.All (messages.Where (l => l.StartsWith ("To:")), l => Assert.Matches ("^To: <sip:[^<>]+>(;tag=[^<>]+)?$", l));
 			Assert.Equal (3, dc.CallsCreated);
 			Assert.False (dc.Enabled);
+			// the calls are filed under the campaign's id (Test_ID, the CDR page's campaign filter)
+			WaitUntil (() => { lock (_mvm.Cdr.MemoryCalls) return _mvm.Cdr.MemoryCalls.Count (c => c.Direction == "out") == 3; });
+			lock (_mvm.Cdr.MemoryCalls)
+				Assert.All (_mvm.Cdr.MemoryCalls.Where (c => c.Direction == "out"), c => Assert.Equal ("dc1", c.TestId));
 		}
 
 		[Fact]

@@ -210,6 +210,40 @@ namespace SeldaLix.Tests.SipTesterCli
 			Assert.Equal (3, CdrRows (dir).Length);
 		}
 
+		// The instance's web UI on WebServerPort, while it runs: /ContinuousTestResult.html lists the calls filed under
+		// their call's testId, each with its details page, and the pages carry the SIP tester's title.
+		[Fact]
+		public void ActiveInstance_ListsTheCallsOfTheirTestIdOnItsResultPage_WhileItRuns ()
+		{
+			int sippPort = FreeUdpPort (), webPort;
+			using (var u = new TcpClient (new IPEndPoint (IPAddress.Loopback, 0)))
+				webPort = ((IPEndPoint) u.Client.LocalEndPoint).Port;
+			var dir = NewInstanceDir ();
+			var sipp = StartSipp (dir, "-sn", "uas", "-p", sippPort.ToString (), "-m", "2");
+			System.Threading.Thread.Sleep (500);
+			var active = Start (dir, "TotalCalls", "2", "MaxCurrentCalls", "1", "LocalSIPPort", FreeUdpPort ().ToString (), "WebServerAddress", "127.0.0.1",
+				"WebServerPort", webPort.ToString (), "OutgoingCallXmlFile", Script (dir, "outgoing_testid.xml", sippPort));
+			string site = "http://127.0.0.1:" + webPort, page = "";
+			using (var web = new WebClient ()) {
+				var sw = Stopwatch.StartNew ();
+				while (!page.Contains ("/VoipStatusCallDetails.html?sipCallId=") && sw.Elapsed.TotalSeconds < 20 && !active.Process.HasExited) {
+					try {
+						page = web.DownloadString (site + "/ContinuousTestResult.html?testId=t1&minDateUtc=" + DateTime.UtcNow.AddHours (-1).ToString ("yyyyMMdd_HHmmss")
+							+ "&maxDateUtc=" + DateTime.UtcNow.AddHours (1).ToString ("yyyyMMdd_HHmmss"));
+					} catch (WebException) {
+					}
+					System.Threading.Thread.Sleep (300);
+				}
+				var details = System.Text.RegularExpressions.Regex.Match (page, "/VoipStatusCallDetails.html\\?sipCallId=([0-9a-f]+)[^']*");
+				Assert.True (details.Success, page);
+				Assert.Contains ("SipCallId " + details.Groups [1].Value, web.DownloadString (site + details.Value.Replace ("&amp;", "&")).Replace ("</td><td>", " "));
+				Assert.Contains ("<title>SeldaLix SIP Tester - Login</title>", web.DownloadString (site + "/Login.html"));
+			}
+			active.WaitForExit (30);
+			Assert.True (active.ExitCode == 0, active.Text);
+			Assert.All (CdrRows (dir), row => Assert.Contains (",t1,", row));
+		}
+
 		[Fact]
 		public void CallsThatCannotBeCreated_FailThroughCallfailure_AndTheTestEnds ()
 		{

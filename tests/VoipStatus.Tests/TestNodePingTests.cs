@@ -112,6 +112,8 @@ namespace SeldaLix.Tests.VoipStatus
 			WaitUntil (() => _mvm.Cdr.MemoryCalls.Count >= 2, 10000);
 			var calls = _mvm.Cdr.MemoryCalls.Take (2).ToList ();
 			Assert.All (calls, x => Assert.NotNull (x.DateAnswered));
+			// filed under the node's id, which its result pages list them by
+			Assert.All (calls, x => Assert.Equal ("ContinuousNetworkTest", x.TestId));
 			Assert.InRange ((calls[1].DateCreated - calls[0].DateCreated).TotalMilliseconds, 900, 2500);
 		}
 

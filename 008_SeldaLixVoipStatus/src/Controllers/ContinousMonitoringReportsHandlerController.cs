@@ -98,7 +98,7 @@ namespace SeldaLix.VoipStatus.Controllers
         }
 
         /// <summary>
-        /// The test call: to the number to dial (at the linked node for a network test); when it is
+        /// The test call, with the node's TestNodeId as its test id: to the number to dial (at the linked node for a network test); when it is
         /// answered, an audio verification for an IVR audio verification test, else the test's
         /// duration, then the call's measurements and the hangup.
         /// </summary>
@@ -115,6 +115,8 @@ namespace SeldaLix.VoipStatus.Controllers
                     new XAttribute("value", "sip:" + destination),
                     new XAttribute("callerid", testNode.CallerId ?? ""),
                     new XAttribute("maxringtime", testNode.MaxRingingTimeSNonNullable.ToString(CultureInfo.InvariantCulture) + "s"),
+                    // the node files the call's CDR under it: its result pages list the node's calls by it
+                    new XAttribute("testId", testNode.TestNodeId),
                     answered));
             if (testNode.Type == TestNodeType.ContinuousIvrAudioVerificationTest)
             {

@@ -431,6 +431,9 @@ namespace SeldaLix.Softswitch
             var call = new SipCall(ssk, callId, true, parameters.Caller, parameters.Called, null, null);
             call.CallXmlSession = parameters.CallXmlSession;
             call.DestinationResourceId = parameters.DestinationResourceId;
+            // the dialer campaign's id or the call's testId (CallXmlSession), else the CLI's TestId
+            if (parameters.TestId != null)
+                call.CallViewModel.TestId = parameters.TestId;
             call.RtpIsDisabled = parameters.RtpTermCreationParameters.DisableRtp;
             call.InviteSessionState = SessionState.Calling;
             call._outgoingCallCallback = callback;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -68,7 +69,7 @@ namespace SeldaLix.WebServer
                 "<!DOCTYPE html><html><head><meta charset='utf-8' /><title>{0}</title>{1}{2}</head><body style='margin: 0'>" +
                 "<div style='background: #2A4A6A; padding: 4px 10px'><img src='/topPanelLogo' style='max-height: 40px; vertical-align: middle' alt='' /> {3}</div>" +
                 "<div style='padding: 10px'>{4}</div>{5}</body></html>",
-                System.Web.HttpUtility.HtmlEncode(title ?? ""), Style, head ?? "", menu, html, CustomHtmlForPages());
+                System.Web.HttpUtility.HtmlEncode(PageTitle(title)), Style, head ?? "", menu, html, CustomHtmlForPages());
         }
 
         /// <summary>
@@ -77,7 +78,16 @@ namespace SeldaLix.WebServer
         public void WriteContentPageFrameless(StreamWriter writer, string html, string title)
         {
             writer.Write("<!DOCTYPE html><html><head><meta charset='utf-8' /><title>{0}</title>{1}</head><body>{2}</body></html>",
-                System.Web.HttpUtility.HtmlEncode(title ?? ""), Style, html);
+                System.Web.HttpUtility.HtmlEncode(PageTitle(title)), Style, html);
+        }
+
+        /// <summary>
+        /// The page's title with the one that the program sets (ProductInfo): the SIP tester's prefix
+        /// before it, the softswitch's title after it.
+        /// </summary>
+        static string PageTitle(string title)
+        {
+            return string.Join(" - ", new[] { ProductInfo.WebInterfaceAppTitlePrefix, title, ProductInfo.WebInterfaceAppTitle }.Where(x => !string.IsNullOrEmpty(x)));
         }
 
         const string Style = "<style>body { font-family: Arial, sans-serif; font-size: 13px } table { border-collapse: collapse } " +
