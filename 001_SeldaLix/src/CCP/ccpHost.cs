@@ -191,6 +191,18 @@ namespace SeldaLix.CCP
             // the main thread.
             _udpReceiverThread.Join();
             _mainThread.Join();
+
+            List<PendingRequest> pending;
+            lock (_pendingRequests)
+            {
+                pending = _pendingRequestsLL.ToList();
+                _pendingRequests.Clear();
+                _pendingRequestsLL.Clear();
+            }
+            foreach (var r in pending)
+            {
+                r.TaskCompletionSource.TrySetException(new ObjectDisposedException(nameof(CcpHost)));
+            }
         }
 
         /// <summary>
