@@ -396,6 +396,7 @@ namespace SeldaLix.HttpTests
 				catch (Exception ex)
 				{
 					_tester.WriteToLog_detail($"downloading from {url.Url} failed: {ex.Message}");
+					Thread.Sleep(10);
 				}
 
 				// Runs after success and after a caught failure alike, so IsActive and the socket
