@@ -95,7 +95,7 @@ namespace SeldaLix.CRM.Client
 		public static void Reset ()
 		{
 			lock (_delaysById) {
-				_delaysById = new Dictionary<string, TrackedDelayStatistics> ();
+				_delaysById.Clear ();
 			}
 		}
 
