@@ -152,7 +152,7 @@ namespace Quasalia.Controls.SciChart.ChartModifiers
             if (XyDirection == XyDirection.XDirection || XyDirection == XyDirection.XYDirection)
             {
                 foreach (IAxis axis in XAxes)
-                    axis.ScrollBy((int)value * 10);
+                    axis.ScrollBy((int)(value * 10));
 
                 SciChartDebugLogger.Instance.WriteLine("Growing XRange: {0}", (int)value);
             }
