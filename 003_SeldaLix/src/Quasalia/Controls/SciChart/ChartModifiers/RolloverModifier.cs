@@ -92,7 +92,7 @@ namespace Quasalia.Controls.SciChart.ChartModifiers
 
         protected override void OnIsEnabledChanged()
         {
-            base.OnDetached();
+            base.OnIsEnabledChanged();
             RemoveMarkers();
         }
 
