@@ -390,7 +390,7 @@ namespace Quasalia.Controls.SciChart.Model.DataSeries
 
                 for (int i = startIndex; i <= endIndex; i++)
                 {
-                    TY dataSeriesYMin = GetYMinAt(i, yMin);
+                    TY dataSeriesYMin = getPositiveRange ? GetYMaxAt(i, _yMath.MinValue) : GetYMinAt(i, yMin);
                     // With getPositiveRange set, a candidate at or below zero leaves the running
                     // minimum unchanged.
                     yMin = getPositiveRange ? GetPositiveMin(yMin, dataSeriesYMin) : dataSeriesYMin;
