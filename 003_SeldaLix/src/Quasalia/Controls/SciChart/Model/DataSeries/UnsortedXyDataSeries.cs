@@ -108,10 +108,13 @@ namespace Quasalia.Controls.SciChart.Model.DataSeries
         /// <param name="count"></param>
         public override void RemoveRange(int startIndex, int count)
         {
-            _xColumn.RemoveRange(startIndex, count);
-            _yColumn.RemoveRange(startIndex, count);
+            lock (SyncRoot)
+            {
+                _xColumn.RemoveRange(startIndex, count);
+                _yColumn.RemoveRange(startIndex, count);
 
-            OnDataSeriesChanged(DataSeriesUpdate.DataChanged);
+                OnDataSeriesChanged(DataSeriesUpdate.DataChanged);
+            }
         }
 
         /// <summary>
@@ -124,7 +127,7 @@ namespace Quasalia.Controls.SciChart.Model.DataSeries
         {
             lock (base.SyncRoot)
             {
-                var clone = new XyDataSeries<TX, TY>();
+                var clone = new UnsortedXyDataSeries<TX, TY>();
                 clone.FifoCapacity = FifoCapacity;
                 clone.Append(XValues, YValues);
                 return clone;
