@@ -18,7 +18,7 @@ namespace Quasalia.Controls.SciChart.Visuals.Axes
         /// <summary>
         /// The TextAlignment property
         /// </summary>
-        public static readonly DependencyProperty TextAlignmentProperty = DependencyProperty.Register("TextAlignment", typeof(TextAlignment), typeof(TickLabel), new PropertyMetadata(null));
+        public static readonly DependencyProperty TextAlignmentProperty = DependencyProperty.Register("TextAlignment", typeof(TextAlignment), typeof(TickLabel), new PropertyMetadata(default(TextAlignment)));
 
         private TextBlock _textBlock;
 
