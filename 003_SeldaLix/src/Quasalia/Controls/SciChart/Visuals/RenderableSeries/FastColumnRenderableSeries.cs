@@ -95,7 +95,7 @@ namespace Quasalia.Controls.SciChart.Visuals.RenderableSeries
             double defaultWidth = _minColumnWidth;
 
             int previousIndex = dataPointIndex - 1;
-            if (previousIndex > 0 && !UseUniformWidth)
+            if (previousIndex >= 0 && !UseUniformWidth)
             {
                 var previousYValue = (IComparable)DataSeries.YValues[previousIndex];
                 // A previous point whose Y maps to NaN gives no spacing, so the minimum width is
