@@ -10,9 +10,9 @@ namespace Quasalia.Controls.SciChart.Visuals.RenderableSeries
         /// A new color, or the input 'baseColor'
         public virtual System.Windows.Media.Color? GetColor(IRenderableSeries series, double xValue, double yValue)
         {
-            // Default returns the series' own colour, so derived providers override only the
+            // Default returns no override, so derived providers override only the
             // points they want coloured differently.
-            return series.SeriesColor;
+            return null;
         }
 
         /// Invoked when the Renderable series has a UniformCandleStick palette, allows the user to
@@ -28,9 +28,9 @@ namespace Quasalia.Controls.SciChart.Visuals.RenderableSeries
         /// A new color, or the input 'baseColor'
         public virtual System.Windows.Media.Color? OverrideColor(IRenderableSeries series, double xValue, double openValue, double highValue, double lowValue, double closeValue)
         {
-            // Same default as GetColor: every candle or column keeps the series colour unless a
+            // Same default as GetColor: every candle or column keeps its default colour unless a
             // derived class overrides this.
-            return series.SeriesColor;
+            return null;
         }
     }
 }
