@@ -112,11 +112,11 @@ namespace Quasalia.Controls.SciChart.Visuals.RenderableSeries
                     seriesInParentSurface = seriesInParentSurface.Where(x => x.IsVisible);
                 }
                 
-                // The walk goes from the end of the collection back to this series, so "previous"
-                // means series listed after this one, nearest the end first. If this series is
+                // The walk goes from the start of the collection up to this series, so "previous"
+                // means series listed before this one, in collection order. If this series is
                 // filtered out as invisible, no break occurs and every matching series is
                 // returned.
-                foreach (var renderableSeries in seriesInParentSurface.Reverse())
+                foreach (var renderableSeries in seriesInParentSurface)
                 {
                     if (renderableSeries == this)
                     {
