@@ -54,8 +54,13 @@ namespace SeldaLix.CallXml
             // gives DurationM = 60.
             if (!string.IsNullOrEmpty(maxtime))
             {
-                dynamicBlacklistRecord.DurationM = TimeSpanConvertor.TimeSpanFromStr(maxtime, false)
-                    .TotalMinutes;
+                var maxtimeSpan = TimeSpanConvertor.TimeSpanFromStr(maxtime, false);
+                if (maxtimeSpan.TotalDays > 14)
+                {
+                    throw new CallXmlException(
+                        "maxtime='"+maxtime+ "' is too long, this can make RAM overload");
+                }
+                dynamicBlacklistRecord.DurationM = maxtimeSpan.TotalMinutes;
             }
 
             {
