@@ -375,7 +375,7 @@ namespace SeldaLix.CallXml
 			BeginExecuteInnerElement(session, e, innerElement_enterPinCode, ar =>
 			{
 				session.EndExecuteNodes(ar);
-				var authenticatedOriginator = authenticatedOriginatorByCalledId.ThisAndChildOriginators.FirstOrDefault(x => x.AuthPIN == session.PerformAAA_AuthenticateByPinCodeOperation.EnteredPinCode);
+				var authenticatedOriginator = authenticatedOriginatorByCalledId.ThisAndChildOriginators.FirstOrDefault(x => !string.IsNullOrEmpty(x.AuthPIN) && x.AuthPIN == session.PerformAAA_AuthenticateByPinCodeOperation.EnteredPinCode);
 				if (authenticatedOriginator == null)
 				{
 					Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "authenticating call by PIN code failed. authenticatedOriginatorByCalledId = {0}", authenticatedOriginatorByCalledId);
