@@ -55,7 +55,7 @@ namespace SeldaLix.CallXml
 
                     var standardOutputVariableName = session.GetOptionalAttribute(e, attr_stdoutput);
                     var standardOutput = "";
-                    if (standardOutputVariableName != null)
+                    if (p.StartInfo.RedirectStandardOutput)
                     {
                         try
                         {
