@@ -84,6 +84,21 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void RunTenantScript_RunsTheScriptOfTheCallersTenant_ThenTheScriptGoesOn ()
+		{
+			_mvm.Tenants.NewTenant.TenantId = "ten1";
+			_mvm.Tenants.AddNewTenant.Execute (null);
+			_mvm.Tenants.GetTenantById ("ten1").Script = XElement.Parse ("<callxml><wait value='100ms'/></callxml>");
+			// the caller's originator is set while the script waits, as performaaa sets it
+			_mvm.IncomingCallXml = "<callxml><wait value='500ms'/><runtenantscript/><accept/><wait value='5s'/></callxml>";
+			_a.SipModule.IncomingCallCreated += call => call.Originator = new OriginatorViewModel ((SoftswitchKernel)null, (OriginatorsViewModel)null, false) { TenantId = "ten1" };
+			Exception result = new Exception ("no answer yet");
+			var outgoing = Call (_b, _portA, e => result = e);
+			WaitUntil (() => result == null, 3000);
+			OnSskThread (() => { outgoing.ReleaseAndDispose (); return 0; });
+		}
+
+		[Fact]
 		public void IfConferenceExists_RunsItsChildrenOnlyWhenTheConferenceExists ()
 		{
 			_mvm.IncomingCallXml = "<callxml><accept/><wait value='5s'/></callxml>";

@@ -38,6 +38,7 @@ namespace SeldaLix.CallXml
 				{
 					if( Logs.LogLevel_flag_debug ) Logs.WriteToLog(LogModule.ssk, session, LogLevel.Debug, "RunTenantScript: executed script of tenant {0}", tenant.TenantId);
 					session.EndExecuteNodes(ar);
+					op.DoCallback();
 				}, true);
 			}
 			else
