@@ -55,8 +55,8 @@ namespace SeldaLix.CallXml
                 if (Logs.LogLevel_flag_debug)
                     Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "cannot verify audio: SIP call is not alive");
 
-                // No callback is scheduled on this path, so the operation is returned without
-                // being completed.
+                // No callback is scheduled on this path, so the operation is completed here.
+                op.DoCallback();
                 return op;
             }
 
@@ -120,11 +120,13 @@ namespace SeldaLix.CallXml
                         return;
                     }
 
-                    if (session.SipCall.IsDisposed)
+                    if (_sipCall.IsDisposed)
                     {
                         if (Logs.LogLevel_flag_debug)
                             Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "don't verify audio on maxtime event: call is disposed");
 
+                        _exited = true;
+                        op.DoCallback();
                         return;
                     }
 
