@@ -80,6 +80,8 @@ namespace SeldaLix {
 
 		public static void Send(string attachmentFileName, bool deleteFile, Parameters parameters) {
 			try {
+				MailMessage message= null;
+				SmtpClient smtp= null;
 				try {
 					if(Logs.LogLevel_flag_debug)
 						Logs.WriteToLog(LogModule.ssk, null, LogLevel.Debug, "sending email to '{0}' (subject = '{1}', attachment = '{2}')", parameters.to, parameters.subject, attachmentFileName);
@@ -92,7 +94,7 @@ namespace SeldaLix {
 					}
 
 					string serverName= StaticObjects.GetRequiredSettingsStringValue(SettingsNames.MailSenderServer);
-					MailMessage message= new MailMessage(StaticObjects.GetRequiredSettingsStringValue(SettingsNames.MailSenderFrom),
+					message= new MailMessage(StaticObjects.GetRequiredSettingsStringValue(SettingsNames.MailSenderFrom),
 							parameters.to, parameters.subject, parameters.messageBody);
 					message.IsBodyHtml = parameters.IsBodyHtml;
 					if(!string.IsNullOrEmpty(parameters.CC))
@@ -116,7 +118,7 @@ namespace SeldaLix {
 						}
 						message.Attachments.Add(new Attachment(attachmentFileName));
 					}
-					SmtpClient smtp= new SmtpClient(serverName);
+					smtp= new SmtpClient(serverName);
 					smtp.EnableSsl= true;
 					int? serverPortObj= StaticObjects.GetSettingsIntValueNullable(SettingsNames.MailSenderServerPort);
 					if(serverPortObj.HasValue)
@@ -148,6 +150,11 @@ namespace SeldaLix {
 					Logs.OnException(exc, parameters, "sending email", true);
 					if(parameters.mailSentEventHandler!=null)
 						parameters.mailSentEventHandler(exc);
+				} finally {
+					if(message!=null)
+						message.Dispose();
+					if(smtp!=null)
+						smtp.Dispose();
 				}
 				// Deletion runs whether or not sending succeeded. There is a 2 s wait before each
 				// of up to 101 tries.
