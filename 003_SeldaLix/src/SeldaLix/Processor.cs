@@ -18,6 +18,7 @@ namespace SeldaLix
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
         private readonly List<Thread> _threads = new List<Thread>();
         private readonly Queue<QueueElement> _actions = new Queue<QueueElement>();
+        private readonly object _timerLock = new object();
 
         private int _lastTimerOn1sEventTimeInSeconds;
         private int _lastTimerOn1mEventTimeInMinutes;
@@ -325,37 +326,40 @@ namespace SeldaLix
         /// </summary>
         private void RaiseTimerEvents()
         {
-            var timeDiffInSeconds = (int)TimePassedSinceStart.TotalSeconds;
-            int numRaised1sEvents = timeDiffInSeconds - _lastTimerOn1sEventTimeInSeconds;
-            if (numRaised1sEvents != 0)
+            lock (_timerLock)
             {
-                for (int i = 0; i < numRaised1sEvents; i++)
+                var timeDiffInSeconds = (int)TimePassedSinceStart.TotalSeconds;
+                int numRaised1sEvents = timeDiffInSeconds - _lastTimerOn1sEventTimeInSeconds;
+                if (numRaised1sEvents != 0)
                 {
-                    if (TimerOn1s != null)
+                    for (int i = 0; i < numRaised1sEvents; i++)
                     {
-                        TimerOn1s();
+                        if (TimerOn1s != null)
+                        {
+                            TimerOn1s();
+                        }
                     }
+
+                    // The counter is stored only after every handler has returned. If a handler
+                    // throws, the same ticks fire again on the next pass, and the 1m and 10ms events
+                    // are skipped for this pass.
+                    _lastTimerOn1sEventTimeInSeconds = timeDiffInSeconds;
                 }
 
-                // The counter is stored only after every handler has returned. If a handler
-                // throws, the same ticks fire again on the next pass, and the 1m and 10ms events
-                // are skipped for this pass.
-                _lastTimerOn1sEventTimeInSeconds = timeDiffInSeconds;
-            }
-
-            var timeDiffInMinutes = (int)TimePassedSinceStart.TotalMinutes;
-            int numRaised1mEvents = timeDiffInMinutes - _lastTimerOn1mEventTimeInMinutes;
-            if (numRaised1mEvents != 0)
-            {
-                for (int i = 0; i < numRaised1mEvents; i++)
+                var timeDiffInMinutes = (int)TimePassedSinceStart.TotalMinutes;
+                int numRaised1mEvents = timeDiffInMinutes - _lastTimerOn1mEventTimeInMinutes;
+                if (numRaised1mEvents != 0)
                 {
-                    if (TimerOn1m != null)
+                    for (int i = 0; i < numRaised1mEvents; i++)
                     {
-                        TimerOn1m();
+                        if (TimerOn1m != null)
+                        {
+                            TimerOn1m();
+                        }
                     }
-                }
 
-                _lastTimerOn1mEventTimeInMinutes = timeDiffInMinutes;
+                    _lastTimerOn1mEventTimeInMinutes = timeDiffInMinutes;
+                }
             }
 
             if (TimerOnAbout10ms != null)
