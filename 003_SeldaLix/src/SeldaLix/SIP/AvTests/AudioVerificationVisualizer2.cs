@@ -56,7 +56,8 @@ namespace SeldaLix.SIP.AvTests
             var w = new AudioVerificationVisualizerView();
             // X spans from 0 to the latest time of any indicator. Y is fixed at 0..1 because every
             // series is rescaled.
-            w.avIndicatorsSciChartSurface.XAxis.VisibleRange = new DoubleRange(0, _valuesForIndicators.Values.Max(ind => ind.Indicator_Times_Values.Max(tv => tv.Item1)));
+            if (_valuesForIndicators.Count > 0)
+                w.avIndicatorsSciChartSurface.XAxis.VisibleRange = new DoubleRange(0, _valuesForIndicators.Values.Max(ind => ind.Indicator_Times_Values.Max(tv => tv.Item1)));
             w.avIndicatorsSciChartSurface.YAxis.VisibleRange = new DoubleRange(0, 1);
             w.status.Text = status;
 
