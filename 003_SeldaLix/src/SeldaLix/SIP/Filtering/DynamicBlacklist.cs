@@ -263,7 +263,7 @@ namespace SeldaLix.SIP.Filtering
 
                     // The group may already be gone through RemoveGroup, while its records stay in
                     // the time list until they age out.
-                    if (_recordGroupsByValue.TryGetValue(fist.Value, out var groupr))
+                    if (_recordGroupsByValue.TryGetValue(fist.Value, out var groupr) && groupr == fist.Group)
                     {
                         groupr.RemoveRecord(fist);
                         // Empty groups are dropped so the dictionary holds only numbers with
