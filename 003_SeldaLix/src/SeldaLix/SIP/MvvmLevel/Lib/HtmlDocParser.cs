@@ -444,7 +444,7 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
                     {
                         _parsedAttributes = new List<ParsedCallXmlActionAttribute>();
                         ParsedCallXmlActionAttribute cur = null;
-                        foreach (string s in this.Attributes.Split(new string[] { "<br/>", "<br />" }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string s in (this.Attributes ?? "").Split(new string[] { "<br/>", "<br />" }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             string str = s.Trim();
                             // if individual attribute doc
