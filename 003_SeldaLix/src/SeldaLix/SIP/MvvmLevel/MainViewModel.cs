@@ -85,7 +85,8 @@ namespace SeldaLix.SIP.MvvmLevel
 
             if (this._optionalVariablesForCallXmlSessions != null)
                 foreach (var kp in this._optionalVariablesForCallXmlSessions)
-                    variables.Add(kp.Key, kp.Value);
+                    if (!variables.ContainsKey(kp.Key))
+                        variables.Add(kp.Key, kp.Value);
 
             if (!string.IsNullOrEmpty(this.StepwiseTesting.StepCallXmlVariableName))
             {
