@@ -115,7 +115,7 @@ namespace SeldaLix.SIP.MvvmLevel
             get
             {
                 // Yields newest first and leaves out NaN buckets.
-                for (int i = _observedValues.Count - 1; i > 0; i--)
+                for (int i = _observedValues.Count - 1; i >= 0; i--)
                     if (!float.IsNaN(_observedValues[i]))
                         yield return new Tuple<DateTime, float>((_startDateTime + TimeSpan.FromTicks(PeriodTicks * i)), _observedValues[i]);
             }
