@@ -406,17 +406,18 @@ namespace SeldaLix.SIP.MvvmLevel
 
         /// <summary>
         /// Records, as one measurement, the measured effect, the stress parameters in force and the
-        /// time spent on this step, then adds its points to the chart. The fields are read when the
-        /// queued action runs on the GUI thread.
+        /// time spent on this step, then adds its points to the chart. The step duration is read at
+        /// the call; the other fields are read when the queued action runs on the GUI thread.
         /// </summary>
         void Measure()
         {
+            TimeSpan stepDuration = _durationWithSameStressParameters;
             MainViewModel.Instance.TryBeginInvokeInGuiThread(
                 new Action(() =>
                 {
                     MeasurementViewModel m = new MeasurementViewModel(
                         _mainViewModel.MeasuredEffect.Clone(),
-                        _durationWithSameStressParameters,
+                        stepDuration,
                         _mainViewModel.OutgoingCallsStressParameters.Clone()
                         );
                     Measurements.Add(m);
