@@ -7,6 +7,8 @@ namespace SeldaLix.SIP.MvvmLevel.Views
 	[ComVisible(false)]
 	public partial class CdrView
 	{
+		private bool registered = true;
+
 		public CdrView()
 		{
 			InitializeComponent();
@@ -18,6 +20,15 @@ namespace SeldaLix.SIP.MvvmLevel.Views
 			{
 				MainViewModel.Instance.UnregisterDataGridToUpdateCustomCdrFields(cdrDataGrid);
 				MainViewModel.Instance.Cdr.CallsGuiUpdated -= cdr_CallsGuiUpdated;
+				registered = false;
+			};
+			Loaded += (sender, args) =>
+			{
+				if (registered)
+					return;
+				MainViewModel.Instance.RegisterDataGridToUpdateCustomCdrFields(cdrDataGrid);
+				MainViewModel.Instance.Cdr.CallsGuiUpdated += cdr_CallsGuiUpdated;
+				registered = true;
 			};
 		}
 
