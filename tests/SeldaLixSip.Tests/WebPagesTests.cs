@@ -220,7 +220,10 @@ namespace SeldaLix.Tests.Sip
 		{
 			Api ("MainViewModel/Companies/NewCompany/CompanyId", "comp1");
 			Api ("MainViewModel/Companies/AddNewCompany");
-			var link = Regex.Match (Table ("MainViewModel/Companies/CompaniesForWebUI"), "href='([^']*)' title='invoices'").Groups [1].Value;
+			var table = Table ("MainViewModel/Companies/CompaniesForWebUI");
+			var rows = Regex.Matches (table, "<tr>.*?</tr>", RegexOptions.Singleline).Cast<Match> ().Select (x => x.Value).ToList ();
+			Assert.Equal (Regex.Matches (rows [0], "<th").Count, Regex.Matches (rows [1], "<td").Count);
+			var link = Regex.Match (table, "href='([^']*)' title='invoices'").Groups [1].Value;
 			Assert.Contains ("Invoices for company 'comp1'", Page (link));
 		}
 

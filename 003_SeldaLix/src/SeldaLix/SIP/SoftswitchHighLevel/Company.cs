@@ -217,10 +217,6 @@ namespace SeldaLix.SIP.SoftswitchHighLevel
         string IDataElementForHtmlTable.HtmlTableHeader => ClientSideBindingProcedures.RenderHtmlPlaceholders(string.Format("<tr>" +
                 "<th>Id</th>" +
                 "<th>Balance ({0})</th>" +
-                (!ProductInfo.EnableVoipRetailFeatures ? "<th>Routing group<s3SstLink id='gui_originators_routinggroup' showTooltip='true'/></th>" : "") +
-                (!ProductInfo.EnableVoipRetailFeatures ? "<th>Source IP<s3SstLink id='gui_originators_authip' showTooltip='true'/></th>" : "") +
-                "<th>Tech. prefix</th>" +
-                "<th>Comments</th>" +
                 "<th></th>" +
             "</tr>", WebThreadContext.BaseCurrency), null, true);
 
