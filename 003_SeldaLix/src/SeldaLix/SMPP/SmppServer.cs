@@ -245,7 +245,7 @@ namespace SeldaLix.SMPP
 
             Server.ConnectionOptions.ServerCertificate = null;
 
-            Server.StartAsync();
+            Server.StartAsync().Wait();
         }
 
         public void Dispose()
