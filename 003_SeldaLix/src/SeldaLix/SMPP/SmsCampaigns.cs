@@ -76,6 +76,8 @@ namespace SeldaLix.SMPP
                         _enabled = false
                     };
 
+                    WebThreadContext.AssertWriteAccessForWebAPI();
+
                     SmsCampaignsLock.AcquireWriterLock(10000);
                     try
                     {
