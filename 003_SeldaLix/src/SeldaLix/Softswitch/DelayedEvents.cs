@@ -82,7 +82,7 @@ namespace SeldaLix.Softswitch
                 Logs.WriteToLog(LogModule.ssk, null, dueTime.TotalMinutes > 240 ? LogLevel.Error : LogLevel.Warning, "adding delayed action '{0}' with timeout '{1}', it can cause memory leak. at {2}", eventHandler, dueTime, new StackTrace());
             }
             var e = new Event(eventHandler, Time + dueTime);
-            var list = _eventsSortedByDueTime[_eventsSortedByDueTimeCounter++%EventsSortedByDueTimeArraySize];
+            var list = _eventsSortedByDueTime[(int)((uint)_eventsSortedByDueTimeCounter++%EventsSortedByDueTimeArraySize)];
             var node = list.Last;
             while (node != null)
             {
