@@ -105,6 +105,7 @@ namespace SeldaLix.Softswitch
                         _maxChannelsCount = NewDialerCampaign.MaxChannelsCount,
 						_enabled = false,
 					};
+					WebThreadContext.AssertWriteAccessForWebAPI();
                     lock (_dialerCampaigns)
 						_dialerCampaigns.Add(dc);
 					OnDialerCampaignEdited(dc);
@@ -149,11 +150,18 @@ namespace SeldaLix.Softswitch
 		{
 			try
 			{
-				// The lock is held while every campaign runs; one exception skips the remaining
-				// campaigns for this tick.
+				// The lock is held while every campaign runs; each campaign is caught on its own,
+				// so one exception does not skip the remaining campaigns for this tick.
 				lock (_dialerCampaigns)
 					foreach (var dc in _dialerCampaigns)
-						dc.OnTimer1S();
+						try
+						{
+							dc.OnTimer1S();
+						}
+						catch (Exception ex)
+						{
+							Logs.OnException(ex, dc);
+						}
 			}
 			catch (Exception ex)
 			{
