@@ -73,6 +73,7 @@ namespace SeldaLix.Softswitch
 						WebUserId = NewEmployee.WebUserId,
 						_webPassword = NewEmployee.WebPassword
 					};
+					WebThreadContext.AssertWriteAccessForWebAPI();
 					_employees.Add(x);
 
 					OnEmployeeEdited(x);
