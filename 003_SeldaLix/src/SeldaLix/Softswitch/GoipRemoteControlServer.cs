@@ -288,7 +288,10 @@ namespace SeldaLix.Softswitch {
 
 			public void Dispose() {
 				try {
-					_browserListener.Disconnect(false);
+					try {
+						_browserListener.Disconnect(false);
+					} catch (SocketException) {
+					}
 					_browserListener.Close();
 					_browserListener.Dispose();
 				} catch (Exception exc) {
@@ -359,6 +362,7 @@ namespace SeldaLix.Softswitch {
 								int retryCounter = 0;
 								do {
 									gatewaySocket.CurrentlyRequestingBrowserSocket = acceptedBrowserSocket;
+									gatewaySocket.CurrentlyRequestingDelegate = null;
 									if (BeginSendToGateway(gatewaySocket, buffer, read))
 										break;
 									gatewaySocket = FindFreeGatewaySocket();
@@ -395,6 +399,8 @@ namespace SeldaLix.Softswitch {
 						foreach (GatewaySocketContext gatewaySocket in _gatewaySockets) {
 							if (gatewaySocket.CurrentlyRequestingBrowserSocket == null
 								&& gatewaySocket.CurrentlyRequestingDelegate == null) {
+								// reserve the socket until the caller assigns its own requester
+								gatewaySocket.CurrentlyRequestingDelegate = data => { };
 								if (Logs.LogLevel_flag_debug)
 									Logs.WriteToLog(LogModule.sim, null, LogLevel.Debug, "<< FindFreeGatewaySocket() returns {0}", gatewaySocket);
 								return gatewaySocket;
