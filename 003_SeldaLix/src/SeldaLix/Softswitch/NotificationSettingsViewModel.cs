@@ -360,11 +360,13 @@ namespace SeldaLix.Softswitch
                 {
                     var emailsArray = tenant.EmailsCsv.Split(new[] { ',' });
 
+                    // The sent date is compared with today's date, which limits this mail to
+                    // once per day per tenant.
+                    var sentToday = tenant.Notification_TenantExpirySoon_SentDate != null && tenant.Notification_TenantExpirySoon_SentDate.Value == MainViewModel.Instance.DateTimeNowNonInterrupted.Date;
+
                     foreach (var email in emailsArray)
                     {
-                        // The sent date is compared with today's date, which limits this mail to
-                        // once per day per tenant.
-                        if (tenant.Notification_TenantExpirySoon_SentDate != null && tenant.Notification_TenantExpirySoon_SentDate.Value == MainViewModel.Instance.DateTimeNowNonInterrupted.Date)
+                        if (sentToday)
                             continue;
 
                         // Fires when daysRemaining is at or below the threshold, which defaults to
