@@ -216,7 +216,8 @@ namespace SeldaLix.Softswitch
                 DateTime minValidTime = currentTime.AddMinutes(-maxTimeToDeleteOldRecordsM);
                 while(_recordsOrderedByTime.Count != 0 && _recordsOrderedByTime.First.Value.Time < minValidTime) {
                     DynamicBlacklistRecord record = _recordsOrderedByTime.First.Value;
-                    _recordsOrderedByTime.RemoveFirst();
+                    lock(_recordsOrderedByTime)
+                        _recordsOrderedByTime.RemoveFirst();
                     int count;
                     _recordCountsByValue.TryGetValue(record.Value, out count);
                     --count;
