@@ -126,10 +126,9 @@ namespace SeldaLix.Softswitch
         });
         public ICommand DeleteOfflineSims => new DelegateCommand(() =>
         {
-            string tId = WebThreadContext.CurrentTenantIdOrEmptyStringForAdmin;
-            // Only the tenant and the offline state are checked here, not the employee's gateways
-            // or the current gateway filter. The snapshot lets entries be removed while iterating.
-            foreach (SimViewModel sim in _simsForAllTenants.Values.Where(x => x.TenantId == tId).Where(x => x.CurrentChannel == null).ToList())
+            // Sims gives the tenant's SIMs on the employee's gateways; the offline state is checked
+            // here, not the current gateway filter. The snapshot lets entries be removed while iterating.
+            foreach (SimViewModel sim in Sims.Where(x => x.CurrentChannel == null).ToList())
                 MainViewModel.Instance.Sims.SimsForAllTenants.Remove(sim.ICCID);
 
             OnSimsChanged();
