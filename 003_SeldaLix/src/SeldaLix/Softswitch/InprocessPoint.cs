@@ -101,7 +101,6 @@ namespace SeldaLix.Softswitch
             {
                 RtpTerm.Connect(((InprocessPoint)peerPoint).RtpTerm, MediaDirection.None);
                 OnDisconnectedPoint(peerPoint);
-                peerPoint.connectedPoints.Remove(this);
                 op.DoCallback();
             }
             catch (Exception exc)

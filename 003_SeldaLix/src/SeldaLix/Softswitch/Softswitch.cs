@@ -225,8 +225,9 @@ namespace SeldaLix.Softswitch
                 return;
             }
 
-            // Only this point's entry is removed here; the peer's dictionary is not touched.
+            // This point's entry and the peer's mirror entry are both removed.
             connectedPoints.Remove(peerPoint);
+            peerPoint.connectedPoints.Remove(this);
 
             DumpConnectedPoints();
             peerPoint.DumpConnectedPoints();
