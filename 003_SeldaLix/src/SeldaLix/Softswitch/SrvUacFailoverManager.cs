@@ -109,10 +109,10 @@ namespace SeldaLix.Softswitch
             }
 
             // Reached only when the whole group has weight 0. Next(0) returns 0, and no running
-            // sum exceeds it.
+            // sum exceeds it. Then each record of the group is picked with equal chance.
             if (rec == null)
             {
-                throw new InvalidOperationException();
+                rec = records[this._srvRecords.Rnd.Next(records.Length)];
             }
 
             host = rec.Host;
