@@ -1147,7 +1147,10 @@ namespace SeldaLix.Softswitch
                 _filters.LoadState(filtersState);
             var cdrStatisticsState = te.Element("cdrStatisticsState");
             if (cdrStatisticsState != null)
+            {
                 _cdrStatisticsForStatus = CdrStatisticsForStatus.LoadState(cdrStatisticsState);
+                _cdrStatisticsForStatus.AsrAcdUpdated_10sec_delegate = AsrAcdUpdated10Sec;
+            }
         }
 
         // for state save/restore
