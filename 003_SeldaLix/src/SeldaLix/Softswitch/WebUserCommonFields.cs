@@ -499,7 +499,20 @@ namespace SeldaLix.Softswitch
 
 
 
-        public LinkedList<CallViewModel> AsyncCdrDisplay_Calls { get; set; }
+        public LinkedList<CallViewModel> AsyncCdrDisplay_Calls
+        {
+            get
+            {
+                // Returns a copy taken under the list's lock, so readers never see it change.
+                var calls = _asyncCdrDisplay_Calls;
+                if (calls == null)
+                    return null;
+                lock (calls)
+                    return new LinkedList<CallViewModel>(calls);
+            }
+            set { _asyncCdrDisplay_Calls = value; }
+        }
+        LinkedList<CallViewModel> _asyncCdrDisplay_Calls;
 
         public string AsyncCdrDisplay_StatusS3ml { get; set; }
         /// <summary>
@@ -527,15 +540,16 @@ namespace SeldaLix.Softswitch
                     var columnNames = CdrViewModel.QueryCalls2_GetColumnNames(new[] { "SipCallId", "Recorded_RX_FileName", "Recorded_TX_FileName", "Recorded_Mix_FileName", "Direction", }, false);
 
                     LinkedList<CallViewModel> loadedCalls = new LinkedList<CallViewModel>();
-                    // Published before the read starts, so the page can show calls as they arrive.
-                    // The task keeps its own reference even after Invalidate sets this to null.
-                    this.AsyncCdrDisplay_Calls = loadedCalls;
+
+                    // Cleared before enqueuing, so the flag reflects cancels issued while this run
+                    // is queued or going.
+                    bool wasCanceling = AsyncCdrDisplay_Canceling;
+                    AsyncCdrDisplay_Canceling = false;
 
                     bool cdrIsBeingReadContinuously = tenantForName.TryInvokeCdrReaderTask(() =>
                     {
-                        // Cleared at the start of each run, so the flag only reflects cancels
-                        // issued while this run is going.
-                        AsyncCdrDisplay_Canceling = false;
+                        if (AsyncCdrDisplay_Canceling)
+                            return;
                         
                         bool loadingIsCompletelyFinished = false;
 
@@ -553,8 +567,9 @@ namespace SeldaLix.Softswitch
 
 
                                 // The list is filled from the reader task while the page may read
-                                // it.
-                                loadedCalls.AddLast(call);
+                                // it, so the add holds the list's lock.
+                                lock (loadedCalls)
+                                    loadedCalls.AddLast(call);
 
                                 // The limit is read on every record, so a change during a load
                                 // takes effect at once. Returning false stops the read, which
@@ -625,14 +640,17 @@ namespace SeldaLix.Softswitch
                     // holds the slot, and the command fails with an exception instead of queuing.
                     if (cdrIsBeingReadContinuously)
                     {
+                        // Published once the task is accepted, so the page can show calls as they arrive.
+                        // The task keeps its own reference even after Invalidate sets this to null.
+                        this.AsyncCdrDisplay_Calls = loadedCalls;
                         AsyncCdrDisplay_StatusS3ml = "enqueued CDR loading. waiting for execution. <s3RefreshButton />";
                     }
                     else
                     {
                         //CDR is already being read continuously!
 
-                        this.AsyncCdrDisplay_Canceling = true;
-                        // The cancel flag is set before the throw. The caller sees the exception
+                        this.AsyncCdrDisplay_Canceling = wasCanceling;
+                        // The cancel flag is restored before the throw. The caller sees the exception
                         // message.
                         throw new InsufficientResourcesException("another CDR reader thread is already running, please try the attempt later");
                     }
