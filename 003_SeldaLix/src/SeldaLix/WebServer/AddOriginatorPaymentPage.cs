@@ -12,9 +12,9 @@ namespace SeldaLix.WebServer
     {
         public static void ProcessPage(WebServer webServerCore, StreamWriter writer, Uri requestUri)
         {
-            // UrlDecode runs on a value ParseQueryString has already decoded, so a literal '%' or
-            // '+' in the ID is decoded a second time.
-            string originatorID = HttpUtility.UrlDecode(HttpUtility.ParseQueryString(requestUri.Query)["originator"]);
+            // ParseQueryString already decodes the value, so a literal '%' or '+' in the ID
+            // is kept as sent.
+            string originatorID = HttpUtility.ParseQueryString(requestUri.Query)["originator"];
 
             StringBuilder temp = new StringBuilder();
 
