@@ -46,8 +46,8 @@ namespace SeldaLix.WebServer
             s.AppendFormat("from: {0:yyyy-MM-dd HH:mm} UTC", minDateUtc2);
             s.AppendFormat(" to: {0:yyyy-MM-dd HH:mm} UTC", maxDateUtc2);
             
-            s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>-1 day</a>", minDateSip.AddDays(-1), maxDateSip.AddDays(-1), testId);
-            s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>+1 day</a>", minDateSip.AddDays(+1), maxDateSip.AddDays(+1), testId);
+            s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>-1 day</a>", minDateSip.AddDays(-1), maxDateSip.AddDays(-1), HttpUtility.HtmlAttributeEncode(HttpUtility.UrlEncode(testId)));
+            s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>+1 day</a>", minDateSip.AddDays(+1), maxDateSip.AddDays(+1), HttpUtility.HtmlAttributeEncode(HttpUtility.UrlEncode(testId)));
 
             LinkedList<CallViewModel> queriedCalls = new LinkedList<CallViewModel>();
 
