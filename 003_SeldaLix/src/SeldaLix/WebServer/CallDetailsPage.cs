@@ -144,7 +144,7 @@ function initializeCollapsibleDiv(divElementId) {
                     var cellText = callViewModel.GetPropertyValueByColumnName(c.UserFriendlyName);
                     if (!string.IsNullOrEmpty(cellText))
                     {
-                        sb.AppendFormat("<tr><td>{0}</td><td>{1}</td><td><i>{2}</i></td></tr>", c.UserFriendlyName, cellText, c.DescriptionWithoutHtmlHelp);
+                        sb.AppendFormat("<tr><td>{0}</td><td>{1}</td><td><i>{2}</i></td></tr>", c.UserFriendlyName, System.Net.WebUtility.HtmlEncode(cellText), c.DescriptionWithoutHtmlHelp);
                     }
                 }
 
