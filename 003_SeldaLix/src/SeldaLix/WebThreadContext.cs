@@ -792,6 +792,8 @@ namespace SeldaLix
                         AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Originators);
                     else if (API_path.StartsWith("/API/MainViewModel/Companies/"))
                         AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Companies);
+                    else if (API_path.StartsWith("/API/MainViewModel/DIDs/"))
+                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_DIDs);
                     else if (API_path.StartsWith("/API/MainViewModel/DialerCampaigns/"))
                         AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_DialerCampaigns);
                     else if (API_path.StartsWith("/API/MainViewModel/MoneyMovements/"))
