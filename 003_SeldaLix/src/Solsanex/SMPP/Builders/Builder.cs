@@ -222,8 +222,8 @@ namespace Solsanex.SMPP.Builders
             if (this.ByteArray != null)
             {
                 var hlen = SmppWriter.GetLength(_headers);
-                // With SAR, concatenation goes in TLVs, so headers do not reduce binary segment
-                // space.
+                // With SAR, concatenation goes in TLVs, so only the other headers reduce binary
+                // segment space outside payload mode.
                 var useUdh = _concatenationType != ConcatenationType.SAR;
                 int maxlen = _shortMessageMaxBytes;
                 if (useUdh)
@@ -233,8 +233,16 @@ namespace Solsanex.SMPP.Builders
                     {
                         // Reserved only when the data needs splitting. For example, with 140 max,
                         // 6 header bytes and 200 data bytes: 134, then 129 per segment.
-                        maxlen -= 5; // 5 bytes for udh
+                        maxlen -= _concatenationType == ConcatenationType.UDH16bit ? 6 : 5; // bytes for concatenation udh
+                        if (hlen == 0)
+                        {
+                            maxlen -= 1; // header length byte
+                        }
                     }
+                }
+                else if (!_messageInPayload)
+                {
+                    maxlen -= hlen;
                 }
 
                 splitter = new DataSplitter(ByteArray, maxlen);
