@@ -346,7 +346,7 @@ namespace Solsanex.SMPP.Common
             var keys = new List<string>(Items.Keys);
             foreach (var key in s_fieldNames)
             {
-                keys.Remove(key);
+                keys.RemoveAll(k => string.Equals(k, key, StringComparison.OrdinalIgnoreCase));
             }
             foreach (var key in keys)
             {
