@@ -38,8 +38,8 @@ namespace Solsanex.SMPP.Common
                 }
 
                 // The semaphore is held while waiting. If the previous task failed, its exception
-                // goes to this caller and no new task starts.
-                await _runningTask.ConfigureAwait(false);
+                // is left to that task's own callers and a new task still starts.
+                await Task.WhenAny(_runningTask).ConfigureAwait(false);
                 _runningTaskName = name;
                 // Runs taskFunction on the thread pool rather than on the caller's thread.
                 var task = Task.Run(taskFunction);
@@ -67,7 +67,7 @@ namespace Solsanex.SMPP.Common
                     return _runningTask;
                 }
 
-                await _runningTask.ConfigureAwait(false);
+                await Task.WhenAny(_runningTask).ConfigureAwait(false);
                 _runningTask = Task.Run(taskFunction);
                 _runningTaskName = name;
                 return _runningTask;
