@@ -532,6 +532,7 @@ namespace Solsanex.SMPP.Common
 						while (!_transferToken.IsCancellationRequested)
 						{
 							chunk = await _sendQueue.DequeueAsync(_transferToken).ConfigureAwait(continueOnCapturedContext: false);
+							chunk.OnBeforeSend();
 							sendTime = Stopwatch.GetTimestamp();
 							await SendSegmentAsync(chunk.Data).ConfigureAwait(continueOnCapturedContext: false);
 							chunk.TaskCompletion.TrySetResult(sendTime);
