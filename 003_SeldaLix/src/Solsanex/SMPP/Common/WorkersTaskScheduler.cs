@@ -23,6 +23,8 @@ namespace Solsanex.SMPP.Common
         /// ids.
         /// </summary>
         private readonly ThreadLocal<int?> _ownThreadId = new ThreadLocal<int?>(() => null);
+        private readonly Task _stopMarker = Task.FromResult(0);
+        private int _pendingStops;
         private int _workerCount;
 
         private bool _disposed;
@@ -73,10 +75,15 @@ namespace Solsanex.SMPP.Common
                 // the queue is drained.
                 foreach (Task task in _queue.GetConsumingEnumerable())
                 {
-                    // Completed tasks are stop markers queued when the worker count shrinks. The
-                    // worker that takes one exits, and its continuation removes it from _workers.
-                    if (task.IsCompleted)
+                    // The stop marker is queued when the worker count shrinks. The worker that
+                    // takes one removes itself from _workers and exits.
+                    if (ReferenceEquals(task, _stopMarker))
                     {
+                        lock (_workers)
+                        {
+                            _pendingStops--;
+                            _workers.RemoveAll(w => w.Id == Task.CurrentId);
+                        }
                         // Thread was abandoned
                         break;
                     }
@@ -104,9 +111,10 @@ namespace Solsanex.SMPP.Common
 
             lock (_workers)
             {
-                if (workerCount > _workers.Count)
+                int active = _workers.Count - _pendingStops;
+                if (workerCount > active)
                 {
-                    for (int i = _workers.Count; i < workerCount; i++)
+                    for (int i = active; i < workerCount; i++)
                     {
                         // Create thread
                         Task t = new Task(Execute, TaskCreationOptions.LongRunning | TaskCreationOptions.RunContinuationsAsynchronously);
@@ -122,15 +130,16 @@ namespace Solsanex.SMPP.Common
                     }
 
                 }
-                else if (workerCount < _workers.Count)
+                else if (workerCount < active)
                 {
                     // Surplus workers are not stopped at once. One marker per surplus worker waits
                     // behind the pending work, so 5 → 2 queues 3 markers.
-                    int cnt = _workers.Count - workerCount;
+                    int cnt = active - workerCount;
                     for (int i = 0; i < cnt; i++)
                     {
                         // Queue abandoned work item
-                        QueueTask(Task.FromResult(0));
+                        QueueTask(_stopMarker);
+                        _pendingStops++;
                     }
                 }
                 // Set at once, even though surplus workers run until they reach their markers.
