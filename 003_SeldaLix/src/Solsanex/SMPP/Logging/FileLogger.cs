@@ -91,7 +91,7 @@ namespace Solsanex.SMPP.Logging
         }
 
         /// <summary>
-        /// Must start with at least one queued entry, because Dequeue runs before the count check.
+        /// May start with an empty queue; Dequeue runs only while an entry is queued.
         /// Entries are dequeued and written one at a time under the queue lock.
         /// </summary>
         private void WriteToFile()
@@ -106,7 +106,8 @@ namespace Solsanex.SMPP.Logging
                     {
                         lock (_queueLock)
                         {
-                            _queue.Dequeue()(sw);
+                            if (_queue.Count > 0)
+                                _queue.Dequeue()(sw);
                             writeCount = _queue.Count;
                         }
                     } while (writeCount > 0);
