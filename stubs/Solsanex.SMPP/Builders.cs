@@ -167,7 +167,7 @@ namespace Solsanex.SMPP.Builders.Splitters
 		private void Add(string text, System.Text.Encoding client, int udhLength)
 		{
 			if (client is GSMPackedEncoding packed && udhLength > 0)
-				Segments.Add(GSMPackedEncoding.Pack(packed.ToSeptets(text.ToCharArray(), 0, text.Length), 7 - udhLength * 8 % 7));
+				Segments.Add(GSMPackedEncoding.Pack(packed.ToSeptets(text.ToCharArray(), 0, text.Length), (7 - udhLength * 8 % 7) % 7));
 			else
 				Segments.Add(client.GetBytes(text));
 		}

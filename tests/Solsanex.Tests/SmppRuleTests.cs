@@ -69,6 +69,10 @@ namespace SeldaLix.Tests.Solsanex
 			Assert.True(parts.Length > 1);
 			var read = parts.Select(p => p.Serialize(mapper).Deserialize<SubmitSm>(mapper)).ToArray();
 			Assert.Equal(text, string.Concat(read.Select(p => p.GetMessageText(mapper))));
+			// a 16-bit concatenation header is 7 bytes (56 bits): the septets follow it with no fill bits
+			var part16 = new SubmitSm { DataCoding = DataCodings.Class1, UserData = new UserData { ShortMessage = new GSMPackedEncoding().GetBytes("hellohello") } };
+			part16.UserData.Headers.Add(new ConcatenatedShortMessage16bit(1, 2, 1));
+			Assert.Equal("hellohello", part16.Serialize(mapper).Deserialize<SubmitSm>(mapper).GetMessageText(mapper));
 		}
 
 		[Fact]

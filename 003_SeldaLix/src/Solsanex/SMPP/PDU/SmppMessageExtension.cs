@@ -29,7 +29,7 @@ namespace Solsanex.SMPP.PDU
                     var header = SmppWriter.WriteUserDataHeaders(u.Headers);
                     // Padding bits needed to reach that boundary. For example, a 6-byte header is
                     // 48 bits, 48 % 7 = 6, so the filler is 1.
-                    var filler = 7 - (header.Length * 8) % 7;
+                    var filler = (7 - (header.Length * 8) % 7) % 7;
 
                     bytes = GSMPackedEncoding.RemoveFiller(Convert.ToByte(filler), bytes);
                 }
