@@ -10,8 +10,8 @@ namespace Solsanex.SMPP.Parameters
         {
             Tag = tag;
             Number = number;
-            // BitConverter writes host byte order, which is little-endian on x86 and x64.
-            Value = BitConverter.GetBytes(number);
+            // Bytes are written in network byte order (big-endian).
+            Value = new[] { (byte)(number >> 24), (byte)(number >> 16), (byte)(number >> 8), (byte)number };
         }
 
         protected IntParameter(ushort tag, byte[] data)
@@ -21,7 +21,7 @@ namespace Solsanex.SMPP.Parameters
 
             // Value is assigned before the check, but any length other than 4 throws.
             if (data.Length != 4) throw new ArgumentException("Data must be 4 bytes long");
-            Number = BitConverter.ToInt32(data, 0);
+            Number = (data[0] << 24) | (data[1] << 16) | (data[2] << 8) | data[3];
         }
     }
 }
