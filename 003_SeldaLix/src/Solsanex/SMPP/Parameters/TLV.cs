@@ -401,7 +401,7 @@ namespace Solsanex.SMPP.Parameters
 		[Obsolete("Use method Add(OptionalTags tag, string val, Encoding encoding)")]
 		public void Add(OptionalTags tag, string val, DataCodings dataCoding)
 		{
-			var encoding = _mapper.GetMappedEncoding(dataCoding);
+			var encoding = (_mapper ?? EncodingMapper.Default).GetMappedEncoding(dataCoding);
 			Add(tag, val, encoding);
 		}
 
