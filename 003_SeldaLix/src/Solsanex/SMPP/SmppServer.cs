@@ -217,6 +217,7 @@ namespace Solsanex.SMPP
         /// </summary>
         private void StartInternal(CancellationToken cancellationToken)
         {
+            var startPending = false;
             try
             {
                 // Moves the state from stopped (1) to started (0) atomically. Only one concurrent
@@ -227,6 +228,7 @@ namespace Solsanex.SMPP
                 {
                     throw new InvalidOperationException("SmppServer is already started.");
                 }
+                startPending = true;
                 _serverSocket = new Socket(_endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 _cancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
@@ -262,6 +264,7 @@ namespace Solsanex.SMPP
                 // Assigned before the started event is raised, so RunAsync and StopAsync always
                 // find the loop task once start has succeeded.
                 _listenTask = AcceptConnections(_cancel.Token);
+                startPending = false;
                 Logger.Info($"Server {ActualEndpoint} started.");
                 RaiseServerStarted();
             }
@@ -270,13 +273,24 @@ namespace Solsanex.SMPP
                 // Every start failure is wrapped in SmppException with the original as inner
                 // exception.
                 Logger.Error(e, $"Start listener failed. Error code: {e.SocketErrorCode}");
+                if (startPending) AbortStart();
                 throw new SmppException("Cannot start SmppServer", e);
             }
             catch (Exception e)
             {
                 Logger.Error(e, $"Start listener failed. Application Error.");
+                if (startPending) AbortStart();
                 throw new SmppException("Cannot start SmppServer", e);
             }
+        }
+
+        private void AbortStart()
+        {
+            _serverSocket?.Dispose();
+            _serverSocket = null;
+            _cancel?.Dispose();
+            _cancel = null;
+            Interlocked.Exchange(ref _stopped, 1);
         }
 
         /// <summary>
