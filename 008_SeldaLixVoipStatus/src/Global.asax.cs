@@ -82,9 +82,9 @@ namespace SeldaLix.VoipStatus
             // Clearing the error stops ASP.NET from rendering its own error page over this
             // response.
             Server.ClearError();
-            // Encoding runs before the <br/> tags are inserted, so the tags stay markup while the
-            // exception text is escaped.
-            Response.Write("<html><body>error:<br/>" + HttpUtility.HtmlEncode(thrownException.ToString()).Replace("\r\n", "<br/>") + "</body></html>");
+            // Only a generic message is written; the exception details are passed to
+            // HandleException above.
+            Response.Write("<html><body>error</body></html>");
         }
 
         /// <summary>
@@ -142,7 +142,12 @@ namespace SeldaLix.VoipStatus
             {
                 try
                 {
-                    string username = FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).Name;
+                    FormsAuthenticationTicket ticket = FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value);
+                    if (ticket.Expired)
+                    {
+                        return;
+                    }
+                    string username = ticket.Name;
 
                     List<string> roles = new List<string>();
                     using (VoipStatusDatabase db = new VoipStatusDatabase())

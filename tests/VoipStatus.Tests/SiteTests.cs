@@ -346,7 +346,7 @@ namespace SeldaLix.Tests.VoipStatus
 		public void AnErrorShowsTheErrorPageAndMailsTheDeveloperThroughTheSmtpSetting ()
 		{
 			// no id: the action's int parameter cannot be bound
-			Assert.StartsWith ("<html><body>error:", Site.Text (_site.Get ("/TestNodes/TestDetails", null)));
+			Assert.Equal ("<html><body>error</body></html>", Site.Text (_site.Get ("/TestNodes/TestDetails", null)));
 			Assert.True (_site.Sink.Messages.TryTake (out string message, 10000));
 			Assert.Contains ("developer@vendor.example", message);
 			Assert.Contains ("SeldaLix VoipStatus error in ASP.NET", message);
