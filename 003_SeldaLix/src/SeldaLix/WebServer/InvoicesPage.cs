@@ -10,8 +10,8 @@ namespace SeldaLix.WebServer
     {
         public static void ProcessPage(WebServer webServerCore, StreamWriter writer, Uri requestUri)
         {
-            string originator = System.Web.HttpUtility.UrlDecode(System.Web.HttpUtility.ParseQueryString(requestUri.Query)["originator"]);
-            string company = System.Web.HttpUtility.UrlDecode(System.Web.HttpUtility.ParseQueryString(requestUri.Query)["company"]);
+            string originator = System.Web.HttpUtility.ParseQueryString(requestUri.Query)["originator"];
+            string company = System.Web.HttpUtility.ParseQueryString(requestUri.Query)["company"];
 
             StringBuilder sb = new StringBuilder();
 
