@@ -258,19 +258,19 @@ namespace SeldaLix.SIP.Filtering
                 // not go backwards.
                 while (_recordsOrderedByTime.Count != 0 && _recordsOrderedByTime.First.Value.Time < minTime)
                 {
-                    var fist = _recordsOrderedByTime.First.Value;
+                    var oldest = _recordsOrderedByTime.First.Value;
                     _recordsOrderedByTime.RemoveFirst();
 
                     // The group may already be gone through RemoveGroup, while its records stay in
                     // the time list until they age out.
-                    if (_recordGroupsByValue.TryGetValue(fist.Value, out var groupr) && groupr == fist.Group)
+                    if (_recordGroupsByValue.TryGetValue(oldest.Value, out var groupr) && groupr == oldest.Group)
                     {
-                        groupr.RemoveRecord(fist);
+                        groupr.RemoveRecord(oldest);
                         // Empty groups are dropped so the dictionary holds only numbers with
                         // records in the window.
                         if (groupr.Count <= 0)
                         {
-                            _recordGroupsByValue.Remove(fist.Value);
+                            _recordGroupsByValue.Remove(oldest.Value);
                         }
                     }
                 }
