@@ -120,7 +120,6 @@ namespace SeldaLix.SIP.MvvmLevel
 
 		public const string CsvDateTimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
 
-		private const string CdrReaderPart = "needs the CDR reader replacement (stubs/CdrReader, a later issue)";
 
 		private readonly MainViewModel _mainViewModel;
 		private readonly object _csvFileLock = new object();
