@@ -9,7 +9,7 @@ namespace SeldaLix.CallXml
 {
     /// <summary>
     /// Counts calls per number in a per-tenant record keyed by id, and runs the child nodes only
-    /// when ProcessCall reports the call as added.
+    /// when ProcessCall reports the call as blocked.
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(false)]
     [CallXmlActionAttribute("dynamicblacklist")]
@@ -111,14 +111,14 @@ namespace SeldaLix.CallXml
             // Both this call and OnProcessedCall use the same dtNow.
             dynamicBlacklistRecord.OnNewTimeNow(dtNow);
             
-            bool added;
-            dynamicBlacklistRecord.ProcessCall(sipCall, value, out added);
+            bool blocked;
+            dynamicBlacklistRecord.ProcessCall(sipCall, value, out blocked);
             
             var newRecord = dynamicBlacklistRecord.OnProcessedCall(
                 value,
                 "",
                 dtNow,
-                added);
+                blocked);
 
             if (sipCall != null)
             {
@@ -136,8 +136,8 @@ namespace SeldaLix.CallXml
 
 
 
-            // Without child nodes, or when not added, the action completes synchronously.
-            if (added && e.Elements().Any())
+            // Without child nodes, or when not blocked, the action completes synchronously.
+            if (blocked && e.Elements().Any())
             {
                 session.ExecuteNodes(e, session.CurrentRootNodeCallXmlLocationLocalPath, (ar) =>
                 {

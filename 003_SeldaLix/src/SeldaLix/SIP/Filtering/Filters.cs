@@ -780,44 +780,44 @@ namespace SeldaLix.SIP.Filtering
 
             if (_cld_dbl1Records.Enabled) 
             {
-                bool decreasedCallCounter;
-                _cld_dbl1Records.ProcessCall(callA, calledId, out decreasedCallCounter);
+                bool blocked;
+                _cld_dbl1Records.ProcessCall(callA, calledId, out blocked);
                 // The exceptions whitelist is looked up only after the counter has tripped. A
                 // whitelisted CLD is still passed to OnProcessedCall below; it just does not set
                 // block.
-                if (decreasedCallCounter && !IsCldInDblExceptionsWhitelist(calledId, callA, tenantId))
+                if (blocked && !IsCldInDblExceptionsWhitelist(calledId, callA, tenantId))
                     block = true;
 
-                cld_dbl1Record = _cld_dbl1Records.OnProcessedCall(calledId, callerId, dateTimeNow, decreasedCallCounter);
+                cld_dbl1Record = _cld_dbl1Records.OnProcessedCall(calledId, callerId, dateTimeNow, blocked);
             }
             if (_cld_dbl2Records.Enabled) 
             {
-                bool decreasedCallCounter;
-                _cld_dbl2Records.ProcessCall(callA, calledId, out decreasedCallCounter);
-                if (decreasedCallCounter && !IsCldInDblExceptionsWhitelist(calledId, callA, tenantId))
+                bool blocked;
+                _cld_dbl2Records.ProcessCall(callA, calledId, out blocked);
+                if (blocked && !IsCldInDblExceptionsWhitelist(calledId, callA, tenantId))
                     block = true;
 
-                cld_dbl2Record = _cld_dbl2Records.OnProcessedCall(calledId, callerId, dateTimeNow, decreasedCallCounter);
+                cld_dbl2Record = _cld_dbl2Records.OnProcessedCall(calledId, callerId, dateTimeNow, blocked);
             }
             if (_cli_dbl1Records.Enabled) 
             {
-                bool decreasedCallCounter;
-                _cli_dbl1Records.ProcessCall(callA, callerId, out decreasedCallCounter);
+                bool blocked;
+                _cli_dbl1Records.ProcessCall(callA, callerId, out blocked);
                 // As for the CLD lists: a whitelisted CLI is still recorded by both CLI lists, it
                 // only escapes the block.
-                if (decreasedCallCounter && !IsCliInDblExceptionsWhitelist(callerId, callA, tenantId))
+                if (blocked && !IsCliInDblExceptionsWhitelist(callerId, callA, tenantId))
                     block = true;
 
-                cli_dbl1Record = _cli_dbl1Records.OnProcessedCall(callerId, calledId, dateTimeNow, decreasedCallCounter);
+                cli_dbl1Record = _cli_dbl1Records.OnProcessedCall(callerId, calledId, dateTimeNow, blocked);
             }
             if (_cli_dbl2Records.Enabled) 
             {
-                bool decreasedCallCounter;
-                _cli_dbl2Records.ProcessCall(callA, callerId, out decreasedCallCounter);
-                if (decreasedCallCounter && !IsCliInDblExceptionsWhitelist(callerId, callA, tenantId))
+                bool blocked;
+                _cli_dbl2Records.ProcessCall(callA, callerId, out blocked);
+                if (blocked && !IsCliInDblExceptionsWhitelist(callerId, callA, tenantId))
                     block = true;
 
-                cli_dbl2Record = _cli_dbl2Records.OnProcessedCall(callerId, calledId, dateTimeNow, decreasedCallCounter);
+                cli_dbl2Record = _cli_dbl2Records.OnProcessedCall(callerId, calledId, dateTimeNow, blocked);
             }
 
             // A blocked call returns before the Disposed handler is attached, so OnCallEnded runs
