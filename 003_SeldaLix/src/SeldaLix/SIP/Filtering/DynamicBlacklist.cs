@@ -109,9 +109,9 @@ namespace SeldaLix.SIP.Filtering
         {
             lock (this)
             {
-                DynamicBlacklistRecordsGroup groupr;
-                _recordGroupsByValue.TryGetValue(value, out groupr);
-                return groupr;
+                DynamicBlacklistRecordsGroup group;
+                _recordGroupsByValue.TryGetValue(value, out group);
+                return group;
             }
         }
 
@@ -193,16 +193,16 @@ namespace SeldaLix.SIP.Filtering
             {
                 lock (this)
                 {
-                    var totalr = _recordsOrderedByTime.Count;
-                    if (totalr == 0)
+                    var total = _recordsOrderedByTime.Count;
+                    if (total == 0)
                     {
                         return "blocked: 0";
                     }
 
-                    var blockedr = _recordsOrderedByTime.Count(x => x.Blocked);
+                    var blocked = _recordsOrderedByTime.Count(x => x.Blocked);
 
                     // For example, 3 blocked out of 8 records gives "blocked: 3/8=37.5%".
-                    return $"blocked: {blockedr}/{totalr}=" + string.Format("{0:0.0}%", ((double)blockedr / (double)totalr) * 100);
+                    return $"blocked: {blocked}/{total}=" + string.Format("{0:0.0}%", ((double)blocked / total) * 100);
                 }
             }
         }
@@ -263,12 +263,12 @@ namespace SeldaLix.SIP.Filtering
 
                     // The group may already be gone through RemoveGroup, while its records stay in
                     // the time list until they age out.
-                    if (_recordGroupsByValue.TryGetValue(oldest.Value, out var groupr) && groupr == oldest.Group)
+                    if (_recordGroupsByValue.TryGetValue(oldest.Value, out var group) && group == oldest.Group)
                     {
-                        groupr.RemoveRecord(oldest);
+                        group.RemoveRecord(oldest);
                         // Empty groups are dropped so the dictionary holds only numbers with
                         // records in the window.
-                        if (groupr.Count <= 0)
+                        if (group.Count <= 0)
                         {
                             _recordGroupsByValue.Remove(oldest.Value);
                         }
@@ -319,8 +319,8 @@ namespace SeldaLix.SIP.Filtering
             StringBuilder sb = new StringBuilder();
             var delim = StaticObjects.GetSettingsStringValue_NonEmpty(SettingsNames.CsvDelimiter, CsvReader.DefaultCsvDelimiter);
             var valueHeader = this.ThisValueName ?? "Number";
-            var distinctPairedRecordsCountHeadfer = this.PairedValueName ?? "paired number";
-            sb.AppendFormat("{1}{0}Recent attempts count{0}Distinct {2}s count\r\n", delim, valueHeader, distinctPairedRecordsCountHeadfer);
+            var distinctPairedRecordsCountHeader = this.PairedValueName ?? "paired number";
+            sb.AppendFormat("{1}{0}Recent attempts count{0}Distinct {2}s count\r\n", delim, valueHeader, distinctPairedRecordsCountHeader);
             lock (this)
             {
                 foreach (var x in _recordGroupsByValue
@@ -501,8 +501,8 @@ namespace SeldaLix.SIP.Filtering
         public int DistinctPairedRecordsCount => _pairedValuesGroupCounts?.Count ?? 0;
         
         string ValueHeader => _dbl?.ThisValueName ?? "Number";
-        string DistinctPairedRecordsCountHeadfer => _dbl?.PairedValueName ?? "paired number";
-        string IDataElementForHtmlTable.HtmlTableHeader => $"<tr><th>{ValueHeader}</th><th>Recent attempts count</th><th>Distinct {DistinctPairedRecordsCountHeadfer}s count</th><th>Connected time</th><th>ACD</th><th>ASR</th><th></th></tr>";
+        string DistinctPairedRecordsCountHeader => _dbl?.PairedValueName ?? "paired number";
+        string IDataElementForHtmlTable.HtmlTableHeader => $"<tr><th>{ValueHeader}</th><th>Recent attempts count</th><th>Distinct {DistinctPairedRecordsCountHeader}s count</th><th>Connected time</th><th>ACD</th><th>ASR</th><th></th></tr>";
         /// <summary>
         /// ACD is connected time per answered call, for example 300 s over 3 answered calls gives
         /// 100 s. ASR is answered calls over ended calls, for example 3 of 4 gives 75.0%.
