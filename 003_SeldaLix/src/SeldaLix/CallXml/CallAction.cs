@@ -40,10 +40,10 @@ namespace SeldaLix.CallXml
       var terminatorId = session.GetOptionalAttribute(e, attr_terminatorId);
       if (!string.IsNullOrEmpty(terminatorId))
       {
-        var userId = session.TenantIdFromSessionCreator ?? "";
+        var tenantId = session.TenantIdFromSessionCreator ?? "";
         lock (session.CallXmlEngine.SSK.Terminators.TerminatorsForAllTenants)
         {
-          terminator = session.CallXmlEngine.SSK.Terminators.TerminatorsForAllTenants.FirstOrDefault(x => x.TenantId == userId && x.TerminatorId == terminatorId);
+          terminator = session.CallXmlEngine.SSK.Terminators.TerminatorsForAllTenants.FirstOrDefault(x => x.TenantId == tenantId && x.TerminatorId == terminatorId);
         }
         if (terminator == null)
         {

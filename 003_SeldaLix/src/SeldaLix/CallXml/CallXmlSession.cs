@@ -1843,13 +1843,13 @@ namespace SeldaLix.CallXml
                 return 0;
             }
 
-            double exponentially_distributed_random_value_between_zero_and_one = _random.NextDouble();
-            if (exponentially_distributed_random_value_between_zero_and_one == 0)
+            double uniformRandomValue = _random.NextDouble();
+            if (uniformRandomValue == 0)
             {
                 return 0;
             }
 
-            return -Math.Log(exponentially_distributed_random_value_between_zero_and_one) * scaleParameter;
+            return -Math.Log(uniformRandomValue) * scaleParameter;
         }
 
         public int ExtensionId { get; set; }

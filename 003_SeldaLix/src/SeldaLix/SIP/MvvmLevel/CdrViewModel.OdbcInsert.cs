@@ -191,13 +191,13 @@ namespace SeldaLix.SIP.MvvmLevel
             // loss. There are no called RTT columns.
             float? callerRttMaxMs = null;
             float? callerRttMeanMs = null;
-            float? callerRttMaxJitterMs = null;
-            float? callerRttMeanJitterMs = null;
+            float? callerJitterMaxMs = null;
+            float? callerJitterMeanMs = null;
             // Packet loss is read from the call itself, not from the RTCP info. It can therefore
             // be present even when the RTCP info is absent.
             float ? callerPacketLoss = destroyedCall.RtcpCallerPacketLoss;
-            float? calledRttMaxJitterMs = null;
-            float? calledRttMeanJitterMs = null;
+            float? calledJitterMaxMs = null;
+            float? calledJitterMeanMs = null;
             float ? calledPacketLoss = destroyedCall.RtcpCalledPacketLoss;
             if (destroyedCall.CallerRtcpInfo.HasValue)
             {
@@ -209,10 +209,10 @@ namespace SeldaLix.SIP.MvvmLevel
                 // NULL, so 12000 gives NULL and -1 gives NULL.
                 if (destroyedCall.CallerRtcpInfo.Value.JitterMeanMs >= 0)       // Could be -1
                     if(destroyedCall.CallerRtcpInfo.Value.JitterMeanMs < 10000) // Suspect value
-                        callerRttMeanJitterMs   = destroyedCall.CallerRtcpInfo.Value.JitterMeanMs;
+                        callerJitterMeanMs   = destroyedCall.CallerRtcpInfo.Value.JitterMeanMs;
                 if (destroyedCall.CallerRtcpInfo.Value.JitterMaxMs >= 0)       // Could be -1
                     if(destroyedCall.CallerRtcpInfo.Value.JitterMaxMs < 10000) // Suspect value
-                        callerRttMaxJitterMs    = destroyedCall.CallerRtcpInfo.Value.JitterMaxMs;
+                        callerJitterMaxMs    = destroyedCall.CallerRtcpInfo.Value.JitterMaxMs;
             }
             if(destroyedCall.CalledRtcpInfo.HasValue)
             {
@@ -220,19 +220,19 @@ namespace SeldaLix.SIP.MvvmLevel
                 // side, so only its two jitter columns carry values.
                 if (destroyedCall.CalledRtcpInfo.Value.JitterMeanMs >= 0)       // Could be -1
                     if (destroyedCall.CalledRtcpInfo.Value.JitterMeanMs < 10000) // Suspect value
-                        calledRttMeanJitterMs   = destroyedCall.CalledRtcpInfo.Value.JitterMeanMs;
+                        calledJitterMeanMs   = destroyedCall.CalledRtcpInfo.Value.JitterMeanMs;
                 if (destroyedCall.CalledRtcpInfo.Value.JitterMaxMs >= 0)       // Could be -1
                     if (destroyedCall.CalledRtcpInfo.Value.JitterMaxMs < 10000) // Suspect value
-                        calledRttMaxJitterMs    = destroyedCall.CalledRtcpInfo.Value.JitterMaxMs;
+                        calledJitterMaxMs    = destroyedCall.CalledRtcpInfo.Value.JitterMaxMs;
             }
         
             addNewParameterCb(new OdbcParameter("", callerRttMaxMs.HasValue ? ( object ) ( double ) callerRttMaxMs.Value : DBNull.Value ) { IsNullable = true });
             addNewParameterCb(new OdbcParameter("", callerRttMeanMs.HasValue ? ( object ) ( double ) callerRttMeanMs.Value : DBNull.Value ) { IsNullable = true });
-            addNewParameterCb(new OdbcParameter("", callerRttMaxJitterMs.HasValue ? ( object ) ( double ) callerRttMaxJitterMs.Value : DBNull.Value ) { IsNullable = true });
-            addNewParameterCb(new OdbcParameter("", callerRttMeanJitterMs.HasValue ? ( object ) ( double ) callerRttMeanJitterMs.Value : DBNull.Value ) { IsNullable = true });
+            addNewParameterCb(new OdbcParameter("", callerJitterMaxMs.HasValue ? ( object ) ( double ) callerJitterMaxMs.Value : DBNull.Value ) { IsNullable = true });
+            addNewParameterCb(new OdbcParameter("", callerJitterMeanMs.HasValue ? ( object ) ( double ) callerJitterMeanMs.Value : DBNull.Value ) { IsNullable = true });
             addNewParameterCb(new OdbcParameter("", callerPacketLoss.HasValue ? ( object ) ( double ) callerPacketLoss.Value : DBNull.Value ) { IsNullable = true });
-            addNewParameterCb(new OdbcParameter("", calledRttMaxJitterMs.HasValue ? ( object ) ( double ) calledRttMaxJitterMs.Value : DBNull.Value ) { IsNullable = true });
-            addNewParameterCb(new OdbcParameter("", calledRttMeanJitterMs.HasValue ? ( object ) ( double ) calledRttMeanJitterMs.Value : DBNull.Value ) { IsNullable = true });
+            addNewParameterCb(new OdbcParameter("", calledJitterMaxMs.HasValue ? ( object ) ( double ) calledJitterMaxMs.Value : DBNull.Value ) { IsNullable = true });
+            addNewParameterCb(new OdbcParameter("", calledJitterMeanMs.HasValue ? ( object ) ( double ) calledJitterMeanMs.Value : DBNull.Value ) { IsNullable = true });
             addNewParameterCb(new OdbcParameter("", calledPacketLoss.HasValue ? ( object ) ( double ) calledPacketLoss.Value : DBNull.Value ) { IsNullable = true });
         
             addNewParameterCb(new OdbcParameter("", destroyedCall.TestId ?? ( object ) DBNull.Value ));

@@ -587,21 +587,21 @@ namespace SeldaLix.SIP.MvvmLevel
             // Null results of the selector are dropped before sorting, so calls lacking the
             // measure don't count. When nothing is left the result is null and the caller skips
             // the point.
-            List<float> enumearted = source.Select(selector).Where(x => x != null).Select(x => x.Value).ToList();
-            if (enumearted.Count == 0)
+            List<float> sortedValues = source.Select(selector).Where(x => x != null).Select(x => x.Value).ToList();
+            if (sortedValues.Count == 0)
             {
                 return null;
             }
-            enumearted.Sort();
+            sortedValues.Sort();
             // The rank is rounded up and used as a zero-based index, then clamped to the last
             // element. For 20 values and 0.9 the index is 18, the 19th smallest. For 4 values and
             // 0.9 the rank 3.6 becomes 4 and is clamped to 3, the largest.
-            int index = (int)Math.Ceiling(enumearted.Count * percentile);
-            if (index >= enumearted.Count)
+            int index = (int)Math.Ceiling(sortedValues.Count * percentile);
+            if (index >= sortedValues.Count)
             {
-                index = enumearted.Count - 1;
+                index = sortedValues.Count - 1;
             }
-            return enumearted[index];
+            return sortedValues[index];
         }
 
         /// <summary>

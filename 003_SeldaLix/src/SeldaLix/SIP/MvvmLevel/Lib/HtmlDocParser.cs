@@ -369,7 +369,6 @@ namespace SeldaLix.SIP.MvvmLevel.Lib
         public class ParsedCallXmlActionAttribute
         {
             public const string nameStartMarker = "<b>";
-            private const string nameEndMarker = "<b>";
             public string Name { get; private set; }
             public string Optionality { get; private set; }
             public string Description { get; private set; }
