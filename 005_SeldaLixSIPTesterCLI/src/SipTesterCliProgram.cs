@@ -34,7 +34,7 @@ namespace SeldaLix.SIPTester.CLI
         private static MainViewModel _vm;
         private static SeldaLix.WebServer.WebServer _webServer;
         private static Stopwatch _stopwatch;
-        private static int _alreadyStopingTest = 0;
+        private static int _alreadyStoppingTest = 0;
         private static Stopwatch _exitTimer;
         private static volatile int _timerHandlerIsBeingExecuted;
 
@@ -81,8 +81,8 @@ namespace SeldaLix.SIPTester.CLI
             string saveSipAndRtpPacketsToDisk = null;
             string saveSipPacketsToDisk = null;
             string uacRegistrationsCsvFile = null;
-            bool retryToOpenLocalSipPort = false;
-            bool enableInfiniteCallsCounter = false;
+            bool dontRetryToOpenLocalSipPort = false;
+            bool totalCallsGiven = false;
 
             var customSettingsBeforeLoadingFile = new Dictionary<string, string>();
             int numberOfCallsPerBurst = 1;
@@ -104,30 +104,30 @@ namespace SeldaLix.SIPTester.CLI
                 {
                     if (value.ToLower() == "infinite")
                     {
-                        enableInfiniteCallsCounter = true;
+                        totalCallsGiven = true;
                         _infiniteTotalCalls = true;
                         _totalCallsToAttempt = null;
                     }
                     else
                     {
-                        // A numeric TotalCalls also sets enableInfiniteCallsCounter, which is what
+                        // A numeric TotalCalls also sets totalCallsGiven, which is what
                         // satisfies the "TotalCalls is required" check below. A value that is not
                         // a number leaves both fields unchanged.
-                        int i1;
-                        if (int.TryParse(value, out i1))
+                        int totalCalls;
+                        if (int.TryParse(value, out totalCalls))
                         {
-                            _totalCallsToAttempt = i1;
-                            enableInfiniteCallsCounter = true;
+                            _totalCallsToAttempt = totalCalls;
+                            totalCallsGiven = true;
                         }
                     }
                 }
                 else if (arg == "TotalIncomingCalls".ToLower())
                 {
-                    int i2; 
+                    int totalIncomingCalls;
                     // A value that fails to parse stores 0, and the timer treats 0 as having no
                     // incoming target.
-                    int.TryParse(value, out i2);
-                    _totalCallsToReceive = i2;
+                    int.TryParse(value, out totalIncomingCalls);
+                    _totalCallsToReceive = totalIncomingCalls;
                 }
                 else if (arg == "MaxCurrentCalls".ToLower())
                 {
@@ -192,11 +192,10 @@ namespace SeldaLix.SIPTester.CLI
                 {
                     logLevel = value.ToLower();
                 }
-                else if (arg == nameof(retryToOpenLocalSipPort).ToLower())
+                else if (arg == "RetryToOpenLocalSipPort".ToLower())
                 {
-                    // The flag is stored under a name meaning the opposite and is passed to
-                    // Launcher.DontRetryToOpenLocalSipPort, so only the literal "false" sets it.
-                    retryToOpenLocalSipPort = value.ToLower() == "false";
+                    // Passed to Launcher.DontRetryToOpenLocalSipPort, so only the literal "false" sets it.
+                    dontRetryToOpenLocalSipPort = value.ToLower() == "false";
                 }
                 else if (arg == "OperationMode".ToLower())
                 {
@@ -251,7 +250,7 @@ namespace SeldaLix.SIPTester.CLI
 
             // Without TotalCalls, the program exits with usage help unless it is in passive mode,
             // incoming-only mode or license activation.
-            if (enableInfiniteCallsCounter == false && passiveMode == false && !incomingCallsOnly && _activateLicenseOrderId == null)
+            if (totalCallsGiven == false && passiveMode == false && !incomingCallsOnly && _activateLicenseOrderId == null)
             {
                 System.Console.WriteLine("TotalCalls parameter is required for active mode." +
                              "\r\n" + $"Example#1: {Process.GetCurrentProcess().ProcessName}.exe TotalCalls 50 MaxCurrentCalls 10 OutgoingCallXmlFile \"c:\\test.xml\"" +
@@ -327,7 +326,7 @@ namespace SeldaLix.SIPTester.CLI
                 ProductInfo.ProductTypeAndVersion = "SipTester " + CompilationInfo.GetCompilationDateTimeUtc();
 
                 var launcher = new Launcher();
-                launcher.DontRetryToOpenLocalSipPort = retryToOpenLocalSipPort;
+                launcher.DontRetryToOpenLocalSipPort = dontRetryToOpenLocalSipPort;
 
                 ObservableCollection<UacRegistration> uacRegistrationsCollection = null;
 
@@ -536,7 +535,7 @@ namespace SeldaLix.SIPTester.CLI
         {
             // Only the first caller proceeds. Later calls from the timer or elsewhere return
             // without disposing the view model a second time. The counter is never decremented.
-            if(Interlocked.Increment(ref _alreadyStopingTest) > 1)
+            if(Interlocked.Increment(ref _alreadyStoppingTest) > 1)
                 return;
 
             System.Console.WriteLine("stopping test..");
@@ -667,7 +666,7 @@ namespace SeldaLix.SIPTester.CLI
                     // Progress is printed only in active mode after the signalling engine exists.
                     if (_vm.OperationMode == "Active - generation and receiving SIP calls" && _vm.CallxmlEngine.SSK != null)
                     {
-                        var currentActiveCallsCount = Math.Max(_vm.CallxmlEngine.SSK.CallsCount, (int)measuredEffect.CurrentSskCallsCount);
+                        var currentActiveCallsCount = Math.Max(_vm.CallxmlEngine.SSK.CallsCount, measuredEffect.CurrentSskCallsCount);
                         var pendingMeasurementsCount = _vm.PendingCallMeasurementsCount;
 
                         var s = string.Format(
