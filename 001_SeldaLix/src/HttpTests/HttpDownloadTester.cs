@@ -380,11 +380,11 @@ namespace SeldaLix.HttpTests
 								Thread.Sleep(10);
 							}
 
-							int totalBitsCount = readAmount * 8;
-							_tester.ActualDownloadBandwidthCounter.Input(totalBitsCount, CstAppEngine.Instance.Time32);
-							Interlocked.Add(ref _tester._bufferedBitsCount, totalBitsCount);
+							int readBitsCount = readAmount * 8;
+							_tester.ActualDownloadBandwidthCounter.Input(readBitsCount, CstAppEngine.Instance.Time32);
+							Interlocked.Add(ref _tester._bufferedBitsCount, readBitsCount);
 
-							counter.Input(totalBitsCount);
+							counter.Input(readBitsCount);
 							// Elapsed ticks are truncated to 32 bits to match the filter's time
 							// type; this is only for this thread's status text.
 							counter.OnTimeObserved((uint)(intervalTimer.Elapsed.Ticks & 0xffffffffL));

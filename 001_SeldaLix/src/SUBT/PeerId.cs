@@ -47,18 +47,18 @@ namespace SeldaLix.SUBT
 			return this.Guid.GetHashCode();
 		}
 
-		public static void Encode(PeerId testNodeId, byte[] data, ref int index)
+		public static void Encode(PeerId peerId, byte[] data, ref int index)
 		{
-			Array.Copy(testNodeId?.Guid.ToByteArray() ?? Guid.Empty.ToByteArray(), 0, data, index,
+			Array.Copy(peerId?.Guid.ToByteArray() ?? Guid.Empty.ToByteArray(), 0, data, index,
 				EncodedSize);
 			index += EncodedSize;
 		}
 
 
 		
-		public static void Encode(BinaryWriter writer, PeerId testNodeId)
+		public static void Encode(BinaryWriter writer, PeerId peerId)
 		{
-			byte[] bytes = testNodeId?.Guid.ToByteArray() ?? Guid.Empty.ToByteArray();
+			byte[] bytes = peerId?.Guid.ToByteArray() ?? Guid.Empty.ToByteArray();
 			writer.Write(bytes);
 		}
 

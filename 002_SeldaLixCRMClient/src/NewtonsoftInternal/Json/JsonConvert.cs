@@ -14,7 +14,7 @@ namespace NewtonsoftInternal.Json
 
 		public static string SerializeObject (object value, Formatting formatting, JsonSerializerSettings settings)
 		{
-			return Newtonsoft.Json.JsonConvert.SerializeObject (value, (Newtonsoft.Json.Formatting)(int)formatting, settings?.ToPackageSettings ());
+			return Newtonsoft.Json.JsonConvert.SerializeObject (value, (Newtonsoft.Json.Formatting)formatting, settings?.ToPackageSettings ());
 		}
 
 		public static T DeserializeObject<T> (string value)
@@ -30,7 +30,7 @@ namespace NewtonsoftInternal.Json
 		internal Newtonsoft.Json.JsonSerializerSettings ToPackageSettings ()
 		{
 			return new Newtonsoft.Json.JsonSerializerSettings {
-				NullValueHandling = (Newtonsoft.Json.NullValueHandling)(int)NullValueHandling
+				NullValueHandling = (Newtonsoft.Json.NullValueHandling)NullValueHandling
 			};
 		}
 	}

@@ -55,7 +55,7 @@ namespace CYNOVIA.SIPTester
 
 		readonly List<SipCall> voiceProcessingCalls = new List<SipCall>();
 
-		bool packetLossSimilatorOn;
+		bool packetLossSimulatorOn;
 		PacketLossSimulatorState packetLossSimulatorState;
 
 		#endregion
@@ -338,16 +338,14 @@ namespace CYNOVIA.SIPTester
 			var op = new Operation(null);
 			var enqueueResult = Enqueue(() =>
 			{
-				var o = (Operation)op;
-
 				// A script that does not parse fails the call instead of leaving the engine waiting.
 				try
 				{
-					o.DoCallback(Tuple.Create(IncomingCallXmlRootNode, Path.GetDirectoryName(incomingFileNameAttribute.Value)));
+					op.DoCallback(Tuple.Create(IncomingCallXmlRootNode, Path.GetDirectoryName(incomingFileNameAttribute.Value)));
 				}
 				catch (Exception exc)
 				{
-					o.DoCallbackWithException(exc);
+					op.DoCallbackWithException(exc);
 					throw;
 				}
 				totalIncomingCallsCount++;
@@ -822,7 +820,7 @@ namespace CYNOVIA.SIPTester
 					case PacketLossSimulatorState.normal:
 						// The flag ensures that loss is reset to none only after a loss state has
 						// been applied, not on every normal tick.
-						if (packetLossSimilatorOn)
+						if (packetLossSimulatorOn)
 						{
 							applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(0);
 							applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(false);
@@ -834,11 +832,11 @@ namespace CYNOVIA.SIPTester
 						// catch below.
 						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(int.Parse(textBoxPacketLossPercentage.Text) / 100.0);
 						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(false);
-						packetLossSimilatorOn = true;
+						packetLossSimulatorOn = true;
 						break;
 					case PacketLossSimulatorState.totalLoss:
 						applicationServer.SSK.SipModule.MG.SimulateSipPacketsLoss(true);
-						packetLossSimilatorOn = true;
+						packetLossSimulatorOn = true;
 						break;
 				}
 
