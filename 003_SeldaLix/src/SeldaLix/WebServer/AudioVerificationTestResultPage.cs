@@ -30,21 +30,21 @@ namespace SeldaLix.WebServer
 
             NameValueCollection queryString = HttpUtility.ParseQueryString(request.Uri.Query);
             string avMethod = queryString["avMethod"];
-            string testId = HttpUtility.ParseQueryString(request.Uri.Query)["testId"];
+            string testId = queryString["testId"];
             if (string.IsNullOrEmpty(testId))
                 throw new UnauthorizedException();
             
             string minDateUtc = queryString["minDateUtc"];
             string maxDateUtc = queryString["maxDateUtc"];
             
-            TimeSpan timeZoneUtcTime = DateTime.Now - DateTime.UtcNow;
+            TimeSpan utcOffset = DateTime.Now - DateTime.UtcNow;
             DateTime minDateSip = DateTime.ParseExact(minDateUtc, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
-            DateTime minDateUtc2 = minDateSip + timeZoneUtcTime;
+            DateTime minDateLocal = minDateSip + utcOffset;
             DateTime maxDateSip = DateTime.ParseExact(maxDateUtc, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
-            DateTime maxDateUtc2 = maxDateSip + timeZoneUtcTime;
+            DateTime maxDateLocal = maxDateSip + utcOffset;
             
-            s.AppendFormat("from: {0:yyyy-MM-dd HH:mm} UTC", minDateUtc2);
-            s.AppendFormat(" to: {0:yyyy-MM-dd HH:mm} UTC", maxDateUtc2);
+            s.AppendFormat("from: {0:yyyy-MM-dd HH:mm} UTC", minDateLocal);
+            s.AppendFormat(" to: {0:yyyy-MM-dd HH:mm} UTC", maxDateLocal);
             
             s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>-1 day</a>", minDateSip.AddDays(-1), maxDateSip.AddDays(-1), HttpUtility.HtmlAttributeEncode(HttpUtility.UrlEncode(testId)));
             s.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/AudioVerificationTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>+1 day</a>", minDateSip.AddDays(+1), maxDateSip.AddDays(+1), HttpUtility.HtmlAttributeEncode(HttpUtility.UrlEncode(testId)));
@@ -73,15 +73,15 @@ namespace SeldaLix.WebServer
             try
             {
                 double maxTotalReadTimeoutMs = 60 * 1000;
-                foreach (string cdrFileName in CdrViewModel.EnumerateCsvCdrFiles(minDateUtc2 - TimeSpan.FromDays(1), maxDateUtc2 + TimeSpan.FromDays(1), false, null))
+                foreach (string cdrFileName in CdrViewModel.EnumerateCsvCdrFiles(minDateLocal - TimeSpan.FromDays(1), maxDateLocal + TimeSpan.FromDays(1), false, null))
                 {
                     Logs.WriteToLog(LogModule.web, null, LogLevel.Debug, ">> cdrReader.Read() cdrFileName = '{0}'", cdrFileName);
                     System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
                     cdrReader.Read(StaticObjects.DefaultSettings, readerCaller, new CdrReaderParameters
                     {
                         CsvFileName = cdrFileName,
-                        MinCreatedTime = CdrViewModel.CdrFieldToCsvString(minDateUtc2),
-                        MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(maxDateUtc2),
+                        MinCreatedTime = CdrViewModel.CdrFieldToCsvString(minDateLocal),
+                        MaxCreatedTime = CdrViewModel.CdrFieldToCsvString(maxDateLocal),
                         SelectedColumnNames = columnNames,
                         CalculateStatistics = false,
                         ReadTimeoutMs = (int)maxTotalReadTimeoutMs,
@@ -104,7 +104,7 @@ namespace SeldaLix.WebServer
             {
 #pragma warning disable IDE0007
                 float? worstDelayMs = null;
-                float? worstScoreScore = null;
+                float? worstScore = null;
 
                 foreach (CallViewModel c in queriedCalls)
                 {
@@ -113,13 +113,13 @@ namespace SeldaLix.WebServer
                     float? avDelay = VoipReadinessBandwidthTestResultPage.ParseCustomCdrField(customCdrFields, ColumnName_avDelay);
 
                     // calculating worst results which will be displayed at top
-                    if (avScore != null && (worstScoreScore == null || avScore < worstScoreScore))
-                        worstScoreScore = avScore;
+                    if (avScore != null && (worstScore == null || avScore < worstScore))
+                        worstScore = avScore;
                     if (avDelay != null && (worstDelayMs == null || avDelay > worstDelayMs))
                         worstDelayMs = avDelay;
                 }
                 s.AppendFormat("<hr/><b>Worst results:</b>&emsp;{0}, {1}",
-                    VoipReadinessBandwidthTestResultPage.ScoreToHtml("span", worstScoreScore, avMethod, true),
+                    VoipReadinessBandwidthTestResultPage.ScoreToHtml("span", worstScore, avMethod, true),
                     VoipReadinessBandwidthTestResultPage.DelayToHtml("span", worstDelayMs, true)
                     );
 

@@ -35,23 +35,23 @@ namespace SeldaLix.WebServer
             // this, so a query value of 12:00:00 gives 14:00 on such a host.
             TimeSpan offset = DateTime.Now - DateTime.UtcNow;
 
-            DateTime minDateLoc = DateTime.ParseExact(minDateUtcStr, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
-            DateTime minDateUtc = minDateLoc + offset;
+            DateTime minDateUtc = DateTime.ParseExact(minDateUtcStr, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
+            DateTime minDateLocal = minDateUtc + offset;
 
-            DateTime maxDateLoc = DateTime.ParseExact(maxDateUtcStr, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
-            DateTime maxDateUtc = maxDateLoc + offset;
+            DateTime maxDateUtc = DateTime.ParseExact(maxDateUtcStr, "yyyyMMdd_HHmmss", StaticObjects.CultureInfoEnUs);
+            DateTime maxDateLocal = maxDateUtc + offset;
 
 
-            content.AppendFormat("from: {0:yyyy-MM-dd HH:mm} UTC", minDateUtc);
-            content.AppendFormat(" to: {0:yyyy-MM-dd HH:mm} UTC", maxDateUtc);
+            content.AppendFormat("from: {0:yyyy-MM-dd HH:mm} UTC", minDateLocal);
+            content.AppendFormat(" to: {0:yyyy-MM-dd HH:mm} UTC", maxDateLocal);
             // The testId is URL-encoded first so it survives as a query value, then
             // attribute-encoded because it sits inside a single-quoted href.
             var testIdForUrl = HttpUtility.HtmlAttributeEncode(HttpUtility.UrlEncode(testId));
             // The day links shift the unshifted parsed values. The next request applies the offset
             // again, so links built from the shifted values would drift by the offset on every
             // click. The en-US culture keeps the digits in the form ParseExact expects.
-            content.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/ContinuousTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>-1 day</a>", minDateLoc.AddDays(-1), maxDateLoc.AddDays(-1), testIdForUrl);
-            content.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/ContinuousTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>+1 day</a>", minDateLoc.AddDays(1), maxDateLoc.AddDays(1), testIdForUrl);
+            content.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/ContinuousTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>-1 day</a>", minDateUtc.AddDays(-1), maxDateUtc.AddDays(-1), testIdForUrl);
+            content.AppendFormat(StaticObjects.CultureInfoEnUs, " | <a href='/ContinuousTestResult.html?minDateUtc={0:yyyyMMdd_HHmmss}&maxDateUtc={1:yyyyMMdd_HHmmss}&testId={2}'>+1 day</a>", minDateUtc.AddDays(1), maxDateUtc.AddDays(1), testIdForUrl);
 
             LinkedList<SeldaLix.SIP.MvvmLevel.CallViewModel> queriedCalls = new LinkedList<SeldaLix.SIP.MvvmLevel.CallViewModel>();
 
@@ -120,7 +120,7 @@ namespace SeldaLix.WebServer
                 double availableTime = 60000;
                 // Files are enumerated one day wider on each side. The exact window is applied per
                 // row through MinCreatedTime and MaxCreatedTime.
-                foreach (string cdrFileName in SeldaLix.SIP.MvvmLevel.CdrViewModel.EnumerateCsvCdrFiles(minDateUtc.AddDays(-1), maxDateUtc.AddDays(1)))
+                foreach (string cdrFileName in SeldaLix.SIP.MvvmLevel.CdrViewModel.EnumerateCsvCdrFiles(minDateLocal.AddDays(-1), maxDateLocal.AddDays(1)))
                 {
                     Logs.WriteToLog(LogModule.web, null, LogLevel.Debug, ">> cdrReader.Read() cdrFileName = '{0}'", cdrFileName);
                     var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -130,8 +130,8 @@ namespace SeldaLix.WebServer
                                          new CdrReaderParameters
                                          {
                                              CsvFileName = cdrFileName,
-                                             MinCreatedTime = SeldaLix.SIP.MvvmLevel.CdrViewModel.CdrFieldToCsvString(minDateUtc),
-                                             MaxCreatedTime = SeldaLix.SIP.MvvmLevel.CdrViewModel.CdrFieldToCsvString(maxDateUtc),
+                                             MinCreatedTime = SeldaLix.SIP.MvvmLevel.CdrViewModel.CdrFieldToCsvString(minDateLocal),
+                                             MaxCreatedTime = SeldaLix.SIP.MvvmLevel.CdrViewModel.CdrFieldToCsvString(maxDateLocal),
                                              SelectedColumnNames = columnNames,
                                              CalculateStatistics = false,
                                              ReadTimeoutMs = (int)availableTime,
