@@ -26,16 +26,16 @@ namespace SeldaLix.WebServer
             var times = calls.Select(c => (DateTime?)c.DateCreated).ToList();
             return
                 Render("Jitter, ms", times, new[] {
-                    Tuple.Create("downstream", "#06C", calls.Select(c => (float?)c.RtcpCallerJitter).ToList()),
-                    Tuple.Create("upstream", "#C60", calls.Select(c => (float?)c.CalledToCallerRtpStreamMaxInstantJitter).ToList()) }) +
+                    Tuple.Create("downstream", "#06C", calls.Select(c => c.RtcpCallerJitter).ToList()),
+                    Tuple.Create("upstream", "#C60", calls.Select(c => c.CalledToCallerRtpStreamMaxInstantJitter).ToList()) }) +
                 Render("Packet loss, %", times, new[] {
-                    Tuple.Create("downstream", "#06C", calls.Select(c => (float?)c.RtcpCallerPacketLoss).ToList()),
-                    Tuple.Create("upstream", "#C60", calls.Select(c => (float?)c.CalledToCallerRtpStreamLostPacketsPercentage).ToList()) }) +
+                    Tuple.Create("downstream", "#06C", calls.Select(c => c.RtcpCallerPacketLoss).ToList()),
+                    Tuple.Create("upstream", "#C60", calls.Select(c => c.CalledToCallerRtpStreamLostPacketsPercentage).ToList()) }) +
                 Render("MOS", times, new[] {
-                    Tuple.Create("downstream", "#06C", calls.Select(c => (float?)c.RtcpCallerMOS).ToList()),
-                    Tuple.Create("upstream", "#C60", calls.Select(c => (float?)c.CalledToCallerRtpStreamG107MOS).ToList()) }) +
+                    Tuple.Create("downstream", "#06C", calls.Select(c => c.RtcpCallerMOS).ToList()),
+                    Tuple.Create("upstream", "#C60", calls.Select(c => c.CalledToCallerRtpStreamG107MOS).ToList()) }) +
                 Render("RTT, ms", times, new[] {
-                    Tuple.Create("RTT", "#393", calls.Select(c => (float?)c.RtcpMaxRtt).ToList()) });
+                    Tuple.Create("RTT", "#393", calls.Select(c => c.RtcpMaxRtt).ToList()) });
         }
 
         public static string RenderAudioVerificationTestChartHtml(LinkedList<CallViewModel> calls, out string css)

@@ -13,7 +13,7 @@ namespace SeldaLix.WebServer
             try
             {
                 var content = new StringBuilder();
-                string titleText = String.Format("Login");
+                string titleText = "Login";
                 string errorMsg = "";
 
                 if (request.Method == "POST")
@@ -68,7 +68,7 @@ namespace SeldaLix.WebServer
                         }
                         else
                         {
-                            response.AddHeader("SeldaLixAuthCookie", cookieContent);
+                            response.AddHeader(WebServer.AuthCookieName, cookieContent);
                         }
                     }
                     else

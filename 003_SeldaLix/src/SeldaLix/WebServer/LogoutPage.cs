@@ -11,7 +11,7 @@ namespace SeldaLix.WebServer
         public static void ProcessPage(WebServer webServerCore, StreamWriter writer, IHttpRequest request, IHttpResponse response)
         {
             var content = new StringBuilder();
-            string titleText = String.Format("Logout");
+            string titleText = "Logout";
             content.AppendFormat("<h3>{0}</h3>", titleText);
 
             // The auth cookie is cleared before the redirect is set. The body is still written

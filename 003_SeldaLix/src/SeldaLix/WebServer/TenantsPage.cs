@@ -16,7 +16,7 @@ namespace SeldaLix.WebServer
             }
 
             StringBuilder sb = new StringBuilder();
-            string title = string.Format("Tenants");
+            string title = "Tenants";
 
             sb.AppendFormat("<h1>{0}</h1>", title);
             sb.Append("The software can be used by multiple users at a time ('tenants'). Each tenant is independent from others<br/><br/>");

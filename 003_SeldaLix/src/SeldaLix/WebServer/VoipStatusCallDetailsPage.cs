@@ -59,7 +59,7 @@ function initializeCollapsibleDiv(divElementId) {
             // first, try to query the memory
             try
             {
-                cdrCall = MainViewModel.Instance.Cdr.MemoryCalls.Select(x => x).Where(x => x != null).Where(x => x.CallId == sipCallId && x.Direction == direction).FirstOrDefault();
+                cdrCall = MainViewModel.Instance.Cdr.MemoryCalls.Where(x => x != null).Where(x => x.CallId == sipCallId && x.Direction == direction).FirstOrDefault();
 
             }
             catch (Exception ex)
