@@ -426,9 +426,9 @@ namespace SeldaLix
         /// Throws UnauthorizedAccessException unless at least one of the given rights is "readonly"
         /// or "readwrite".
         /// </summary>
-        private static void AssertReadAccessForEmloyee(params string[] rights)
+        private static void AssertReadAccessForEmployee(params string[] rights)
         {
-            if (!ReadAccessForEmloyee(rights))
+            if (!ReadAccessForEmployee(rights))
                 throw new System.UnauthorizedAccessException();
         }
 
@@ -436,7 +436,7 @@ namespace SeldaLix
         /// Only the exact, case-sensitive text "readwrite" grants write access. "readonly",
         /// "ReadWrite", null and an empty list all deny it.
         /// </summary>
-        private static bool WriteAccessForEmloyee(params string[] rights)
+        private static bool WriteAccessForEmployee(params string[] rights)
         {
             foreach (string right in rights)
             {
@@ -447,9 +447,9 @@ namespace SeldaLix
             return false;
         }
 
-        private static void AssertWriteAccessForEmloyee(params string[] rights)
+        private static void AssertWriteAccessForEmployee(params string[] rights)
         {
-            if (!WriteAccessForEmloyee(rights))
+            if (!WriteAccessForEmployee(rights))
                 throw new System.UnauthorizedAccessException();
         }
 
@@ -547,49 +547,49 @@ namespace SeldaLix
                         //for all users
                     }
                     else if (API_path.StartsWith("/API/MainViewModel/CurrentTenant/SimRechargeCodes/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_SimRechargeCodes);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_SimRechargeCodes);
                     else if (API_path.StartsWith("/API/MainViewModel/CurrentTenant/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_SystemSettings);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_SystemSettings);
                     else if (API_path.StartsWith("/API/MainViewModel/Terminators/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Terminators, CurrentEmployee.AccessLevel_TerminatorDetails);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Terminators, CurrentEmployee.AccessLevel_TerminatorDetails);
                     else if (API_path.StartsWith("/API/MainViewModel/Originators/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Originators, CurrentEmployee.AccessLevel_OriginatorDetails);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Originators, CurrentEmployee.AccessLevel_OriginatorDetails);
                     else if (API_path.StartsWith("/API/MainViewModel/Companies/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Companies);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Companies);
                     else if (API_path.StartsWith("/API/MainViewModel/DIDs/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_DIDs);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_DIDs);
                     else if (API_path.StartsWith("/API/MainViewModel/MoneyMovements/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Originators);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Originators);
                     else if (API_path.StartsWith("/API/MainViewModel/Suppliers/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Suppliers);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Suppliers);
                     else if (API_path.StartsWith("/API/MainViewModel/RoutingGroups/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_RoutingGroups);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_RoutingGroups);
                     else if (API_path.StartsWith("/API/MainViewModel/ServicePlans/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_ServicePlans);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_ServicePlans);
                     else if (API_path.StartsWith("/API/MainViewModel/Pricelists/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Tariffs, CurrentEmployee.AccessLevel_DestinationSets);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Tariffs, CurrentEmployee.AccessLevel_DestinationSets);
                     else if (API_path.StartsWith("/API/MainViewModel/NumberListsManager/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_NumberLists);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_NumberLists);
                     else if (API_path.StartsWith("/API/MainViewModel/Gateways/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Gateways);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Gateways);
                     else if (API_path.StartsWith("/API/MainViewModel/GatewayLocations/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Gateways);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Gateways);
                     else if (API_path.StartsWith("/API/MainViewModel/Sims/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Sims);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Sims);
                     else if (API_path.StartsWith("/API/MainViewModel/SimOperators/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_SimOperators);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_SimOperators);
                     else if (API_path.StartsWith("/API/MainViewModel/MaxDisplayedCurrentCallsForWebUI"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                     else if (API_path.StartsWith("/API/MainViewModel/DisplayedCurrentCallsForWebUI/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                     else if (API_path.StartsWith("/API/MainViewModel/Cdr/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_CDR);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_CDR);
                     else if (API_path.StartsWith("/API/MainViewModel/CdrStatistics/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_CdrStatistics);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_CdrStatistics);
                     else if (API_path.StartsWith("/API/MainViewModel/CDR2NL/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_Cdr2nl);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_Cdr2nl);
                     else if (API_path.StartsWith("/API/MainViewModel/ImportedCdrSets/"))
-                        AssertWriteAccessForEmloyee(CurrentEmployee.AccessLevel_ImportedCdrSets);
+                        AssertWriteAccessForEmployee(CurrentEmployee.AccessLevel_ImportedCdrSets);
                     else
                         throw new System.UnauthorizedAccessException("Web API write access is not authorized: " + API_path);
                 }
@@ -779,59 +779,59 @@ namespace SeldaLix
                         //for all users
                     }
                     else if (API_path.StartsWith("/API/MainViewModel/Terminators/TerminatorsForStatus"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Status);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Status);
                     else if (API_path.StartsWith("/API/MainViewModel/Originators/OriginatorsForStatus"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Status);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Status);
                     else if (API_path.StartsWith("/API/MainViewModel/CurrentTenant/SimRechargeCodes/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_SimRechargeCodes);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_SimRechargeCodes);
                     else if (API_path.StartsWith("/API/MainViewModel/CurrentTenant/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_SystemSettings);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_SystemSettings);
                     else if (API_path.StartsWith("/API/MainViewModel/Terminators/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Terminators);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Terminators);
                     else if (API_path.StartsWith("/API/MainViewModel/Originators/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Originators);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Originators);
                     else if (API_path.StartsWith("/API/MainViewModel/Companies/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Companies);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Companies);
                     else if (API_path.StartsWith("/API/MainViewModel/DIDs/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_DIDs);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_DIDs);
                     else if (API_path.StartsWith("/API/MainViewModel/DialerCampaigns/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_DialerCampaigns);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_DialerCampaigns);
                     else if (API_path.StartsWith("/API/MainViewModel/MoneyMovements/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Originators);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Originators);
                     else if (API_path.StartsWith("/API/MainViewModel/Suppliers/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Suppliers);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Suppliers);
                     else if (API_path.StartsWith("/API/MainViewModel/RoutingGroups/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_RoutingGroups);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_RoutingGroups);
                     else if (API_path.StartsWith("/API/MainViewModel/ServicePlans/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_ServicePlans);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_ServicePlans);
                     else if (API_path.StartsWith("/API/MainViewModel/Pricelists/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Tariffs, CurrentEmployee.AccessLevel_DestinationSets);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Tariffs, CurrentEmployee.AccessLevel_DestinationSets);
                     else if (API_path.StartsWith("/API/MainViewModel/NumberListsManager/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_NumberLists);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_NumberLists);
                     else if (API_path.StartsWith("/API/MainViewModel/Gateways/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Gateways);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Gateways);
                     else if (API_path.StartsWith("/API/MainViewModel/GatewayLocations/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Gateways);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Gateways);
                     else if (API_path.StartsWith("/API/MainViewModel/Sims/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Sims);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Sims);
                     else if (API_path.StartsWith("/API/MainViewModel/SimOperators/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_SimOperators);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_SimOperators);
                     else if (API_path.StartsWith("/API/MainViewModel/MaxDisplayedCurrentCallsForWebUI"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                     else if (API_path.StartsWith("/API/MainViewModel/Cdr/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_CDR);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_CDR);
                     else if (API_path.StartsWith("/API/MainViewModel/CdrStatistics/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_CdrStatistics);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_CdrStatistics);
                     else if (API_path.StartsWith("/API/MainViewModel/CDR2NL/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Cdr2nl);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Cdr2nl);
                     else if (API_path.StartsWith("/API/MainViewModel/ImportedCdrSets/"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_ImportedCdrSets);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_ImportedCdrSets);
                     else if (API_path.StartsWith("/API/MainViewModel/DisplayedCurrentCallsForStatusWebUI"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_Status);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_Status);
                     else if (API_path.StartsWith("/API/MainViewModel/DisplayedCurrentCallsForWebUI"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                     else if (API_path.StartsWith("/API/MainViewModel/CurrentCallsStatisticsForWebUI"))
-                        AssertReadAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                        AssertReadAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                     else
                         throw new System.UnauthorizedAccessException("Web API write access is not authorized: " + API_path);
                 }
@@ -1040,74 +1040,74 @@ namespace SeldaLix
                         case "/DownloadRecordedFile":
                             return true;
                         case "/Status.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Status);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Status);
                         case "/Settings.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_SystemSettings);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_SystemSettings);
                         case "/CDR2NL.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Cdr2nl);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Cdr2nl);
                         case "/ImportedCdrSets.html":
                         case "/ImportedCdrSetDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_ImportedCdrSets);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_ImportedCdrSets);
                         case "/CDRStatistics.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_CdrStatistics);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_CdrStatistics);
                         case "/Suppliers.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Suppliers);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Suppliers);
                         case "/Terminators.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Terminators);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Terminators);
                         case "/TerminatorDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_TerminatorDetails);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_TerminatorDetails);
                         case "/DialerCampaigns.html":
                         case "/DialerCampaignDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_DialerCampaigns);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_DialerCampaigns);
                         case "/Gateways.html":
                         case "/GatewayLocations.html":
                         case "/GatewayDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Gateways);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Gateways);
                         case "/Sims.html":
                         case "/SimDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Sims);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Sims);
                         case "/SimEvents.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_SimEventsLog);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_SimEventsLog);
                         case "/SimOperators.html":
                         case "/SimOperatorDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_SimOperators);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_SimOperators);
                         case "/CurrentCalls.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_CurrentCalls);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_CurrentCalls);
                         case "/CDRColumns.html":
                         case "/CDR.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_CDR);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_CDR);
                         case "/OriginatorDetails.html":
                         case "/OriginatorAuthUsers.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_OriginatorDetails);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_OriginatorDetails);
                         case "/Originators.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Originators);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Originators);
                         case "/Companies.html":
                         case "/CompanyDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Companies);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Companies);
                         case "/DIDs.html":
                         case "/DidDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_DIDs);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_DIDs);
                         case "/Invoices.html":
                             // Invoices open with either the Originators right or the
                             // OriginatorDetails right.
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Originators, CurrentEmployee.AccessLevel_OriginatorDetails);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Originators, CurrentEmployee.AccessLevel_OriginatorDetails);
                         case "/SimRechargeCodes.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_SimRechargeCodes);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_SimRechargeCodes);
                         case "/DestinationSets.html":
                         case "/DestinationSetDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_DestinationSets);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_DestinationSets);
                         case "/TariffDetails.html":
                         case "/Tariffs.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_Tariffs);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_Tariffs);
                         case "/NumberLists.html":
                         case "/NumberListDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_NumberLists);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_NumberLists);
                         case "/RoutingGroups.html":
                         case "/RoutingGroupDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_RoutingGroups);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_RoutingGroups);
                         case "/ServicePlans.html":
                         case "/ServicePlanDetails.html":
-                            return ReadAccessForEmloyee(CurrentEmployee.AccessLevel_ServicePlans);
+                            return ReadAccessForEmployee(CurrentEmployee.AccessLevel_ServicePlans);
                         default:
                             return false;
                     }
@@ -1167,7 +1167,7 @@ namespace SeldaLix
         /// <summary>
         /// Any one of the given rights is enough. An empty list returns false.
         /// </summary>
-        public static bool ReadAccessForEmloyee(params string[] rights)
+        public static bool ReadAccessForEmployee(params string[] rights)
         {
             foreach (string right in rights)
             {
