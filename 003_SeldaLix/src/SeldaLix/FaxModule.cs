@@ -3,8 +3,8 @@ using System;
 namespace SeldaLix
 {
     /// <summary>
-    /// The native T.38 fax library that SipModule loads after the engine. It is not rebuilt
-    /// (DESIGN.md §5): creating it fails, and SipModule keeps the message for FaxServer's error
+    /// The native T.38 fax library that SipModule loads after the engine. It is not rebuilt:
+    /// creating it fails, and SipModule keeps the message for FaxServer's error
     /// ("T.38 fax library initialization failed: ...").
     /// </summary>
     public class FaxModule : IDisposable

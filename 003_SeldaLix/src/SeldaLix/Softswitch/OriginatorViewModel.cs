@@ -430,7 +430,7 @@ namespace SeldaLix.Softswitch
 
         void OnCallEnded(SipCall sipCall)
         {
-            TimeSpan? answeredDuration = sipCall.CallIsAnswered ? (TimeSpan?)sipCall.AnsweredDuration : null;
+            TimeSpan? answeredDuration = sipCall.AnsweredDuration;
             _cdrStatisticsForStatus.OnCallEnded(sipCall.SipReleaseCause, answeredDuration, sipCall.SipReleaseCause == StatusCode.ServiceUnavailable, sipCall.BlockedByFilter, null);
             // The call's CDR holds the billed duration and rate (SipCall, when disposed).
             decimal cost = sipCall.CallViewModel.BilledDurationInMinutes * sipCall.CallViewModel.BilledRatePerMinute;

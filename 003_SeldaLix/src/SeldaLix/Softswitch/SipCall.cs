@@ -333,8 +333,8 @@ namespace SeldaLix.Softswitch
             TimeSpan delay = _sinceCreated.Elapsed;
             if ((int)status == 100 && cvm.CallTryingDelay == null) cvm.CallTryingDelay = delay;
             if ((int)status == 180 && cvm.CallRingingDelay == null) cvm.CallRingingDelay = delay;
-            if ((int)status == 183 && cvm.CallSessionProgressDelay == null) cvm.CallSessionProgressDelay = delay;
-            if (((int)status == 180 || (int)status == 183) && cvm.CallRingingOrSessionProgressDelay == null) cvm.CallRingingOrSessionProgressDelay = delay;
+            if (status == StatusCode.SessionProgress && cvm.CallSessionProgressDelay == null) cvm.CallSessionProgressDelay = delay;
+            if (((int)status == 180 || status == StatusCode.SessionProgress) && cvm.CallRingingOrSessionProgressDelay == null) cvm.CallRingingOrSessionProgressDelay = delay;
             if (ReceivedProvisionalResponse != null) ReceivedProvisionalResponse(status, headers);
         }
 

@@ -38,7 +38,7 @@ namespace SeldaLix.Softswitch
         public readonly Processor RecordedFileWritingProcessor;
 
         /// <summary>
-        /// The WinPcap RTP proxy is not rebuilt (DESIGN.md §5): there is none, so its "fast RTP
+        /// The WinPcap RTP proxy is not rebuilt: there is none, so its "fast RTP
         /// proxy" mode is not offered.
         /// </summary>
         public readonly IWinpcapRtpProxyManager WinpcapRtpProxyManager = null;
