@@ -172,7 +172,7 @@ namespace SeldaLix
         /// A mask of 0 leaves the OS default. A failing call is reported through OnException with
         /// ThreadEntry as the action.
         /// </summary>
-        void SetThreadAffintyMask()
+        void ApplyThreadAffinityMask()
         {
             if (_threadAffinity == 0)
             {
@@ -198,7 +198,7 @@ namespace SeldaLix
 
         void ThreadEntry()
         {
-            SetThreadAffintyMask();
+            ApplyThreadAffinityMask();
             for (; !_isDisposed; )
             {
                 QueueElement queueElement = null;

@@ -258,18 +258,18 @@ namespace SeldaLix.SMPP
         /// names exactly this IP. Endpoints that are not IP are always refused. AcquireReaderLock
         /// throws if the lock is not obtained within 1000 ms.
         /// </summary>
-        private bool FirewallHandlerAsv(EndPoint remoteEndpont)
+        private bool FirewallHandlerAsv(EndPoint remoteEndpoint)
         {
-            if (remoteEndpont is IPEndPoint)
+            if (remoteEndpoint is IPEndPoint)
             {
-                var ipEndpoint = (IPEndPoint) remoteEndpont;
+                var ipEndpoint = (IPEndPoint) remoteEndpoint;
                 var ipAddressStr = ipEndpoint.Address.ToString();
 
-                Esme exist;
+                Esme matchedEsme;
                 SmppModule.Instance.Esmes.EsmesLock.AcquireReaderLock(1000);
                 try
                 {
-                    exist = SmppModule.Instance.Esmes.EsmesForAllTenants.FirstOrDefault(x =>
+                    matchedEsme = SmppModule.Instance.Esmes.EsmesForAllTenants.FirstOrDefault(x =>
                         String.IsNullOrEmpty(x.RemoteIpsStr) || x.RemoteIpsStr == ipAddressStr);
                 }
                 finally
@@ -277,12 +277,12 @@ namespace SeldaLix.SMPP
                     SmppModule.Instance.Esmes.EsmesLock.ReleaseReaderLock();
                 }
 
-                if (exist == null)
+                if (matchedEsme == null)
                 {
-                    Logs.WriteToLog(LogModule.smpp, null, LogLevel.Info, "<< SmppServerS3.FirewallHandlerAsv({0}) blocks incoming connection", (object) remoteEndpont);
+                    Logs.WriteToLog(LogModule.smpp, null, LogLevel.Info, "<< SmppServerS3.FirewallHandlerAsv({0}) blocks incoming connection", (object) remoteEndpoint);
                     return false;
                 }
-                Logs.WriteToLog(LogModule.smpp, null, LogLevel.Info, "<< SmppServerS3.FirewallHandlerAsv({0}) accepts incoming connection: ESME = {1}", (object) remoteEndpont, (object) exist);
+                Logs.WriteToLog(LogModule.smpp, null, LogLevel.Info, "<< SmppServerS3.FirewallHandlerAsv({0}) accepts incoming connection: ESME = {1}", (object) remoteEndpoint, (object) matchedEsme);
                 return true;
             }
             return false;

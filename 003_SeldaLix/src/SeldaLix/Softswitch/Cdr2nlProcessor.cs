@@ -312,11 +312,11 @@ namespace SeldaLix.Softswitch
 			#endregion
 		}
 
-		int _dispayMaxResultsCount = 100;
+		int _displayMaxResultsCount = 100;
 		/// <summary>
 		/// Clamped to 1..5000.
 		/// </summary>
-		public int DisplayMaxResultsCount { get { return _dispayMaxResultsCount; } set { if (value < 1) value = 1; else if (value > 5000) value = 5000; _dispayMaxResultsCount = value; } }
+		public int DisplayMaxResultsCount { get { return _displayMaxResultsCount; } set { if (value < 1) value = 1; else if (value > 5000) value = 5000; _displayMaxResultsCount = value; } }
 		/// <summary>
 		/// The field is read once into a local, so a reset between the null check and Take cannot
 		/// null it.

@@ -72,7 +72,7 @@ namespace SeldaLix.Softswitch
         /// <summary>
         /// term, to which context is currently connected
         /// </summary>
-        SipCall modifyingConnectionsWithTerm2;
+        SipCall modifyingConnectionsWithTerm;
         Operation currentTermOperation;
         Point connectingWithMemberPoint;
         #endregion
@@ -500,11 +500,11 @@ namespace SeldaLix.Softswitch
         }
 
         // ReSharper disable InconsistentNaming
-        private IAsyncResult BeginAddOrModifyTerm(SipCall sipCall, MediaDirection direction, AsyncCallback userCallback2)
+        private IAsyncResult BeginAddOrModifyTerm(SipCall sipCall, MediaDirection direction, AsyncCallback userCallback)
         {
             // Adds the call or changes its direction. The callback runs once the connections
             // match.
-            var op = new Operation(userCallback2, "context_add_{0}_{1}", this, sipCall);
+            var op = new Operation(userCallback, "context_add_{0}_{1}", this, sipCall);
 
             if (Logs.LogLevel_flag_trace)
                 Logs.WriteToLog(LogModule.ssk, this, LogLevel.Trace,
@@ -525,7 +525,7 @@ namespace SeldaLix.Softswitch
 
             op.WriteTraceMessageToLog("waiting to access context... can wait for 10 minutes before RTP session is established");
             // The body runs only after TestIfCanAccessContext allows it, waiting up to 10 minutes.
-            // Every branch that reconnects points sets modifyingConnectionsWithTerm2, and only
+            // Every branch that reconnects points sets modifyingConnectionsWithTerm, and only
             // EndAddOrModifyTerm or EndRemoveTerm clears it. If the End call is skipped, other
             // adds and removes on this context stay blocked until their wait runs out.
             AsyncWaiting.BeginExecute(this.ssk, () =>
@@ -563,7 +563,7 @@ namespace SeldaLix.Softswitch
                         else
                         {
                             op.WriteTraceMessageToLog("{0}.modifyingConnectionsWithTerm*(C) = {1}", this, sipCall);
-                            modifyingConnectionsWithTerm2 = sipCall;
+                            modifyingConnectionsWithTerm = sipCall;
                             currentTermOperation = op;
 
                             info.term.BeginGetProxyInprocessPoint(ar =>
@@ -623,7 +623,7 @@ namespace SeldaLix.Softswitch
                         this.OnMemberAdded();
 
                         op.WriteTraceMessageToLog("{0}.modifyingConnectionsWithTerm(A) = {1}", this, sipCall);
-                        modifyingConnectionsWithTerm2 = sipCall;
+                        modifyingConnectionsWithTerm = sipCall;
                         currentTermOperation = op;
                         if (_centralPoint == null)
                         {
@@ -660,7 +660,7 @@ namespace SeldaLix.Softswitch
                     else
                     {
                         op.WriteTraceMessageToLog("{0}.modifyingConnectionsWithTerm(B) = {1}", this, sipCall);
-                        modifyingConnectionsWithTerm2 = sipCall;
+                        modifyingConnectionsWithTerm = sipCall;
                         currentTermOperation = op;
                         _members.Add(sipCall, new Member(this, sipCall, direction));
 
@@ -732,13 +732,13 @@ namespace SeldaLix.Softswitch
             // A pending change for another live term blocks access while the context is alive. The
             // exception is a member point still being connected that has become inoperable, so a
             // dead point cannot hold the context. reason is set only when false is returned.
-            if (modifyingConnectionsWithTerm2 != null && !modifyingConnectionsWithTerm2.IsDisposed && !this.IsDisposed)
+            if (modifyingConnectionsWithTerm != null && !modifyingConnectionsWithTerm.IsDisposed && !this.IsDisposed)
             {
                 if (this.connectingWithMemberPoint != null && !this.connectingWithMemberPoint.IsOperable)
                 {
                     return true;
                 }
-                reason = string.Format("this context is modifying connections with {0} and is not disposed. connectingWithMemberPoint = '{1}'. pending operation = {2}", this.modifyingConnectionsWithTerm2, this.connectingWithMemberPoint, this.currentTermOperation);
+                reason = string.Format("this context is modifying connections with {0} and is not disposed. connectingWithMemberPoint = '{1}'. pending operation = {2}", this.modifyingConnectionsWithTerm, this.connectingWithMemberPoint, this.currentTermOperation);
                 return false;
             }
             return true;
@@ -752,7 +752,7 @@ namespace SeldaLix.Softswitch
 
             // The guard is cleared before Operation.End, so it is released whether or not the
             // operation ended with an error.
-            modifyingConnectionsWithTerm2 = null;
+            modifyingConnectionsWithTerm = null;
             currentTermOperation = null;
             Operation.End(ar);
         }
@@ -872,14 +872,14 @@ namespace SeldaLix.Softswitch
         /// Removes the call and, if a central point exists, disconnects its point. The End method
         /// must be called to release the access guard.
         /// </summary>
-        private IAsyncResult BeginRemoveTerm(SipCall term, bool disposeIfEmpty, AsyncCallback userCallback2)
+        private IAsyncResult BeginRemoveTerm(SipCall term, bool disposeIfEmpty, AsyncCallback userCallback)
         {
             if (term == null)
             {
                 throw new ArgumentNullException("term");
             }
 
-            var op = new Operation(userCallback2, "context_remove_{0}_{1}", this, term);
+            var op = new Operation(userCallback, "context_remove_{0}_{1}", this, term);
 
             if (Logs.LogLevel_flag_debug)
                 Logs.WriteToLog(LogModule.ssk, this, LogLevel.Trace, ">> Context.BeginRemoveTerm({0})", term);
@@ -930,7 +930,7 @@ namespace SeldaLix.Softswitch
                         else
                         {
                             op.WriteTraceMessageToLog("{0}.modifyingConnectionsWithTerm = {1} D", this, term);
-                            modifyingConnectionsWithTerm2 = term;
+                            modifyingConnectionsWithTerm = term;
                             currentTermOperation = op;
                             info.term.BeginGetProxyInprocessPoint(ar0 =>
                             {
@@ -973,7 +973,7 @@ namespace SeldaLix.Softswitch
                 Logs.WriteToLog(LogModule.ssk, this, LogLevel.Trace,
                     ">> Context.EndRemoveTerm() modifyingConnectionsWithTerm = null");
 
-            modifyingConnectionsWithTerm2 = null;
+            modifyingConnectionsWithTerm = null;
             this.currentTermOperation = null;
             Operation.End(ar);
         }

@@ -236,8 +236,8 @@ namespace SeldaLix.Softswitch
         private class AuthCache
         {
             // key is IP|DID:
-            public Dictionary<string, Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>> C1;
-            public HashSet<string> C2;
+            public Dictionary<string, Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>> EntriesByIpAndDid;
+            public HashSet<string> TerminatorIpAddresses;
         }
         private AuthCache _authCache;
 
@@ -248,8 +248,8 @@ namespace SeldaLix.Softswitch
             {
                 authCache = new AuthCache
                 {
-                    C1 = new Dictionary<string, Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>>(),
-                    C2 = new HashSet<string>(),
+                    EntriesByIpAndDid = new Dictionary<string, Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>>(),
+                    TerminatorIpAddresses = new HashSet<string>(),
                 };
                 lock (_didsForAllTenants)
                 {
@@ -263,19 +263,19 @@ namespace SeldaLix.Softswitch
                                 if (terminator != null)
                                 {
                                     string key = terminator.IpAddress + "|" + did.DidNumber; // IP|DID
-                                    if (!authCache.C1.ContainsKey(key))
+                                    if (!authCache.EntriesByIpAndDid.ContainsKey(key))
                                     {
                                         var originator = did.Originator;
                                         var authUser = originator?.AuthUsers?.FirstOrDefault(x => x._user == did.OriginatorUserId);
                                         if (authUser != null)
                                         {
-                                            authCache.C1.Add(key, new Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>(did, authUser, originator, terminator));
+                                            authCache.EntriesByIpAndDid.Add(key, new Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel>(did, authUser, originator, terminator));
                                             if (Logs.LogLevel_flag_trace) Logs.WriteToLog(LogModule.ssk, null, LogLevel.Trace, "DIDs auth cache: Key='{0}'", key, did);
                                         }
                                     }
-                                    if (!authCache.C2.Contains(terminator.IpAddress))
+                                    if (!authCache.TerminatorIpAddresses.Contains(terminator.IpAddress))
                                     {
-                                        authCache.C2.Add(terminator.IpAddress);
+                                        authCache.TerminatorIpAddresses.Add(terminator.IpAddress);
                                     }
                                 }
                             }
@@ -295,7 +295,7 @@ namespace SeldaLix.Softswitch
         {
             string authenticationCacheKey = callerIpAddress + "|" + calledId;
             Tuple<DIDViewModel, AuthUserCredential, OriginatorViewModel, TerminatorViewModel> r;
-            if (!GetAuthCache().C1.TryGetValue(authenticationCacheKey, out r))
+            if (!GetAuthCache().EntriesByIpAndDid.TryGetValue(authenticationCacheKey, out r))
             {
                 authUser = null;
                 originator = null;
@@ -314,7 +314,7 @@ namespace SeldaLix.Softswitch
 
         public bool AuthorizeTeminatorIpAtFirewall(string callerIpAddress)
         {
-            return GetAuthCache().C2.Contains(callerIpAddress);
+            return GetAuthCache().TerminatorIpAddresses.Contains(callerIpAddress);
         }
 
         public bool AcceptInviteWithFurtherAuthentication(string ipAddress, string to)

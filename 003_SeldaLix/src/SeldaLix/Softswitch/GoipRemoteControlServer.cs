@@ -809,10 +809,10 @@ namespace SeldaLix.Softswitch {
 			private int _j;
 
 			public RC4Context(byte[] key) {
-				_s = Initalize(key);
+				_s = Initialize(key);
 			}
 
-			private static byte[] Initalize(byte[] key) {
+			private static byte[] Initialize(byte[] key) {
 				byte[] s = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
 				for (int i = 0, j = 0; i < 256; i++) {
 					j = (j + key[i % key.Length] + s[i]) & 255;

@@ -58,10 +58,10 @@ namespace SeldaLix.Softswitch
                 row.Table1Rows_ByColumn2_Node = rowCol2.AddFirst(row);
 
                 // remove old 
-                var failsafe = TimeNow.Add(TimeSpan.FromDays(-7));
+                var oneWeekAgo = TimeNow.Add(TimeSpan.FromDays(-7));
                 // A null tail on an empty list makes the comparison false, so age alone cannot
                 // keep the loop going.
-                while (_table1Rows_ByTime.Count > Table1_MaxRowsInRam || _table1Rows_ByTime.Last?.Value?.TimeInserted < failsafe)
+                while (_table1Rows_ByTime.Count > Table1_MaxRowsInRam || _table1Rows_ByTime.Last?.Value?.TimeInserted < oneWeekAgo)
                     Table1_RemoveOldest();
             }
         }

@@ -157,9 +157,9 @@ namespace SeldaLix.Softswitch
 						throw new ArgumentException("Destination set is required");
 
 					// New items start enabled with weight 100.
-					var rgivm77 = new RoutingGroupItemViewModel(this) { TerminatorId = _newItem.TerminatorId, PricelistId = _newItem.PricelistId, _weight = 100, _enabled =true};
+					var item = new RoutingGroupItemViewModel(this) { TerminatorId = _newItem.TerminatorId, PricelistId = _newItem.PricelistId, _weight = 100, _enabled =true};
 
-					Items.Add(rgivm77);
+					Items.Add(item);
 					_routingGroups.OnRoutingGroupEdited(this);
 
 					// Clears the draft so the form is ready for the next entry.

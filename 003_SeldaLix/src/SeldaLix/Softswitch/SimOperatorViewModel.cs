@@ -880,7 +880,7 @@ namespace SeldaLix.Softswitch
         /// </summary>
         public static SimOperatorHbsParameters FromXml(XElement e)
         {
-            SimOperatorHbsParameters simOperatorViewModel = new SimOperatorHbsParameters
+            SimOperatorHbsParameters parameters = new SimOperatorHbsParameters
             {
                 _minTimeBetweenUssdS = XmlHelper.ToInt32(e.Attribute("sms")),
                 _minTimeBetweenCallsM = XmlHelper.ToDouble(e.Attribute("inout")),
@@ -895,7 +895,7 @@ namespace SeldaLix.Softswitch
                 _maxCldsPerWeekPerSim = XmlHelper.ToInt32Nullable(e.Attribute("maxCldsPerWeekPerSim"))
             };
 
-            return simOperatorViewModel;
+            return parameters;
         }
     }
 }

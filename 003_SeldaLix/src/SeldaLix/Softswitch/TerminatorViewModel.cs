@@ -1417,11 +1417,11 @@ namespace SeldaLix.Softswitch
                 // The script value below replaces the translated CLD for filtering, rate lookup
                 // and the target URI.
                 string calledId = callA.CalledIdWithOriginatorTranslations; // applied only if no overridden CalledIdToRewriteTo
-                string calldToRewriteTo = session.GetOptionalAttribute(e, "value");
-                if (!string.IsNullOrEmpty(calldToRewriteTo))
+                string calledIdToRewriteTo = session.GetOptionalAttribute(e, "value");
+                if (!string.IsNullOrEmpty(calledIdToRewriteTo))
                 {
-                    callA.WriteToRoutingBillingLog("using CLD = '{0}' from CallXML script", calldToRewriteTo);
-                    calledId = calldToRewriteTo;
+                    callA.WriteToRoutingBillingLog("using CLD = '{0}' from CallXML script", calledIdToRewriteTo);
+                    calledId = calledIdToRewriteTo;
                 }
                 string callerId = callA.CallerId.User;
 
