@@ -34,16 +34,16 @@ namespace Quasalia.Controls.SciChart.Numerics
             xmean = xmean / values.Count;
             ymean = ymean / values.Count;
 
-            double temp1 = 0;
-            double temp2 = 0;
+            double sumXYDeviation = 0;
+            double sumXXDeviation = 0;
             for (int i = 0; i < valuesCount; i++)
             {
-                temp1 += (i - xmean) * (((IComparable) values[i]).ToDouble() - ymean);
-                temp2 += Math.Pow((i - xmean), 2);
+                sumXYDeviation += (i - xmean) * (((IComparable) values[i]).ToDouble() - ymean);
+                sumXXDeviation += Math.Pow((i - xmean), 2);
             }
-            // With fewer than two values temp2 is 0, so gradient and intercept come out NaN
+            // With fewer than two values sumXXDeviation is 0, so gradient and intercept come out NaN
             // instead of throwing.
-            _gradient = temp1 / temp2;
+            _gradient = sumXYDeviation / sumXXDeviation;
             _intercept = ymean - Gradient * xmean;
         }
 

@@ -103,19 +103,18 @@ namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
             // Determine the last full part of the sample
             var blockLast = totalEnd - (n % blockSize);
 
-            // xc holds the Y values.
-            var xc = yColumn.ToUncheckedList();
+            var yValues = yColumn.ToUncheckedList();
 
             // blockLast is the final index of the last full block. With the numbers above it is
             // 10002 - 3 = 9999, so 0..9999 form 2000 blocks of 5 and 10000..10002 are the
             // remainder. It is also kept within the Y column's count.
-            blockLast = Math.Min(xc.Count, blockLast);
+            blockLast = Math.Min(yValues.Count, blockLast);
 
             for (; i <= blockLast; i++)
             {
-                var yckl = xc[i];
-                min = _yMath.Min(yckl, min);
-                max = _yMath.Max(yckl, max);
+                var yValue = yValues[i];
+                min = _yMath.Min(yValue, min);
+                max = _yMath.Max(yValue, max);
 
                 // Counts down. At zero the block is complete: its min and max are added at the X
                 // of the block's last point, and the accumulators are reset.
@@ -141,9 +140,9 @@ namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
 
                 for (; i <= totalEnd; i++)
                 {
-                    var yckl = xc[i];
-                    min = _yMath.Min(yckl, min);
-                    max = _yMath.Max(yckl, max);
+                    var yValue = yValues[i];
+                    min = _yMath.Min(yValue, min);
+                    max = _yMath.Max(yValue, max);
                 }
 
                 outputSeries.Add(new Point2D(xx, _yMath.ToDouble(min)));
@@ -177,12 +176,12 @@ namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
             var i = totalStart;
             var localSize = 0;
 
-            var xc = yColumn.ToUncheckedList();
+            var yValues = yColumn.ToUncheckedList();
 
             for (; i <= totalEnd; i++)
             {
-                var yckl = xc[i];
-                max = _yMath.Max(yckl, max);
+                var yValue = yValues[i];
+                max = _yMath.Max(yValue, max);
                 // Counts up. When it reaches blockSize, the block's max is added at the X of its
                 // last index and the counter restarts.
                 if (++localSize >= blockSize)
@@ -216,15 +215,15 @@ namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
 
             var min = _yMath.MaxValue;
 
-            var xc = yColumn.ToUncheckedList();
+            var yValues = yColumn.ToUncheckedList();
 
             // Step 4: take Min of each block and add it to new series
             var i = totalStart;
             var localSize = 0;
             for (; i <= totalEnd; i++)
             {
-                var yckl = xc[i];
-                min = _yMath.Min(yckl, min);
+                var yValue = yValues[i];
+                min = _yMath.Min(yValue, min);
                 // Same block handling as ReducePointsMax, keeping the minimum instead.
                 if (++localSize >= blockSize)
                 {
@@ -258,16 +257,16 @@ namespace Quasalia.Controls.SciChart.Numerics.PointResamplers
             var min = _yMath.MaxValue;
             var max = _yMath.MinValue;
 
-            var xc = yColumn.ToUncheckedList();
+            var yValues = yColumn.ToUncheckedList();
 
             // Step 4: take MinMax of each block and add its midpoint to new series
             var i = totalStart;
             var localSize = 0;
             for (; i <= totalEnd; i++)
             {
-                var yckl = xc[i];
-                min = _yMath.Min(yckl, min);
-                max = _yMath.Max(yckl, max);
+                var yValue = yValues[i];
+                min = _yMath.Min(yValue, min);
+                max = _yMath.Max(yValue, max);
                 if (++localSize >= blockSize)
                 {
                     var xx = _useXIndices ? (double)i : _xMath.ToDouble(xColumn[i]);
