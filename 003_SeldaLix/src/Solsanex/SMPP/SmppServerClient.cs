@@ -110,26 +110,26 @@ namespace Solsanex.SMPP
 
             session.RegisterRequestHandler(CommandSet.QuerySm, (req) =>
             {
-                var ev = (QuerySm)req;
-                ev.Response = new QuerySmResp(ev);
-                OnQuerySm(ev);
-                return ev.Response;
+                var querySm = (QuerySm)req;
+                querySm.Response = new QuerySmResp(querySm);
+                OnQuerySm(querySm);
+                return querySm.Response;
             });
 
             session.RegisterRequestHandler(CommandSet.CancelSm, (req) =>
             {
-                var ev = (CancelSm)req;
-                ev.Response = new CancelSmResp(ev);
-                OnCancelSm(ev);
-                return ev.Response;
+                var cancelSm = (CancelSm)req;
+                cancelSm.Response = new CancelSmResp(cancelSm);
+                OnCancelSm(cancelSm);
+                return cancelSm.Response;
             });
 
             session.RegisterRequestHandler(CommandSet.ReplaceSm, (req) =>
             {
-                var ev = (ReplaceSm)req;
-                ev.Response = new ReplaceSmResp(ev);
-                OnReplaceSm(ev);
-                return ev.Response;
+                var replaceSm = (ReplaceSm)req;
+                replaceSm.Response = new ReplaceSmResp(replaceSm);
+                OnReplaceSm(replaceSm);
+                return replaceSm.Response;
             });
 
             session.RegisterRequestHandler(CommandSet.BindReceiver, (req) =>

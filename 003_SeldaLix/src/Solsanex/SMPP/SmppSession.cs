@@ -236,10 +236,10 @@ namespace Solsanex.SMPP
                 return;
             }
 
-            if (_ignoreRequestTask != null)
+            if (_ignoredRequest != null)
             {
-                tasks = tasks.Where(t => (SmppRequest)t.AsyncState! != _ignoreRequestTask).ToArray();
-                _ignoreRequestTask = null;
+                tasks = tasks.Where(t => (SmppRequest)t.AsyncState! != _ignoredRequest).ToArray();
+                _ignoredRequest = null;
             }
 
             await Task.WhenAll(tasks);
@@ -297,7 +297,7 @@ namespace Solsanex.SMPP
             await Events.Close(this).ConfigureAwait(false);
         }
 
-        SmppRequest? _ignoreRequestTask;
+        SmppRequest? _ignoredRequest;
 
         /// <summary>
         /// Closes the session together with connection.
@@ -312,7 +312,7 @@ namespace Solsanex.SMPP
 
             if (IsInRequestHandler)
             {
-                _ignoreRequestTask = _requestHandler.Value;
+                _ignoredRequest = _requestHandler.Value;
             }
 
             await Connection
@@ -372,9 +372,9 @@ namespace Solsanex.SMPP
 
                 using (var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(_cancelToken))
                 {
-                    var response = await Task.WhenAny(tcs.Task, Task.Delay(ResponseTimeout, tokenSource.Token))
+                    var completedTask = await Task.WhenAny(tcs.Task, Task.Delay(ResponseTimeout, tokenSource.Token))
                         .ConfigureAwait(false);
-                    if (response == tcs.Task)
+                    if (completedTask == tcs.Task)
                     {
                         tokenSource.Cancel();
                         var r = await tcs.Task.ConfigureAwait(false);

@@ -11,14 +11,14 @@ namespace Solsanex.SMPP.Common
     {
         public ReceiptItemComparer()
         {
-            _list["id"] = 1;
-            _list["sub"] = 2;
-            _list["dlvrd"] = 3;
-            _list["submit date"] = 4;
-            _list["done date"] = 5;
-            _list["stat"] = 6;
-            _list["err"] = 7;
-            _list["text"] = 8;
+            _weights["id"] = 1;
+            _weights["sub"] = 2;
+            _weights["dlvrd"] = 3;
+            _weights["submit date"] = 4;
+            _weights["done date"] = 5;
+            _weights["stat"] = 6;
+            _weights["err"] = 7;
+            _weights["text"] = 8;
         }
 
         public int Compare(string x, string y)
@@ -28,28 +28,28 @@ namespace Solsanex.SMPP.Common
                 return 0;
             }
 
-            var xw = GetW(x);
-            var yw = GetW(y);
-            if (xw == yw)
+            var xWeight = GetWeight(x);
+            var yWeight = GetWeight(y);
+            if (xWeight == yWeight)
             {
                 return string.Compare(x, y, StringComparison.OrdinalIgnoreCase);
             }
 
-            return xw - yw;
+            return xWeight - yWeight;
         }
 
-        private int GetW(string a)
+        private int GetWeight(string a)
         {
-            if (_list.TryGetValue(a, out var val))
+            if (_weights.TryGetValue(a, out var val))
             {
                 return val;
             }
             // Unknown keys get weight 8, the same as "text", so they are sorted alphabetically
             // against it. "abc" comes before "text" and "zz" after it.
-            return _list.Count;
+            return _weights.Count;
         }
 
-        private readonly Dictionary<string, int> _list = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, int> _weights = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         public static ReceiptItemComparer Instance = new ReceiptItemComparer();
     }

@@ -292,65 +292,65 @@ namespace Solsanex.SMPP.Common
 		{
 			try
 			{
-				int num = await ReadIntAsync(stream, token).ConfigureAwait(continueOnCapturedContext: false);
+				int packetLength = await ReadIntAsync(stream, token).ConfigureAwait(continueOnCapturedContext: false);
 				// The length must lie between MinimumPDULength and 1048576. Anything outside that
 				// range becomes an SmppReaderException, which is passed to ReceiveFailed.
-				if (num > 1048576)
+				if (packetLength > 1048576)
 				{
-					throw new SmppReaderException($"Packet length {num} is longer than 1Mb.", 0u, CommandStatus.ESME_RINVCMDLEN, null);
+					throw new SmppReaderException($"Packet length {packetLength} is longer than 1Mb.", 0u, CommandStatus.ESME_RINVCMDLEN, null);
 				}
-				if (num < MinimumPDULength)
+				if (packetLength < MinimumPDULength)
 				{
-					throw new SmppReaderException($"Packet length {num} is shorter than {MinimumPDULength}.", 0u, CommandStatus.ESME_RINVCMDLEN, null);
+					throw new SmppReaderException($"Packet length {packetLength} is shorter than {MinimumPDULength}.", 0u, CommandStatus.ESME_RINVCMDLEN, null);
 				}
 				// _buffer only grows, and by the check above never past 1 MiB.
-				if (_buffer.Length < num)
+				if (_buffer.Length < packetLength)
 				{
-					Array.Resize(ref _buffer, num);
+					Array.Resize(ref _buffer, packetLength);
 				}
 				// The length is written back so the segment holds the whole PDU, header included.
 				// For example, a length of 32 leaves 28 bytes to read after these 4.
-				BufferWriter.WriteInt32(num, _buffer, 0);
+				BufferWriter.WriteInt32(packetLength, _buffer, 0);
 				int bufferPos = 4;
-				while (bufferPos < num)
+				while (bufferPos < packetLength)
 				{
-					int num2 = num - bufferPos;
-					int num3 = _readLen - _readPos;
-					if (num3 == 0)
+					int remaining = packetLength - bufferPos;
+					int chunkLength = _readLen - _readPos;
+					if (chunkLength == 0)
 					{
 						// When nothing is buffered and the remainder is larger than the receive
 						// buffer, the read goes straight into _buffer and skips a copy.
-						if (num2 > _receiveBuffer.Length)
+						if (remaining > _receiveBuffer.Length)
 						{
-							num3 = await stream.ReadAsync(new ArraySegment<byte>(_buffer, bufferPos, num2), _transferToken).ConfigureAwait(continueOnCapturedContext: false);
-							if (num3 == 0)
+							chunkLength = await stream.ReadAsync(new ArraySegment<byte>(_buffer, bufferPos, remaining), _transferToken).ConfigureAwait(continueOnCapturedContext: false);
+							if (chunkLength == 0)
 							{
 								throw new EndOfStreamException();
 							}
-							bufferPos += num3;
+							bufferPos += chunkLength;
 							_readPos = 0;
 							_readLen = 0;
 							continue;
 						}
-						num3 = await stream.ReadAsync(new ArraySegment<byte>(_receiveBuffer, 0, _receiveBuffer.Length), _transferToken).ConfigureAwait(continueOnCapturedContext: false);
-						if (num3 == 0)
+						chunkLength = await stream.ReadAsync(new ArraySegment<byte>(_receiveBuffer, 0, _receiveBuffer.Length), _transferToken).ConfigureAwait(continueOnCapturedContext: false);
+						if (chunkLength == 0)
 						{
 							throw new EndOfStreamException();
 						}
 						_readPos = 0;
-						_readLen = num3;
+						_readLen = chunkLength;
 					}
 					// Copies no more than this PDU needs; surplus bytes stay in _receiveBuffer for
 					// the next PDU.
-					if (num3 > num2)
+					if (chunkLength > remaining)
 					{
-						num3 = num2;
+						chunkLength = remaining;
 					}
-					Array.Copy(_receiveBuffer, _readPos, _buffer, bufferPos, num3);
-					_readPos += num3;
-					bufferPos += num3;
+					Array.Copy(_receiveBuffer, _readPos, _buffer, bufferPos, chunkLength);
+					_readPos += chunkLength;
+					bufferPos += chunkLength;
 				}
-				ArraySegment<byte> arraySegment = new ArraySegment<byte>(_buffer, 0, num);
+				ArraySegment<byte> arraySegment = new ArraySegment<byte>(_buffer, 0, packetLength);
 				if (Logger.IsEnabled(LogLevel.Verbose))
 				{
 					Logger.Trace($"{this} Received data:", arraySegment);
@@ -377,18 +377,17 @@ namespace Solsanex.SMPP.Common
 			{
 				if (_readPos == _readLen)
 				{
-					int num = await stream.ReadAsync(new ArraySegment<byte>(_receiveBuffer, 0, _receiveBuffer.Length), token).ConfigureAwait(continueOnCapturedContext: false);
-					if (num == 0)
+					int read = await stream.ReadAsync(new ArraySegment<byte>(_receiveBuffer, 0, _receiveBuffer.Length), token).ConfigureAwait(continueOnCapturedContext: false);
+					if (read == 0)
 					{
 						throw new EndOfStreamException();
 					}
 					_readPos = 0;
-					_readLen = num;
+					_readLen = read;
 				}
 				// Shifts are 24, 16, 8, then 0 (big-endian).
 				res |= _receiveBuffer[_readPos++] << 8 * (3 - i);
-				int num2 = i;
-				i = num2 + 1;
+				i++;
 			}
 			return res;
 		}

@@ -150,10 +150,9 @@ namespace Solsanex.SMPP.Parameters
 				throw new ArgumentException($"Type '{type.FullName}' must have a constructor with one parameter of type byte[]");
 			var dataParam = Expression.Parameter(s_byteArrayType, "data");
 
-			var me  = Expression.New(constructor, dataParam);
+			var newExpression = Expression.New(constructor, dataParam);
 			// The cast to TLV lets one delegate type serve every parameter class.
-			var cle = Expression.Lambda<Func<byte[], TLV>>(Expression.Convert(me, typeof(TLV)), dataParam);
-			return cle.Compile();
+			return Expression.Lambda<Func<byte[], TLV>>(Expression.Convert(newExpression, typeof(TLV)), dataParam).Compile();
 		}
 		/// <summary>
 		/// Registers the TLV parameter.
