@@ -36,8 +36,8 @@ namespace SeldaLix.CallXml {
 						var timeStr = (string)itemNode.Attribute("maxringtime") ?? (string)itemNode.Attribute("maxtime");
 						maxRingTime = TimeSpanConvertor.TimeSpanFromStr(timeStr, false);
 					}
-					var ucsStr = session.GetAttribute(itemNode, "value");
-					items.Add(new CallGroupItem() { Number = ucsStr, MaxRingTime = maxRingTime });
+					var number = session.GetAttribute(itemNode, "value");
+					items.Add(new CallGroupItem() { Number = number, MaxRingTime = maxRingTime });
 				}
 			}
 

@@ -219,10 +219,10 @@ namespace SeldaLix.CallXml
 					if (authenticatedOriginatorByCallerIpAddressAndTechPrefix == null)
 					{
 						// Is it a test call from the softswitch?
-						var t2 = sipCall.IncomingCallRequestHeaders["TestCallFrom"];
-						if (!string.IsNullOrEmpty(t2))
+						var testCallFromHeader = sipCall.IncomingCallRequestHeaders["TestCallFrom"];
+						if (!string.IsNullOrEmpty(testCallFromHeader))
 						{
-							authenticatedOriginatorByCallerIpAddressAndTechPrefix = session.CallXmlEngine.SSK.Originators.AuthenticateByTestCallFromHeader(t2);
+							authenticatedOriginatorByCallerIpAddressAndTechPrefix = session.CallXmlEngine.SSK.Originators.AuthenticateByTestCallFromHeader(testCallFromHeader);
 							if (authenticatedOriginatorByCallerIpAddressAndTechPrefix != null)
 								sipCall.WriteToRoutingBillingLog("authenticated originator '{0}' - test call from the softswitch", authenticatedOriginatorByCallerIpAddressAndTechPrefix.OriginatorId);
 						}
@@ -278,9 +278,9 @@ namespace SeldaLix.CallXml
 						return;
 					}
 
-					var sp2 = (ServicePlanViewModel)null;
+					ServicePlanViewModel servicePlan;
 					// 2. Call: rates, number translations, etc.
-					if (!authenticatedOriginator.OnAuthenticatedCall_ApplyNumberTranslationsAndAssignRate(sipCall, customDestinationNumberFromCallingCardIVR, didForwardingMode, out sp2))
+					if (!authenticatedOriginator.OnAuthenticatedCall_ApplyNumberTranslationsAndAssignRate(sipCall, customDestinationNumberFromCallingCardIVR, didForwardingMode, out servicePlan))
 					{
 						authenticatedOriginator.OnRejectingCall(sipCall);
 						Logs.WriteToLog(LogModule.callxml, session, LogLevel.Info, "rejecting call: originator {0} could not authenticate this new call", authenticatedOriginator);
@@ -313,10 +313,10 @@ namespace SeldaLix.CallXml
 					}
 					else
 					{
-						if (sp2 != null && sp2.PlayBalanceIVR && !didForwardingMode && sipCall.DestinationOriginatorAccountForVoipCall == null)
-							BeginExecuteInnerElement_playBalance(session, e, () => AfterAuthenticationCommonProcedure2(session, e, op, authenticatedOriginator, didForwardingMode, sp2));
+						if (servicePlan != null && servicePlan.PlayBalanceIVR && !didForwardingMode && sipCall.DestinationOriginatorAccountForVoipCall == null)
+							BeginExecuteInnerElement_playBalance(session, e, () => AfterAuthenticationCommonProcedure2(session, e, op, authenticatedOriginator, didForwardingMode, servicePlan));
 						else
-							AfterAuthenticationCommonProcedure2(session, e, op, authenticatedOriginator, didForwardingMode, sp2);
+							AfterAuthenticationCommonProcedure2(session, e, op, authenticatedOriginator, didForwardingMode, servicePlan);
 					}
 				}
 				catch (Exception ex)

@@ -22,12 +22,12 @@ namespace SeldaLix.CallXml
             session.CallXmlEngine.SSK.SipModule.AssertSufficientResources();
 
             Operation op = new Operation(userCallback);
-            string var = session.GetAttribute(e, "value");
+            string sqlRequest = session.GetAttribute(e, "value");
 
             string odbcConnection = session.GetAttribute(e, attr_odbcConnection);
             string[] array = session.CallXmlEngine.ReadNextLineFromDb(
                 odbcConnection,
-                var,
+                sqlRequest,
                 session.GetOptionalAttribute(e, attr_repeat),
                 session.GetOptionalAttribute(e, attr_reloadOnRepeat) =="true");
             if (array != null)

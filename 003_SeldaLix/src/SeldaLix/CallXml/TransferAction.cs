@@ -387,7 +387,7 @@ namespace SeldaLix.CallXml
 						session.RaiseEvent("maxringtime");
 					}
 					callBFailed?.Invoke(new SessionInitiationFailedException((StatusCode)408, "Request Timeout", null));
-					end(487);
+					end((int)StatusCode.RequestTerminated);
 				});
 			}
 

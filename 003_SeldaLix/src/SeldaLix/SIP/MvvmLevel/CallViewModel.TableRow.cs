@@ -156,13 +156,13 @@ namespace SeldaLix.SIP.MvvmLevel
                 var sipCall = SipCall;
                 decimal? origination = sipCall?.OriginatorRate?.RatePerMinuteNow;
                 decimal? term = sipCall?.TerminatorRate?.RatePerMinuteNow;
-                string term2Percent = "";
+                string marginPercent = "";
                 // The guard on a zero terminator rate avoids a DivideByZeroException on decimal.
                 // The margin is taken over the terminator rate: origination 0.012 and term 0.010
                 // give "20.0%". The cell stays empty when either rate is missing.
                 if (origination != null && term != null && term.Value != decimal.Zero)
                 {
-                    term2Percent = string.Format("{0:0.0}%", (origination.Value - term.Value) / term.Value * 100);
+                    marginPercent = string.Format("{0:0.0}%", (origination.Value - term.Value) / term.Value * 100);
                 }
                 string terminatorId = TerminatorId;
                 // The gateway is appended only with SIM management on, as "t1" + "/" + "g2" + ":"
@@ -180,7 +180,7 @@ namespace SeldaLix.SIP.MvvmLevel
                     , System.Web.HttpUtility.HtmlEncode(CalledIdDescriptionForCurrentCall)
                     , CreatedForWebUI
                     , AnsweredDurationHtmlForWebUI
-                    , origination, term2Percent
+                    , origination, marginPercent
                     , System.Web.HttpUtility.HtmlEncode(OriginatorId)
                     , System.Web.HttpUtility.HtmlEncode(terminatorId)
                     , HttpUtility.UrlEncode(CallId)
@@ -246,7 +246,7 @@ namespace SeldaLix.SIP.MvvmLevel
                             // plain value cell.
                             if (columnheader.UserFriendlyName == "Disconnection status")
                             {
-                                string ss = "";
+                                string statusText = "";
                                 // A release cause of 0 means the call has not been released yet.
                                 // The cell then shows "connected" or the lowercased invite state,
                                 // or stays empty once SipCall is gone. Otherwise it shows the
@@ -256,21 +256,21 @@ namespace SeldaLix.SIP.MvvmLevel
                                     var sipCall = SipCall;
                                     if (sipCall != null)
                                     {
-                                        ss = sipCall.CallIsAnswered ? "connected" : sipCall.InviteSessionState.ToString().ToLower();
+                                        statusText = sipCall.CallIsAnswered ? "connected" : sipCall.InviteSessionState.ToString().ToLower();
                                     }
                                 }
                                 else
                                 {
-                                    ss = ((int)SipCallReleaseCause).ToString();
+                                    statusText = ((int)SipCallReleaseCause).ToString();
                                 }
 
                                 row.AppendFormat(
                                     "<td style='{1}'>{0} <a href='/CallDetails.html?sipCallId={2}&direction={3}' target='_blank' title='{4} - view details'>details</a></td>"
-                                    , ss
+                                    , statusText
                                     , ColorConversionProcedures.ColorToCssStyle(StatusCodeColor)
                                     , System.Web.HttpUtility.UrlEncode(CallId)
                                     , Direction
-                                    , (int)SipCallReleaseCause != 0 ? SipCallReleaseCause.ToString() : ss
+                                    , (int)SipCallReleaseCause != 0 ? SipCallReleaseCause.ToString() : statusText
                                     );
                             }
                             else

@@ -344,8 +344,8 @@ namespace SeldaLix.SIP.MvvmLevel
                     // Splits fractional minutes into minutes and seconds by truncation, not
                     // rounding. For example, 2.5 gives 150 seconds and "2:30", while 2.999 gives
                     // 179 and "2:59".
-                    int minutesSecondsMask = (int)(this.BilledTerminatorDurationInMinutes2 * 60);
-                    callPropertyValueAsString = string.Format("{0}:{1:D2}", (int)this.BilledTerminatorDurationInMinutes2, minutesSecondsMask % 60);
+                    int totalSeconds = (int)(this.BilledTerminatorDurationInMinutes2 * 60);
+                    callPropertyValueAsString = string.Format("{0}:{1:D2}", (int)this.BilledTerminatorDurationInMinutes2, totalSeconds % 60);
                     break;
                 case "billed rate":
                     callPropertyValueAsDouble = (double)BilledRatePerMinute;
@@ -362,9 +362,9 @@ namespace SeldaLix.SIP.MvvmLevel
                         callPropertyValueAsString = string.Empty;
                     break;
                 case "terminator billing info":
-                    if ((decimal)BilledTerminatorDurationInMinutes2 != 0m && TerminatorRatePerMinute != 0m)
+                    if (BilledTerminatorDurationInMinutes2 != 0m && TerminatorRatePerMinute != 0m)
                         callPropertyValueAsString = string.Format("{0:0.00}min*{1:0.0000} = {2:0.0000}", BilledTerminatorDurationInMinutes2, TerminatorRatePerMinute, BilledTerminatorDurationInMinutes2 * TerminatorRatePerMinute);
-                    else if ((decimal)BilledTerminatorDurationInMinutes2 != 0m)
+                    else if (BilledTerminatorDurationInMinutes2 != 0m)
                         callPropertyValueAsString = string.Format("{0:0.00}min", BilledTerminatorDurationInMinutes2);
                     else
                         callPropertyValueAsString = string.Empty;
