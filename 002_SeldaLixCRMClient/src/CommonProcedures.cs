@@ -220,7 +220,7 @@ namespace SeldaLix.CRM.Client
 								var gotResult =
 									NewtonsoftInternal.Json.JsonConvert.DeserializeObject
 									<TApiResult> (
-										Encoding.ASCII.GetString (args.Result));
+										Encoding.UTF8.GetString (args.Result));
 
 								if (gotResult != null) {
 									try {

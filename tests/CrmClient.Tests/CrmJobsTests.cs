@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using SeldaLix.CRM.Client;
 using SeldaLix.CRM.Client.Models;
@@ -134,6 +135,33 @@ namespace SeldaLix.Tests.CrmClient
 
 			Assert.True (result.Succeeded, result.ErrorText);
 			Assert.Equal (new byte[] { 1, 2, 3 }, _server.Files[id + "/a.cfg"]);
+		}
+
+		[Fact]
+		public void BackupFileAsync_ReadsTheAnswerAsUtf8 ()
+		{
+			// a server whose refusal text is not ASCII
+			var probe = new TcpListener (IPAddress.Loopback, 0);
+			probe.Start ();
+			var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+			probe.Stop ();
+			using (var server = new HttpListener ()) {
+				server.Prefixes.Add (url);
+				server.Start ();
+				server.BeginGetContext (ar => {
+					var context = server.EndGetContext (ar);
+					var answer = Encoding.UTF8.GetBytes ("{\"Succeeded\":false,\"ErrorText\":\"Dateigröße überschritten\"}");
+					context.Response.OutputStream.Write (answer, 0, answer.Length);
+					context.Response.Close ();
+				}, null);
+				CrmSettings.BaseUrl = url;
+				try {
+					var result = Wait<ApiResult> (cb => AppInstance.BackupFileAsync ("i-1", "a.cfg", new byte[] { 1 }, cb));
+					Assert.Equal ("Dateigröße überschritten", result.ErrorText);
+				} finally {
+					CrmSettings.BaseUrl = _server.BaseUrl;
+				}
+			}
 		}
 
 		[Fact]

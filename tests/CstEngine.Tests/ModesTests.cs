@@ -76,6 +76,15 @@ namespace CstEngine.Tests
 		}
 
 		[Fact]
+		public void OpenAccessInFirewall_ReportsARuleCommandThatFails()
+		{
+			// there is no netsh here: the command fails, and says so
+			_f.User.Invoke(() => _f.Engine.OpenAccessInFirewall.Execute(null));
+			lock (_f.User.Messages)
+				Assert.StartsWith("Failed to open access in Windows Firewall", _f.User.Messages.Last());
+		}
+
+		[Fact]
 		public void Ccp_HelloPingAndRawMeasurementReportsReachTheCenter_ByeRedirects()
 		{
 			Assert.True(EngineFixture.WaitFor(() => _f.Center.PingsReceived > 0, 10), "no ping");

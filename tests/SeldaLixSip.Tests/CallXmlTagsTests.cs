@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Data.Odbc;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
@@ -54,6 +55,37 @@ namespace SeldaLix.Tests.Sip
 			WaitUntil (() => result == null);
 			OnSskThread (() => { outgoing.BeginPlayAnnouncement (new PlayerDescription { FileNamesOrTtsText = tone, RepeatCount = 3 }, null); return 0; });
 			return LoudSamplesHeardOn (outgoing);
+		}
+
+		[Fact]
+		public void SetInterval_RepeatsItsChildrenUntilTheSessionEnds ()
+		{
+			var ticks = Path.Combine (_dir, "ticks.txt");
+			var session = Run ("<callxml><setinterval value='100ms'><writefile fileName='ticks.txt' value='x' newLine='true'/></setinterval><wait value='500ms'/></callxml>");
+			WaitUntil (() => session.IsDisposed);
+			var count = File.ReadAllLines (ticks).Length;
+			Assert.True (count >= 2);
+			Thread.Sleep (500);
+			Assert.Equal (count, File.ReadAllLines (ticks).Length);
+		}
+
+		[Fact]
+		public void RequestDbAndReadDb_PassTheScriptsVariablesAsParameters ()
+		{
+			// an ODBC data source (SQLite's ODBC driver) with a name that holds a quote
+			var connection = "Driver=SQLite3;Database=" + Path.Combine (_dir, "names.db");
+			using (var c = new OdbcConnection (connection)) {
+				c.Open ();
+				new OdbcCommand ("create table names (name text, num text)", c).ExecuteNonQuery ();
+				new OdbcCommand ("insert into names values ('O''Brien', '100')", c).ExecuteNonQuery ();
+			}
+			Environment.SetEnvironmentVariable ("SELDALIX_TEST_NAME", "O'Brien");
+			var query = "\"select num from names where name = '$env.SELDALIX_TEST_NAME;'\"";
+			var session = Run ("<callxml><readdb odbcConnection='" + connection + "' value=" + query + " var0='read'/>"
+				+ "<requestdb odbcConnection='" + connection + "' command=" + query + " var0='requested'/><wait value='5s'/></callxml>");
+			WaitUntil (() => OnSskThread (() => session.GetVariable ("requested")) == "100");
+			Assert.Equal ("100", OnSskThread (() => session.GetVariable ("read")));
+			OnSskThread (() => { session.Dispose (); return 0; });
 		}
 
 		[Fact]

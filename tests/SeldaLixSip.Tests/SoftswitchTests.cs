@@ -52,6 +52,14 @@ namespace SeldaLix.Tests.Sip
 		}
 
 		[Fact]
+		public void StepwiseTestingPercentile_IsTheNearestRank()
+		{
+			var values = new float?[] { 10, 1, 9, 2, 8, 3, 7, 4, 6, 5 };
+			Assert.Equal(9f, StepwiseTesting.Percentile(values, x => x, 0.9));
+			Assert.Equal(10f, StepwiseTesting.Percentile(values, x => x, 0.95));
+		}
+
+		[Fact]
 		public void Pricelist_RatesTheLongestPrefix_BillsByPeriods_HonoursEffectiveDate()
 		{
 			var p = new PricelistViewModel(null) { PricelistId = "ds1" };

@@ -191,6 +191,21 @@ namespace SeldaLix.Tests.SipTesterForm
 		}
 
 		[Fact]
+		public void TimedCreation_WithAnAveragePeriodOf0_StopsAndSaysWhy ()
+		{
+			StartForm (FreeUdpPort (), "<callxml/>", "<callxml/>");
+			OnForm (() => {
+				Find ("textBoxOutgoingCallsAveragePeriod").Text = "0";
+				((CheckBox) Find ("checkBoxCreateCallsOnTimer")).Checked = true;
+				return 0;
+			});
+
+			WaitFor (() => LogLines ().Length > 0, 10, "the log line");
+			Assert.Equal (new [] { "exception: the average period of outgoing calls must be positive" }, LogLines ());
+			Assert.False (OnForm (() => ((CheckBox) Find ("checkBoxCreateCallsOnTimer")).Checked));
+		}
+
+		[Fact]
 		public void EmptyOutgoingScript_IsReportedInTheLog_AndNoCallIsMade ()
 		{
 			StartForm (FreeUdpPort (), "<callxml/>", "<callxml/>");

@@ -1963,11 +1963,25 @@ namespace SeldaLix.AppEngine
 					else
 						netsh.StartInfo.Arguments = "advfirewall firewall delete rule name=\"" + appName + "\"";
 					// "runas" with shell execute asks for elevation, which netsh needs to change
-					// firewall rules; the call waits for netsh to exit.
+					// firewall rules; the call waits for netsh to exit. A declined elevation or a
+					// failed rule command is reported as such.
 					netsh.StartInfo.Verb = "runas";
 					netsh.StartInfo.UseShellExecute = true;
-					netsh.Start();
+					try
+					{
+						netsh.Start();
+					}
+					catch (System.ComponentModel.Win32Exception exc)
+					{
+						User.ShowMessageToUser("Failed to open access in Windows Firewall: " + exc.Message);
+						return;
+					}
 					netsh.WaitForExit();
+					if (netsh.ExitCode != 0)
+					{
+						User.ShowMessageToUser("Failed to open access in Windows Firewall: netsh exit code " + netsh.ExitCode);
+						return;
+					}
 
 					User.ShowMessageToUser("Successfully opened access in Windows Firewall.\r\n\r\nPlease also open incoming network connections to this program in antivirus, if you have antivirus running with its own firewall");
 				});

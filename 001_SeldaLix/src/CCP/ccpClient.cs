@@ -136,8 +136,9 @@ namespace SeldaLix.CCP
                 HandleException(exc);
 
                 // On any failure the client rotates to the next configured server, wrapping
-                // around; this recurses while every server keeps failing.
-                await SendHelloToNextServerAsync();
+                // around, after a ping period; this goes on while every server keeps failing.
+                await Task.Delay((int)_configuration.PingPeriodMs);
+                SendHelloToNextServerAsync();
             }
         }
         private async Task SendHelloToNextServerAsync()

@@ -90,6 +90,7 @@ namespace SeldaLix.CallXml
             // ssk_IncomingCallCreated throw InvalidOperationException.
             CallXmlActions.Initialize();
             SSK = ssk;
+            MainViewModel = ssk.MainViewModel;
             CommonConstructor();
         }
 
@@ -740,6 +741,7 @@ namespace SeldaLix.CallXml
             private readonly string _odbcConnectionString;
 
             private readonly string _sqlRequestString;
+            private readonly string[] _parameterValues;
 
             /// <summary>
             /// When false, every repeat replays the first snapshot. When true, the query runs again
@@ -747,11 +749,12 @@ namespace SeldaLix.CallXml
             /// </summary>
             private readonly bool _reloadOnRepeat;
 
-            public DbReader(string odbcConnectionString, string sqlRequestString, string repeatStr, bool reloadOnRepeat)
+            public DbReader(string odbcConnectionString, string sqlRequestString, string[] parameterValues, string repeatStr, bool reloadOnRepeat)
             {
                 _reloadOnRepeat = reloadOnRepeat;
                 _odbcConnectionString = odbcConnectionString;
                 _sqlRequestString = sqlRequestString;
+                _parameterValues = parameterValues;
 
                 if (string.IsNullOrEmpty(repeatStr))
                 {
@@ -778,6 +781,8 @@ namespace SeldaLix.CallXml
                 {
                     c.Open();
                     OdbcCommand cmd = new OdbcCommand(_sqlRequestString, c);
+                    foreach (var value in _parameterValues)
+                        cmd.Parameters.AddWithValue("", value);
                     using (OdbcDataReader r = cmd.ExecuteReader())
                     {
                         while (r.Read())
@@ -947,19 +952,19 @@ namespace SeldaLix.CallXml
             }
         }
 
-        public string[] ReadNextLineFromDb(string odbcConnectionString, string sqlRequestString, string repeatStr, bool reloadOnRepeat)
+        public string[] ReadNextLineFromDb(string odbcConnectionString, string sqlRequestString, string[] parameterValues, string repeatStr, bool reloadOnRepeat)
         {
             if (Logs.LogLevel_flag_debug)
             {
                 Logs.WriteToLog(LogModule.callxml, null, LogLevel.Debug, ">> ReadNextLineFromDb('{0}', '{1}')", odbcConnectionString, sqlRequestString);
             }
-            // The reader is cached per connection string and SQL pair. repeatStr and
-            // reloadOnRepeat apply only when that pair is first seen.
-            var key = odbcConnectionString + "|" + sqlRequestString;
+            // The reader is cached per connection string, SQL and parameter values. repeatStr and
+            // reloadOnRepeat apply only when that key is first seen.
+            var key = odbcConnectionString + "|" + sqlRequestString + "|" + string.Join("|", parameterValues);
             DbReader dbReader;
             if (!_dbReaders.TryGetValue(key, out dbReader))
             {
-                dbReader = new DbReader(odbcConnectionString, sqlRequestString, repeatStr, reloadOnRepeat);
+                dbReader = new DbReader(odbcConnectionString, sqlRequestString, parameterValues, repeatStr, reloadOnRepeat);
                 _dbReaders.Add(key, dbReader);
             }
             return dbReader.ReadNextLine();

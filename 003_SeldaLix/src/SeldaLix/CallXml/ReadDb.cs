@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using System.Xml.Linq;
 
@@ -22,12 +23,14 @@ namespace SeldaLix.CallXml
             session.CallXmlEngine.SSK.SipModule.AssertSufficientResources();
 
             Operation op = new Operation(userCallback);
-            string sqlRequest = session.GetAttribute(e, "value");
+            var parameterValues = new List<string>();
+            string sqlRequest = RequestDbAction.ToParameterizedCommand(session, e.Attribute("value")?.Value ?? session.GetAttribute(e, "value"), true, parameterValues);
 
             string odbcConnection = session.GetAttribute(e, attr_odbcConnection);
             string[] array = session.CallXmlEngine.ReadNextLineFromDb(
                 odbcConnection,
                 sqlRequest,
+                parameterValues.ToArray(),
                 session.GetOptionalAttribute(e, attr_repeat),
                 session.GetOptionalAttribute(e, attr_reloadOnRepeat) =="true");
             if (array != null)

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.Xml.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace SeldaLix.CallXml
@@ -33,9 +35,8 @@ namespace SeldaLix.CallXml
                     throw new CallXmlException("no connection string specified for 'requestdb'");
             }
 
-            var command = session.GetOptionalAttribute(e, attr_command);
-            if (command == null)
-                command = session.ProcessAttributeValue(e.Value);
+            var parameterValues = new List<string>();
+            var command = ToParameterizedCommand(session, e.Attribute(attr_command)?.Value ?? e.Value, odbc, parameterValues);
 
             var connectionStrForLog = HideConnectionStringSecrets(connectionStr, odbc);
 
@@ -56,6 +57,8 @@ namespace SeldaLix.CallXml
                                     CommandType = System.Data.CommandType.Text,
                                     Connection = conn
                                 };
+                        for (int i = 0; i < parameterValues.Count; i++)
+                            cmd.Parameters.AddWithValue("@p" + i, parameterValues[i]);
 
                         Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "  RequestDbAction.BeginExecute('{0}', '{1}'): opening connection", command, connectionStrForLog);
                         conn.Open();
@@ -106,6 +109,8 @@ namespace SeldaLix.CallXml
                                     CommandType = System.Data.CommandType.Text,
                                     Connection = conn
                                 };
+                        for (int i = 0; i < parameterValues.Count; i++)
+                            cmd.Parameters.AddWithValue("@p" + i, parameterValues[i]);
 
                         Logs.WriteToLog(LogModule.callxml, session, LogLevel.Debug, "  RequestDbAction.BeginExecute('{0}', '{1}'): opening connection", command, connectionStrForLog);
                         conn.Open();
@@ -162,6 +167,19 @@ namespace SeldaLix.CallXml
                 "<< RequestDbAction.BeginExecute()");
 
             return op;
+        }
+
+        /// <summary>
+        /// Each variable ($name; or '$name;') of the command becomes a parameter (? for ODBC, @p0,
+        /// @p1, ... else) whose value is added to parameterValues, so no value is run as SQL text.
+        /// </summary>
+        internal static string ToParameterizedCommand(CallXmlSession session, string command, bool odbc, List<string> parameterValues)
+        {
+            return Regex.Replace(command, @"'\$([^;'\s]+);'|\$([^;'\s]+);", m =>
+            {
+                parameterValues.Add(session.ProcessAttributeValue("$" + (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value) + ";"));
+                return odbc ? "?" : "@p" + (parameterValues.Count - 1);
+            });
         }
 
         static string HideConnectionStringSecrets(string connectionStr, bool odbc)

@@ -49,6 +49,8 @@ namespace SeldaLix.CallXml
                 Logs.OnException(exc, session, "starting process " + fileName, true);
             }
 
+            op.completedSynchronously = true;
+            op.DoCallback();
             return op;
         }
 

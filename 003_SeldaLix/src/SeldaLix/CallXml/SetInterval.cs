@@ -41,6 +41,10 @@ namespace SeldaLix.CallXml
 
         void ExecuteNodesAndEnqueueIfCallIsAlive(bool requireLiveCall, CallXmlSession session, XElement e, TimeSpan timeout)
         {
+            if (session.IsDisposed)
+            {
+                return;
+            }
             if (requireLiveCall)
             {
                 if (session.SipCallNullable == null)

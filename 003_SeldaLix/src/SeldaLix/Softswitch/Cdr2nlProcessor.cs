@@ -99,14 +99,17 @@ namespace SeldaLix.Softswitch
 		public double? Cdra2parameters_R_AsrUpperThresholdPercents { get { return _cdra2Parameters.R_AsrUpperThreshold != 0 ? (double?)(_cdra2Parameters.R_AsrUpperThreshold*100) : null; } set { _cdra2Parameters.R_AsrUpperThreshold = (value ?? 0) / 100; InvalidateResult(); } }
 
 		/// <summary>
-		/// Every filter or parameter change drops the previous result, so results from older
-		/// settings are never shown or exported.
+		/// Every filter or parameter change drops the previous result, and a run started before
+		/// it publishes nothing, so results from older settings are never shown or exported.
 		/// </summary>
 		void InvalidateResult()
 		{
+			_settingsVersion++;
 			_statusHtml = StatusHtmlNotReady;
 			_results = null;
 		}
+
+		int _settingsVersion;
 
 		const string StatusHtmlNotReady = "<span>[not processed yet, please click 'start']</span>";
 		string _statusHtml = StatusHtmlNotReady;
@@ -137,6 +140,7 @@ namespace SeldaLix.Softswitch
 					else
 						files = importedCdrSet.Files.Select(x => x.FullFileName).ToArray();
 
+					var settingsVersion = _settingsVersion;
 					if (!tenant.TryInvokeCdrReaderTask(() =>
 					{
 						// Reset at the start of each run, so a cancel from an earlier run does not
@@ -202,6 +206,8 @@ namespace SeldaLix.Softswitch
 								// every path.
 								if (Marshal.IsComObject(cdrReader)) Marshal.ReleaseComObject(cdrReader);
 							}
+							if (settingsVersion != _settingsVersion)
+								return;
 							// Sorted by call count, largest first, so the capped Results list
 							// shows the biggest groups.
 							_results = cdrRequest.Results.OrderByDescending(x => x.cdra2Result.NumberOfCalls).ToList();

@@ -830,8 +830,9 @@ namespace SeldaLix.Softswitch
                             op.WriteTraceMessageToLog("connecting member {0} to central point {1}", member, _centralPoint);
 
                             // A point that accepts a single connection and already has one is
-                            // disconnected from everything. The check after the disconnect
-                            // requires it to end with no connections.
+                            // disconnected from everything, then this member is taken again and
+                            // connected. The check after the disconnect requires it to end with no
+                            // connections.
                             if (!p.CanConnectWithMultiplePoints && p.connectedPoints.Count != 0)
                             {
 
@@ -842,7 +843,7 @@ namespace SeldaLix.Softswitch
                                         if (p.connectedPoints.Count != 0)
                                             throw new Exception();
 
-                                        BeginConnectCentralPointWithMembers(op, members, memberIndex + 1);
+                                        BeginConnectCentralPointWithMembers(op, members, memberIndex);
                                     });
                             }
                             else
@@ -934,7 +935,16 @@ namespace SeldaLix.Softswitch
                             currentTermOperation = op;
                             info.term.BeginGetProxyInprocessPoint(ar0 =>
                             {
-                                var memberPoint = info.term.EndGetProxyInprocessPoint(ar0);
+                                InprocessPoint memberPoint;
+                                try
+                                {
+                                    memberPoint = info.term.EndGetProxyInprocessPoint(ar0);
+                                }
+                                catch (Exception exc)
+                                {
+                                    op.DoCallbackWithException(exc);
+                                    return;
+                                }
 
                                 if (memberPoint != null)
                                 {

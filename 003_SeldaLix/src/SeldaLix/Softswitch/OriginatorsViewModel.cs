@@ -390,9 +390,12 @@ namespace SeldaLix.Softswitch
     {
       if (string.IsNullOrEmpty(callerId)) { return; }
 
-      if (OriginatorsForAllTenants.Any(x => x.AuthCallerIdsArr.Contains(callerId) && x != thisOriginator))
+      lock (OriginatorsForAllTenants)
       {
-        throw new Exception(string.Format("There is another with originator auth. caller ID '{0}'. Please use a different caller ID", callerId));
+        if (OriginatorsForAllTenants.Any(x => x.AuthCallerIdsArr.Contains(callerId) && x != thisOriginator))
+        {
+          throw new Exception(string.Format("There is another with originator auth. caller ID '{0}'. Please use a different caller ID", callerId));
+        }
       }
     }
     

@@ -431,9 +431,15 @@ namespace CYNOVIA.SIPTester
 				// several can fire in one tick when drawn gaps are short.
 				timeTillNextOutgoingCall -= outgoingCallsCreationTimerInterval;
 
-				// A drawn gap of 0 (an average of 0, or a zero from the generator) leaves the debt
-				// negative, so the loop keeps scheduling batches within the same tick until a
-				// positive gap is drawn.
+				// An average of 0 or less would never draw a positive gap: timed creation stops.
+				if (OutgoingCallsAverageCreationPeriod <= 0)
+				{
+					checkBoxCreateCallsOnTimer.Checked = false;
+					throw new ArgumentException("the average period of outgoing calls must be positive");
+				}
+
+				// A drawn gap of 0 (a zero from the generator) leaves the debt negative, so the loop
+				// keeps scheduling batches within the same tick until a positive gap is drawn.
 				while (timeTillNextOutgoingCall < 0)
 				{
 					// The XML is parsed here on the UI thread, so the processor-thread lambda
@@ -648,9 +654,12 @@ namespace CYNOVIA.SIPTester
 
 			StaticObjects.Processor.Enqueue(() =>
 			{
+				// Each call after the first gets its own file: name_2.tiff, name_3.tiff, ...
+				int callNumber = 0;
 				foreach (var call in applicationServer.SSK.Calls)
 				{
-					call.BeginFaxOperation(dlg.FileName, false, ar =>
+					var fileName = ++callNumber == 1 ? dlg.FileName : Path.Combine(Path.GetDirectoryName(dlg.FileName), Path.GetFileNameWithoutExtension(dlg.FileName) + "_" + callNumber + Path.GetExtension(dlg.FileName));
+					call.BeginFaxOperation(fileName, false, ar =>
 					{
 						try
 						{

@@ -593,10 +593,10 @@ namespace SeldaLix.SIP.MvvmLevel
                 return null;
             }
             sortedValues.Sort();
-            // The rank is rounded up and used as a zero-based index, then clamped to the last
-            // element. For 20 values and 0.9 the index is 18, the 19th smallest. For 4 values and
-            // 0.9 the rank 3.6 becomes 4 and is clamped to 3, the largest.
-            int index = (int)Math.Ceiling(sortedValues.Count * percentile);
+            // The nearest rank is rounded up and made a zero-based index, then clamped to the last
+            // element. For 20 values and 0.9 the rank is 18, the 18th smallest. For 4 values and
+            // 0.9 the rank 3.6 becomes 4, the largest.
+            int index = (int)Math.Ceiling(sortedValues.Count * percentile) - 1;
             if (index >= sortedValues.Count)
             {
                 index = sortedValues.Count - 1;
