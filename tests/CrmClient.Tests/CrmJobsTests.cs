@@ -48,6 +48,16 @@ namespace SeldaLix.Tests.CrmClient
 			return done.Task.Result;
 		}
 
+		/// <summary>An address on 127.0.0.1 where nothing listens.</summary>
+		static string FreeUrl ()
+		{
+			var probe = new TcpListener (IPAddress.Loopback, 0);
+			probe.Start ();
+			var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+			probe.Stop ();
+			return url;
+		}
+
 		static string Register ()
 		{
 			var result = AppInstance.Register (Key, "ann@test.invalid", "Ann", "Lee", null, "hw-1", "env", "t-");
@@ -101,10 +111,7 @@ namespace SeldaLix.Tests.CrmClient
 		[Fact]
 		public void GetLicenseRightsAsync_MainHostDown_BackupHostsRefuse ()
 		{
-			var probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			var deadUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-			probe.Stop ();
+			var deadUrl = FreeUrl ();
 			var asked = _server.Requests.Count (p => p.EndsWith (".ashx"));
 
 			var result = Wait<GetLicenseRightsApiResult> (cb => AppInstance.GetLicenseRightsAsync (Key, "hw-1", "i-1", cb, deadUrl));
@@ -141,10 +148,7 @@ namespace SeldaLix.Tests.CrmClient
 		public void BackupFileAsync_ReadsTheAnswerAsUtf8 ()
 		{
 			// a server whose refusal text is not ASCII
-			var probe = new TcpListener (IPAddress.Loopback, 0);
-			probe.Start ();
-			var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-			probe.Stop ();
+			var url = FreeUrl ();
 			using (var server = new HttpListener ()) {
 				server.Prefixes.Add (url);
 				server.Start ();
